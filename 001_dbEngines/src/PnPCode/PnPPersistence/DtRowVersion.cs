@@ -1,0 +1,9 @@
+namespace Autodesk.ProcessPower.DataObjects.DataTypes
+{
+public class RowVersion
+{
+    public RowVersion()
+    {
+    }
+}
+}

@@ -1,0 +1,8 @@
+namespace Autodesk.ProcessPower.DataObjects.DbEngine
+{
+	public enum PnPConnectionMode
+	{
+		Shared,
+		Exclusive
+	}
+}

@@ -1,0 +1,8 @@
+namespace Autodesk.ProcessPower.DataObjects
+{
+	public enum PnPDatabaseMode
+	{
+		Shared,
+		Exclusive
+	}
+}

@@ -1,0 +1,13 @@
+namespace Autodesk.ProcessPower.DataObjects
+{
+	public enum PnPDatabasePersistAction
+	{
+		Accepting,
+		Accepted,
+		Rejecting,
+		Rejected,
+		Connected,
+		Disconnecting,
+		Disconnected
+	}
+}

@@ -1,0 +1,4 @@
+namespace Autodesk.ProcessPower.DataObjects
+{
+	public delegate void PnPExpressionColumnEventHandler(object sender, PnPExpressionColumnEventArgs e);
+}

@@ -1,0 +1,4 @@
+namespace Autodesk.ProcessPower.DataObjects
+{
+	public delegate void PnPNewRelationshipEventHandler(object sender, PnPNewRelationshipEventArgs e);
+}

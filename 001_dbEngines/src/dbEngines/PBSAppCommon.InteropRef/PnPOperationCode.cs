@@ -1,0 +1,14 @@
+namespace Autodesk.ProcessPower.DataObjects
+{
+	public enum PnPOperationCode
+	{
+		NoOp,
+		ColumnUpdated,
+		RowDeleted,
+		NewRow,
+		RowUpdated,
+		RelationshipDeleted,
+		NewRelationship,
+		RelationshipAfterDeleted
+	}
+}

@@ -1,0 +1,4 @@
+namespace Autodesk.ProcessPower.DataObjects
+{
+	public delegate void PnPPrepareSortColumnEventHandler(object sender, PnPPrepareSortColumnEventArgs e);
+}

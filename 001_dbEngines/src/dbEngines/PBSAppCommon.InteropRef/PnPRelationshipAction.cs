@@ -1,0 +1,9 @@
+namespace Autodesk.ProcessPower.DataObjects
+{
+	public enum PnPRelationshipAction
+	{
+		Add,
+		Change,
+		Delete
+	}
+}

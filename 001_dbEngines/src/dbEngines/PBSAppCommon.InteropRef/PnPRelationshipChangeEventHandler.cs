@@ -1,0 +1,4 @@
+namespace Autodesk.ProcessPower.DataObjects
+{
+	public delegate void PnPRelationshipChangeEventHandler(object sender, PnPRelationshipChangeEventArgs e);
+}

@@ -1,0 +1,15 @@
+namespace Autodesk.ProcessPower.DataObjects
+{
+	public enum PnPRowAction
+	{
+		Add,
+		Change,
+		Delete,
+		Commit,
+		Rollback,
+		Cached,
+		UncachingDeleted,
+		UncachingRelease,
+		Uncached
+	}
+}

@@ -1,0 +1,4 @@
+namespace Autodesk.ProcessPower.DataObjects
+{
+	public delegate void PnPRowConstraintsCheckEventHandler(object sender, PnPRowConstraintsCheckEventArgs e);
+}

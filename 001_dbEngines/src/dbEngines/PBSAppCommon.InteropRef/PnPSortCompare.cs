@@ -1,0 +1,4 @@
+namespace Autodesk.ProcessPower.DataObjects
+{
+	public delegate int PnPSortCompare(object x, object y, PnPColumn column);
+}

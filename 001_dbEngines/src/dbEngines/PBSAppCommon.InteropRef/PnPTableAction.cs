@@ -1,0 +1,9 @@
+namespace Autodesk.ProcessPower.DataObjects
+{
+	public enum PnPTableAction
+	{
+		Nothing,
+		ColumnAdded,
+		ColumnDropped
+	}
+}

@@ -1,0 +1,10 @@
+namespace Autodesk.ProcessPower.DataObjects
+{
+	public enum SetOpType
+	{
+		Unknown,
+		Union,
+		Subtract,
+		Intersect
+	}
+}

@@ -1,0 +1,4 @@
+namespace Autodesk.ProcessPower.DataObjects
+{
+	internal delegate object SortValueGetter(object container, string name);
+}

@@ -1,0 +1,13 @@
+#pragma warning disable
+
+namespace vc.cppcli.modopts
+{
+    internal class ThisPointer
+    {
+        public ThisPointer()
+        {
+        }
+    }
+}
+
+#pragma warning restore

@@ -1,0 +1,4 @@
+namespace Autodesk.ProcessPower.PartsRepository
+{
+    public enum CompareTarget { Target1, Target2 }
+}

@@ -1,0 +1,10 @@
+namespace Autodesk.ProcessPower.PartsRepository
+{
+    internal enum NodeState
+    {
+        None,
+        Qualfied,
+        NotQualfied,
+        Decomposed
+    }
+}

@@ -1,0 +1,4 @@
+namespace Autodesk.ProcessPower.PartsRepository
+{
+    public delegate void RepositoryOperationOccurredEventHandler(object sender, RepositoryOperationOccurredEventArgs args);
+}

@@ -1,0 +1,18 @@
+using Autodesk.AutoCAD.Runtime;
+using Autodesk.AutoCAD.DatabaseServices;
+
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.Colors;
+
+#pragma warning disable 1591
+namespace Autodesk.ProcessPower.PnPCommonDbx
+{
+    public class DictionaryUtils
+    {
+    public DictionaryUtils()
+    {  
+    }
+    }
+
+}
+#pragma warning restore 1591

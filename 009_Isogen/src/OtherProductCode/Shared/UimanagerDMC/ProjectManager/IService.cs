@@ -1,0 +1,9 @@
+namespace Autodesk.ProcessPower.ProjectManager
+{
+    internal interface IService
+    {
+        bool Initialize();
+
+        bool Terminate();
+    }
+}
