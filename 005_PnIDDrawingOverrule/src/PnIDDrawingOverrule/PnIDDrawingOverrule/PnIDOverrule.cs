@@ -1,19 +1,6 @@
 using System.Collections.Generic;
-using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.Geometry;
-using Autodesk.AutoCAD.Interop;
-using Autodesk.ProcessPower.PnIDObjects;
-using Autodesk.ProcessPower.PartsRepository;
-using Autodesk.ProcessPower.DataObjects;
-using Autodesk.ProcessPower.DataLinks;
-using Autodesk.ProcessPower.PnP3dObjects;
-using Autodesk.ProcessPower.P3dProjectParts;
-using Autodesk.ProcessPower.ProjectManager;
-using Autodesk.AutoCAD.GraphicsInterface;
-using Autodesk.AutoCAD.PlottingServices;
 
 namespace Autodesk.ProcessPower.PnIDOverrule
 {

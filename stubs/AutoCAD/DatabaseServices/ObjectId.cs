@@ -1,0 +1,25 @@
+// Stand-in for the AutoCAD host (Autodesk.AutoCAD.DatabaseServices.ObjectId): not a CAD system,
+// only the plain id value that the Plant libraries call.
+using System;
+
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    public struct ObjectId : IEquatable<ObjectId>
+    {
+        private readonly IntPtr m_id;
+
+        public ObjectId(IntPtr id) { m_id = id; }
+
+        public static ObjectId Null => new ObjectId(IntPtr.Zero);
+        public IntPtr OldIdPtr => m_id;
+        public bool IsNull => m_id == IntPtr.Zero;
+        public bool IsValid => m_id != IntPtr.Zero;
+
+        public bool Equals(ObjectId other) => m_id == other.m_id;
+        public override bool Equals(object obj) => obj is ObjectId id && Equals(id);
+        public override int GetHashCode() => m_id.GetHashCode();
+        public override string ToString() => "(" + m_id.ToInt64() + ")";
+        public static bool operator ==(ObjectId a, ObjectId b) => a.m_id == b.m_id;
+        public static bool operator !=(ObjectId a, ObjectId b) => a.m_id != b.m_id;
+    }
+}
