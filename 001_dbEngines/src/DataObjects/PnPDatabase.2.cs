@@ -6,9 +6,6 @@ using System.Text;
 using System.Data;
 using System.Data.Common;
 using System.Reflection;
-using PnPCommonMgd;
-using Autodesk.ProcessPower.PnObjects;
-using Autodesk.ProcessPower.PersistentObjects;
 
 namespace Autodesk.ProcessPower.DataObjects {
     /// <summary>

@@ -8,7 +8,6 @@ using System.ComponentModel;
 using System.Xml.Serialization;
 using System.Xml.Schema;
 using System.Diagnostics;
-using Autodesk.ProcessPower.PnPCommon;
 using Autodesk.ProcessPower.DataObjects.DbEngine;
 
 

@@ -7,8 +7,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Autodesk.ProcessPower.DataObjects.DbEngine;
-using Autodesk.ProcessPower.DataObjects.ExpressionFilters;
-using Autodesk.ProcessPower.PnPPersistentCache;
 using static Autodesk.ProcessPower.DataObjects.PnPHelpers;
 
 namespace Autodesk.ProcessPower.DataObjects

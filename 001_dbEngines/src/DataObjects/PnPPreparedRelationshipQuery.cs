@@ -1,7 +1,6 @@
 using System.Data.Common;
 using System.Collections.Generic;
 
-using PnPCommonMgd;
 
 namespace Autodesk.ProcessPower.DataObjects
 {

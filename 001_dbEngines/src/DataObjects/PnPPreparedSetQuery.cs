@@ -3,7 +3,6 @@ using System.Data.Common;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 
-using PnPCommonMgd;
 
 namespace Autodesk.ProcessPower.DataObjects
 {

@@ -5,7 +5,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 
-using PnPCommonMgd;
 
 namespace Autodesk.ProcessPower.DataObjects
 {

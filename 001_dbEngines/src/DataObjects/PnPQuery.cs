@@ -2,7 +2,6 @@ using System;
 using System.Data.Common;
 
 using Autodesk.ProcessPower.DataObjects.Expression;
-using PnPCommonMgd;
 
 namespace Autodesk.ProcessPower.DataObjects
 {

@@ -2,7 +2,6 @@ using System;
 using System.Text.Json.Serialization;
 using System.Collections.Generic;
 
-using PnPCommonMgd;
 
 
 namespace Autodesk.ProcessPower.DataObjects

@@ -5,7 +5,6 @@ using System.Data.Common;
 using System.IO;
 using System.Xml.Serialization;
 
-using PnPCommonMgd;
 
 namespace Autodesk.ProcessPower.DataObjects
 {

@@ -4,10 +4,7 @@ using System.Collections.Specialized;
 using System.Collections.Generic;
 using System.Data;
 using System.ComponentModel;
-using Autodesk.ProcessPower.PnPUtilities;
 using Autodesk.ProcessPower.DataObjects.Expression;
-using PnPException = Autodesk.ProcessPower.PnPUtilities.PnPException;
-using PnPCompletionStatus = Autodesk.ProcessPower.PnPUtilities.PnPCompletionStatus;
 
 namespace Autodesk.ProcessPower.DataObjects 
 {

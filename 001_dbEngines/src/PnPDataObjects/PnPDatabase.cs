@@ -4,14 +4,11 @@ using System.Xml.XPath;
 using System.Threading;
 using System.Diagnostics;
 using System.Security.Permissions;
-using Autodesk.ProcessPower.PnPCommon;
-using Autodesk.ProcessPower.PnPRuntime;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Data;
 using System.Data.Common;
 using System.Runtime.InteropServices;
-using Autodesk.ProcessPower.XMLAuthorFramework2;
 using Autodesk.ProcessPower.DataObjects.DbEngine;
 
 namespace Autodesk.ProcessPower.DataObjects

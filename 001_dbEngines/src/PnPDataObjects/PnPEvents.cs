@@ -1,5 +1,4 @@
 using System;
-using Autodesk.ProcessPower.PnPCompMgd;
 using Autodesk.ProcessPower.DataObjects.DataTypes;
 
 namespace Autodesk.ProcessPower.DataObjects

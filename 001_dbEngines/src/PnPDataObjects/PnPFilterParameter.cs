@@ -1,6 +1,5 @@
 using System;
 using Autodesk.ProcessPower.Common;
-using Autodesk.ProcessPower.PnPSchemaManagement;
 using Autodesk.ProcessPower.DataObjects.Expression;
 
 namespace Autodesk.ProcessPower.DataObjects

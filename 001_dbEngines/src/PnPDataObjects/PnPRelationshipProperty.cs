@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using Autodesk.ProcessPower.PnPCompMgd;
 using Autodesk.ProcessPower.DataObjects.DataTypes;
 using System.Collections;
 using System.Collections.Generic;

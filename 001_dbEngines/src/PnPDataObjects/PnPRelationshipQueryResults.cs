@@ -1,4 +1,3 @@
-using Autodesk.ProcessPower.PnPCompMgd;
 using Autodesk.ProcessPower.DataObjects.DataTypes;
 using System.Collections.Generic;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using Autodesk.ProcessPower.PnPCompMgd;
 using System.Collections;
 using System.Collections.Generic;
 namespace Autodesk.ProcessPower.DataObjects

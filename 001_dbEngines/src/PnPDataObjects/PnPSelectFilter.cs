@@ -1,7 +1,5 @@
 using System;
-using Autodesk.ProcessPower.ParameterizableObjects;
 using Autodesk.ProcessPower.DataObjects.Expression;
-using Autodesk.ProcessPower.PnPSchemaManagement;
 
 namespace Autodesk.ProcessPower.DataObjects
 {

@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.Data.Common;
 using Autodesk.ProcessPower.DataObjects.Expression;
-using PnPEx = Autodesk.ProcessPower.PnPCommonMgd.PnPException;
 
 namespace Autodesk.ProcessPower.DataObjects.DbEngine
 {

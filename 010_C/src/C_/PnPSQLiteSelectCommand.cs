@@ -5,7 +5,6 @@ using System.Data.Common;
 using Autodesk.ProcessPower.DataObjects.Expression;
 using System.Collections.Specialized;
 using System.ComponentModel;
-using PnPEx = Autodesk.ProcessPower.PnPCommonMgd.PnPException;
 
 namespace Autodesk.ProcessPower.DataObjects.DbEngine
 {

@@ -1,6 +1,4 @@
 using System;
-using Autodesk.ProcessPower.PnPCommon;
-using Autodesk.ProcessPower.DataObjects.ObjectManager;
 using System.Data.Common;
 using System.Data.SQLite;
 

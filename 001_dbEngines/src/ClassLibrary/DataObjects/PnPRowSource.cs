@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices; // For COMException
 using System.Security.Permissions;
 using System.ComponentModel;
-using PnP.Core;
 
 namespace Autodesk.ProcessPower.DataObjects {
 public class PnPRowSourceEventArgs {

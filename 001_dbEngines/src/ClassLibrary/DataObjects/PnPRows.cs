@@ -5,7 +5,6 @@ using System.Data.OleDb;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
-using PnP.Core;
 
 namespace Autodesk.ProcessPower.DataObjects {
 /// <summary>

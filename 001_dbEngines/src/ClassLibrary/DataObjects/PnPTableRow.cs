@@ -5,7 +5,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel;
 using Microsoft.Win32.SafeHandles;
-using PnP.Core;
 
 namespace Autodesk.ProcessPower.DataObjects {
 /// <summary>

@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Text;
-using Autodesk.ProcessPower.PnPInformationSchema;
+using static Autodesk.ProcessPower.DataObjects.PnPInformationSchema;
 using System.Collections.Generic;
 
 namespace Autodesk.ProcessPower.DataObjects.Synchronization

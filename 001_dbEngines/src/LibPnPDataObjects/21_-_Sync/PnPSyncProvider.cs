@@ -1,7 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using Autodesk.ProcessPower.PnPInformationSchema;
+using static Autodesk.ProcessPower.DataObjects.PnPInformationSchema;
 
 namespace Autodesk.ProcessPower.DataObjects.Synchronization
 {

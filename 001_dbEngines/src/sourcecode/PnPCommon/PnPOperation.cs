@@ -8,7 +8,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Xml.Serialization;
 using Autodesk.ProcessPower.DataObjects.DbEngine;
-using Autodesk.ProcessPower.DataObjects.SchemaHandling;
 
 namespace Autodesk.ProcessPower.DataObjects
 {

@@ -4,7 +4,6 @@ using System.Text;
 using System.Xml.Serialization;
 using System.Data;
 using System.Collections.Generic;
-using Autodesk.ProcessPower.DataObjects.SchemaHandling;
 using Autodesk.ProcessPower.DataObjects.DbEngine;
 
 namespace Autodesk.ProcessPower.DataObjects

@@ -1,9 +1,6 @@
 using System;
 using Autodesk.ProcessPower.DataObjects.Expression;
 using Autodesk.ProcessPower.DataObjects.DataTypes;
-using Autodesk.ProcessPower.DataObjects.DbEngine.Base;
-using Autodesk.ProcessPower.DataObjects.Oracle;
-using Autodesk.ProcessPower.DataObjects.Properties;
 
 namespace Autodesk.ProcessPower.DataObjects
 {

@@ -11,11 +11,8 @@ using System.ComponentModel;
 using System.Linq;
 
 using ADOX;
-using ADODB;
 
 using Autodesk.ProcessPower.DataObjects.Expression;
-using Autodesk.ProcessPower.DataObjects.Collections;
-using Autodesk.ProcessPower.PnPCore;
 
 
 namespace Autodesk.ProcessPower.DataObjects.DbEngine {

@@ -12,7 +12,6 @@ using System.Collections.Specialized;
 using System.Runtime.InteropServices;
 using System.Xml.Schema;
 
-using Autodesk.ProcessPower.PnPCommonMgd;
 using Autodesk.ProcessPower.DataObjects.DbEngine;
 
 

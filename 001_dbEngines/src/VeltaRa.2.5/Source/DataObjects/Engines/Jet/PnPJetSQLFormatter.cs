@@ -1,5 +1,4 @@
 using System;
-using Autodesk.ProcessPower.PnPCommon;
 using Autodesk.ProcessPower.DataObjects.Expression;
 
 namespace Autodesk.ProcessPower.DataObjects.DbEngine

@@ -2,7 +2,6 @@ using System.Collections.Specialized;
 using System.Data.OleDb;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using Autodesk.ProcessPower.PnPCommon;
 using Autodesk.ProcessPower.DataObjects.Expression;
 
 
