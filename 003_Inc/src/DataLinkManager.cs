@@ -3,8 +3,6 @@ using System.Runtime.InteropServices;
 using System.Collections.Generic;
 using Autodesk.ProcessPower.DataObjects;
 using Autodesk.ProcessPower.DataLinks;
-using Autodesk.ProcessPower.PnPDataLinks;
-using Autodesk.ProcessPower.PnPSettingsProvider;
 
 
 namespace Autodesk.ProcessPower.DataLinks

@@ -259,7 +259,7 @@ namespace Autodesk.ProcessPower.PartsRepository
 			finally
 			{
 				Target1.ReleaseRows(rows1);
-				Target1.ReleaseRows(rows2);
+				Target2.ReleaseRows(rows2);
 			}
 
 			return diff.ToArray(typeof(ColumnValueDifference)) as ColumnValueDifference[];
@@ -287,7 +287,7 @@ namespace Autodesk.ProcessPower.PartsRepository
 				IComparable comp1 = v1 as IComparable;
 				IComparable comp2 = v2 as IComparable;
 
-				if (comp1!=null || comp2!=null)
+				if (comp1!=null && comp2!=null)
 				{
 					if (comp1.CompareTo(comp2)!=0)
 						bValuesAreDifferent = true;

@@ -6,7 +6,6 @@ using Autodesk.ProcessPower.DataLinks;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
-using Autodesk.AutoCAD.Geometry;
 using System.Configuration;
 using Autodesk.AutoCAD.Interop;
 using System.Data;
@@ -633,7 +632,7 @@ namespace Autodesk.ProcessPower.ProjectManager
 				StringCollection cFc2 = new StringCollection();
 				cFc2.Add(PnPDatabase.PnPID);
 				
-				PnPJoinQuerySpecification joinSpec = new PnPEqualJoinQuerySpecification(JoinType.InnerJoin,cFc1, cFc2,o1,o2);
+				PnPJoinQuerySpecification joinSpec = new PnPEqualJoinQuerySpecification(JoinType.Inner,cFc1, cFc2,o1,o2);
 				
 				StringCollection cSc = new StringCollection();
 				cSc.Add(PICKLISTIDCOLUMN);

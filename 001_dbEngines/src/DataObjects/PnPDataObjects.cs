@@ -295,7 +295,7 @@ namespace Autodesk.ProcessPower.DataObjects
                 RefreshRowIdIndex();
                 OnListChanged(new ListChangedEventArgs(ListChangedType.ItemDeleted, index));
             }
-            rowview.Detach();
+            rowview?.Detach();
         }
         internal void RemoveLast()
         {

@@ -212,6 +212,7 @@ namespace Autodesk.ProcessPower.DataObjects
         public static string MsSQLEngineClass = "Autodesk.ProcessPower.DataObjects.DbEngine.PnPMsSQLDbEngine";
         public static string SQLiteEngineClass = "Autodesk.ProcessPower.DataObjects.DbEngine.PnPSQLiteEngine";
         public static string MySqlEngineClass = "Autodesk.ProcessPower.DataObjects.DbEngine.PnPMySqlEngine";
+        public static string JetEngineClass = "Autodesk.ProcessPower.DataObjects.DbEngine.PnPJetDbEngine";
 
         public static string DisplayNameAttribute = "DisplayName";
 

@@ -154,7 +154,7 @@ namespace Autodesk.ProcessPower.DataObjects
                     throw PnPException.Create(PnPCompletionStatus.ColumnDoesNotExist);
                 }
 
-                if (lcol != null && rcol != null && lcol.GetType() != rcol.GetType())
+                if (lcol != null && rcol != null && lcol.ColumnType != rcol.ColumnType)
                 {
                     throw PnPException.Create(PnPCompletionStatus.ColumnTypeDoesNotMatch);
                 }

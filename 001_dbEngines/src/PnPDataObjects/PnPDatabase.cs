@@ -492,7 +492,7 @@ namespace Autodesk.ProcessPower.DataObjects
                     relation.AcceptChanges();
                 }
             }
-            this.ClearRowRelaionEntry(rowId);
+            this.ClearRowRelationEntry(rowId);
         }
 
         #endregion

@@ -595,8 +595,8 @@ namespace Autodesk.ProcessPower.DataLinks
         #region PUBLIC INTERFACE
 
         public DrawingBlobMergeConflictResolver() : base(
-            PnPSyncDirection.pnpSyncDirPullAndPush,
-            PnPSyncConflictResolution.pnpSyncConflictResSystemSetting)
+            PnPSyncDirection.Bidirectional,
+            PnPSyncConflictResolution.RecentWins)
         {
             m_overrides = null;
             m_bCanceled = false;
@@ -650,7 +650,7 @@ namespace Autodesk.ProcessPower.DataLinks
 
         public override void Resolve(PnPSyncConflict conflict)
         {
-            if (conflict.ConflictObjectType == PnPSyncObjectType.pnpSyncObjRow && (conflict.ConflictType != PnPSyncConflictType.pnpSyncConflictInsertedRowHasUnknownDependency))
+            if (conflict.ConflictObjectType == PnPSyncObjectType.Table && (conflict.ConflictType != PnPSyncConflictType.ClientItemNoServerItem))
             {
                 HandledMappedRow(conflict);
             }

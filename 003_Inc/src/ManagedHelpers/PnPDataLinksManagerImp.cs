@@ -2,8 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using Autodesk.ProcessPower.DataLinks;
 using Autodesk.ProcessPower.DataObjects;
-using Autodesk.ProcessPower.PnPDataLinks;
-using Autodesk.ProcessPower.PnPSettingsProvider;
 
 namespace ManagedHelpers
 {

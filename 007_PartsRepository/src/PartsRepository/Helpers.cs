@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.InteropServices;
 using System.Xml.Serialization;
 using Autodesk.ProcessPower.Common;

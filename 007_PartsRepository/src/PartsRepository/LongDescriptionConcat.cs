@@ -1,3 +1,4 @@
+using System;
 using Autodesk.ProcessPower.DataObjects.Expression;
 
 namespace Autodesk.ProcessPower.PartsRepository;

@@ -1,6 +1,8 @@
+using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Xml.Serialization;
 using Autodesk.ProcessPower.Common;
+using Autodesk.ProcessPower.DataObjects;
 using Autodesk.ProcessPower.DataObjects.Expression;
 
 namespace Autodesk.ProcessPower.PartsRepository;

@@ -1,3 +1,5 @@
+using System;
+using Autodesk.ProcessPower.DataObjects;
 using Autodesk.ProcessPower.DataObjects.Expression;
 
 namespace Autodesk.ProcessPower.PartsRepository;
@@ -11,7 +13,7 @@ internal class LongDescriptionFunction : PnPQryFunction
     public override void prepareSExpr(ref Type? type, object? p2)
     {
         if (string.Compare(Qualifier.Name.Body, "LDITem", StringComparison.OrdinalIgnoreCase) != 0)
-            throw new PnPExpressionException(EQryError.FunctionDoesNotExist);
+            throw new PnPExpressionException(EQryError.eQrySynErFunctionNotExists);
 
 
         var actualpars = 0;
@@ -22,7 +24,7 @@ internal class LongDescriptionFunction : PnPQryFunction
 
 
         if (actualpars != 3)
-            throw new PnPExpressionException(EQryError.ArgumentCountMismatch);
+            throw new PnPExpressionException(EQryError.eQrySynErWrongArgNumber);
 
 
         for (var i = 0; i < actualpars; i++)

@@ -1,3 +1,5 @@
+using System;
+using Autodesk.ProcessPower.DataObjects;
 using Autodesk.ProcessPower.DataObjects.Expression;
 
 namespace Autodesk.ProcessPower.PartsRepository;
@@ -52,7 +54,7 @@ internal class LongDescriptionPropertyReference : PnPQryObjectRef
 
         if (type == null)
             throw new
-                PnPExpressionException(EQryError.PropertyDoesNotExist,
+                PnPExpressionException(EQryError.eQrySynErNoAttribute,
                                         "Property name does not exist.", 0);
 
         m_name = name;

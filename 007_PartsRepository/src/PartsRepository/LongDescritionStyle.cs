@@ -1,6 +1,9 @@
+using System;
+using System.IO;
 using System.Diagnostics.CodeAnalysis;
 using System.Xml.Serialization;
 using Autodesk.ProcessPower.Common;
+using Autodesk.ProcessPower.DataObjects;
 using Autodesk.ProcessPower.DataObjects.Expression;
 
 namespace Autodesk.ProcessPower.PartsRepository;

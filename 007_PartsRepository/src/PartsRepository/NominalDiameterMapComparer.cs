@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 namespace Autodesk.ProcessPower.PartsRepository;
 
 internal class NominalDiameterMapComparer : IEqualityComparer<NominalDiameter>

@@ -183,7 +183,7 @@ namespace Autodesk.ProcessPower.PartsRepository
          if (valid)
          {
             var         row = rows[0];
-            string type = (string)row[RepositoryDescriptorType];
+            string type = row[RepositoryDescriptorType] as string;
             if (row.IsNull(RepositoryDescriptorType) || string.Compare(type, reptype.FullName, StringComparison.Ordinal) != 0)
                valid = false;
          }
@@ -1039,13 +1039,13 @@ namespace Autodesk.ProcessPower.PartsRepository
 
       public PnPDataView CreateDataView(string partType, StringCollection partprops, StringCollection portprops, string filter, string portfilter, int nPorts)
       {
-         var  source = new PartsRowSource(this, partType, partprops, portprops, filter, portfilter, null as IExpressionDictionary, nPorts);
+         var  source = new PartsRowSource(this, partType, partprops, portprops, filter, portfilter, null, nPorts);
          return new PnPDataView(source);
       }
 
       public PnPDataView CreateDataView(string partType, StringCollection partprops, StringCollection portprops, string filter, string portfilter, int nPorts, PnPRowIdArray rowIds)
       {
-         var  source = new PartsRowSource(this, partType, partprops, portprops, filter, portfilter, null as IExpressionDictionary, nPorts);
+         var  source = new PartsRowSource(this, partType, partprops, portprops, filter, portfilter, null, nPorts);
          return new PnPDataView(source, null, rowIds);
       }
 
@@ -1570,7 +1570,7 @@ namespace Autodesk.ProcessPower.PartsRepository
          StringCollection  propnames = new StringCollection();
          propnames.Add(NominalDiameter);
          propnames.Add(NominalUnit);
-         var rows = table.SelectDistinct(propnames);
+         var rows = table.SelectDistinct(propnames, null, null);
          ArrayList sizes = new ArrayList();
          foreach (DataRow row in rows.Rows)
          {
@@ -1701,7 +1701,7 @@ namespace Autodesk.ProcessPower.PartsRepository
 
          using (PartQueryResults partRes = SelectParts(parttype, filter))
          {
-            DataTable rows = table.SelectDistinct(propnames, filter);
+            DataTable rows = table.SelectDistinct(propnames, filter, null);
             foreach (DataRow row in rows.Rows)
             {
                if (!row.IsNull(NominalDiameter))
@@ -1723,7 +1723,7 @@ namespace Autodesk.ProcessPower.PartsRepository
       var table = this.GetPartTable(EngineeringItemsTableName);
       StringCollection propnames = new StringCollection();
       propnames.Add(PnPClassName);
-      var rows = table.SelectDistinct(propnames);
+      var rows = table.SelectDistinct(propnames, null, null);
       StringCollection partTypes = new StringCollection();
       foreach (DataRow row in rows.Rows)
       {
@@ -1740,7 +1740,7 @@ namespace Autodesk.ProcessPower.PartsRepository
       var table = this.GetPartTable(EngineeringItemsTableName);
       StringCollection propnames = new StringCollection();
       propnames.Add(PartCategory);
-      var rows = table.SelectDistinct(propnames);
+      var rows = table.SelectDistinct(propnames, null, null);
       StringCollection cats = new StringCollection();
       foreach (DataRow row in rows.Rows)
       {
@@ -2427,7 +2427,7 @@ namespace Autodesk.ProcessPower.PartsRepository
       private void databasePersistActionOccurred(object sender, PnPDatabasePersistActionEventArgs e)
       {
          // release all outstanding prepared filters
-         if (e.Action == PnPDatabasePersistAction.AfterEditsRejected)
+         if (e.Action == PnPDatabasePersistAction.Rejected)
          {
             ReleasePreparedFilters();
          }
@@ -2447,6 +2447,7 @@ namespace Autodesk.ProcessPower.PartsRepository
             m_vamapfilter.Dispose();
          if (m_eiguidfilters != null)
             m_eiguidfilters.Dispose();
+         m_findport = m_vamapfilter = m_eiguidfilters = null;
       }
 
       private void ReleaseNdSelectFilters(Dictionary<string, PnPSelectFilter> ndfilters)

@@ -1,7 +1,6 @@
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.DatabaseServices;
 
-using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Colors;
 
 #pragma warning disable 1591

@@ -9,21 +9,14 @@ namespace Autodesk.ProcessPower.ProjectManager
     using System.IO;
     using System.Xml;
     using System.Xml.XPath;
-    using Autodesk.AutoCAD;
     using Autodesk.AutoCAD.ApplicationServices;
     using Autodesk.AutoCAD.DatabaseServices;
     using Autodesk.AutoCAD.EditorInput;
     using Autodesk.AutoCAD.Interop;
-    using Autodesk.AutoCAD.Interop.Common;
     using Autodesk.AutoCAD.Runtime;
-    using Autodesk.AutoCAD.Windows;
     using Autodesk.ProcessPower.Common;
     using Autodesk.ProcessPower.DataLinks;
     using Autodesk.ProcessPower.DataObjects;
-    using Autodesk.ProcessPower.PnPProject;
-    using Autodesk.ProcessPower.PnPDataLinks;
-    using Autodesk.ProcessPower.PnPSchemaConverter;
-    using Autodesk.ProcessPower.PersistentObjects;
 
     /// <summary>
     /// Represent an abstract Project class.
@@ -53,7 +46,7 @@ namespace Autodesk.ProcessPower.ProjectManager
                 return false;
             }
 
-            if (newParentProjectItem != null && newParentProjectItem.ItemType != PnPProjectItem.ProjectItemType.Folder)
+            if (newParentProjectItem != null && newParentProjectItem.ItemType != PnPProjectItemType.Folder)
             {
                 return false;
             }
@@ -941,7 +934,7 @@ namespace Autodesk.ProcessPower.ProjectManager
 
             foreach (PnPProjectItem item in items)
             {
-                if (item.ItemType == PnPProjectItem.ProjectItemType.Folder)
+                if (item.ItemType == PnPProjectItemType.Folder)
                 {
                     PnPProjectFolder pf = (PnPProjectFolder)item;
                     if (string.Compare(pf.FolderGuid, fguid, true) != 0)

@@ -5,9 +5,7 @@ using System.Xml;
 using System.IO;
 using System.Xml.XPath;
 
-using Autodesk.AutoCAD.Internal;
 using Autodesk.ProcessPower.DataLinks;
-using Autodesk.ProcessPower.PnPProjectXml;
 
 namespace Autodesk.ProcessPower.ProjectManager
 {

@@ -10,7 +10,6 @@ using Autodesk.ProcessPower.ProjectManager;
 using System.Resources;
 using System.Windows.Forms;
 using Autodesk.ProcessPower.ProjectManager.Migration;
-using Autodesk.ProcessPower.ProjectManager.Repair;
 using System.Management;
 using Autodesk.ProcessPower.Common;
 

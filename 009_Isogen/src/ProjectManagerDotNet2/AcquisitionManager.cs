@@ -284,7 +284,7 @@ namespace Autodesk.ProcessPower.ProjectManager
 			}
 		}
 
-		public bool SetAcquisitionSource(PnPObjectProperty property, PnPProperty sourceProperty, bool? initializeOnly, PnPAcquisitionRelationship relConstraint)
+		public bool SetAcquisitionSource(Acquisition.PnPObjectProperty property, PnPProperty sourceProperty, bool? initializeOnly, PnPAcquisitionRelationship relConstraint)
 		{
 			if (property == null) return false;
 
@@ -327,9 +327,9 @@ namespace Autodesk.ProcessPower.ProjectManager
 			acqrule.ColumnName = property.PropertyName;
 
 			// Create property acquisition element.
-			if (sourceProperty is PnPObjectProperty)
+			if (sourceProperty is Acquisition.PnPObjectProperty)
 			{
-				PnPObjectProperty sourceObjProperty = sourceProperty as PnPObjectProperty;
+				Acquisition.PnPObjectProperty sourceObjProperty = sourceProperty as Acquisition.PnPObjectProperty;
 				trigger.TableName = sourceObjProperty.ClassName;
 				trigger.Target = PnPTargetObject.Related;
 
@@ -404,21 +404,21 @@ namespace Autodesk.ProcessPower.ProjectManager
 		/// <param name="property"></param>
 		/// <param name="sourceProperty"></param>
 		/// <returns></returns>
-		private bool IsAcquisitionLooping(PnPObjectProperty property, PnPProperty sourceProperty)
+		private bool IsAcquisitionLooping(Acquisition.PnPObjectProperty property, PnPProperty sourceProperty)
 		{
 			// Return if either the target or source propertys are empty.
 			if (property == null || sourceProperty == null) return false;
 
 			// Only Table property loops are detected. All others are considered safe.
-			if (!(sourceProperty is PnPObjectProperty)) return false;
+			if (!(sourceProperty is Acquisition.PnPObjectProperty)) return false;
 
 			// Walk backward up the acquisition chain to see if the current source is the target.
-			PnPObjectProperty curSourceProperty = null;
-			PnPObjectProperty newSourceProperty = sourceProperty as PnPObjectProperty;
+			Acquisition.PnPObjectProperty curSourceProperty = null;
+			Acquisition.PnPObjectProperty newSourceProperty = sourceProperty as Acquisition.PnPObjectProperty;
 			PnPAcquisitionDefinition acqdef = GetAcquisitionDefinition(newSourceProperty);
 			while (acqdef != null && acqdef.SourceProperty != null)
 			{
-				if (acqdef.SourceProperty is PnPObjectProperty) curSourceProperty = acqdef.SourceProperty as PnPObjectProperty;
+				if (acqdef.SourceProperty is Acquisition.PnPObjectProperty) curSourceProperty = acqdef.SourceProperty as Acquisition.PnPObjectProperty;
 				else return false;
 				acqdef = GetAcquisitionDefinition(curSourceProperty);
 			}
@@ -432,7 +432,7 @@ namespace Autodesk.ProcessPower.ProjectManager
 		/// </summary>
 		/// <param name="property"></param>
 		/// <returns></returns>
-		public bool IsAcquisitionProperty(PnPObjectProperty property)
+		public bool IsAcquisitionProperty(Acquisition.PnPObjectProperty property)
 		{
 			// Validate target.
 			if (property == null || !property.Validate()) return false;
@@ -448,7 +448,7 @@ namespace Autodesk.ProcessPower.ProjectManager
 
 		public bool IsAcquisitionProperty(string className, string propertyName)
 		{
-			return IsAcquisitionProperty(new PnPObjectProperty(className, propertyName));
+			return IsAcquisitionProperty(new Acquisition.PnPObjectProperty(className, propertyName));
 		}
 
 		private bool IsAcquiredProperty(PnPRow row, string propname, out string[] tokens, out int idx)
@@ -618,7 +618,7 @@ namespace Autodesk.ProcessPower.ProjectManager
 			}
 		}
 
-		public bool SetAcquisitionIsInitializeOnly(PnPObjectProperty property, bool initializeOnly)
+		public bool SetAcquisitionIsInitializeOnly(Acquisition.PnPObjectProperty property, bool initializeOnly)
 		{
 			// Validate target.
 			if (property == null || !property.Validate()) return false;
@@ -636,7 +636,7 @@ namespace Autodesk.ProcessPower.ProjectManager
 			return true;
 		}
 
-		public bool? GetAcquisitionIsInitializeOnly(PnPObjectProperty property)
+		public bool? GetAcquisitionIsInitializeOnly(Acquisition.PnPObjectProperty property)
 		{
 			// Validate target.
 			if (property == null || !property.Validate()) return null;
@@ -661,7 +661,7 @@ namespace Autodesk.ProcessPower.ProjectManager
 				definition.InitializeOnly, definition.RelationshipConstraint);
 		}
 
-		public bool RemoveAcquisitionDefinition(PnPObjectProperty property)
+		public bool RemoveAcquisitionDefinition(Acquisition.PnPObjectProperty property)
 		{
 			return SetAcquisitionSource(property, null, null, null);
 		}
@@ -689,14 +689,14 @@ namespace Autodesk.ProcessPower.ProjectManager
 						if (acqrule.Operator is PnPAnyRelatedTableColumn)
 						{
 							PnPAnyRelatedTableColumn acqexpr = acqrule.Operator as PnPAnyRelatedTableColumn;
-							acqsource = new PnPObjectProperty(acqexpr.TableName, acqexpr.ColumnName);
+							acqsource = new Acquisition.PnPObjectProperty(acqexpr.TableName, acqexpr.ColumnName);
 						}
 
 						// PnPRelatedTableColumn
 						else if (acqrule.Operator is PnPRelatedTableColumn)
 						{
 							PnPRelatedTableColumn acqexpr = acqrule.Operator as PnPRelatedTableColumn;
-							acqsource = new PnPObjectProperty(acqexpr.TableName, acqexpr.ColumnName);
+							acqsource = new Acquisition.PnPObjectProperty(acqexpr.TableName, acqexpr.ColumnName);
 							acqrelconstraint = new PnPAcquisitionRelationship(acqexpr.TargetRole, acqexpr.SourceRole, acqexpr.RelationshipTypeName);
 						}
 
@@ -714,7 +714,7 @@ namespace Autodesk.ProcessPower.ProjectManager
 							acqsource = new Acquisition.PnPDrawingProperty(acqexpr.CategoryName, acqexpr.PropertyName);
 						}
 
-						PnPAcquisitionDefinition definition = new PnPAcquisitionDefinition(new PnPObjectProperty(acqrule.Classname, acqrule.ColumnName),
+						PnPAcquisitionDefinition definition = new PnPAcquisitionDefinition(new Acquisition.PnPObjectProperty(acqrule.Classname, acqrule.ColumnName),
 							acqsource, acqrule.InitializeOnly, acqrelconstraint);
 						ret.Add(definition);
 					}
@@ -724,7 +724,7 @@ namespace Autodesk.ProcessPower.ProjectManager
 			return ret;
 		}
 
-		public PnPAcquisitionDefinition GetAcquisitionDefinition(PnPObjectProperty property)
+		public PnPAcquisitionDefinition GetAcquisitionDefinition(Acquisition.PnPObjectProperty property)
 		{
 			// Validate target.
 			if (property == null) return null;
@@ -748,13 +748,13 @@ namespace Autodesk.ProcessPower.ProjectManager
 			if (acqdef.Operator is PnPAnyRelatedTableColumn)
 			{
 				PnPAnyRelatedTableColumn relprop = acqdef.Operator as PnPAnyRelatedTableColumn;
-				propertySource = new PnPObjectProperty(relprop.TableName, relprop.ColumnName);
+				propertySource = new Acquisition.PnPObjectProperty(relprop.TableName, relprop.ColumnName);
 			}
 			// PnPRelatedTableColumn
 			else if (acqdef.Operator is PnPRelatedTableColumn)
 			{
 				PnPRelatedTableColumn relprop = acqdef.Operator as PnPRelatedTableColumn;
-				propertySource = new PnPObjectProperty(relprop.TableName, relprop.ColumnName);
+				propertySource = new Acquisition.PnPObjectProperty(relprop.TableName, relprop.ColumnName);
 				acqrelconstraint = new PnPAcquisitionRelationship(relprop.TargetRole, relprop.SourceRole, relprop.RelationshipTypeName);
 			}
 			// PnPProjectProperty

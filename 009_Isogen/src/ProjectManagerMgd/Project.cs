@@ -6,22 +6,14 @@ using System.IO;
 using System.Xml;
 using System.Windows.Forms;
 
-using Autodesk.ProcessPower.PnPSchema;
 using Autodesk.ProcessPower.DataObjects;
-using Autodesk.ProcessPower.DataObjectDac;
 using Autodesk.ProcessPower.DataLinks;
 using Autodesk.ProcessPower.ProjectManager;
-using Autodesk.ProcessPower.PnP3dObjects;
-using Autodesk.ProcessPower.PlantProject.Properties;
-using Autodesk.ProcessPower.PnIDRuleManager;
-using Autodesk.ProcessPower.ProjectDataView;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Interop;
-using Autodesk.AutoCAD.Interop.Common;
 using Autodesk.ProcessPower.ProjectManager.Migration;
 using System.Management;
 using Autodesk.ProcessPower.PlantInstance;
@@ -201,7 +193,7 @@ namespace Autodesk.ProcessPower.ProjectManager
             try
             {
                 error = CompressAuditError.eCannotOpenInExclusiveMode;
-                Mode = PnPDatabaseMode.ProjectUpdate;
+                Mode = PnPDatabaseMode.Exclusive;
 
                 error = CompressAuditError.eCompressionFailed;
                 cacheDatabase.Compress();
@@ -233,7 +225,7 @@ namespace Autodesk.ProcessPower.ProjectManager
                     return CompressAuditError.eOutstandingChanges;
 
                 error = CompressAuditError.eCannotOpenInExclusiveMode;
-                Mode = PnPDatabaseMode.ProjectUpdate;
+                Mode = PnPDatabaseMode.Exclusive;
 
                 error = CompressAuditError.eAuditFailed;
 

@@ -28,7 +28,7 @@ namespace Autodesk.ProcessPower.DataObjects.DbEngine
         /// <returns></returns>
         public override string ToSQLString(PnPQryNode node)
         {
-            if (node.Type() == EQryNodeType.ConstLiteral)
+            if (node.Type() == EQryNodeType.eQryLit)
             {
                 PnPQryLiteral literal = (PnPQryLiteral)node;
                 if(literal.DataType == typeof(string))
@@ -39,7 +39,7 @@ namespace Autodesk.ProcessPower.DataObjects.DbEngine
                     return GuidToSQLString((Guid)literal.Data);
             }
 
-            else if (node.Type() == EQryNodeType.ValueParRef)
+            else if (node.Type() == EQryNodeType.eQryParRef)
             {
                 PnPQryParRef reference = (PnPQryParRef)node;
 

@@ -14,6 +14,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public IntPtr OldIdPtr => m_id;
         public bool IsNull => m_id == IntPtr.Zero;
         public bool IsValid => m_id != IntPtr.Zero;
+        public Handle Handle => new Handle(m_id.ToInt64());
+        public Database Database
+        {
+            get
+            {
+                foreach (Database db in Runtime.DisposableWrapper.LiveWrappers<Database>())
+                    if (db.Holds(this))
+                        return db;
+                return null;
+            }
+        }
 
         public bool Equals(ObjectId other) => m_id == other.m_id;
         public override bool Equals(object obj) => obj is ObjectId id && Equals(id);

@@ -353,7 +353,7 @@ public abstract class PnPTableRow : PnPRow, ICloneable {
 
     internal void SetExtensionColumnValue(string column, object value) {
         if (Table == null) return;
-        PnPXDbRuntimeExtensionCollection extensions = Table.RuntimeExtensions;
+        System.Collections.Specialized.StringCollection extensions = Table.RuntimeExtensions;
         PnPXDbReferenceManager xdbreferences = Table.Database.XDbReferenceManager;
         PnPXDbReferenceCollection delta = xdbreferences.ProjectReference.References;
         if (!xdbreferences.IsNewXDb) {

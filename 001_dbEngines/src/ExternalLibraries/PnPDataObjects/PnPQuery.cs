@@ -253,7 +253,8 @@ namespace Autodesk.ProcessPower.DataObjects
         public override void Next(PnPRow row)
         {
             base.Next(row);
-            m_cnt++;
+            if (!row.IsNull(Column))
+                m_cnt++;
         }
     }
 
@@ -663,6 +664,7 @@ namespace Autodesk.ProcessPower.DataObjects
                 PrepareGroupBy();
                 PrepareOrderBy();
 
+                if (m_refcols != null)
                 foreach (KeyValuePair<PnPTable, PnPColumn> e in m_refcols)
                 {
                     m_prepquery.AddSelectColumn(e.Key, e.Value);

@@ -185,7 +185,7 @@ namespace Autodesk.ProcessPower.DataObjects
                 {
                     PnPRowUpdatedData RowData = (PnPRowUpdatedData)m_object;
 
-                    string Tablename = RowData.Tablename;
+                    string Tablename = RowData.TableName;
                     info.AddValue("$$tname", Tablename);
 
                     int RowId = (int)RowData.RowId;

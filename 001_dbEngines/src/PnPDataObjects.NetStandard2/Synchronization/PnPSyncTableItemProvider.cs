@@ -310,7 +310,7 @@ public sealed class PnPSyncTableItemProvider : IPnPSyncItemProviderTable
 		cols.Add(PnPInformationSchema.PNPBASE_TABLE.CLASSNAME);
 		List<PnPSortItem> sorting = [];
 		sorting.Add(new PnPSortItem(PnPInformationSchema.PNPBASE_TABLE.PNPGUID, ListSortDirection.Ascending));
-		PnPDbSelectCommand cmd = m_syncProvider.Database.Tables[tabname].PrepareFilter(null, cols, sorting);
+		PnPSelectFilter cmd = m_syncProvider.Database.Tables[tabname].PrepareFilter(null, cols, sorting);
 
 		PnPRow[] rows = cmd.Execute(null, true, true, true);
 

@@ -934,7 +934,7 @@ namespace Autodesk.ProcessPower.DataObjects.DbEngine
 			GC.SuppressFinalize( this );
 		}
 
-		protected void Dispose( bool disposing )
+		protected virtual void Dispose( bool disposing )
 		{
 			if ( disposing )
 			{

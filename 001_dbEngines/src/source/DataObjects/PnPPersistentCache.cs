@@ -590,6 +590,9 @@ namespace Autodesk.ProcessPower.DataObjects
 				CopyMetadataTable (PnPInformationSchema.INDEXES);
 				CopyMetadataTable (PnPInformationSchema.INDEXCOLUMNS);
 
+				if (m_db.Tables.Contains(PnPDatabase.PnPBase))
+					CreateTableInPersistentCache (m_db.Tables[PnPDatabase.PnPBase]);
+
 				if (m_bFullBuildOnCreate)
 				{
 					// just surpress the constraints while we're copying "complete" databases
@@ -602,7 +605,7 @@ namespace Autodesk.ProcessPower.DataObjects
 					CopyDataTable ("PnPBase");
 
 					// copy all the relationship tables
-					PnPRelationshipTypeCollection	rtcoll = m_db.RelationshipTypes;
+					PnPRelationshipTypes	rtcoll = m_db.RelationshipTypes;
 
 					foreach (PnPRelationshipType rt in rtcoll)
 					{
@@ -1142,6 +1145,10 @@ namespace Autodesk.ProcessPower.DataObjects
 
 			sortlist = new List<PnPSortItem>();
 			sortlist.Add (new PnPSortItem (PnPInformationSchema.PNPBASE_TABLE.PNPID, ListSortDirection.Ascending));
+
+			// the cache holds a table once it is read or written
+			if (m_db.Tables.Contains(tabname))
+				CreateTableInPersistentCache (m_db.Tables[tabname]);
 
 			IDataReader reader = m_cacheEngine.GetViewReader (tabname, PnPDatabase.PnPID, rowids, filter, selcols, false, sortlist);
 
@@ -2940,7 +2947,7 @@ namespace Autodesk.ProcessPower.DataObjects
 
 		internal DbEng.PnPDbEngine CreateCacheDbEngine()
 		{
-			Type CacheEngineType		= PnPDatabase.ResolveEngineType (PnPDatabase.SQLiteEngineClass);
+			string CacheEngineType		= PnPDatabase.ResolveEngineType (PnPDatabase.SQLiteEngineClass);
 
 			return DbEng.PnPDbEngine.Create (CacheEngineType, PnPDatabase.SQLiteEngineClass);
 

@@ -88,7 +88,7 @@ namespace Autodesk.ProcessPower.DataObjects
                 if (reader.TokenType == JsonTokenType.Null)
                 {
                     // if the value of a particular column is null, setting the value as empty string
-                    rowUpdatedData.Add(columnName, String.Empty);
+                    rowUpdatedData.Add(columnName, null);
                 }
                 else
                 {
@@ -253,7 +253,7 @@ namespace Autodesk.ProcessPower.DataObjects
             if (reader.TokenType == JsonTokenType.Null)
             {
                 // if the column value is null, setting it as Empty string.
-                args.ColumnValue = String.Empty;
+                args.ColumnValue = null;
 
             }
             else
@@ -606,7 +606,7 @@ namespace Autodesk.ProcessPower.DataObjects
                 //Checking OpCode values.
                 switch (obj.OpCode)
                 {
-                    case PnPOperationCode.None:
+                    case PnPOperationCode.NoOp:
                         return;
                     
                     //If the opcode is of type New row, row deleted or row updated, calling ToRowData method for further processing

@@ -2,7 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using Autodesk.ProcessPower.DataObjects;
-using Autodesk.ProcessPower.Common.AppStringTableReader;
+using Autodesk.ProcessPower.Common;
+using static Autodesk.ProcessPower.Common.AppStringTableReader;
 
 namespace Autodesk.ProcessPower.PartsRepository
 {

@@ -4,11 +4,8 @@ using System.Text;
 using System.Collections;
 using System.Collections.Generic;
 
-using Autodesk.ProcessPower.PartsRepository.Projects;
-using Autodesk.ProcessPower.PartsRepository.LockManagement;
 
 using Autodesk.ProcessPower.DataObjects;
-using Autodesk.ProcessPower.DataObjects.Projects;
 using Autodesk.ProcessPower.DataObjects.Expression;
 
 namespace Autodesk.ProcessPower.PartsRepository
@@ -25,15 +22,15 @@ namespace Autodesk.ProcessPower.PartsRepository
 
         public override String ToSQLString(PnPQryNode node)
         {
-            if (((node.Type() == EQryNodeType.qryEq)))
+            if (((node.Type() == EQryNodeType.eQryEq)))
             {
                 PnPQryEq equal = node as PnPQryEq;
 
-                if (!((equal.Left.Type() == EQryNodeType.qryLanguageElement) &&
-                       (equal.Right.Type() == EQryNodeType.qryLiteral)))
+                if (!((equal.Left.Type() == EQryNodeType.eQryObjectRef) &&
+                       (equal.Right.Type() == EQryNodeType.eQryLit)))
                 {
-                    if (!((equal.Right.Type() == EQryNodeType.qryLanguageElement) &&
-                          (equal.Left.Type() == EQryNodeType.qryLiteral)))
+                    if (!((equal.Right.Type() == EQryNodeType.eQryObjectRef) &&
+                          (equal.Left.Type() == EQryNodeType.eQryLit)))
                     {
                         return null;
                     }
@@ -277,7 +274,7 @@ namespace Autodesk.ProcessPower.PartsRepository
 
                 if (bError)
                 {
-                    throw new PnPExpressionException(EQryError.ERR_SQ_SYNTAX, "Wrong port qualifier", 0);
+                    throw new PnPExpressionException(EQryError.eQryErSynWrColSpec, "Wrong port qualifier", 0);
                 }
 
                 PnPColumn portCol = filterData.Repository.GetPortTable().AllColumns[Name.Name.Body];

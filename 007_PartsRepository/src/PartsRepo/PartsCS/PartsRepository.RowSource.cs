@@ -5,7 +5,6 @@ using System.Collections.Specialized;
 
 
 using Autodesk.ProcessPower.DataObjects;
-using Autodesk.ProcessPower.ReportUtils;
 
 namespace Autodesk.ProcessPower.PartsRepository
 {

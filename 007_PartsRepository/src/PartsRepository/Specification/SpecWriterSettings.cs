@@ -143,6 +143,7 @@ namespace Autodesk.ProcessPower.PartsRepository.Specification
             m_ClassOrder = other.ClassOrder;
             m_AliasNames = other.AliasNames;
             m_HiddenNames = other.HiddenNames;
+            m_WallThicknessCriteria = other.WallThicknessMatchProperties;
             m_LongDescPartFamilyStyle = other.LongDescPartFamilyStyle;
             m_LongDescPartSizeStyle = other.LongDescPartSizeStyle;
 
@@ -843,7 +844,7 @@ namespace Autodesk.ProcessPower.PartsRepository.Specification
 	#region SpecSheetAliasNames
     [Serializable]
     [XmlType("SpecSheetAliasNames", IncludeInSchema = false)]
-    public class SpecSheetAliasNames : Autodesk.ProcessPower.Common.PnPGenericNamedCollection<AliasName>
+    public class SpecSheetAliasNames : Autodesk.ProcessPower.DataObjects.PnPGenericNamedCollection<AliasName>
     {
 
         private PipePartSpecification m_spec;
@@ -1024,7 +1025,7 @@ namespace Autodesk.ProcessPower.PartsRepository.Specification
 	#region AliasName
     [Serializable]
     [XmlType("AliasName", IncludeInSchema = false)]
-    public class AliasName : Autodesk.ProcessPower.Common.PnPCollectionItem
+    public class AliasName : Autodesk.ProcessPower.DataObjects.PnPCollectionItem
     {
         #region "Properties"
 

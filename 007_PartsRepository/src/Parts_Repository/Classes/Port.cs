@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Specialized;
-using Autodesk.ProcessPower.DataLinks;
 using Autodesk.ProcessPower.DataObjects;
 
 namespace Autodesk.ProcessPower.PartsRepository
@@ -23,7 +22,7 @@ namespace Autodesk.ProcessPower.PartsRepository
 
 				PnPRelationshipType rt = owner.Repository.GetPortPortRelationshipType();
 				System.Collections.Generic.KeyValuePair<string, int> kv = new System.Collections.Generic.KeyValuePair<string, int>("Part", owner.PartId);
-                PnPRelationshipCollection rels = rt.GetRelationships(kv);
+                PnPRelationship[] rels = rt.GetRelationships(kv);
 				foreach (PnPRelationship rel in rels)
 				{
                     m_ports.Add(new Port(owner, rel["Port"]));
@@ -321,7 +320,7 @@ namespace Autodesk.ProcessPower.PartsRepository
 				}
 				catch
 				{
-					throw new PartRepositoryException(ErrorStatus.MissingRepositoryDescriptor);
+					throw new PartRepositoryException(ErrorStatus.InvalidPortPropertyName);
 				}
 			}
 			set
@@ -360,7 +359,7 @@ namespace Autodesk.ProcessPower.PartsRepository
 					throw new PartRepositoryException(ErrorStatus.InvalidPortPropertyIndex);
 				}
 
-				return Row[d.PropertyNames[idx]];
+				return Row[d.PortPropertyNames[idx]];
 			}
 			set
 			{
@@ -368,12 +367,12 @@ namespace Autodesk.ProcessPower.PartsRepository
 
 				if (idx < 0 || idx >= d.PortPropertyNames.Count)
 				{
-					throw new PartRepositoryException(ErrorStatus.InvalidPortPropertyName);
+					throw new PartRepositoryException(ErrorStatus.InvalidPortPropertyIndex);
 				}
 
 				try
 				{
-					Row[d.PropertyNames[idx]] = value;
+					Row[d.PortPropertyNames[idx]] = value;
 				}
 				catch(ArgumentException)
 				{

@@ -232,11 +232,11 @@ namespace Autodesk.ProcessPower.PartsRepository.Specification
         internal void LockSpec()
         {
             string fname = m_packagefilename;
-            string dir = Path.GetDirectoryName(fname);
-            string name = Path.GetFileNameWithoutExtension(fname);
-            string lckfname = Path.Combine(dir, string.Format("{0}.{1}", name, "lck"));
             try
             {
+                string dir = Path.GetDirectoryName(fname);
+                string name = Path.GetFileNameWithoutExtension(fname);
+                string lckfname = Path.Combine(dir, string.Format("{0}.{1}", name, "lck"));
                 //deny all accesses to specification package file while it is open
                 m_lckfile = File.Open(lckfname, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
             }
@@ -254,6 +254,7 @@ namespace Autodesk.ProcessPower.PartsRepository.Specification
                 m_lckfile.Close();
                 m_lckfile.Dispose();
                 File.Delete(fname);
+                m_lckfile = null;
             }
         }
 
@@ -1224,7 +1225,7 @@ namespace Autodesk.ProcessPower.PartsRepository.Specification
         private bool HasNDExpression(PnPQryNode n)
         {
             bool hasND = false;
-            if (n.Type() == EQryNodeType.EQryAnd)
+            if (n.Type() == EQryNodeType.eQryAnd)
             {
                 PnPQryAnd and = (PnPQryAnd)n;
                 PnPQryNode left = and.Left;
@@ -1235,21 +1236,21 @@ namespace Autodesk.ProcessPower.PartsRepository.Specification
                     hasND = HasNDExpression(right);
                 }
             }
-            else if (n.Type() == EQryNodeType.EQryEq)
+            else if (n.Type() == EQryNodeType.eQryEq)
             {
                 PnPQryEq eq = (PnPQryEq)n;
                 PnPQryNode left = eq.Left;
                 PnPQryNode right = eq.Right;
                 PnPQryObjectRef objectref = null;
                 PnPQryNode expr = null;
-                if (left.Type() == EQryNodeType.EQryObjectRef)
+                if (left.Type() == EQryNodeType.eQryObjectRef)
                 {
                     objectref = (PnPQryObjectRef)left;
                     expr = right;
                 }
                 if (objectref == null)
                 {
-                    if (right.Type() == EQryNodeType.EQryObjectRef)
+                    if (right.Type() == EQryNodeType.eQryObjectRef)
                     {
                         objectref = (PnPQryObjectRef)right;
                         expr = left;
@@ -1260,7 +1261,7 @@ namespace Autodesk.ProcessPower.PartsRepository.Specification
                 {
                     if (objectref.Name.Name.Equals(new PnPIdent(PartsRepository.NominalDiameter)))
                     {
-                        if (expr.Type() == EQryNodeType.EQryBinaryOperation || expr.Type() == EQryNodeType.EQryNegative)
+                        if (expr.Type() >= EQryNodeType.eQryUMinus && expr.Type() <= EQryNodeType.eQryDiv)
                             hasND = true;
                     }
                 }

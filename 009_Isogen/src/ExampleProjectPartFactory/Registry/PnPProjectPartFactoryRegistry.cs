@@ -16,7 +16,7 @@ namespace Autodesk.ProcessPower.PlantInstance
 		{
             AcadApplication app = (AcadApplication)Application.AcadApplication;
             string strPath = app.Path;
-            string filename = strPath + "\\ProjectPartRegistry.xml";
+            string filename = Path.Combine(strPath, "ProjectPartRegistry.xml");
             if (!File.Exists(filename))
             {
                 string sMessage = string.Format(Autodesk.ProcessPower.ProjectManager.LocalResources.IDS_PROJECT_XML_NOTFOUND, filename);
@@ -34,7 +34,7 @@ namespace Autodesk.ProcessPower.PlantInstance
 				Type factoryType = null;
                 if (!String.IsNullOrEmpty(projPartType.AssemblyFile))
                 {
-                    assemblyfile = strPath + "\\" + assemblyfile;
+                    assemblyfile = Path.Combine(strPath, assemblyfile);
                     try
                     {
                         Assembly asm = System.Reflection.Assembly.LoadFrom(assemblyfile);

@@ -10,7 +10,6 @@ using System.Xml;
 using System.Text;
 using Autodesk.AutoCAD.Interop;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.ProcessPower.Common;
 using System.Management;

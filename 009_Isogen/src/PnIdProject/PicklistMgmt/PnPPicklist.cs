@@ -4,13 +4,11 @@ using System.Collections;
 using System.Windows.Forms;
 
 // import namespace of user defined classes of Process Power
-using Autodesk.ProcessPower.Symbols;
 using Autodesk.ProcessPower.DataObjects;
 
 // import third party namespaces
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Colors;
-using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.ApplicationServices;

@@ -334,7 +334,7 @@ namespace Autodesk.ProcessPower.ProjectManager
         private bool InitializeStringReader(XmlDocument oXmlDoc, string sPlantProjectXmlFile)
         {
             DirectoryInfo di = Directory.GetParent(sPlantProjectXmlFile);
-            StringsTableDirectory = string.Format("{0}\\{1}", di.FullName ,STRINGTABLES);
+            StringsTableDirectory = Path.Combine(di.FullName, STRINGTABLES);
 
             m_strFileName = sPlantProjectXmlFile;
             CreateStringTableDir();
@@ -355,7 +355,7 @@ namespace Autodesk.ProcessPower.ProjectManager
             }
 
             DirectoryInfo di = Directory.GetParent(m_strFileName);
-            string sSourceFolder = string.Format("{0}\\{1}", di.FullName, STRINGTABLES);
+            string sSourceFolder = Path.Combine(di.FullName, STRINGTABLES);
             try
             {
                 if (!Directory.Exists(sSourceFolder))

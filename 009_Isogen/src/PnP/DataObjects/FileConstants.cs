@@ -6,10 +6,8 @@ using System.Security;
 using System.Collections.Specialized;
 using System.Collections.Generic;
 using System.ComponentModel;
-using Autodesk.AutoCAD.Internal;
 using Autodesk.AutoCAD.Runtime;
 using System.Management;
-using PnPTableLib;
 
 namespace Autodesk.ProcessPower.ProjectManager
 {
@@ -34,7 +32,7 @@ namespace Autodesk.ProcessPower.ProjectManager
             {
                 m_strRelativeFileName = RelativePathTo(m_strCurrentDir, m_strFileName);
             }
-            catch (Exception)
+            catch (System.Exception)
             {
                 m_strRelativeFileName = "";
             }
@@ -66,7 +64,7 @@ namespace Autodesk.ProcessPower.ProjectManager
             {
                 attr.Value = FileHelper.RelativePathTo(sDir, s);
             }
-            catch (Exception)
+            catch (System.Exception)
             {
                 attr.Value = "";
             }
@@ -81,7 +79,7 @@ namespace Autodesk.ProcessPower.ProjectManager
             {
                 attr.Value = ShareCollection.PathToUnc(s);
             }
-            catch (Exception)
+            catch (System.Exception)
             {
             }
         }
@@ -107,7 +105,7 @@ namespace Autodesk.ProcessPower.ProjectManager
             {
                 attr.Value = FileHelper.RelativePathTo(sDir, s);
             }
-            catch (Exception)
+            catch (System.Exception)
             {
                 attr.Value = "";
             }
@@ -122,7 +120,7 @@ namespace Autodesk.ProcessPower.ProjectManager
             {
                 attr.Value = ShareCollection.PathToUnc(s);
             }
-            catch (Exception)
+            catch (System.Exception)
             {
             }
         }

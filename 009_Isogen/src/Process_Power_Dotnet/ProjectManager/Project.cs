@@ -4,7 +4,6 @@ using System.IO;
 using System.Xml;
 using Autodesk.ProcessPower.DataObjects;
 using Autodesk.ProcessPower.ProjectManager;
-using Autodesk.ProcessPower.PnIDSchemaConverter;
 using Autodesk.ProcessPower.DataLinks;
 using Microsoft.Win32;
 using System.Management;

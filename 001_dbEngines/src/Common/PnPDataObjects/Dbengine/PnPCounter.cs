@@ -2,7 +2,7 @@ using System;
 
 namespace Autodesk.ProcessPower.DataObjects.DbEngine
 {
-public class PnPCounter
+public class PnPCounter : IDisposable
 {
 	protected PnPCounter(PnPDbEngine engine, String tabname, String colname)
 	{
@@ -68,6 +68,18 @@ public class PnPCounter
 
 	virtual public void Allocate(int value)
 	{
+	}
+
+	public void Dispose()
+	{
+		Dispose(true);
+		GC.SuppressFinalize(this);
+	}
+
+	virtual protected void Dispose(bool bDisposing)
+	{
+		if (bDisposing)
+			m_dbengine = null;
 	}
 	
 

@@ -176,7 +176,7 @@ namespace Autodesk.ProcessPower.DataObjects
 			if (m_xtabschema == null)
 			{
 			    PnPXDbDatasource xds = Manager.Datasources[Referenced.DatasourceName];
-			    m_xtabschema = xds.GetTableSchema(Referenced.TableName, (StringCollection)null);
+			    m_xtabschema = xds.GetTableSchema(Referenced.TableName, (string)null);
 			}
 			return m_xtabschema;
 		}
@@ -499,7 +499,7 @@ namespace Autodesk.ProcessPower.DataObjects
 				}
 				else
 				{
-					cols = xds.GetTableSchema(Referenced.TableName, (StringCollection)null);
+					cols = xds.GetTableSchema(Referenced.TableName, (string)null);
 				}
 			}
 			catch (Exception)

@@ -353,7 +353,7 @@ namespace Autodesk.ProcessPower.DataObjects.Synchronization
                     {
                         // update to server only
                         if (m_direction == PnPSyncDirection.ToServerOnly ||
-                             m_direction == PnPSyncDirection.Sync)
+                             m_direction == PnPSyncDirection.Bidirectional)
                         {
                             if (Resolution == PnPSyncConflictResolution.ClientWins)
                             {
@@ -365,7 +365,7 @@ namespace Autodesk.ProcessPower.DataObjects.Synchronization
 
                         // update to client
                         if (m_direction == PnPSyncDirection.ToClientOnly ||
-                            m_direction == PnPSyncDirection.Sync)
+                            m_direction == PnPSyncDirection.Bidirectional)
                         {
                             if (Resolution == PnPSyncConflictResolution.ServerWins)
                             {
@@ -380,7 +380,7 @@ namespace Autodesk.ProcessPower.DataObjects.Synchronization
                     if (its2 != null)
                     {
                         // insert to client
-                        if (m_direction == PnPSyncDirection.ToClientOnly || m_direction == PnPSyncDirection.Sync)
+                        if (m_direction == PnPSyncDirection.ToClientOnly || m_direction == PnPSyncDirection.Bidirectional)
                         {
                             cp.InsertItem(its2);
                         }
@@ -392,7 +392,7 @@ namespace Autodesk.ProcessPower.DataObjects.Synchronization
                     if (itc2 != null)
                     {
                         // insert to server
-                        if (m_direction == PnPSyncDirection.ToServerOnly || m_direction == PnPSyncDirection.Sync)
+                        if (m_direction == PnPSyncDirection.ToServerOnly || m_direction == PnPSyncDirection.Bidirectional)
                         {
                             sp.InsertItem(itc2);
                         }
@@ -401,34 +401,34 @@ namespace Autodesk.ProcessPower.DataObjects.Synchronization
                     break;
                 case PnPSyncConflictType.ClientUpdateServerDelete:
                     // delete client updated item
-                    if (m_direction == PnPSyncDirection.Sync || m_direction == PnPSyncDirection.ToClientOnly)
+                    if (m_direction == PnPSyncDirection.Bidirectional || m_direction == PnPSyncDirection.ToClientOnly)
                     {
                         cp.DeleteItem(conflict.ClientSyncId, false);
                     }
                     break;
                 case PnPSyncConflictType.ClientDeleteServerUpdate:
                     // delete server updated item
-                    if (m_direction == PnPSyncDirection.Sync || m_direction == PnPSyncDirection.ToServerOnly)
+                    if (m_direction == PnPSyncDirection.Bidirectional || m_direction == PnPSyncDirection.ToServerOnly)
                     {
                         sp.DeleteItem(conflict.ServerSyncId, false);
                     }
                     break;
                 case PnPSyncConflictType.ServerInsert:
-                    if (m_direction == PnPSyncDirection.Sync || m_direction == PnPSyncDirection.ToClientOnly)
+                    if (m_direction == PnPSyncDirection.Bidirectional || m_direction == PnPSyncDirection.ToClientOnly)
                     {
                         IPnPSyncItem itsrv2 = sp.GetItem(conflict.ServerSyncId, false);
                         cp.InsertItem(itsrv2);
                     }
                     break;
                 case PnPSyncConflictType.ClientInsert:
-                    if (m_direction == PnPSyncDirection.ToServerOnly || m_direction == PnPSyncDirection.Sync)
+                    if (m_direction == PnPSyncDirection.ToServerOnly || m_direction == PnPSyncDirection.Bidirectional)
                     {
                         IPnPSyncItem itcli2 = cp.GetItem(conflict.ClientSyncId, false);
                         sp.InsertItem(itcli2);
                     }
                     break;
                 case PnPSyncConflictType.ServerUpdate:
-                    if (m_direction == PnPSyncDirection.ToClientOnly || m_direction == PnPSyncDirection.Sync)
+                    if (m_direction == PnPSyncDirection.ToClientOnly || m_direction == PnPSyncDirection.Bidirectional)
                     {
                         IPnPSyncItem itc3 = cp.GetItem(conflict.ServerSyncId, true);
                         IPnPSyncItem its3 = sp.GetItem(conflict.ServerSyncId, false);
@@ -436,7 +436,7 @@ namespace Autodesk.ProcessPower.DataObjects.Synchronization
                     }
                     break;
                 case PnPSyncConflictType.ClientUpdate:
-                    if (m_direction == PnPSyncDirection.ToServerOnly || m_direction == PnPSyncDirection.Sync)
+                    if (m_direction == PnPSyncDirection.ToServerOnly || m_direction == PnPSyncDirection.Bidirectional)
                     {
                         IPnPSyncItem itc4 = cp.GetItem(conflict.ClientSyncId, false);
                         IPnPSyncItem its4 = sp.GetItem(conflict.ClientSyncId, true);
@@ -444,13 +444,13 @@ namespace Autodesk.ProcessPower.DataObjects.Synchronization
                     }
                     break;
                 case PnPSyncConflictType.ClientDelete:
-                    if (m_direction == PnPSyncDirection.ToServerOnly || m_direction == PnPSyncDirection.Sync)
+                    if (m_direction == PnPSyncDirection.ToServerOnly || m_direction == PnPSyncDirection.Bidirectional)
                     {
                         sp.DeleteItem(conflict.ClientSyncId, true);
                     }
                     break;
                 case PnPSyncConflictType.ServerDelete:
-                    if (m_direction == PnPSyncDirection.ToClientOnly || m_direction == PnPSyncDirection.Sync)
+                    if (m_direction == PnPSyncDirection.ToClientOnly || m_direction == PnPSyncDirection.Bidirectional)
                     {
                         cp.DeleteItem(conflict.ServerSyncId, true);
                     }

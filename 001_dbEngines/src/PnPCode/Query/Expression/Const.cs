@@ -2,6 +2,62 @@ using System;
 using System.Globalization;
 
 namespace Autodesk.ProcessPower.DataObjects.Expression {
+class QryRTIntAdd : QryRTArithm
+{
+	internal override object exeArithm(object op1, object op2)
+		{
+		return ((int)Convert.ToInt32(op1) + (int)Convert.ToInt32(op2));
+		}
+}
+
+class QryRTInt64Add : QryRTArithm
+{
+	internal override object exeArithm(object op1, object op2)
+		{
+		return ((System.Int64)Convert.ToInt64(op1) + (System.Int64)Convert.ToInt64(op2));
+		}
+}
+
+class QryRTDoubleAdd : QryRTArithm
+{
+	internal override object exeArithm(object op1, object op2)
+		{
+		return ((double)Convert.ToDouble(op1, CultureInfo.InvariantCulture) + (double)Convert.ToDouble(op2, CultureInfo.InvariantCulture));
+		}
+}
+
+class QryRTIntSub : QryRTArithm
+{
+	internal override object exeArithm(object op1, object op2)
+		{
+		return ((int)Convert.ToInt32(op1) - (int)Convert.ToInt32(op2));
+		}
+}
+
+class QryRTInt64Sub : QryRTArithm
+{
+	internal override object exeArithm(object op1, object op2)
+		{
+		return ((System.Int64)Convert.ToInt64(op1) - (System.Int64)Convert.ToInt64(op2));
+		}
+}
+
+class QryRTDoubleSub : QryRTArithm
+{
+	internal override object exeArithm(object op1, object op2)
+		{
+		return ((double)Convert.ToDouble(op1, CultureInfo.InvariantCulture) - (double)Convert.ToDouble(op2, CultureInfo.InvariantCulture));
+		}
+}
+
+class QryRTIntMul : QryRTArithm
+{
+	internal override object exeArithm(object op1, object op2)
+		{
+		return ((int)Convert.ToInt32(op1) * (int)Convert.ToInt32(op2));
+		}
+}
+
 class QryRTInt64Mul : QryRTArithm
 {
 	internal override object exeArithm(object op1, object op2)

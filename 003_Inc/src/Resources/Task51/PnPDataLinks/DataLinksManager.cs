@@ -6,8 +6,6 @@ using System.Collections.Specialized;
 using System.Collections.Generic;
 using Autodesk.ProcessPower.DataObjects;
 using Autodesk.ProcessPower.DataObjects.Synchronization;
-using Autodesk.ProcessPower.PnP3dObjects;
-using Autodesk.ProcessPower.PnPProjectManager;
 using Autodesk.ProcessPower.DataLinks;
 
 namespace Autodesk.ProcessPower.DataLinks
@@ -227,7 +225,7 @@ namespace Autodesk.ProcessPower.DataLinks
         public void AddDrawing(Autodesk.AutoCAD.DatabaseServices.Database db, string fileName, bool bReadWrite)
         {
             PnPSyncConflicts conflicts = null;
-            this.AddDrawing(db, fileName, false, true, ref conflicts);
+            this.AddDrawing(db, fileName, bReadWrite, true, ref conflicts);
         }
 
         public void AddDrawing(Autodesk.AutoCAD.DatabaseServices.Database db, string fileName)

@@ -1,4 +1,3 @@
-using Autodesk.ProcessPower.DataLinks;
 using Autodesk.ProcessPower.DataObjects;
 
 namespace Autodesk.ProcessPower.PartsRepository.Catalog

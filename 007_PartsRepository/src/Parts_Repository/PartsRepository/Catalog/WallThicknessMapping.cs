@@ -1,5 +1,4 @@
 using System;
-using Autodesk.ProcessPower.DataLinks;
 using Autodesk.ProcessPower.DataObjects;
 
 namespace Autodesk.ProcessPower.PartsRepository.Catalog

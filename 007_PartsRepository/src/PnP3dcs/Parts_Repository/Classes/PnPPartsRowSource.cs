@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Collections;
 using Autodesk.ProcessPower.DataObjects;
-using Autodesk.ProcessPower.DataLinks;
 
 namespace Autodesk.ProcessPower.PartsRepository
 {

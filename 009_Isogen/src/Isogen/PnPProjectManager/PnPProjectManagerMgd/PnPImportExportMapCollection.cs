@@ -36,7 +36,7 @@ namespace Autodesk.ProcessPower.ProjectManager
                 base.Add(item);
                 try
                 {
-                    string directory = m_project.ImportExportSettingsDirectory + "\\" + item.XmlFileName;
+                    string directory = Path.Combine(m_project.ImportExportSettingsDirectory, item.XmlFileName);
                     item.ToXmlFile(directory);
                 }
                 catch (System.SystemException)
@@ -205,7 +205,7 @@ namespace Autodesk.ProcessPower.ProjectManager
                     nameAttribute.Value = name;
                     nodeSetting.Attributes.Append(nameAttribute);
                     string directory = Path.GetDirectoryName(m_project.ProjectXmlFile);
-                    string file = m_project.ImportExportSettingsDirectory + "\\" + fileName;
+                    string file = Path.Combine(m_project.ImportExportSettingsDirectory, fileName);
                     FileHelper.SetPathInXmlnode(m_project, directory, ref nodeSetting, file);
 
                     element.AppendChild(nodeSetting);

@@ -5,7 +5,6 @@ using System.Xml;
 using System.IO;
 using System.IO.Packaging;
 
-using Autodesk.ProcessPower.PnPProject;
 using Autodesk.ProcessPower.DataObjects;
 using Autodesk.ProcessPower.DataLinks;
 using Autodesk.ProcessPower.Common;
@@ -13,13 +12,10 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.ProcessPower.ProjectManager.Migration;
 
 using System.Collections.Generic;
-using Autodesk.ProcessPower.DataLinks.TransactionFilters;
 using Autodesk.ProcessPower.SchemaConverter;
 
 namespace Autodesk.ProcessPower.ProjectManager
 {
-    public delegate void PnPProjectAuditionEventHandler(object sender, PnPProjectAuditEventArgs e);
-
     /// <summary>
     /// base project class from which all project types are derived
     /// </summary>
@@ -225,7 +221,7 @@ namespace Autodesk.ProcessPower.ProjectManager
                         return db.Mode;
                     }
                 }
-                return Autodesk.ProcessPower.DataObjects.PnPDatabaseMode.eNone;
+                return Autodesk.ProcessPower.DataObjects.PnPDatabaseMode.Shared;
             }
             set
             {
@@ -277,10 +273,10 @@ namespace Autodesk.ProcessPower.ProjectManager
             string sSchemaFile = resPrj.ClassSchemaFile;
             string sDataFile = resPrj.ClassDataFile;
 
-            string sReportsDir = sProjDir + "\\ReportTemplates";
-            string sImportExportDir = sProjDir + "\\ImportExportSettings";
+            string sReportsDir = Path.Combine(sProjDir, "ReportTemplates");
+            string sImportExportDir = Path.Combine(sProjDir, "ImportExportSettings");
 
-            string stringTableSubDir = sProjDir + "\\StringTables";
+            string stringTableSubDir = Path.Combine(sProjDir, "StringTables");
             if (!Directory.Exists(stringTableSubDir))
             {
                 // backup in case the project directory failed with an
@@ -342,7 +338,7 @@ namespace Autodesk.ProcessPower.ProjectManager
                     continue;
                 }
 
-                string sTarget = sReportsDir + "\\" + sFileName;
+                string sTarget = Path.Combine(sReportsDir, sFileName);
 
                 string sSource = tmpProj.GetReportResolvedPathName(sReport);
                 File.Copy(sSource, sTarget, true);

@@ -9,10 +9,9 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.ProcessPower.PlantInstance;
-using Autodesk.ProcessPower.PnP3dUtilities;
 using Autodesk.ProcessPower.DataObjects;
 using Autodesk.ProcessPower.DataLinks;
-using Autodesk.ProcessPower.Common.AppStringTableReader;
+using static Autodesk.ProcessPower.Common.AppStringTableReader;
 
 namespace Autodesk.ProcessPower.ProjectManager
 {
@@ -1174,7 +1173,7 @@ namespace Autodesk.ProcessPower.ProjectManager
 
                 return true;
             }
-            catch (Exception)
+            catch (System.Exception)
             {
             }
 
@@ -1207,7 +1206,7 @@ namespace Autodesk.ProcessPower.ProjectManager
 
                 return true;
             }
-            catch (Exception)
+            catch (System.Exception)
             {
             }
 
@@ -1238,7 +1237,7 @@ namespace Autodesk.ProcessPower.ProjectManager
                     return true;
                 }
             }
-            catch(Exception)
+            catch(System.Exception)
             {
             }
 

@@ -1,5 +1,4 @@
 using System;
-using Autodesk.ProcessPower.PnPDataLinks;
 
 namespace Autodesk.ProcessPower.ProjectManager.Acquisition
 {

@@ -339,6 +339,35 @@ namespace Autodesk.ProcessPower.DataObjects.DbEngine {
 			CompactDatabase(DbName, counters);
 		}
 
+		// Compacts the database file through JRO into a temporary file that then replaces it;
+		// the counters re-read their sequence from the compacted file.
+		private void CompactDatabase(string dbname, LinkedList<KeyValuePair<string, string>> counters) {
+			bool bConnected = IsConnected;
+			PnPConnectionMode mode = Mode;
+			if (bConnected) {
+				Disconnect();
+			}
+			string tempname = dbname + ".compact";
+			try {
+				if (File.Exists(tempname)) {
+					File.Delete(tempname);
+				}
+				new JRO.JetEngine().CompactDatabase(MakeConnectionString(dbname), MakeConnectionString(tempname));
+				File.Delete(dbname);
+				File.Move(tempname, dbname);
+			}
+			finally {
+				if (bConnected) {
+					Connect(dbname, mode);
+				}
+			}
+			if (bConnected && counters != null) {
+				foreach (KeyValuePair<string, string> kv in counters) {
+					GetCounter(kv.Key, kv.Value).Prepare();
+				}
+			}
+		}
+
 		public override void BackupDatabase() {
 			bool bConnected = IsConnected;
 			if (bConnected) {
@@ -379,7 +408,7 @@ namespace Autodesk.ProcessPower.DataObjects.DbEngine {
 			return schematab.Rows.Count > 0 ? true : false;
 		}
 		[return: MarshalAs(UnmanagedType.U1)]
-		public override bool IndexExists(string idxname) {
+		public override bool IndexExists(string idxname, string tabname = null) {
 			object[] restrict = { null, null, idxname, null };
 
 			OleDbConnection oleConn = ((OleDbConnection)Connection);

@@ -465,7 +465,7 @@ namespace Autodesk.ProcessPower.DataObjects
                     dbsrc.WriteToDatabaseListener(string.Format("CreateCopy - Copy Relationships: {0}", watch.Elapsed));
                     watch.Restart();
 
-                    List<string> names = dest.IndexNames();
+                    StringCollection names = dest.IndexNames(null);
                     foreach (string name in names)
                     {
                         dest.CreatePhysicalIndex(name);
@@ -595,7 +595,7 @@ namespace Autodesk.ProcessPower.DataObjects
                     dbsrc.WriteToDatabaseListener(string.Format("CreateCopy - Copy Relationships: {0}", watch.Elapsed));
                     watch.Restart();
 
-                    List<string> names = dest.IndexNames();
+                    StringCollection names = dest.IndexNames(null);
                     foreach (string name in names)
                     {
                         dest.CreatePhysicalIndex(name);
@@ -819,7 +819,7 @@ namespace Autodesk.ProcessPower.DataObjects
             propnames.Add(PnPInformationSchema.ROWRELATIONS_TABLE.RELATIONSHIPTYPENAME);
             propnames.Add(PnPInformationSchema.ROWRELATIONS_TABLE.RELATIONID);
 
-            using (DbDataReader reader = srcengine.GetReader(PnPInformationSchema.ROWRELATIONS, PnPInformationSchema.ROWRELATIONS_TABLE.ROWID, rowids, null, propnames, false, null))
+            using (IDataReader reader = srcengine.GetReader(PnPInformationSchema.ROWRELATIONS, PnPInformationSchema.ROWRELATIONS_TABLE.ROWID, rowids, null, propnames, false, null))
             {
                 while (reader.Read())
                 {

@@ -9,7 +9,6 @@ using System.Collections.Specialized;
 
 using Autodesk.AutoCAD.Interop;
 using AcDb = Autodesk.AutoCAD.DatabaseServices;
-using AcGe = Autodesk.AutoCAD.Geometry;
 
 using Autodesk.ProcessPower.DataObjects;
 using Autodesk.ProcessPower.DataLinks;
@@ -223,7 +222,7 @@ namespace Autodesk.ProcessPower.ProjectManager
 			string sDrawingDir,		      // legacy	drawing directory
 			PnIdProject tmpProj)
         {
-            string sDataCacheFile = string.Format ("{0}\\{1}", sProjDir, "ProcessPower.dcf");
+            string sDataCacheFile = Path.Combine(sProjDir, "ProcessPower.dcf");
             PnPDatabaseLink dbLink = new PnPDatabaseLink();
             dbLink.DatabaseEngine = PnPDatabase.JetEngineClass;
             dbLink.Add("Data Source", sDataCacheFile);
@@ -242,7 +241,7 @@ namespace Autodesk.ProcessPower.ProjectManager
             string sSymbolStyleFile = tmpProj.SymbolAndStyleCacheFile;
             string sProjXmlFile = tmpProj.ProjectXmlFile;
 
-            string sDataCacheFile = string.Format ("{0}\\{1}", sProjDir, "ProcessPower.dcf");
+            string sDataCacheFile = Path.Combine(sProjDir, "ProcessPower.dcf");
             string subPaletteFile = tmpProj.SubstitutionPalettesFile;
             try
             {
@@ -255,17 +254,17 @@ namespace Autodesk.ProcessPower.ProjectManager
 
                 /// Copy project 3.9 and 
                 string sFilename = Path.GetFileName(sProjXmlFile);
-                string sDestFile = string.Format ("{0}\\{1}", sProjDir, sFilename);
+                string sDestFile = Path.Combine(sProjDir, sFilename);
                 File.Copy(sProjXmlFile, sDestFile, true);
                 string sProjFile = sDestFile;	/// This normally is from template
 
                 sFilename = "ProcessPower.dcfx";
-                sDestFile = string.Format ("{0}\\{1}", sProjDir, sFilename);
+                sDestFile = Path.Combine(sProjDir, sFilename);
                 File.Copy(sSchemaFile, sDestFile, true);
                 sSchemaFile = sDestFile;	/// Schema file for the new project
 
                 sFilename = "projSymbolStyle.dwg";
-                sDestFile = string.Format ("{0}\\{1}", sProjDir, sFilename);
+                sDestFile = Path.Combine(sProjDir, sFilename);
                 File.Copy(sSymbolStyleFile, sDestFile, true);
                 sSymbolStyleFile = sDestFile;	/// Symbol and Style cache file for the new project
 
@@ -302,14 +301,14 @@ namespace Autodesk.ProcessPower.ProjectManager
                 {
                     try
                     {
-                        string destSubPale = bproj.ProjectDirectory + "\\SubstitutionPalettes.xml";
+                        string destSubPale = Path.Combine(bproj.ProjectDirectory, "SubstitutionPalettes.xml");
                         File.Copy(subPaletteFile, destSubPale, true);
 
                         // copy the images
-                        string imgDir = tmpProj.ProjectDirectory + "\\Images";
+                        string imgDir = Path.Combine(tmpProj.ProjectDirectory, "Images");
                         if (Directory.Exists(imgDir))
                         {
-                            string dstDir = bproj.ProjectDirectory + "\\Images";
+                            string dstDir = Path.Combine(bproj.ProjectDirectory, "Images");
                             if (!Directory.Exists(dstDir))
                             {
                                 Directory.CreateDirectory(dstDir);

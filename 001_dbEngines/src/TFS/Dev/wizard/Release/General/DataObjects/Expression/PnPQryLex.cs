@@ -249,8 +249,8 @@ namespace Autodesk.ProcessPower.DataObjects.Expression
 						(prevsym == EQryToken.eQryLPAREN || 
 						prevsym == EQryToken.eQryStart || 
 						(prevsym >= EQryToken.eQryEQLSym && prevsym <= EQryToken.eQryGTRSym) ||
-						(prevsym >= EQryToken.eQryAndSym && prevsym <= EQryToken.eQryNOTSym) ||
-						(prevsym == EQryToken.eQryStart || prevsym == EQryToken.eQryCOMMA || (prevsym >= EQryToken.eQryDivSym && prevsym <= EQryToken.eQryMinusSym))
+						(prevsym >= EQryToken.eQryANDSym && prevsym <= EQryToken.eQryNOTSym) ||
+						(prevsym == EQryToken.eQryStart || prevsym == EQryToken.eQryCOMMA || (prevsym >= EQryToken.eQryMinusSym && prevsym <= EQryToken.eQryDivSym))
 						)
 						)
 					{
@@ -500,7 +500,7 @@ namespace Autodesk.ProcessPower.DataObjects.Expression
 
 		private char nextchar()
 		{
-			return line[cc]; 
+			return cc < line.Length ? line[cc] : '\0'; 
 		}
 
 		private char prevchar()

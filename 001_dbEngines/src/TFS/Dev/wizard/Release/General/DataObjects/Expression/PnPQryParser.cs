@@ -111,7 +111,7 @@ namespace Autodesk.ProcessPower.DataObjects.Expression
 
 		public bool ColumnNeedsQuote(string word)
 		{
-			if (word.Contains(' '))
+			if (word.IndexOf(' ') >= 0)
 				return true; 
 
 			try
@@ -221,7 +221,7 @@ namespace Autodesk.ProcessPower.DataObjects.Expression
 			if (m_Lex.symbol != EQryToken.eQryIdentSym) 
 			{
 				if (bThrow)
-					new PnPExpressionException(EQryError.eQryErSynMisCol);
+					throw new PnPExpressionException(EQryError.eQryErSynMisCol);
 				return null;
 			}
 

@@ -1,0 +1,507 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.IO;
+using System.Runtime.InteropServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Runtime;
+using Autodesk.ProcessPower.DataLinks;
+using Autodesk.ProcessPower.DataObjects;
+using Autodesk.ProcessPower.DataObjects.Synchronization;
+using S = Autodesk.ProcessPower.DataLinks._EPpDataLinksStatus;
+
+// The pointer targets DataLinksManager holds. A drawing pointer is the stand-in Database's UnmanagedObject;
+// the manager block is unmanaged memory holding a GCHandle to the managed state (DataLinksImp).
+internal struct AcDbDatabase { }
+
+internal struct DataLinksOpetationListener { }
+
+internal enum _EPpTagRegistryAction
+{
+    pptagRegDeleteTag,
+    pptagRegGetRowId
+}
+
+public unsafe struct AcPpDataLinksManagerImp
+{
+    internal IntPtr m_state;
+
+    internal DataLinksImp State => (DataLinksImp)GCHandle.FromIntPtr(m_state).Target;
+
+    // Links are read from the database each time: no link map to refresh on cache events.
+    internal void HandleRowCacheStatusChangedEvent(PnPRowCacheStatusChangedEventArgs e) { }
+    internal void HandDataLinkRowCacheStatusChangedEvent(PnPRowCacheStatusChangedEventArgs e) { }
+    internal void HandleOperationOccurredEvent(PnPOperationOccurredEventArgs e) { }
+}
+
+internal unsafe struct AcPpDataLinksManager
+{
+    internal AcPpDataLinksManagerImp m_imp;
+
+    private static AcDbDatabase* s_forceSaveDb = null;
+
+    internal static DataLinksManager Make(string name, PnPDatabase db)
+    {
+        DataLinksImp.EnsureSchema(db);
+        AcPpDataLinksManager* man = (AcPpDataLinksManager*)Marshal.AllocHGlobal(sizeof(AcPpDataLinksManager));
+        DataLinksImp state = new DataLinksImp(name, db);
+        man->m_imp.m_state = GCHandle.ToIntPtr(GCHandle.Alloc(state));
+        state.Imp = &man->m_imp;
+        return new DataLinksManager(new IntPtr(man), false);
+    }
+
+    internal static void Release(AcPpDataLinksManagerImp* i)
+    {
+        i->State.Release();
+        GCHandle.FromIntPtr(i->m_state).Free();
+        Marshal.FreeHGlobal(new IntPtr(i));
+    }
+
+    internal static Database Db(AcDbDatabase* p) => p == null ? null : DisposableWrapper.Create(typeof(Database), new IntPtr(p), false) as Database;
+
+    private static S NotKept(string what)
+    {
+        DLException.InternalException = new NotSupportedException(what + " are not kept by this DataLinks manager");
+        return S.ePpDLFailed;
+    }
+
+    internal static AcPpDataLinksManagerImp* Get(AcPpDataLinksManager* p) => &p->m_imp;
+    internal static bool HasBlob(AcDbDatabase* db) => false; // no data blob is written into the drawings
+    internal static S Upgrade(AcPpDataLinksManagerImp* i) { DataLinksImp s = i->State; return s.Guard(S.ePpDLFailed, () => { DataLinksImp.EnsureSchema(s.Database); return S.ePpDLOk; }); }
+    internal static char* Name(AcPpDataLinksManagerImp* i) => (char*)i->State.NameString;
+    internal static bool Automanage(AcPpDataLinksManagerImp* i) => i->State.Automanage;
+    internal static void Automanage(AcPpDataLinksManagerImp* i, bool value) { i->State.Automanage = value; }
+    internal static bool EnableCaching(AcPpDataLinksManagerImp* i) => i->State.EnableCaching;
+    internal static void EnableCaching(AcPpDataLinksManagerImp* i, bool value) { i->State.EnableCaching = value; }
+    internal static AcDbDatabase* GetDatabaseToForceSaveComplete() => s_forceSaveDb;
+    internal static void BeginMultiDrawingMerge(AcPpDataLinksManagerImp* i) { i->State.MergeDepth++; }
+    internal static void EndMultiDrawingMerge(AcPpDataLinksManagerImp* i) { if (i->State.MergeDepth > 0) i->State.MergeDepth--; }
+
+    #region drawings
+    internal static S AddDrawing(AcPpDataLinksManagerImp* i, AcDbDatabase* db, string fileName, bool bReadWrite)
+    {
+        DataLinksImp s = i->State;
+        Database dwg = Db(db);
+        return dwg == null ? S.ePpDLInvalidInput : s.Guard(S.ePpDLFailed, () => { s.AddDrawing(dwg, fileName, bReadWrite); return S.ePpDLOk; });
+    }
+
+    internal static S UpdateDrawings(AcPpDataLinksManagerImp* i, StringCollection names, PnPRowIdArray dwgids, ref PnPSyncConflicts conflicts) => NotKept("drawing blobs");
+    internal static S UpdateDrawings(AcPpDataLinksManagerImp* i, PnPRowIdArray dwgids, AcPpDataLinksManagerImp* src, PnPRowIdArray srcdwgids, PnPRowIdArray retVal, ref PnPSyncConflicts conflicts) => NotKept("drawing blobs");
+
+    internal static S CollectRowIds(AcPpDataLinksManagerImp* i, PnPRowIdArray dwgids, ref PnPRowIdArray rowids, ref PnPRowIdArray externalRowIds, ref PnPRowIdArray tableIds)
+    {
+        DataLinksImp s = i->State;
+        PnPRowIdArray res = rowids ?? new PnPRowIdArray();
+        S st = s.Guard(S.ePpDLFailed, () => { foreach (int d in dwgids) foreach (int r in s.LinkedRows(d, null)) if (!res.Contains(r)) res.AddLast(r); return S.ePpDLOk; });
+        rowids = res;
+        externalRowIds = externalRowIds ?? new PnPRowIdArray();
+        tableIds = tableIds ?? new PnPRowIdArray();
+        return st;
+    }
+
+    internal static S UnenlistDrawing(AcPpDataLinksManagerImp* i, AcDbDatabase* db) => i->State.Open.Remove(i->State.DrawingId(Db(db))) ? S.ePpDLOk : S.ePpDLInvalidInput;
+    internal static S RemoveDrawing(AcPpDataLinksManagerImp* i, AcDbDatabase* db) => RemoveDrawing(i, i->State.DrawingId(Db(db)));
+    internal static S RemoveDrawing(AcPpDataLinksManagerImp* i, int dwgid) { DataLinksImp s = i->State; return s.Guard(S.ePpDLFailed, () => s.RemoveDrawing(dwgid)); }
+
+    internal static void EndSaveDwg(AcPpDataLinksManagerImp* i, AcDbDatabase* db, bool bCommit)
+    {
+        if (bCommit)
+            AcceptChanges(i, i->State.DrawingId(Db(db)));
+    }
+
+    internal static bool IsDrawingEnlistedAsReadWrite(AcPpDataLinksManagerImp* i, AcDbDatabase* db)
+    {
+        DataLinksImp s = i->State;
+        int dwgid = s.DrawingId(Db(db));
+        return s.Open.ContainsKey(dwgid) && s.ReadWrite.Contains(dwgid);
+    }
+
+    internal static int GetDrawingId(AcPpDataLinksManagerImp* i, AcDbDatabase* db) => i->State.DrawingId(Db(db));
+    internal static int GetDrawingId(AcPpDataLinksManagerImp* i, string guid) { PnPRow row = i->State.DrawingRow(guid); return row == null ? -1 : row.RowId; }
+    internal static string GetDrawingGuid(AcPpDataLinksManagerImp* i, int dwgid) { PnPRow row = i->State.Database.GetRow(dwgid); return row == null ? null : row.RowGuid.ToString("B"); }
+    internal static bool GetDrawingOutOfSyncStatus(AcPpDataLinksManagerImp* i, int dwgid) => i->State.OutOfSync.Contains(dwgid);
+
+    internal static void SetDrawingOutOfSyncStatus(AcPpDataLinksManagerImp* i, int dwgid, bool status)
+    {
+        if (status)
+            i->State.OutOfSync.Add(dwgid);
+        else
+            i->State.OutOfSync.Remove(dwgid);
+    }
+
+    internal static PnPRowIdArray GetDrawingIdsOutOfSync(AcPpDataLinksManagerImp* i) => new PnPRowIdArray(i->State.OutOfSync);
+    internal static S GetDrawingProperties(AcPpDataLinksManagerImp* i, int dwgid, ref StringCollection names, ref StringCollection values) => GetAllProperties(i, dwgid, ref names, ref values, true);
+    internal static ValueType GetDwgSaveTimestampGuid(AcDbDatabase* db) => null; // no save timestamp is kept in the stand-in drawings
+    internal static ValueType GetDwgSaveTimestampGuidFromCache(AcPpDataLinksManagerImp* i, int dwgid) => null;
+    internal static string GetTitleFromDrawing(AcDbDatabase* db) => Path.GetFileNameWithoutExtension(Db(db).Filename);
+    internal static PnPDatabase GetDrawingBlobDatabase(AcPpDataLinksManagerImp* i, AcDbDatabase* db) => null;
+    internal static void DumpDrawingBlobsToFile(AcPpDataLinksManagerImp* i, PnPRowIdArray dwgIds, string dstname) { }
+
+    internal static void DrawingsSaveSet(AcPpDataLinksManagerImp* i, PnPRowIdArray dwgIds, ref PnPRowIdArray result)
+    {
+        DataLinksImp s = i->State;
+        result = new PnPRowIdArray(dwgIds);
+        foreach (int d in dwgIds)
+            foreach (int r in s.LinkedRows(d, null))
+                foreach (PnPRow link in s.Links(DataLinksImp.LINKROW + "=" + r))
+                    if (!result.Contains(DataLinksImp.Int(link[DataLinksImp.LINKDWG])))
+                        result.AddLast(DataLinksImp.Int(link[DataLinksImp.LINKDWG]));
+    }
+
+    internal static DrawingBlobMergeConflictResolver ConflictResolver(AcPpDataLinksManagerImp* i) => i->State.Resolver;
+    internal static void ConflictResolver(AcPpDataLinksManagerImp* i, DrawingBlobMergeConflictResolver value) { i->State.Resolver = value; }
+    #endregion
+
+    #region project items (no table of items in this data cache)
+    internal static int CreateFolder(AcPpDataLinksManagerImp* i, string parentId, string name) { NotKept("project items"); return -1; }
+    internal static int CreateItem(AcPpDataLinksManagerImp* i, string type, string name) { NotKept("project items"); return -1; }
+    internal static S RemoveItem(AcPpDataLinksManagerImp* i, string guid) => NotKept("project items");
+    internal static S RemoveItem(AcPpDataLinksManagerImp* i, int itemId) => NotKept("project items");
+    internal static int GetFolderId(AcPpDataLinksManagerImp* i, string guid) => -1;
+    internal static int GetItemId(AcPpDataLinksManagerImp* i, string guid) => -1;
+    internal static PnPRowIdArray GetChildrenItemIds(AcPpDataLinksManagerImp* i, string parentGuid) => new PnPRowIdArray();
+    internal static PnPRowIdArray GetItemIdsByType(AcPpDataLinksManagerImp* i, string type) => new PnPRowIdArray();
+    internal static S SetItemParent(AcPpDataLinksManagerImp* i, int itemid, string parentid) => NotKept("project items");
+    #endregion
+
+    #region changes
+    internal static S AcceptChanges(AcPpDataLinksManagerImp* i) { DataLinksImp s = i->State; return s.Guard(S.ePpDLFailed, () => { s.Database.AcceptChanges(); s.Touched.Clear(); return S.ePpDLOk; }); }
+    internal static S AcceptChanges(AcPpDataLinksManagerImp* i, int dwgid) { DataLinksImp s = i->State; return s.Guard(S.ePpDLFailed, () => s.EndChanges(dwgid, true)); }
+    internal static S RejectChanges(AcPpDataLinksManagerImp* i, int dwgid) { DataLinksImp s = i->State; return s.Guard(S.ePpDLFailed, () => s.EndChanges(dwgid, false)); }
+    internal static S AcceptMetadataChanges(AcPpDataLinksManagerImp* i) { DataLinksImp s = i->State; return s.Guard(S.ePpDLFailed, () => { s.Database.AcceptSchemaChanges(); return S.ePpDLOk; }); }
+    internal static S RejectMetadataChanges(AcPpDataLinksManagerImp* i) { DataLinksImp s = i->State; return s.Guard(S.ePpDLFailed, () => { s.Database.RejectMetadataChanges(); return S.ePpDLOk; }); }
+
+    internal static S RejectChanges(AcPpDataLinksManagerImp* i)
+    {
+        DataLinksImp s = i->State;
+        return s.Guard(S.ePpDLFailed, () =>
+        {
+            s.Database.RejectChanges();
+            s.Touched.Clear();
+            foreach (AcPpTagRegistry reg in s.Registries.Values)
+                reg.ReleaseCache();
+            return S.ePpDLOk;
+        });
+    }
+    #endregion
+
+    #region links and properties
+    internal static S CreateLink(AcPpDataLinksManagerImp* i, PpObjectId oid, string classname, ref int rowid) => CreateLinkSetProperties(i, oid, classname, null, null, ref rowid);
+
+    internal static S CreateLinkSetProperties(AcPpDataLinksManagerImp* i, PpObjectId oid, string classname, StringCollection names, StringCollection values, ref int rowid)
+    {
+        DataLinksImp s = i->State;
+        if (oid.Equals(PpObjectId.Null))
+            return S.ePpDLNullObjectId;
+        if (string.IsNullOrEmpty(classname) || !s.Database.Tables.Contains(classname))
+            return S.ePpDLInvalidInput;
+        int r = -1;
+        S st = s.Guard(S.ePpDLFailed, () =>
+        {
+            PnPTable table = s.Database.Tables[classname];
+            PnPRow row = table.NewRow();
+            table.Rows.Add(row);
+            r = row.RowId;
+            S res = s.SetProperties(r, names, values, false);
+            if (res == S.ePpDLOk)
+            {
+                s.Link(oid, r);
+                s.Fire(new DataLinkEventArgs(DataLinkAction.RowAdded, oid, r));
+            }
+            return res;
+        });
+        rowid = r;
+        return st;
+    }
+
+    internal static S Link(AcPpDataLinksManagerImp* i, PpObjectId oid, int rowid)
+    {
+        DataLinksImp s = i->State;
+        if (oid.Equals(PpObjectId.Null))
+            return S.ePpDLNullObjectId;
+        return s.Guard(S.ePpDLFailed, () => { s.Link(oid, rowid); return S.ePpDLOk; });
+    }
+
+    internal static S SetProperties(AcPpDataLinksManagerImp* i, PpObjectId oid, StringCollection names, StringCollection values)
+    {
+        int rowid = -1;
+        S st = FindRowId(i, oid, ref rowid);
+        return st != S.ePpDLOk ? st : SetProperties(i, rowid, names, values);
+    }
+
+    internal static S SetProperties(AcPpDataLinksManagerImp* i, int rowid, StringCollection names, StringCollection values)
+    {
+        DataLinksImp s = i->State;
+        return s.Guard(S.ePpDLFailed, () => s.SetProperties(rowid, names, values, true));
+    }
+
+    internal static S GetProperties(AcPpDataLinksManagerImp* i, PpObjectId oid, StringCollection names, ref StringCollection values, bool bCurrentVersion)
+    {
+        int rowid = -1;
+        S st = FindRowId(i, oid, ref rowid);
+        return st != S.ePpDLOk ? st : GetProperties(i, rowid, names, ref values, bCurrentVersion);
+    }
+
+    internal static S GetProperties(AcPpDataLinksManagerImp* i, int rowid, StringCollection names, ref StringCollection values, bool bCurrentVersion)
+    {
+        DataLinksImp s = i->State;
+        StringCollection vals = null;
+        S st = s.Guard(S.ePpDLFailed, () => { vals = s.GetProperties(rowid, names, bCurrentVersion); return vals == null ? S.ePpDLInvalidInput : S.ePpDLOk; });
+        values = vals;
+        return st;
+    }
+
+    internal static S GetAllProperties(AcPpDataLinksManagerImp* i, PpObjectId oid, ref StringCollection names, ref StringCollection values, bool bCurrentVersion)
+    {
+        int rowid = -1;
+        S st = FindRowId(i, oid, ref rowid);
+        return st != S.ePpDLOk ? st : GetAllProperties(i, rowid, ref names, ref values, bCurrentVersion);
+    }
+
+    internal static S GetAllProperties(AcPpDataLinksManagerImp* i, int rowid, ref StringCollection names, ref StringCollection values, bool bCurrentVersion)
+    {
+        DataLinksImp s = i->State;
+        PnPRow row = s.Database.GetRow(rowid);
+        if (row == null)
+            return S.ePpDLInvalidInput;
+        StringCollection all = new StringCollection();
+        foreach (PnPColumn col in row.Table.AllColumns)
+            all.Add(col.Name);
+        names = all;
+        return GetProperties(i, rowid, all, ref values, bCurrentVersion);
+    }
+
+    internal static bool HasProperty(AcPpDataLinksManagerImp* i, int rowid, string name)
+    {
+        PnPRow row = i->State.Database.GetRow(rowid);
+        return row != null && row.Table.AllColumns.Contains(name);
+    }
+
+    internal static bool HasProperty(AcPpDataLinksManagerImp* i, PpObjectId oid, string name) => HasProperty(i, i->State.LinkedRow(oid), name);
+
+    internal static S GetObjectClassname(AcPpDataLinksManagerImp* i, int rowid, ref string classname)
+    {
+        PnPRow row = i->State.Database.GetRow(rowid);
+        if (row == null)
+            return S.ePpDLInvalidInput;
+        classname = row.ClassName;
+        return S.ePpDLOk;
+    }
+
+    internal static S GetObjectClassname(AcPpDataLinksManagerImp* i, PpObjectId oid, ref string classname)
+    {
+        int rowid = -1;
+        S st = FindRowId(i, oid, ref rowid);
+        return st != S.ePpDLOk ? st : GetObjectClassname(i, rowid, ref classname);
+    }
+
+    internal static S Unlink(AcPpDataLinksManagerImp* i, PpObjectId oid, bool bDelete)
+    {
+        DataLinksImp s = i->State;
+        return s.Guard(S.ePpDLFailed, () => s.Unlink(oid, bDelete));
+    }
+
+    internal static S FindPpObjectIds(AcPpDataLinksManagerImp* i, int rowid, ref PpObjectIdArray oids, bool bInMemoryOnly)
+    {
+        DataLinksImp s = i->State;
+        PpObjectIdArray res = oids ?? new PpObjectIdArray();
+        S st = s.Guard(S.ePpDLFailed, () =>
+        {
+            foreach (PnPRow link in s.Links(DataLinksImp.LINKROW + "=" + rowid))
+                if (!bInMemoryOnly || s.Open.ContainsKey(DataLinksImp.Int(link[DataLinksImp.LINKDWG])))
+                    res.AddLast(DataLinksImp.ToOid(link));
+            return S.ePpDLOk;
+        });
+        oids = res;
+        return st;
+    }
+
+    internal static S FindRowId(AcPpDataLinksManagerImp* i, PpObjectId oid, ref int rowid)
+    {
+        DataLinksImp s = i->State;
+        int r = -1;
+        S st = s.Guard(S.ePpDLFailed, () => (r = s.LinkedRow(oid)) == -1 ? S.ePpDLNotLinked : S.ePpDLOk);
+        rowid = r;
+        return st;
+    }
+
+    internal static S SelectObjectSubIds(AcPpDataLinksManagerImp* i, PpObjectId oid, ref PpObjectIdArray oids)
+    {
+        DataLinksImp s = i->State;
+        PpObjectIdArray res = new PpObjectIdArray();
+        S st = s.Guard(S.ePpDLFailed, () =>
+        {
+            foreach (PnPRow link in s.Links(DataLinksImp.ObjectFilter(oid, false)))
+                res.AddLast(DataLinksImp.ToOid(link));
+            return res.Count == 0 ? S.ePpDLNotLinked : S.ePpDLOk;
+        });
+        oids = res;
+        return st;
+    }
+
+    internal static Dictionary<string, bool> GetClassesWithContent(AcPpDataLinksManagerImp* i, PnPRowIdArray dwgids, bool bConcreteOnly)
+    {
+        DataLinksImp s = i->State;
+        Dictionary<string, bool> classes = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
+        foreach (int d in dwgids)
+            foreach (int r in s.LinkedRows(d, null))
+            {
+                PnPRow row = s.Database.GetRow(r);
+                if (row == null)
+                    continue;
+                classes[row.Table.Name] = true;
+                for (PnPTable t = row.Table.BaseTable; !bConcreteOnly && t != null; t = t.BaseTable)
+                    if (!classes.ContainsKey(t.Name))
+                        classes[t.Name] = false;
+            }
+        return classes;
+    }
+
+    internal static bool HasLinks(AcPpDataLinksManagerImp* i, int rowid, bool bInMemoryOnly)
+    {
+        PpObjectIdArray oids = null;
+        return FindPpObjectIds(i, rowid, ref oids, bInMemoryOnly) == S.ePpDLOk && oids.Count > 0;
+    }
+
+    internal static bool HasLinks(AcPpDataLinksManagerImp* i, int rowid) => HasLinks(i, rowid, true);
+    internal static bool HasLinks(AcPpDataLinksManagerImp* i, PpObjectId oid) => i->State.LinkedRow(oid) != -1;
+    internal static bool HasLinksInDwg(AcPpDataLinksManagerImp* i, int rowid, int dwgid) => i->State.Links(DataLinksImp.LINKROW + "=" + rowid + " AND " + DataLinksImp.LINKDWG + "=" + dwgid).Length > 0;
+    internal static void RefreshLinkMap(AcPpDataLinksManagerImp* i, int dwgid) { } // links are read from the database each time
+    internal static void ReloadLinkMap(AcPpDataLinksManagerImp* i) { }
+
+    internal static S EnsureRowsLoaded(AcPpDataLinksManagerImp* i, PnPRowIdArray rowids)
+    {
+        DataLinksImp s = i->State;
+        return s.Guard(S.ePpDLFailed, () => { foreach (int r in rowids) s.Database.GetRow(r); return S.ePpDLOk; });
+    }
+
+    internal static PnPQuerySpecification JoinWithDrawingInfo(PnPQuerySpecification qspec)
+    {
+        PnPQuerySpecification links = new PnPEqualJoinQuerySpecification(JoinType.LeftOuter, DataLinksImp.Names(PnPDatabase.PnPID), DataLinksImp.Names(DataLinksImp.LINKROW),
+            qspec, new PnPTableQuerySpecification(DataLinksImp.LINKS));
+        return new PnPEqualJoinQuerySpecification(JoinType.LeftOuter, DataLinksImp.Names(DataLinksImp.LINKDWG), DataLinksImp.Names(PnPDatabase.PnPID),
+            links, new PnPTableQuerySpecification(DataLinksImp.DRAWINGS));
+    }
+    #endregion
+
+    #region relationships
+    internal static S Relate(AcPpDataLinksManagerImp* i, int rid1, int rid2)
+    {
+        if (rid1 == rid2)
+            return S.ePpDLSelfRelationship;
+        S st = Relate(i, DataLinksImp.REL, DataLinksImp.ROLE1, rid1, DataLinksImp.ROLE2, rid2);
+        return st != S.ePpDLOk ? st : Relate(i, DataLinksImp.REL, DataLinksImp.ROLE1, rid2, DataLinksImp.ROLE2, rid1);
+    }
+
+    internal static S Unrelate(AcPpDataLinksManagerImp* i, int rid1, int rid2)
+    {
+        S st = Unrelate(i, DataLinksImp.REL, DataLinksImp.ROLE1, rid1, DataLinksImp.ROLE2, rid2);
+        return st != S.ePpDLOk ? st : Unrelate(i, DataLinksImp.REL, DataLinksImp.ROLE1, rid2, DataLinksImp.ROLE2, rid1);
+    }
+
+    internal static S Relate(AcPpDataLinksManagerImp* i, PpObjectId oid1, PpObjectId oid2) => Relate(i, i->State.LinkedRow(oid1), i->State.LinkedRow(oid2));
+    internal static S Unrelate(AcPpDataLinksManagerImp* i, PpObjectId oid1, PpObjectId oid2) => Unrelate(i, i->State.LinkedRow(oid1), i->State.LinkedRow(oid2));
+    internal static S Relate(AcPpDataLinksManagerImp* i, string type, string role1, PpObjectId oid1, string role2, PpObjectId oid2) => Relate(i, type, role1, i->State.LinkedRow(oid1), role2, i->State.LinkedRow(oid2));
+    internal static S Unrelate(AcPpDataLinksManagerImp* i, string type, string role1, PpObjectId oid1, string role2, PpObjectId oid2) => Unrelate(i, type, role1, i->State.LinkedRow(oid1), role2, i->State.LinkedRow(oid2));
+
+    internal static S Relate(AcPpDataLinksManagerImp* i, string type, string role1, int rowid1, string role2, int rowid2)
+    {
+        DataLinksImp s = i->State;
+        return s.Guard(S.ePpDLRelateFailed, () =>
+        {
+            PnPRelationship rel = s.Database.RelationshipTypes[type].CreateRelationship(new KeyValuePair<string, int>[] {
+                new KeyValuePair<string, int>(role1, rowid1), new KeyValuePair<string, int>(role2, rowid2) });
+            s.Fire(new DataLinkEventArgs(DataLinkAction.RelationshipCreated, new PpCommonRelationship(rel.RelationshipId, type, role1, rowid1, role2, rowid2)));
+            return S.ePpDLOk;
+        });
+    }
+
+    internal static S Unrelate(AcPpDataLinksManagerImp* i, string type, string role1, int rowid1, string role2, int rowid2)
+    {
+        DataLinksImp s = i->State;
+        return s.Guard(S.ePpDLUnrelateFailed, () =>
+        {
+            foreach (PnPRelationship rel in s.Database.RelationshipTypes[type].GetRelationships(new KeyValuePair<string, int>(role1, rowid1)))
+                if (rel[role2] == rowid2)
+                    rel.Delete();
+            return S.ePpDLOk;
+        });
+    }
+
+    internal static S GetRelatedRowIds(AcPpDataLinksManagerImp* i, int rowid, ref PnPRowIdArray rowids) => GetRelatedRowIds(i, DataLinksImp.REL, DataLinksImp.ROLE1, rowid, DataLinksImp.ROLE2, ref rowids);
+
+    internal static S GetRelatedRowIds(AcPpDataLinksManagerImp* i, string type, string role1, int rowid, string role2, ref PnPRowIdArray rowids)
+    {
+        DataLinksImp s = i->State;
+        PnPRowIdArray res = new PnPRowIdArray();
+        S st = s.Guard(S.ePpDLFailed, () =>
+        {
+            foreach (int r in s.Database.RelationshipTypes[type].FindRelatedRows(new KeyValuePair<string, int>(role1, rowid), role2))
+                res.AddLast(r);
+            return S.ePpDLOk;
+        });
+        rowids = res;
+        return st;
+    }
+
+    internal static S GetRelatedPpObjectIds(AcPpDataLinksManagerImp* i, PpObjectId oid, ref PpObjectIdArray oids) => GetRelatedPpObjectIds(i, DataLinksImp.REL, DataLinksImp.ROLE1, oid, DataLinksImp.ROLE2, ref oids);
+
+    internal static S GetRelatedPpObjectIds(AcPpDataLinksManagerImp* i, string type, string role1, PpObjectId oid, string role2, ref PpObjectIdArray oids)
+    {
+        PnPRowIdArray rows = null;
+        S st = GetRelatedRowIds(i, type, role1, i->State.LinkedRow(oid), role2, ref rows);
+        PpObjectIdArray res = new PpObjectIdArray();
+        foreach (int r in rows)
+            if (st == S.ePpDLOk)
+                st = FindPpObjectIds(i, r, ref res, false);
+        oids = res;
+        return st;
+    }
+    #endregion
+
+    #region tag registries
+    internal static StringCollection GetTagRegistryNames(AcPpDataLinksManagerImp* i) => i->State.RegistryNames();
+
+    internal static bool IsServerTagUnique(AcPpDataLinksManagerImp* i, string tag)
+    {
+        foreach (AcPpTagRegistry reg in i->State.AllRegistries())
+            if (reg.FindRegistryRowByTag(tag) != null)
+                return false;
+        return true;
+    }
+
+    // A tag reserved on the server is held in every tag registry of the data cache (row id -1).
+    internal static bool ReserveServerTag(AcPpDataLinksManagerImp* i, string tag)
+    {
+        List<AcPpTagRegistry> regs = i->State.AllRegistries();
+        if (regs.Count == 0 || !AcPpTagRegistry.IsValidTag(tag) || !IsServerTagUnique(i, tag))
+            return false;
+        foreach (AcPpTagRegistry reg in regs)
+            reg.Reserve(tag, -1, string.Empty, string.Empty);
+        return true;
+    }
+
+    internal static bool UpdateServerTag(AcPpDataLinksManagerImp* i, string tag, string oldTag)
+    {
+        if (!IsServerTagUnique(i, tag))
+            return false;
+        DeleteServerTag(i, oldTag);
+        return ReserveServerTag(i, tag);
+    }
+
+    internal static void DeleteServerTag(AcPpDataLinksManagerImp* i, string tag)
+    {
+        foreach (AcPpTagRegistry reg in i->State.AllRegistries())
+        {
+            PnPRow row = reg.FindRegistryRowByTag(tag);
+            if (row != null && DataLinksImp.Int(row[AcPpTagRegistry.TAGROW]) == -1)
+                reg.DeleteTag(row);
+        }
+    }
+    #endregion
+
+    internal static void SuspendOperationOccuredEventHandling(AcPpDataLinksManagerImp* i) { i->State.SuspendedOps++; }
+    internal static void ResumeOperationOccuredEventHandling(AcPpDataLinksManagerImp* i) { if (i->State.SuspendedOps > 0) i->State.SuspendedOps--; }
+    internal static void SuspendRowDeletingEvents(AcPpDataLinksManagerImp* i) { i->State.SuspendedDeleting++; }
+    internal static void ResumeRowDeletingEvents(AcPpDataLinksManagerImp* i) { if (i->State.SuspendedDeleting > 0) i->State.SuspendedDeleting--; }
+}

@@ -1,0 +1,108 @@
+using Autodesk.ProcessPower.Common;
+using System;
+using System.Collections.Specialized;
+using System.IO;
+using System.Text;
+using Xunit;
+
+namespace ProcessPower.Tests
+{
+    public class CommonTests : IDisposable
+    {
+        private readonly string m_dir = Path.Combine(Path.GetTempPath(), "CommonTests_" + Guid.NewGuid().ToString("N"));
+
+        public CommonTests() { Directory.CreateDirectory(m_dir); }
+        public void Dispose() { Directory.Delete(m_dir, true); }
+
+        [Fact]
+        public void CsvImportSourceReadsColumnsOfExcelTabFile()
+        {
+            // the Unicode tab-delimited text that ExcelExport.AddWorkSheet opens
+            string file = Path.Combine(m_dir, "Pipe.txt");
+            File.WriteAllText(file, "Tag\tSize\tSpec, Class\n1\t2\"\tCS300\n", Encoding.Unicode);
+            PnPImportSource source = new PnPCsvImportSource(file, string.Empty, true);
+            source.Prepare(null);
+            Assert.Equal(new[] { "Tag", "Size", "Spec, Class" }, ToArray(source.getPropertyNames()));
+            source.Dispose();
+
+            Assert.Equal(31, Excel.NormalizeSheetName(new string('x', 40)).Length);
+            Assert.Equal("PipeValves", Excel.NormalizeSheetName("Pipe/Valves"));
+        }
+
+        [Fact]
+        public void CsvReaderReadsQuotedFieldsByName()
+        {
+            string file = Path.Combine(m_dir, "NominalDiameterMap.csv");
+            File.WriteAllText(file, "NominalSizeValue,NominalSizeDisplay,SizeId\n2,\"2\"\" \",7\n\n50,\"DN, 50\"\n");
+            CsvReader reader = new CsvReader(file, false);
+            reader.Open();
+            Assert.Equal(3, reader.FieldNames.Length);
+            Assert.True(reader.Next());
+            Assert.Equal("2\" ", reader["NominalSizeDisplay"]);
+            Assert.Equal("7", reader["sizeid"]);
+            Assert.True(reader.Next());
+            Assert.Equal("DN, 50", reader["NominalSizeDisplay"]);
+            Assert.Equal(string.Empty, reader["SizeId"]);
+            Assert.False(reader.Next());
+            reader.Close();
+        }
+
+        [Fact]
+        public void StringTableFindsSavesAndCancelsLocalizedStrings()
+        {
+            string translation = Path.Combine(m_dir, "DisplayNames.xml");
+            File.WriteAllText(translation, "<StringTable>" +
+                "<String Type=\"eNames\" Name=\"Pipe\">Pipe line</String>" +
+                "<String Type=\"eNames\" Name=\"Pipe\" Override=\"ISA\">Piping</String>" +
+                "<String Type=\"StringTableColumnNames\" Name=\"Component\" Value=\"Size\">Nominal size</String></StringTable>");
+            string custom = Path.Combine(m_dir, "StringTables", "en-US.xml");
+
+            var table = new AppStringTableReader { TranslationFile = translation, CustomizationFile = custom };
+            string text = null;
+            Assert.True(table.FindLocalizedString(AppStringTableReader.StringTableType.eNames, "pipe", ref text));
+            Assert.Equal("Pipe line", text);
+            table.Override = "ISA";
+            Assert.True(table.FindLocalizedString(AppStringTableReader.StringTableType.eNames, "Pipe", ref text));
+            Assert.Equal("Piping", text);
+
+            // a column inherited from a base table is found under the base table's name
+            Assert.False(table.FindLocalizedString(AppStringTableReader.StringTableType.StringTableColumnNames, "Valve", "Size", ref text));
+            table.RepoCallback = new BaseTables();
+            Assert.True(table.FindLocalizedString(AppStringTableReader.StringTableType.StringTableColumnNames, "Valve", "Size", ref text));
+            Assert.Equal("Nominal size", text);
+
+            table.SetLocalizedString(AppStringTableReader.StringTableType.eValueDescriptions, "Status", "N", "New");
+            table.SaveStringTables();
+            table.SetLocalizedString(AppStringTableReader.StringTableType.eValueDescriptions, "Status", "O", "Old");
+            table.CancelStringTablesEdit();
+            Assert.False(table.FindLocalizedString(AppStringTableReader.StringTableType.eValueDescriptions, "Status", "O", ref text));
+
+            var reopened = new AppStringTableReader { CustomizationFile = custom };
+            Assert.True(reopened.FindLocalizedString(AppStringTableReader.StringTableType.eValueDescriptions, "Status", "N", ref text));
+            Assert.Equal("New", text);
+        }
+
+        [Fact]
+        public void HashesAreStablePerText()
+        {
+            Assert.Equal(Encryption.ComputeHashGuid("a" + "b"), Encryption.ComputeHashGuid("ab"));
+            Assert.NotEqual(Encryption.ComputeHashGuid("ab"), Encryption.ComputeHashGuid("ba"));
+            Assert.Matches("^[0-9A-F]{32}$", Encryption.ComputeHashString("C:\\PROJECT\\PROCESSPOWER.DCF"));
+        }
+
+        private class BaseTables : AppStringTableReader.BaseTablesCallback
+        {
+            public StringCollection GetBaseTables(AppStringTableReader.StringTableType type, string table, string column)
+            {
+                return table == "Valve" ? new StringCollection { "InlineAsset", "Component" } : null;
+            }
+        }
+
+        private static string[] ToArray(StringCollection c)
+        {
+            string[] a = new string[c.Count];
+            c.CopyTo(a, 0);
+            return a;
+        }
+    }
+}

@@ -1,0 +1,304 @@
+using Autodesk.ProcessPower.DataObjects;
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace ProcessPower.Tests
+{
+    // The data cache (PnPDatabase) on the SQLite engine of 010_C, on files in a temp folder.
+    public class DataCacheTests : IDisposable
+    {
+        private readonly string m_dir = Path.Combine(Path.GetTempPath(), "pnpdc_" + Guid.NewGuid().ToString("N"));
+
+        public DataCacheTests() { Directory.CreateDirectory(m_dir); }
+
+        public void Dispose() { try { Directory.Delete(m_dir, true); } catch { } }
+
+        private PnPDatabaseLink Link(string name)
+        {
+            PnPDatabaseLink link = new PnPDatabaseLink();
+            link.DatabaseEngine = PnPDatabase.SQLiteEngineClass;
+            link.Name = Path.Combine(m_dir, name);
+            link.Add("Data Source", link.Name);
+            return link;
+        }
+
+        // Pump(Tag, Flow) and Line(Tag, PumpTag) on PnPBase, related by PumpLine(Pump 1 - Line many).
+        private PnPDatabase CreatePlant(string name)
+        {
+            PnPDatabase db = PnPDatabase.Create(Link(name));
+            PnPTable pump = new PnPTable("Pump", db.Tables[PnPDatabase.PnPBase], false);
+            pump.Columns.Add(new PnPColumn("Tag", typeof(string), 32));
+            pump.Columns.Add(new PnPColumn("Flow", typeof(double), -1));
+            db.Tables.Add(pump);
+            PnPTable line = new PnPTable("Line", db.Tables[PnPDatabase.PnPBase], false);
+            line.Columns.Add(new PnPColumn("Tag", typeof(string), 32));
+            line.Columns.Add(new PnPColumn("PumpTag", typeof(string), 32));
+            db.Tables.Add(line);
+            PnPRelationshipType rtype = new PnPRelationshipType("PumpLine");
+            rtype.RoleTypes.Add(new PnPRoleType("Pump", "Pump", RoleCardinality.One));
+            rtype.RoleTypes.Add(new PnPRoleType("Line", "Line", RoleCardinality.Many));
+            db.RelationshipTypes.Add(rtype);
+            db.AcceptChanges();
+            return db;
+        }
+
+        private static PnPRow AddRow(PnPDatabase db, string table, params object[] namesAndValues)
+        {
+            PnPRow row = db.Tables[table].NewRow();
+            for (int i = 0; i < namesAndValues.Length; i += 2)
+                row[(string)namesAndValues[i]] = namesAndValues[i + 1];
+            db.Tables[table].Rows.Add(row);
+            return row;
+        }
+
+        private static string[] Tags(IEnumerable<PnPRow> rows)
+        {
+            return rows.Select(r => (string)r["Tag"]).ToArray();
+        }
+
+        [Fact]
+        public void CreatedSchemaIsReadBackAfterReopen()
+        {
+            string fname;
+            using (PnPDatabase db = CreatePlant("schema.dcf"))
+            {
+                fname = db.Name;
+                db.CreateIndex(new PnPTableIndex("PumpTagIdx", "Pump", new StringCollection { "Tag" }));
+                db.AcceptChanges();
+            }
+            using (PnPDatabase db = PnPDatabase.Open(fname))
+            {
+                PnPTable pump = db.Tables["Pump"];
+                Assert.Equal(PnPDatabase.PnPBase, pump.BaseTableName);
+                Assert.Equal(typeof(double), pump.Columns["Flow"].ColumnType);
+                Assert.Equal(32, pump.Columns["Tag"].Length);
+                Assert.Contains("PumpTagIdx", db.IndexNames("Pump").Cast<string>());
+                Assert.Equal(2, db.RelationshipTypes["PumpLine"].RoleTypes.Count);
+            }
+        }
+
+        [Fact]
+        public void RowChangesPersistOnAcceptAndDropOnReject()
+        {
+            string fname;
+            int kept, changed, deleted;
+            using (PnPDatabase db = CreatePlant("rows.dcf"))
+            {
+                fname = db.Name;
+                kept = AddRow(db, "Pump", "Tag", "P-1", "Flow", 1.5).RowId;
+                changed = AddRow(db, "Pump", "Tag", "P-2", "Flow", 2.0).RowId;
+                deleted = AddRow(db, "Pump", "Tag", "P-3", "Flow", 3.0).RowId;
+                db.AcceptChanges();
+                db.Tables["Pump"].Rows.Find(changed)["Flow"] = 20.0;
+                db.Tables["Pump"].Rows.Find(deleted).Delete();
+                db.AcceptChanges();
+                AddRow(db, "Pump", "Tag", "P-4");
+                db.Tables["Pump"].Rows.Find(kept)["Flow"] = 99.0;
+                Assert.True(db.HasChanges());
+                db.RejectChanges();
+                Assert.False(db.HasChanges());
+                Assert.Equal(1.5, (double)db.Tables["Pump"].Rows.Find(kept)["Flow"]);
+            }
+            using (PnPDatabase db = PnPDatabase.Open(fname))
+            {
+                Assert.Equal(new[] { "P-1", "P-2" }, Tags(db.Tables["Pump"].Select()).OrderBy(t => t));
+                Assert.Equal(20.0, (double)db.Tables["Pump"].Rows.Find(changed)["Flow"]);
+                Assert.Null(db.Tables["Pump"].Rows.Find(deleted));
+            }
+        }
+
+        [Fact]
+        public void SelectFiltersWithParameterAndSorts()
+        {
+            using (PnPDatabase db = CreatePlant("select.dcf"))
+            {
+                AddRow(db, "Pump", "Tag", "P-b", "Flow", 5.0);
+                AddRow(db, "Pump", "Tag", "P-a", "Flow", 7.0);
+                AddRow(db, "Pump", "Tag", "P-c", "Flow", 1.0);
+                db.AcceptChanges();
+                Assert.Equal(new[] { "P-a" }, Tags(db.Tables["Pump"].Select("Flow > 6")));
+
+                PnPSelectFilter filter = db.Tables["Pump"].PrepareFilter("Flow >= :minflow",
+                    new List<PnPSortItem> { new PnPSortItem("Tag", ListSortDirection.Descending) });
+                filter.Parameters["minflow"].ParamType = typeof(double);
+                filter.Parameters["minflow"].Value = 2.0;
+                Assert.Equal(new[] { "P-b", "P-a" }, Tags(filter.Execute()));
+            }
+        }
+
+        [Fact]
+        public void RelatedRowsAreFoundThroughTheRelationshipType()
+        {
+            string fname;
+            int pump, line1, line2;
+            using (PnPDatabase db = CreatePlant("rel.dcf"))
+            {
+                fname = db.Name;
+                pump = AddRow(db, "Pump", "Tag", "P-1").RowId;
+                line1 = AddRow(db, "Line", "Tag", "L-1").RowId;
+                line2 = AddRow(db, "Line", "Tag", "L-2").RowId;
+                PnPRelationshipType rtype = db.RelationshipTypes["PumpLine"];
+                foreach (int line in new[] { line1, line2 })
+                    rtype.Relationships.Add(rtype.CreateRelationship(new[] {
+                        new KeyValuePair<string, int>("Pump", pump), new KeyValuePair<string, int>("Line", line) }));
+                db.AcceptChanges();
+            }
+            using (PnPDatabase db = PnPDatabase.Open(fname))
+            {
+                PnPRelationshipType rtype = db.RelationshipTypes["PumpLine"];
+                Assert.Equal(new[] { line1, line2 }, rtype.FindRelatedRows(new KeyValuePair<string, int>("Pump", pump), "Line").OrderBy(i => i));
+                Assert.Equal(new[] { pump }, rtype.FindRelatedRows(new KeyValuePair<string, int>("Line", line2), "Pump"));
+                Assert.Equal(pump, rtype.GetRelationships(new KeyValuePair<string, int>("Line", line1))[0]["Pump"]);
+            }
+        }
+
+        [Fact]
+        public void QueryJoinsAndAggregatesOverRelationship()
+        {
+            using (PnPDatabase db = CreatePlant("query.dcf"))
+            {
+                int p1 = AddRow(db, "Pump", "Tag", "P-1", "Flow", 1.0).RowId;
+                AddRow(db, "Pump", "Tag", "P-2", "Flow", 2.0);
+                PnPRelationshipType rtype = db.RelationshipTypes["PumpLine"];
+                foreach (string tag in new[] { "L-1", "L-2" })
+                    rtype.Relationships.Add(rtype.CreateRelationship(new[] { new KeyValuePair<string, int>("Pump", p1),
+                        new KeyValuePair<string, int>("Line", AddRow(db, "Line", "Tag", tag, "PumpTag", "P-1").RowId) }));
+                db.AcceptChanges();
+
+                PnPQuerySpecification join = new PnPEqualJoinQuerySpecification(JoinType.Inner,
+                    new StringCollection { "Tag" }, new StringCollection { "PumpTag" },
+                    new PnPTableQuerySpecification("Pump"), new PnPTableQuerySpecification("Line"));
+                Assert.Equal(new[] { "L-1", "L-2" }, QueryColumn(db, new PnPQueryDefinition(
+                    new StringCollection { "Line.Tag" }, join, null, new List<PnPSortItem> { new PnPSortItem("Line.Tag", ListSortDirection.Ascending) }), "Line.Tag"));
+
+                PnPQuerySpecification rel = new PnPRelationshipQuerySpecification(new StringCollection { "PumpLine" }, "Pump", "Line",
+                    new PnPTableQuerySpecification("Pump"), new PnPTableQuerySpecification("Line"));
+                PnPQueryDefinition count = new PnPQueryDefinition(new StringCollection { "Pump.Tag", "Lines" }, rel,
+                    new List<PnPDerivedProperty> { new PnPDerivedProperty("Lines", new PnPAggregateFunction(AggregateType.Count, "Line.Tag")) },
+                    null, new StringCollection { "Pump.Tag" }, null);
+                // a pump without lines is a row of its own (the relationship join keeps the left row)
+                Assert.Equal(new object[] { "P-1", "P-2" }, QueryColumn(db, count, "Pump.Tag"));
+                Assert.Equal(new object[] { 2, 1 }, QueryColumn(db, count, "Lines"));
+            }
+        }
+
+        private static object[] QueryColumn(PnPDatabase db, PnPQueryDefinition qdef, string column)
+        {
+            List<object> values = new List<object>();
+            using (PnPQuery query = new PnPQuery(db, qdef))
+            using (PnPQueryResults results = query.Execute())
+            {
+                while (results.Next())
+                    values.Add(results.CurrentRow[column]);
+            }
+            return values.ToArray();
+        }
+
+        [Fact]
+        public void DataViewFiltersAndSorts()
+        {
+            using (PnPDatabase db = CreatePlant("view.dcf"))
+            {
+                AddRow(db, "Pump", "Tag", "P-1", "Flow", 1.0);
+                AddRow(db, "Pump", "Tag", "P-2", "Flow", 2.0);
+                AddRow(db, "Pump", "Tag", "P-3", "Flow", 3.0);
+                db.AcceptChanges();
+                using (PnPDataView view = new PnPDataView(db.Tables["Pump"], "Flow > 1"))
+                {
+                    view.ApplySort(((ITypedList)view).GetItemProperties(null)["Flow"], ListSortDirection.Descending);
+                    Assert.Equal(new object[] { "P-3", "P-2" }, view.Cast<PnPRowView>().Select(r => r["Tag"]));
+                }
+            }
+        }
+
+        [Fact]
+        public void UndoAndRedoRevertRowOperations()
+        {
+            using (PnPDatabase db = CreatePlant("undo.dcf"))
+            using (PnPDatabaseUndoRecorder recorder = new PnPDatabaseUndoRecorder(db))
+            {
+                recorder.WriteStartMark("add");
+                int rowid = AddRow(db, "Pump", "Tag", "P-1").RowId;
+                recorder.WriteStartMark("edit");
+                db.Tables["Pump"].Rows.Find(rowid)["Tag"] = "P-9";
+                Assert.Equal(new[] { "edit", "add" }, recorder.MarkNames.Cast<string>());
+
+                recorder.Undo();
+                Assert.Equal("P-1", db.Tables["Pump"].Rows.Find(rowid)["Tag"]);
+                recorder.Undo();
+                Assert.Null(db.Tables["Pump"].Rows.Find(rowid));
+                recorder.Redo();
+                Assert.Equal("P-1", db.Tables["Pump"].Rows.Find(rowid)["Tag"]);
+            }
+        }
+
+        [Fact]
+        public void PersistentCacheServesAndStoresRows()
+        {
+            string fname;
+            using (PnPDatabase db = CreatePlant("cache.dcf"))
+            {
+                fname = db.Name;
+                AddRow(db, "Pump", "Tag", "P-1");
+                db.AcceptChanges();
+            }
+            Guid dbid;
+            using (PnPDatabase db = PnPDatabase.Open(fname, true, true, true))
+            {
+                dbid = db.DbId;
+                Assert.Equal(new[] { "P-1" }, Tags(db.Tables["Pump"].Select()));
+                AddRow(db, "Pump", "Tag", "P-2");
+                db.AcceptChanges();
+            }
+            string cachedir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Autodesk", "PnPPersistentCache");
+            string[] caches = Directory.GetFiles(cachedir, dbid + "_*.plc");
+            Assert.Single(caches);
+            using (PnPDatabase db = PnPDatabase.Open(fname, true, true, false))
+                Assert.Equal(new[] { "P-1", "P-2" }, Tags(db.Tables["Pump"].Select()).OrderBy(t => t));
+            using (PnPDatabase db = PnPDatabase.Open(fname, false, false, false))
+                Assert.Equal(2, db.Tables["Pump"].Select().Length);
+            File.Delete(caches[0]);
+        }
+
+        [Fact]
+        public void AttachedCopyIsQueriedAndCompressed()
+        {
+            using (PnPDatabase db = CreatePlant("main.dcf"))
+            {
+                AddRow(db, "Pump", "Tag", "P-1");
+                db.AcceptChanges();
+                using (PnPDatabase copy = PnPDatabase.CreateCopy(Link("copy.dcf"), db))
+                {
+                    AddRow(copy, "Pump", "Tag", "P-2");
+                    copy.AcceptChanges();
+                    copy.Compress();
+                    db.AttachDatabase("other", copy);
+                    PnPQueryDefinition qdef = new PnPQueryDefinition(new StringCollection { "Tag" },
+                        new PnPTableQuerySpecification(new PnPQualifiedName("other", "Pump"), null));
+                    Assert.Equal(new object[] { "P-1", "P-2" }, QueryColumn(db, qdef, "Tag").OrderBy(t => t));
+                    Assert.Single(db.Tables["Pump"].Select());
+                }
+            }
+        }
+
+        [Fact]
+        public void MissingRowsAndFilesAreReported()
+        {
+            using (PnPDatabase db = CreatePlant("errors.dcf"))
+            {
+                int line = AddRow(db, "Line", "Tag", "L-1").RowId;
+                db.AcceptChanges();
+                PnPException ex = Assert.Throws<PnPException>(() => db.RelationshipTypes["PumpLine"].CreateRelationship(new[] {
+                    new KeyValuePair<string, int>("Pump", 424242), new KeyValuePair<string, int>("Line", line) }));
+                Assert.Equal(PnPCompletionStatus.RowNotFound, ex.ErrorCode);
+            }
+            Assert.Throws<PnPException>(() => PnPDatabase.Open(Link("missing.dcf"), false, false, false));
+            Assert.False(File.Exists(Path.Combine(m_dir, "missing.dcf")));
+        }
+    }
+}

@@ -1,0 +1,177 @@
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.ProcessPower.DataLinks;
+using Autodesk.ProcessPower.DataObjects;
+using System;
+using System.Collections.Specialized;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace ProcessPower.Tests
+{
+    // DataLinksManager (003) on a new SQLite data cache, with stand-in drawings whose xrecords are the linked objects.
+    public class DataLinksTests : IDisposable
+    {
+        private readonly string m_dir = Path.Combine(Path.GetTempPath(), "pnpdl_" + Guid.NewGuid().ToString("N"));
+        private readonly string m_file;
+        private DataLinksManager m_dlm;
+
+        public DataLinksTests()
+        {
+            Directory.CreateDirectory(m_dir);
+            m_file = Path.Combine(m_dir, "cache.dcf");
+            PnPDatabaseLink link = new PnPDatabaseLink();
+            link.DatabaseEngine = PnPDatabase.SQLiteEngineClass;
+            link.Name = m_file;
+            link.Add("Data Source", m_file);
+            m_dlm = DataLinksManager.Create(m_file, link);
+            PnPDatabase db = m_dlm.GetPnPDatabase();
+            PnPTable pump = new PnPTable("Pump", db.Tables[PnPDatabase.PnPBase], false);
+            pump.Columns.Add(new PnPColumn("Tag", typeof(string), 32));
+            pump.Columns.Add(new PnPColumn("Flow", typeof(double), -1));
+            db.Tables.Add(pump);
+            db.AcceptChanges();
+        }
+
+        public void Dispose()
+        {
+            m_dlm.Close();
+            m_dlm.Dispose();
+            try { Directory.Delete(m_dir, true); } catch { }
+        }
+
+        private static ObjectId[] AddObjects(Database dwg, params string[] keys)
+        {
+            using (Transaction tr = dwg.TransactionManager.StartTransaction())
+            {
+                DBDictionary nod = (DBDictionary)tr.GetObject(dwg.NamedObjectsDictionaryId, OpenMode.ForWrite);
+                return keys.Select(k => nod.SetAt(k, new Xrecord())).ToArray();
+            }
+        }
+
+        private static StringCollection Strings(params string[] values)
+        {
+            StringCollection sc = new StringCollection();
+            sc.AddRange(values);
+            return sc;
+        }
+
+        private void Reopen()
+        {
+            m_dlm.Close();
+            m_dlm.Dispose();
+            m_dlm = DataLinksManager.GetManager(m_file);
+        }
+
+        [Fact]
+        public void ManagerOnNewDataCacheHasItsTables()
+        {
+            Reopen();
+            PnPDatabase db = m_dlm.GetPnPDatabase();
+            Assert.True(db.Tables.Contains("PnPDrawings") && db.Tables.Contains("PnPDataLinks") && db.Tables.Contains("Pump"));
+            Assert.True(DataLinksManager.IsSystemTable("PnPDataLinks"));
+            Assert.False(DataLinksManager.IsSystemTable("Pump"));
+        }
+
+        [Fact]
+        public void LinkedObjectsAndRowsFindEachOther()
+        {
+            Database dwg = new Database(true, true);
+            ObjectId[] ids = AddObjects(dwg, "A", "B");
+            m_dlm.AddDrawing(dwg, Path.Combine(m_dir, "p1.dwg"), true);
+            int dwgId = m_dlm.GetDrawingId(dwg);
+            Assert.True(dwgId > 0);
+            Assert.Equal(dwgId, m_dlm.GetDrawingId(dwg.FingerprintGuid));
+            Assert.Same(dwg, m_dlm.GetDrawing(dwgId));
+
+            int row1 = m_dlm.CreateLink(ids[0], "Pump");
+            int row2 = m_dlm.CreateLink(ids[1], "Pump");
+            PpObjectId oid2 = m_dlm.MakeAcPpObjectId(ids[1]);
+            Assert.Equal(row1, m_dlm.FindAcPpRowId(m_dlm.MakeAcPpObjectId(ids[0])));
+            Assert.Equal(new[] { oid2 }, m_dlm.FindAcPpObjectIds(row2).ToArray());
+            Assert.Equal(new[] { row1, row2 }, m_dlm.SelectAcPpRowIds(dwgId, "Pump").OrderBy(r => r).ToArray());
+
+            m_dlm.Unlink(oid2, false);
+            DLException ex = Assert.Throws<DLException>(() => m_dlm.FindAcPpRowId(oid2));
+            Assert.Equal(DLStatus.NotLinked, ex.ErrorCode);
+            Assert.False(m_dlm.HasLinks(row2));
+        }
+
+        [Fact]
+        public void PropertiesAreSetAndReadThroughALink()
+        {
+            Database dwg = new Database(true, true);
+            ObjectId id = AddObjects(dwg, "A")[0];
+            m_dlm.AddDrawing(dwg, true);
+            m_dlm.CreateLinkSetProperties(id, "Pump", Strings("Tag", "Flow"), Strings("P-1", "12.5"));
+            PpObjectId oid = m_dlm.MakeAcPpObjectId(id);
+            m_dlm.SetProperties(oid, Strings("Tag"), Strings("P-2"));
+
+            Assert.Equal(new[] { "P-2", "12.5" }, m_dlm.GetProperties(oid, Strings("Tag", "Flow"), true).Cast<string>().ToArray());
+            Assert.Contains(m_dlm.GetAllProperties(oid, true), p => p.Key == "Tag" && p.Value == "P-2");
+            Assert.Equal("Pump", m_dlm.GetObjectClassname(oid));
+        }
+
+        [Fact]
+        public void RelatedObjectsAreReadBack()
+        {
+            Database dwg = new Database(true, true);
+            ObjectId[] ids = AddObjects(dwg, "A", "B");
+            m_dlm.AddDrawing(dwg, true);
+            int row1 = m_dlm.CreateLink(ids[0], "Pump");
+            int row2 = m_dlm.CreateLink(ids[1], "Pump");
+            PpObjectId oid1 = m_dlm.MakeAcPpObjectId(ids[0]), oid2 = m_dlm.MakeAcPpObjectId(ids[1]);
+
+            m_dlm.Relate(oid1, oid2);
+            Assert.Equal(new[] { row2 }, m_dlm.GetRelatedRowIds(row1).ToArray());
+            Assert.Equal(new[] { oid1 }, m_dlm.GetRelatedAcPpObjectIds(oid2).ToArray());
+            m_dlm.Unrelate(row1, row2);
+            Assert.Empty(m_dlm.GetRelatedRowIds(row2));
+            Assert.Equal(DLStatus.SelfRelationship, Assert.Throws<DLException>(() => m_dlm.Relate(row1, row1)).ErrorCode);
+        }
+
+        [Fact]
+        public void TagRegistryReservesChecksAndDeletesTags()
+        {
+            m_dlm.CreateTagRegistry("PnPTagRegistry");
+            m_dlm.EnlistColumnInTagRegistry("PnPTagRegistry", "Pump", "Tag");
+            m_dlm.AcceptChanges();
+            Assert.Contains("PnPTagRegistry", m_dlm.TagRegistryNames.Cast<string>());
+
+            Assert.True(m_dlm.ReserveServerTag("P-100"));
+            Assert.False(m_dlm.IsServerTagUnique("P-100"));
+            Assert.False(m_dlm.ReserveServerTag("P-100"));
+            m_dlm.DeleteServerTag("P-100");
+            Assert.True(m_dlm.IsServerTagUnique("P-100"));
+
+            Database dwg = new Database(true, true);
+            ObjectId[] ids = AddObjects(dwg, "A", "B");
+            m_dlm.AddDrawing(dwg, true);
+            int row = m_dlm.CreateLinkSetProperties(ids[0], "Pump", Strings("Tag"), Strings("P-1"));
+            Assert.Equal(row, m_dlm.FindRowByTag("PnPTagRegistry", "P-1"));
+            DLException ex = Assert.Throws<DLException>(() => m_dlm.CreateLinkSetProperties(ids[1], "Pump", Strings("Tag"), Strings("P-1")));
+            Assert.Equal(DLStatus.TagRegistryFailed, ex.ErrorCode);
+            Assert.Equal(new[] { new System.Collections.Generic.KeyValuePair<string, string>("Pump", "Tag") }, m_dlm.GetTagEnlistedColumns("PnPTagRegistry"));
+        }
+
+        [Fact]
+        public void AcceptChangesPersistsAndRejectChangesDrops()
+        {
+            Database dwg = new Database(true, true);
+            ObjectId[] ids = AddObjects(dwg, "A", "B");
+            m_dlm.AddDrawing(dwg, true);
+            int dwgId = m_dlm.GetDrawingId(dwg);
+            int kept = m_dlm.CreateLinkSetProperties(ids[0], "Pump", Strings("Tag"), Strings("P-1"));
+            PpObjectId oid = m_dlm.MakeAcPpObjectId(ids[0]);
+            m_dlm.AcceptChanges(dwgId);
+            int dropped = m_dlm.CreateLink(ids[1], "Pump");
+            m_dlm.RejectChanges();
+            Assert.False(m_dlm.HasLinks(dropped, false));
+
+            Reopen();
+            Assert.Equal(new[] { oid }, m_dlm.FindAcPpObjectIds(kept, false).ToArray());
+            Assert.Equal("P-1", m_dlm.GetProperties(kept, Strings("Tag"), true)[0]);
+            Assert.Null(m_dlm.GetPnPDatabase().GetRow(dropped));
+        }
+    }
+}
