@@ -69,6 +69,7 @@ namespace ProcessPower.Tests
             {
                 fname = db.Name;
                 db.CreateIndex(new PnPTableIndex("PumpTagIdx", "Pump", new StringCollection { "Tag" }));
+                AddRow(db, "Pump", "Tag", "P-1");   // the table and its index are stored with its first row
                 db.AcceptChanges();
             }
             using (PnPDatabase db = PnPDatabase.Open(fname))
@@ -78,7 +79,36 @@ namespace ProcessPower.Tests
                 Assert.Equal(typeof(double), pump.Columns["Flow"].ColumnType);
                 Assert.Equal(32, pump.Columns["Tag"].Length);
                 Assert.Contains("PumpTagIdx", db.IndexNames("Pump").Cast<string>());
+                Assert.True(db.DBEngine.IndexExists("PumpTagIdx", "Pump"));
                 Assert.Equal(2, db.RelationshipTypes["PumpLine"].RoleTypes.Count);
+            }
+        }
+
+        [Fact]
+        public void StoredTablesTakeColumnChangesAndDrops()
+        {
+            string fname;
+            using (PnPDatabase db = CreatePlant("alter.dcf"))
+            {
+                fname = db.Name;
+                PnPTable big = new PnPTable("BigPump", db.Tables["Pump"], false);
+                big.Columns.Add(new PnPColumn("Power", typeof(double), -1));
+                db.Tables.Add(big);
+                AddRow(db, "BigPump", "Tag", "P-1", "Power", 3.0);
+                db.AcceptChanges();
+                db.Tables["Pump"].Columns.Add(new PnPColumn("Maker", typeof(string), 10));
+                db.Tables["Pump"].Columns.Remove("Flow");
+                db.AcceptChanges();
+            }
+            using (PnPDatabase db = PnPDatabase.Open(fname))
+            {
+                PnPRow row = db.Tables["BigPump"].Select().Single();
+                Assert.Equal(3.0, row["Power"]);
+                Assert.True(row.IsNull("Maker"));
+                Assert.False(db.Tables["Pump"].Columns.Contains("Flow"));
+                db.Tables.Remove(db.Tables["BigPump"]);
+                db.AcceptChanges();
+                Assert.False(db.DBEngine.TableExists("BigPump"));
             }
         }
 
@@ -97,6 +127,7 @@ namespace ProcessPower.Tests
                 db.Tables["Pump"].Rows.Find(changed)["Flow"] = 20.0;
                 db.Tables["Pump"].Rows.Find(deleted).Delete();
                 db.AcceptChanges();
+                Assert.False(db.HasChanges());
                 AddRow(db, "Pump", "Tag", "P-4");
                 db.Tables["Pump"].Rows.Find(kept)["Flow"] = 99.0;
                 Assert.True(db.HasChanges());
@@ -115,13 +146,20 @@ namespace ProcessPower.Tests
         [Fact]
         public void SelectFiltersWithParameterAndSorts()
         {
+            string fname;
+            Guid guid;
             using (PnPDatabase db = CreatePlant("select.dcf"))
             {
+                fname = db.Name;
                 AddRow(db, "Pump", "Tag", "P-b", "Flow", 5.0);
-                AddRow(db, "Pump", "Tag", "P-a", "Flow", 7.0);
+                guid = AddRow(db, "Pump", "Tag", "P-a", "Flow", 7.0).RowGuid;
                 AddRow(db, "Pump", "Tag", "P-c", "Flow", 1.0);
                 db.AcceptChanges();
-                Assert.Equal(new[] { "P-a" }, Tags(db.Tables["Pump"].Select("Flow > 6")));
+            }
+            using (PnPDatabase db = PnPDatabase.Open(fname))
+            {
+                Assert.Equal(new[] { "P-a" }, Tags(db.Tables["Pump"].Select("Flow > 4 and Tag <> 'P-b'")));
+                Assert.Equal(new[] { "P-a" }, Tags(db.Tables["Pump"].Select("PnPGuid = GUID'" + guid + "'")));
 
                 PnPSelectFilter filter = db.Tables["Pump"].PrepareFilter("Flow >= :minflow",
                     new List<PnPSortItem> { new PnPSortItem("Tag", ListSortDirection.Descending) });
@@ -296,6 +334,9 @@ namespace ProcessPower.Tests
                 PnPException ex = Assert.Throws<PnPException>(() => db.RelationshipTypes["PumpLine"].CreateRelationship(new[] {
                     new KeyValuePair<string, int>("Pump", 424242), new KeyValuePair<string, int>("Line", line) }));
                 Assert.Equal(PnPCompletionStatus.RowNotFound, ex.ErrorCode);
+                ex = Assert.Throws<PnPException>(() => db.RelationshipTypes["PumpLine"].CreateRelationship(new[] {
+                    new KeyValuePair<string, int>("Pump", line), new KeyValuePair<string, int>("Line", line) }));
+                Assert.Equal(PnPCompletionStatus.WrongRowForRole, ex.ErrorCode);
             }
             Assert.Throws<PnPException>(() => PnPDatabase.Open(Link("missing.dcf"), false, false, false));
             Assert.False(File.Exists(Path.Combine(m_dir, "missing.dcf")));

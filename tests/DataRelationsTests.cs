@@ -82,6 +82,43 @@ namespace ProcessPower.Tests
         }
 
         [Fact]
+        public void WrittenXmlOpensWithRowsAndRelationships()
+        {
+            MemoryStream stream = new MemoryStream();
+            PnPRowIdArray rowids = new PnPRowIdArray();
+            rowids.AddLast(1);
+            rowids.AddLast(2);
+            using (PnPDatabase db = PnPDatabase.Open(CreatePlant()))
+                db.WriteXml(rowids, stream);
+            stream.Position = 0;
+            using (PnPDatabase db = PnPDatabase.Open("dcfx", stream))
+            {
+                Assert.Equal("L-1", db.Tables["Line"].Select()[0]["Tag"]);
+                Assert.Equal(new[] { 2 }, db.RelationshipTypes["PumpLine"].FindRelatedRows(new KeyValuePair<string, int>("Pump", 1), "Line"));
+                Assert.Equal(3, db.GetNextCounterValue(PnPDatabase.PnPBase, PnPDatabase.PnPID));
+            }
+        }
+
+        [Fact]
+        public void DeletedTrackedRowLeavesTombstone()
+        {
+            using (PnPDatabase db = PnPDatabase.Open(CreatePlant()))
+            {
+                db.CreatingTombstones = true;
+                db.AddTableTombstoneTracking("Line");
+                PnPRow line = db.Tables["Line"].Rows.Find(2);
+                Guid guid = line.RowGuid;
+                line.Delete();
+                db.AcceptChanges();
+                Assert.True(db.TombstoneExists(guid));
+                AddRow(db, "Line", "L-3");
+                db.AcceptChanges();
+                Assert.True(db.TombstoneExists(guid));
+                Assert.False(db.TombstoneExists(Guid.NewGuid()));
+            }
+        }
+
+        [Fact]
         public void DeletionsLeaveNoRowRelationRecords()
         {
             string fname = CreatePlant();

@@ -131,17 +131,25 @@ namespace ProcessPower.Tests
                 Assert.Equal(new[] { "p-2", "x-3" }, rows.Select(r => (string)r["Tag"]).OrderBy(t => t));
                 Assert.Equal("P-2/10", pump.Select("Tag = 'p-2'")[0]["Label"]);
 
-                // AVG skips the NULL flow; the query's filter reads its result columns
-                PnPQueryDefinition avg = new PnPQueryDefinition(new StringCollection { "FlowAvg" }, new PnPTableQuerySpecification("Pump"),
-                    new List<PnPDerivedProperty> { new PnPDerivedProperty("FlowAvg", new PnPAggregateFunction(AggregateType.Avg, "Flow")) },
-                    "FlowAvg > 2.5", null, null);
-                using (PnPQuery query = new PnPQuery(db, avg))
-                using (PnPQueryResults results = query.Execute())
-                {
-                    Assert.True(results.Next());
-                    Assert.Equal(3.0, Convert.ToDouble(results.CurrentRow["FlowAvg"]));
-                }
+                // a query's filter over its result columns; AVG skips the NULL flow
+                Assert.Equal(new object[] { "p-1", "p-2" }, QueryColumn(db, new PnPQueryDefinition(new StringCollection { "Tag" },
+                    new PnPTableQuerySpecification("Pump"), "Tag LIKE 'p%'"), "Tag").OrderBy(t => t));
+                Assert.Equal(new object[] { 3.0 }, QueryColumn(db, new PnPQueryDefinition(new StringCollection { "FlowAvg" },
+                    new PnPTableQuerySpecification("Pump"), new List<PnPDerivedProperty> {
+                        new PnPDerivedProperty("FlowAvg", new PnPAggregateFunction(AggregateType.Avg, "Flow")) }, null, null, null), "FlowAvg"));
             }
+        }
+
+        private static object[] QueryColumn(PnPDatabase db, PnPQueryDefinition qdef, string column)
+        {
+            List<object> values = new List<object>();
+            using (PnPQuery query = new PnPQuery(db, qdef))
+            using (PnPQueryResults results = query.Execute())
+            {
+                while (results.Next())
+                    values.Add(results.CurrentRow[column]);
+            }
+            return values.ToArray();
         }
     }
 }

@@ -451,7 +451,7 @@ namespace Autodesk.ProcessPower.DataObjects
                 return false;
             if(tab.Rows.Find(guid)!=null)
                 return true;
-            using (PnPDbSelectCommand cmd = GetTombstoneSelectByGuidCmd())
+            PnPDbSelectCommand cmd = GetTombstoneSelectByGuidCmd();
             {
                 cmd.SetParameterValue("guid", guid);
                 using (IDataReader reader = cmd.Execute())
@@ -476,7 +476,7 @@ namespace Autodesk.ProcessPower.DataObjects
             }
             else
             {
-                using (PnPDbSelectCommand cmd = GetTombstoneSelectByGuidCmd())
+                PnPDbSelectCommand cmd = GetTombstoneSelectByGuidCmd();
                 {
                     cmd.SetParameterValue("guid", guid);
                     using (IDataReader reader = cmd.Execute())

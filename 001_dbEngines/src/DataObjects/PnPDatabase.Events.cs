@@ -224,7 +224,20 @@ namespace Autodesk.ProcessPower.DataObjects
             {
                 string key = PnPCounter.CounterName(tabname, colname);
                 int value = 0;
-                m_offlineCounters.TryGetValue(key, out value);
+                if (!m_offlineCounters.TryGetValue(key, out value))
+                {
+                    // without storage the counter goes on from the values loaded
+                    List<DataTable> dtabs = new List<DataTable>();
+                    if (string.Compare(tabname, RELATIONSHIPCOUNTER, StringComparison.OrdinalIgnoreCase) == 0)
+                        foreach (PnPRelationshipType rtype in RelationshipTypes)
+                            dtabs.Add(rtype.AsDataTable());
+                    else if (GetDataTable(tabname) != null)
+                        dtabs.Add(GetDataTable(tabname));
+                    foreach (DataTable dtab in dtabs)
+                        foreach (DataRow drow in dtab.Rows)
+                            if (dtab.Columns.Contains(colname) && drow.RowState != DataRowState.Deleted && !drow.IsNull(colname))
+                                value = Math.Max(value, Convert.ToInt32(drow[colname]));
+                }
                 m_offlineCounters[key] = ++value;
                 return value;
             }
@@ -329,6 +342,86 @@ namespace Autodesk.ProcessPower.DataObjects
                     result.Load(reader);
             }
             return result;
+        }
+
+        /// <summary>
+        /// Writes the metadata, the rows and the relationships among them as a DataSet with its
+        /// schema, the form Open(name, Stream) reads.
+        /// </summary>
+        public void WriteXml(PnPRowIdArray rowids, Stream stream)
+        {
+            DataSet dset = m_dataSet.Clone();
+            dset.EnforceConstraints = false;
+
+            string[] metatables = { PnPInformationSchema.DATABASE, PnPInformationSchema.TABLES, PnPInformationSchema.PROPERTIES,
+                PnPInformationSchema.TABLEATTRIBUTES, PnPInformationSchema.COLUMNATTRIBUTES, PnPInformationSchema.RELATIONSHIPTYPES,
+                PnPInformationSchema.ROLETYPES, PnPInformationSchema.RELATIONSHIPPROPERTIES, PnPInformationSchema.INDEXES,
+                PnPInformationSchema.INDEXCOLUMNS };
+            foreach (string name in metatables)
+            {
+                foreach (DataRow drow in m_dataSet.Tables[name].Rows)
+                {
+                    if (drow.RowState != DataRowState.Deleted)
+                        dset.Tables[name].ImportRow(drow);
+                }
+            }
+
+            Dictionary<int, bool> rowidset = new Dictionary<int, bool>();
+            foreach (int rowid in rowids)
+            {
+                PnPRow row = rowidset.ContainsKey(rowid) ? null : GetRow(rowid);
+                if (row == null)
+                    continue;
+                rowidset[rowid] = true;
+                for (PnPTable tab = Tables[row.ClassName]; tab != null; tab = tab.BaseTable)
+                {
+                    DataTable dtab = dset.Tables[tab.AsDataTable().TableName];
+                    DataRow drow = dtab.NewRow();
+                    foreach (DataColumn col in dtab.Columns)
+                        drow[col] = row[col.ColumnName] ?? DBNull.Value;
+                    dtab.Rows.Add(drow);
+                }
+            }
+
+            DataTable rrtable = dset.Tables[PnPInformationSchema.ROWRELATIONS];
+            foreach (PnPRelationship rel in SelectRowRelationships(rowids, true))
+            {
+                PnPRelationshipType rtype = rel.RelationshipType;
+                bool bComplete = true;
+                foreach (PnPRoleType role in rtype.RoleTypes)
+                    bComplete = bComplete && rowidset.ContainsKey(rel[role]);
+                DataTable dtab = dset.Tables[rtype.AsDataTable().TableName];
+                if (!bComplete || dtab.Rows.Find(rel.RelationshipId) != null)
+                    continue;
+
+                DataRow drow = dtab.NewRow();
+                foreach (DataColumn col in dtab.Columns)
+                {
+                    string name = col.ColumnName;
+                    object value = null;
+                    if (CompareIdentifiers(name, PnPID) == 0)
+                        value = rel.RelationshipId;
+                    else if (rtype.RoleTypes.Contains(name))
+                        value = rel[rtype.RoleTypes[name]];
+                    else if (rtype.Properties.Contains(name))
+                        value = rel.PropertyValues[name];
+                    else if (CompareIdentifiers(name, PnPInformationSchema.RELATIONSHIP_TABLE.PNPGUID) == 0)
+                        value = rel.RelationshipGuid;
+                    else if (CompareIdentifiers(name, PnPInformationSchema.RELATIONSHIP_TABLE.TIMESTAMP) == 0)
+                        value = rel.Timestamp;
+                    drow[col] = value ?? DBNull.Value;
+                }
+                dtab.Rows.Add(drow);
+
+                foreach (PnPRoleType role in rtype.RoleTypes)
+                {
+                    if (rrtable.Rows.Find(new object[] { (long)rel[role], (long)rel.RelationshipId }) == null)
+                        rrtable.Rows.Add((long)rel[role], (long)rel.RelationshipId, rtype.Name);
+                }
+            }
+
+            dset.AcceptChanges();
+            dset.WriteXml(stream, XmlWriteMode.WriteSchema);
         }
 
         internal void FillRelationshipTypeTable(DataSet dataSet, DataRow row, int version, Dictionary<string, Assembly> assemblies)

@@ -281,7 +281,7 @@ namespace Autodesk.ProcessPower.DataObjects
                 foreach (KeyValuePair<string, PnPRowIdArray> kvp in relids)
                 {
                     if (RelationshipTypes.Contains(kvp.Key))
-                        rels.AddRange(RelationshipTypes[kvp.Key].Select(kvp.Value, false));
+                        rels.AddRange(RelationshipTypes[kvp.Key].Select(kvp.Value, bSyncCache));
                 }
             }
             return rels.ToArray();

@@ -217,6 +217,8 @@ namespace Autodesk.ProcessPower.DataObjects.Synchronization
 				sourceDatabase = ClientProvider;
 				targetDatabase = ServerProvider;
 			}
+			else
+				return;
 
             CollectTableMetadataConflicts(sourceDatabase, targetDatabase);
             CollectRelationshipMetadataConflicts(sourceDatabase, targetDatabase);

@@ -40,9 +40,10 @@ internal unsafe struct AcPpDataLinksManager
 
     private static AcDbDatabase* s_forceSaveDb = null;
 
-    internal static DataLinksManager Make(string name, PnPDatabase db)
+    internal static DataLinksManager Make(string name, PnPDatabase db, bool bEnsureSchema)
     {
-        DataLinksImp.EnsureSchema(db);
+        if (bEnsureSchema)
+            DataLinksImp.EnsureSchema(db);
         AcPpDataLinksManager* man = (AcPpDataLinksManager*)Marshal.AllocHGlobal(sizeof(AcPpDataLinksManager));
         DataLinksImp state = new DataLinksImp(name, db);
         man->m_imp.m_state = GCHandle.ToIntPtr(GCHandle.Alloc(state));
@@ -103,10 +104,19 @@ internal unsafe struct AcPpDataLinksManager
     internal static S RemoveDrawing(AcPpDataLinksManagerImp* i, AcDbDatabase* db) => RemoveDrawing(i, i->State.DrawingId(Db(db)));
     internal static S RemoveDrawing(AcPpDataLinksManagerImp* i, int dwgid) { DataLinksImp s = i->State; return s.Guard(S.ePpDLFailed, () => s.RemoveDrawing(dwgid)); }
 
+    // While the drawing's changes are accepted, DatabaseToForceSaveComplete names it to the listeners.
     internal static void EndSaveDwg(AcPpDataLinksManagerImp* i, AcDbDatabase* db, bool bCommit)
     {
-        if (bCommit)
-            AcceptChanges(i, i->State.DrawingId(Db(db)));
+        s_forceSaveDb = db;
+        try
+        {
+            if (bCommit)
+                AcceptChanges(i, i->State.DrawingId(Db(db)));
+        }
+        finally
+        {
+            s_forceSaveDb = null;
+        }
     }
 
     internal static bool IsDrawingEnlistedAsReadWrite(AcPpDataLinksManagerImp* i, AcDbDatabase* db)
@@ -409,8 +419,10 @@ internal unsafe struct AcPpDataLinksManager
         DataLinksImp s = i->State;
         return s.Guard(S.ePpDLRelateFailed, () =>
         {
-            PnPRelationship rel = s.Database.RelationshipTypes[type].CreateRelationship(new KeyValuePair<string, int>[] {
+            PnPRelationshipType rtype = s.Database.RelationshipTypes[type];
+            PnPRelationship rel = rtype.CreateRelationship(new KeyValuePair<string, int>[] {
                 new KeyValuePair<string, int>(role1, rowid1), new KeyValuePair<string, int>(role2, rowid2) });
+            rtype.Relationships.Add(rel);
             s.Fire(new DataLinkEventArgs(DataLinkAction.RelationshipCreated, new PpCommonRelationship(rel.RelationshipId, type, role1, rowid1, role2, rowid2)));
             return S.ePpDLOk;
         });

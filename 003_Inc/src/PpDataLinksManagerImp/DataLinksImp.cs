@@ -70,6 +70,8 @@ internal sealed class DataLinksImp
         }
         if (changed)
             db.AcceptChanges();
+        // the engine creates a table when its first row comes; these are read before that
+        db.MaterializeTables(true, Names(PnPDatabase.PnPBase, DRAWINGS, LINKS, TAGREGISTRIES, ENLISTED));
     }
 
     internal static bool AddTable(PnPDatabase db, string name, params PnPColumn[] cols)
@@ -291,6 +293,7 @@ internal sealed class DataLinksImp
         foreach (PnPRow link in links)
         {
             int rowid = Int(link[LINKROW]);
+            PpObjectId linked = ToOid(link);
             Touch(oid.DwgId, link.RowId);
             link.Delete();
             PnPRow row = bDelete ? Database.GetRow(rowid) : null;
@@ -298,7 +301,7 @@ internal sealed class DataLinksImp
             {
                 Touch(oid.DwgId, rowid);
                 row.Delete();
-                Fire(new DataLinkEventArgs(DataLinkAction.RowDeleted, ToOid(link), rowid));
+                Fire(new DataLinkEventArgs(DataLinkAction.RowDeleted, linked, rowid));
             }
         }
         return S.ePpDLOk;
@@ -444,6 +447,8 @@ internal sealed class DataLinksImp
             row[REGNAME] = name;
             table.Rows.Add(row);
         }
+        Database.AcceptSchemaChanges();
+        Database.MaterializeTables(false, Names(name));
         return S.ePpDLOk;
     }
 

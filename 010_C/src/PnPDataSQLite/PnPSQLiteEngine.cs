@@ -23,11 +23,6 @@ namespace Autodesk.ProcessPower.DataObjects.DbEngine
             m_sqlformatter = new PnPSQLiteFormatter(this, true);
         } // PnPSQLiteEngine
 
-        public override PnPDbEngine.EngineType GetEngineType()
-        {
-            return PnPDbEngine.EngineType.SQLite;
-        }
-
         #region database control functions
         public override bool CreateDatabase(Dictionary<string, object> parameters)
         {
@@ -151,6 +146,8 @@ namespace Autodesk.ProcessPower.DataObjects.DbEngine
             if (rowids != null && rowids.Count == 0)
                 return null;
             CheckEngine();
+            if (!TableExists(tabname))
+                return null; // a class whose table is not created yet has no stored rows
 
             StringBuilder sql = new StringBuilder(16000);
             sql.Append(bDistinct ? "select distinct " : "select ");
@@ -357,15 +354,7 @@ namespace Autodesk.ProcessPower.DataObjects.DbEngine
         public override void DropTable(string tabname)
         {
             ExecuteSQL(string.Empty, "drop view if exists " + ToIdentifier(MakeViewName(tabname)));
-            ExecuteSQL(tabname, "drop table " + ToIdentifier(tabname));
-        }
-
-        public override void AlterTableDropColumn(DataTable tab, DataTable basetable, string colname)
-        {
-            // SQLite refuses to drop a column that a view still names: drop the view first
-            DropViewDefinition(tab, basetable);
-            AlterTable(tab.TableName, colname);
-            CreateViewDefinition(tab, basetable);
+            ExecuteSQL(tabname, "drop table if exists " + ToIdentifier(tabname));
         }
 
         public override void AlterTable(string tabname, DataColumn col)
@@ -376,7 +365,16 @@ namespace Autodesk.ProcessPower.DataObjects.DbEngine
 
         public override void AlterTable(string tabname, string colname)
         {
-            ExecuteSQL(tabname, "alter table " + ToIdentifier(tabname) + " drop column " + ToIdentifier(colname));
+            // the table's views still name the column; the callers recreate them after the drop
+            ExecuteSQL(string.Empty, "pragma legacy_alter_table=on");
+            try
+            {
+                ExecuteSQL(tabname, "alter table " + ToIdentifier(tabname) + " drop column " + ToIdentifier(colname));
+            }
+            finally
+            {
+                ExecuteSQL(string.Empty, "pragma legacy_alter_table=off");
+            }
         }
 
         public override void CreateIndex(string inxname, string tabname, StringCollection cols)

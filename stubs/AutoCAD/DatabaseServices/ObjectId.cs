@@ -1,5 +1,5 @@
 // Stand-in for the AutoCAD host (Autodesk.AutoCAD.DatabaseServices.ObjectId): not a CAD system,
-// only the plain id value that the Plant libraries call.
+// only the plain id value that the Plant libraries call; its handle is that value, its database the one holding it.
 using System;
 
 namespace Autodesk.AutoCAD.DatabaseServices

@@ -11,7 +11,7 @@ namespace Autodesk.ProcessPower.DataObjects.Synchronization
     /// 
     /// </summary>
 
-    public class PnPSyncId : IComparable<PnPSyncId>, IEquatable<PnPSyncId>
+    public class PnPSyncId : IComparable<PnPSyncId>, IComparable, IEquatable<PnPSyncId>
     {
         /// <summary>
         /// table name of the sync id
@@ -57,6 +57,11 @@ namespace Autodesk.ProcessPower.DataObjects.Synchronization
         public virtual int CompareTo(PnPSyncId other)
         {
             return m_guid.CompareTo(other.RawGuid);
+        }
+
+        int IComparable.CompareTo(object other)
+        {
+            return CompareTo((PnPSyncId)other);
         }
 
         /// <summary>

@@ -15,7 +15,7 @@ namespace Autodesk.ProcessPower.DataLinks
         /// </summary>
         public static DataLinksManager GetManager(string name)
         {
-            return AcPpDataLinksManager.Make(name, PnPDatabase.Open(name));
+            return AcPpDataLinksManager.Make(name, PnPDatabase.Open(name), true);
         }
 
         /// <summary>
@@ -23,7 +23,7 @@ namespace Autodesk.ProcessPower.DataLinks
         /// </summary>
         public static DataLinksManager GetManager(string name, Stream xmlstream)
         {
-            return AcPpDataLinksManager.Make(name, PnPDatabase.Open(name, xmlstream));
+            return AcPpDataLinksManager.Make(name, PnPDatabase.Open(name, xmlstream), false);
         }
 
         /// <summary>
@@ -31,7 +31,7 @@ namespace Autodesk.ProcessPower.DataLinks
         /// </summary>
         public static DataLinksManager Create(string name, PnPDatabaseLink dblink)
         {
-            return AcPpDataLinksManager.Make(name, PnPDatabase.Create(dblink));
+            return AcPpDataLinksManager.Make(name, PnPDatabase.Create(dblink), true);
         }
 
         /// <summary>

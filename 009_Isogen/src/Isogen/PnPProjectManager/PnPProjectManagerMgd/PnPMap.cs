@@ -20,11 +20,6 @@ namespace Autodesk.ProcessPower.ProjectManager
         {
         }
 
-        public PnPMap(string name, string xmlFileName) : base(name)
-        {
-            m_xmlFileName = xmlFileName;
-        }
-
         public string XmlFileName { get { return m_xmlFileName; } set { m_xmlFileName = value; } }
 
         public void ToXmlFile(string filename)
