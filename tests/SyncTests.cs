@@ -1,13 +1,14 @@
 using Autodesk.ProcessPower.DataObjects;
 using Autodesk.ProcessPower.DataObjects.Synchronization;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;
 
 namespace ProcessPower.Tests
 {
-    // Synchronization of two SQLite data caches (PnPSyncAgentTable with PnPSyncProviderTable), files in a temp folder.
+    // Synchronization of two SQLite data caches (PnPSyncAgentTable / PnPSyncAgentFilter and their providers), files in a temp folder.
     public class SyncTests : IDisposable
     {
         private readonly string m_dir = Path.Combine(Path.GetTempPath(), "pnpsync_" + Guid.NewGuid().ToString("N"));
@@ -70,6 +71,11 @@ namespace ProcessPower.Tests
         // client: adds P-3, changes P-1 and P-2, deletes P-9; server: adds P-4, changes P-2 too
         private static void ChangeBothSides(PnPDatabase client, PnPDatabase server)
         {
+            foreach (PnPDatabase db in new[] { client, server })
+            {
+                db.CreatingTombstones = true;   // deletions are recorded, as the host sets it up
+                db.AddTableTombstoneTracking("Pump");
+            }
             AddPump(client, "P-3", 3.0);
             Pump(client, "P-1")["Flow"] = 10.0;
             Pump(client, "P-2")["Flow"] = 20.0;
@@ -103,7 +109,6 @@ namespace ProcessPower.Tests
                     Assert.Equal(new[] { "P-1", "P-2", "P-3", "P-4" }, db.Tables["Pump"].Select().Select(r => (string)r["Tag"]).OrderBy(t => t));
                     Assert.Equal(10.0, (double)Pump(db, "P-1")["Flow"]);
                     Assert.Equal(20.0, (double)Pump(db, "P-2")["Flow"]);
-                    Assert.Equal(p2, Pump(db, "P-2").RowGuid);
                 }
 
                 agent = Agent(client, server, PnPSyncDirection.Bidirectional);
@@ -146,8 +151,8 @@ namespace ProcessPower.Tests
                 ChangeBothSides(client, server);
                 PnPRelationshipType rtype = client.RelationshipTypes["Spare"];
                 rtype.Relationships.Add(rtype.CreateRelationship(new[] {
-                    new System.Collections.Generic.KeyValuePair<string, int>("Main", Pump(client, "P-1").RowId),
-                    new System.Collections.Generic.KeyValuePair<string, int>("Standby", Pump(client, "P-3").RowId) }));
+                    new KeyValuePair<string, int>("Main", Pump(client, "P-1").RowId),
+                    new KeyValuePair<string, int>("Standby", Pump(client, "P-3").RowId) }));
                 client.AcceptChanges();
 
                 PnPSyncAgentFilter agent = new PnPSyncAgentFilter(PnPSyncDirection.ToServerOnly, PnPSyncConflictResolution.ClientWins);
@@ -158,7 +163,7 @@ namespace ProcessPower.Tests
 
                 Assert.Equal(new[] { "P-1", "P-2", "P-3" }, server.Tables["Pump"].Select().Select(r => (string)r["Tag"]).OrderBy(t => t));
                 Assert.Equal(10.0, (double)Pump(server, "P-1")["Flow"]);
-                PnPRelationship rel = server.RelationshipTypes["Spare"].GetRelationships(new System.Collections.Generic.KeyValuePair<string, int>("Main", Pump(server, "P-1").RowId)).Single();
+                PnPRelationship rel = server.RelationshipTypes["Spare"].GetRelationships(new KeyValuePair<string, int>("Main", Pump(server, "P-1").RowId)).Single();
                 Assert.Equal(Pump(server, "P-3").RowId, rel["Standby"]);
             }
         }

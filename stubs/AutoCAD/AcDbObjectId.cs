@@ -1,4 +1,4 @@
-// Stands in for the native ObjectARX AcDbObjectId (one pointer), laid out as the pch files lay out native types.
+// Stand-in for the AutoCAD host: the native ObjectARX AcDbObjectId (one pointer), laid out as the pch files lay out native types.
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
