@@ -7,12 +7,8 @@ using Xunit;
 
 namespace ProcessPower.Tests
 {
-    public class CommonTests : IDisposable
+    public class CommonTests : TempFolderTest
     {
-        private readonly string m_dir = Path.Combine(Path.GetTempPath(), "CommonTests_" + Guid.NewGuid().ToString("N"));
-
-        public CommonTests() { Directory.CreateDirectory(m_dir); }
-        public void Dispose() { Directory.Delete(m_dir, true); }
 
         [Fact]
         public void CsvImportSourceReadsColumnsOfExcelTabFile()

@@ -10,22 +10,9 @@ using Xunit;
 namespace ProcessPower.Tests
 {
     // The data cache (PnPDatabase) on the SQLite engine of 010_C, on files in a temp folder.
-    public class DataCacheTests : IDisposable
+    public class DataCacheTests : TempFolderTest
     {
-        private readonly string m_dir = Path.Combine(Path.GetTempPath(), "pnpdc_" + Guid.NewGuid().ToString("N"));
 
-        public DataCacheTests() { Directory.CreateDirectory(m_dir); }
-
-        public void Dispose() { try { Directory.Delete(m_dir, true); } catch { } }
-
-        private PnPDatabaseLink Link(string name)
-        {
-            PnPDatabaseLink link = new PnPDatabaseLink();
-            link.DatabaseEngine = PnPDatabase.SQLiteEngineClass;
-            link.Name = Path.Combine(m_dir, name);
-            link.Add("Data Source", link.Name);
-            return link;
-        }
 
         // Pump(Tag, Flow) and Line(Tag, PumpTag) on PnPBase, related by PumpLine(Pump 1 - Line many).
         private PnPDatabase CreatePlant(string name)

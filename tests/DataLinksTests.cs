@@ -10,20 +10,15 @@ using Xunit;
 namespace ProcessPower.Tests
 {
     // DataLinksManager (003) on a new SQLite data cache, with stand-in drawings whose xrecords are the linked objects.
-    public class DataLinksTests : IDisposable
+    public class DataLinksTests : TempFolderTest
     {
-        private readonly string m_dir = Path.Combine(Path.GetTempPath(), "pnpdl_" + Guid.NewGuid().ToString("N"));
         private readonly string m_file;
         private DataLinksManager m_dlm;
 
         public DataLinksTests()
         {
-            Directory.CreateDirectory(m_dir);
-            m_file = Path.Combine(m_dir, "cache.dcf");
-            PnPDatabaseLink link = new PnPDatabaseLink();
-            link.DatabaseEngine = PnPDatabase.SQLiteEngineClass;
-            link.Name = m_file;
-            link.Add("Data Source", m_file);
+            PnPDatabaseLink link = Link("cache.dcf");
+            m_file = link.Name;
             m_dlm = DataLinksManager.Create(m_file, link);
             PnPDatabase db = m_dlm.GetPnPDatabase();
             PnPTable pump = new PnPTable("Pump", db.Tables[PnPDatabase.PnPBase], false);
@@ -33,11 +28,11 @@ namespace ProcessPower.Tests
             db.AcceptChanges();
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             m_dlm.Close();
             m_dlm.Dispose();
-            try { Directory.Delete(m_dir, true); } catch { }
+            base.Dispose();
         }
 
         private static ObjectId[] AddObjects(Database dwg, params string[] keys)

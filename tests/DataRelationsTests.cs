@@ -7,13 +7,8 @@ using Xunit;
 namespace ProcessPower.Tests
 {
     // Deleted rows and relationships of the data cache (PnPDatabase) and their row relation records.
-    public class DataRelationsTests : IDisposable
+    public class DataRelationsTests : TempFolderTest
     {
-        private readonly string m_dir = Path.Combine(Path.GetTempPath(), "pnpdr_" + Guid.NewGuid().ToString("N"));
-
-        public DataRelationsTests() { Directory.CreateDirectory(m_dir); }
-
-        public void Dispose() { try { Directory.Delete(m_dir, true); } catch { } }
 
         // Pump P-1 related to lines L-1 (rowid 2) and L-2 (rowid 3), saved; returns the file name.
         private string CreatePlant()

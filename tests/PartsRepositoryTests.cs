@@ -11,21 +11,9 @@ using Xunit;
 namespace ProcessPower.Tests
 {
     // Parts catalogs and specs (007) on the SQLite data cache, on files in a temp folder.
-    public class PartsRepositoryTests : IDisposable
+    public class PartsRepositoryTests : TempFolderTest
     {
-        private readonly string m_dir = Path.Combine(Path.GetTempPath(), "PartsRepositoryTests_" + Guid.NewGuid().ToString("N"));
 
-        public PartsRepositoryTests() { Directory.CreateDirectory(m_dir); }
-        public void Dispose() { try { Directory.Delete(m_dir, true); } catch { } }
-
-        private PnPDatabaseLink Link(string name)
-        {
-            PnPDatabaseLink link = new PnPDatabaseLink();
-            link.DatabaseEngine = PnPDatabase.SQLiteEngineClass;
-            link.Name = Path.Combine(m_dir, name);
-            link.Add("Data Source", link.Name);
-            return link;
-        }
 
         // The schema a repository reads: its descriptor, EngineeringItems (principal port columns marked PORTNAME)
         // with the part type Pipe, the Port table and the PartPort relationship.

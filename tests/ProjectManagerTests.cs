@@ -9,12 +9,8 @@ using Xunit;
 
 namespace ProcessPower.Tests
 {
-    public class ProjectManagerTests : IDisposable
+    public class ProjectManagerTests : TempFolderTest
     {
-        private readonly string m_dir = Path.Combine(Path.GetTempPath(), "ProjectManagerTests_" + Guid.NewGuid().ToString("N"));
-
-        public ProjectManagerTests() { Directory.CreateDirectory(m_dir); }
-        public void Dispose() { Directory.Delete(m_dir, true); }
 
         private PlantProject CreateProject()
         {

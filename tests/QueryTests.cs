@@ -9,13 +9,8 @@ using Xunit;
 
 namespace ProcessPower.Tests
 {
-    public class QueryTests : IDisposable
+    public class QueryTests : TempFolderTest
     {
-        private readonly string m_dir = Path.Combine(Path.GetTempPath(), "pnpqry_" + Guid.NewGuid().ToString("N"));
-
-        public QueryTests() { Directory.CreateDirectory(m_dir); }
-
-        public void Dispose() { try { Directory.Delete(m_dir, true); } catch { } }
 
         // column references read a dictionary "row"; everything else is the parser's own production
         private class RowRef : PnPQryObjectRef

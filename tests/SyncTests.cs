@@ -9,22 +9,9 @@ using Xunit;
 namespace ProcessPower.Tests
 {
     // Synchronization of two SQLite data caches (PnPSyncAgentTable / PnPSyncAgentFilter and their providers), files in a temp folder.
-    public class SyncTests : IDisposable
+    public class SyncTests : TempFolderTest
     {
-        private readonly string m_dir = Path.Combine(Path.GetTempPath(), "pnpsync_" + Guid.NewGuid().ToString("N"));
 
-        public SyncTests() { Directory.CreateDirectory(m_dir); }
-
-        public void Dispose() { try { Directory.Delete(m_dir, true); } catch { } }
-
-        private PnPDatabaseLink Link(string name)
-        {
-            PnPDatabaseLink link = new PnPDatabaseLink();
-            link.DatabaseEngine = PnPDatabase.SQLiteEngineClass;
-            link.Name = Path.Combine(m_dir, name);
-            link.Add("Data Source", link.Name);
-            return link;
-        }
 
         // The server holds Pump(Tag, Flow) rows P-1, P-2 and P-9 (and a relationship type Spare); the client is a copy of it (same schema, same rows).
         private PnPDatabase CreateServer()
