@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
@@ -6,37 +5,31 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Interop;
 using Autodesk.ProcessPower.DataLinks;
 using Autodesk.ProcessPower.DataObjects;
-using Autodesk.ProcessPower.PlantInstance;
 using Autodesk.ProcessPower.ProjectManager;
-using Autodesk.ProcessPower.ProjectManager.Acquisition;
 using Autodesk.ProcessPower.ProjectManager.Migration;
 using Xunit;
+using AcqProperty = Autodesk.ProcessPower.ProjectManager.Acquisition.PnPObjectProperty;
 
 namespace ProcessPower.Tests
 {
     // The project manager's jobs (009) on a P&ID project made from the shipped template in a temp folder.
-    public class ProjectJobsTests : IDisposable
+    [Collection("PlantProject")] // the part-factory registry is static and not thread-safe
+    public class ProjectJobsTests : TempFolderTest
     {
-        private readonly string m_dir = Path.Combine(Path.GetTempPath(), "ProjectJobsTests_" + Guid.NewGuid().ToString("N"));
         private PlantProject m_plant;
 
-        public ProjectJobsTests() { Directory.CreateDirectory(m_dir); }
-
-        public void Dispose()
+        public override void Dispose()
         {
             if (m_plant != null)
                 m_plant.Close();
-            try { Directory.Delete(m_dir, true); } catch { }
+            base.Dispose();
         }
 
         private Project CreateProject()
         {
             PlantProject template = PlantProject.LoadProject(Path.Combine(new AcadApplication().Path, PnIdProjectTemplateHelper.PIP_Imperial));
-            PnPDatabaseLink link = new PnPDatabaseLink();
-            link.DatabaseEngine = PnPDatabase.SQLiteEngineClass;
-            link.Add("Data Source", Path.Combine(m_dir, "ProcessPower.dcf"));
             m_plant = PlantProject.CreateProject("Plant 1", "first plant", m_dir, new Dictionary<string, string>(),
-                new Dictionary<string, PnPDatabaseLink> { { "PnId", link } }, template);
+                new Dictionary<string, PnPDatabaseLink> { { "PnId", Link("ProcessPower.dcf") } }, template);
             template.Close();
             return m_plant.ProjectParts["PnId"];
         }
@@ -82,7 +75,12 @@ namespace ProcessPower.Tests
             Assert.Empty(prj.GetFolder(area1).Children);
             Assert.Equal(guid, ((PnPProjectDrawing)prj.GetFolder(area2).Children[0]).DrawingGuid);
             prj.RenameFolder(area2, "Area 3");
-            Assert.Equal("Area 3", prj.GetFolder(area2).Name);
+            PnPProjectFolder folder = prj.GetFolder(area2);
+            Assert.Equal("Area 3", folder.Name);
+            folder.AbsoluteFolderPath = Path.Combine(m_dir, "Area3");
+            folder.UniversalFileName = @"\\server\plant\Area3";
+            prj.UpdateFolder(area2, folder);
+            Assert.Equal(@"\\server\plant\Area3", prj.GetFolder(area2).UniversalFileName);
 
             Assert.True(prj.RemovePnPDrawingFile(guid));
             Assert.Empty(prj.GetPnPDrawingFiles());
@@ -95,22 +93,23 @@ namespace ProcessPower.Tests
         public void ProjectAndDrawingPropertiesAndCategories()
         {
             Project prj = CreateProject();
-            Assert.True(prj.AddProjectCategory(new ProjectCategory("Site", "Site")));
-            Assert.True(prj.AddProjectProperty(new ProjectProperty("Site", "City", "City", "where it stands")));
-            Assert.True(prj.SetProjectPropertyValue("Site", "City", "Oslo"));
+            Assert.True(prj.AddCategory(CategoryType.eProject, "Site", false));
+            Assert.True(prj.AddProperty(CategoryType.eProject, "Site", "City", "Oslo", false));
             string guid = AddDrawing(prj, "PID-001", "");
-            Assert.True(prj.AddDrawingCategory(new DrawingCategory("Stamp", "Stamp")));
-            Assert.True(prj.AddDrawingProperty(new DrawingProperty("Stamp", "Checker")));
+            Assert.True(prj.AddCategory(CategoryType.eDrawing, "Stamp", false));
+            Assert.True(prj.AddProperty(CategoryType.eDrawing, "Stamp", "Checker", "who checked", false));
             Assert.True(prj.SetDrawingPropertyValue(guid, "Stamp", "Checker", "JD"));
             prj.SetDrawingCustomProperties(guid, new List<DrawingCustomProperty> { new DrawingCustomProperty { Name = "Sheet", Value = "2" } });
             prj.SetDrawingAutogenProperties(guid, new List<AutogenProperty> { new AutogenProperty { Key = "Line", LastUsed = 5, Increment = 2 } });
 
             prj = SaveAndReload(prj);
-            Assert.True(prj.ProjectCategoryExists("Site"));
-            Assert.Equal("where it stands", prj.GetProjectPropertyMetadata("Site", "City").Description);
-            Assert.Equal("Oslo", prj.GetProjectPropertyValue(new ProjectProperty("Site", "City")));
+            Assert.Contains("Site", prj.GetCategoryNames(CategoryType.eProject));
             Assert.True(prj.DrawingCategoryExists("Stamp"));
             string value;
+            Assert.True(prj.GetPropertyValue(CategoryType.eProject, "Site", "City", out value));
+            Assert.Equal("Oslo", value);
+            Assert.True(prj.GetPropertyValue(CategoryType.eDrawing, "Stamp", "Checker", out value));
+            Assert.Equal("who checked", value);
             Assert.True(prj.GetDrawingPropertyValue(guid, "Stamp", "Checker", out value));
             Assert.Equal("JD", value);
             Assert.Equal("2", prj.GetDrawingCustomProperties(guid)[0].Value);
@@ -127,15 +126,23 @@ namespace ProcessPower.Tests
             PnPPicklist pl = prj.Picklists.Add("Material", "Material");
             pl.Add("CS", "Carbon steel");
             pl.Add("SS", "Stainless steel");
-            prj.Picklists.Add("Spare", "Spare");
-            prj.Picklists.Add("Other", "Other");
+            prj.Picklists.Add("Service", "Service").Add("W", "Water");
+            prj.Picklists.Add("Insulation", "Insulation").Add("H", "Hot");
+            prj.Picklists.Add("Equipment", "Manufacturer", "Pump Style").Add("ACME", "Acme pump");
 
             prj = SaveAndReload(prj);
+            Assert.Equal(4, prj.Picklists.Count);
             pl = prj.Picklists["Material"];
             Assert.Equal(2, pl.Count);
             Assert.Equal("Stainless steel", pl["SS"].Description);
+            // the symbol picklist's style rule runs on an edited row, with no one listening for the style
+            PnPTable table = prj.DataLinksManager.GetPnPDatabase().Tables["Equipment"];
+            PnPRow row = table.NewRow();
+            table.Rows.Add(row);
+            prj.DataLinksManager.SetProperties(row.RowId, Strings("Manufacturer"), Strings("Other"));
             prj.Picklists.Clear();
             Assert.Equal(0, prj.Picklists.Count);
+            Assert.Equal(0, SaveAndReload(prj).Picklists.Count);
         }
 
         [Fact]
@@ -166,29 +173,34 @@ namespace ProcessPower.Tests
         public void AcquisitionFillsPropertyFromRelatedRow()
         {
             Project prj = CreateProject();
-            Assert.Equal(CompressAuditError.eOk, prj.Audit());
-            Assert.True(prj.SetAcquisitionSource(new Autodesk.ProcessPower.ProjectManager.Acquisition.PnPObjectProperty("EngineeringItems", "Description"),
-                new Autodesk.ProcessPower.ProjectManager.Acquisition.PnPObjectProperty("PipeLineGroup", "Tag"), false, null));
-            Assert.True(prj.IsAcquisitionProperty("Equipment", "Description"));
+            prj.CreateTagRegistry(prj.GetTagRegistryName(string.Empty, string.Empty));
+            Assert.Equal(Project.CompressAuditError.eOk, prj.Audit()); // adds the acquisition column
+            Assert.True(prj.SetAcquisitionSource(new AcqProperty("EngineeringItems", "Description"), new AcqProperty("PipeLineGroup", "Tag"), false, null));
 
+            prj = SaveAndReload(prj);
+            Assert.True(prj.IsAcquisitionProperty("Equipment", "Description"));
+            Assert.False(prj.SetAcquisitionSource(new AcqProperty("PipeLineGroup", "Tag"), new AcqProperty("EngineeringItems", "Description"), false, null));
+            Assert.False(prj.SetAcquisitionSource(new AcqProperty("PipeLineGroup", "Tag"), new AcqProperty("PipeLineGroup", "Tag"), false, null));
+            Database dwg = new Database(true, true);
+            ObjectId pumpId, lineId;
+            using (Transaction tr = dwg.TransactionManager.StartTransaction())
+            {
+                DBDictionary nod = (DBDictionary)tr.GetObject(dwg.NamedObjectsDictionaryId, OpenMode.ForWrite);
+                pumpId = nod.SetAt("pump", new Xrecord());
+                lineId = nod.SetAt("line", new Xrecord());
+            }
             DataLinksManager dlm = prj.DataLinksManager;
-            PnPDatabase db = dlm.GetPnPDatabase();
-            PnPRow line = db.Tables["PipeLineGroup"].NewRow();
-            line["Tag"] = "L-100";
-            db.Tables["PipeLineGroup"].Rows.Add(line);
-            PnPRow pump = db.Tables["Equipment"].NewRow();
-            db.Tables["Equipment"].Rows.Add(pump);
-            dlm.Relate(pump.RowId, line.RowId);
-            Assert.True(prj.RefreshAcquisitionValue(pump.RowId, "Description"));
-            Assert.Equal("L-100", pump["Description"]);
-            Assert.Equal(AcquisitionStatus.Acquiring, prj.GetAcquisitionStatus(pump.RowId, "Description"));
+            dlm.AddDrawing(dwg, true);
+            int pump = dlm.CreateLink(pumpId, "Equipment");
+            dlm.Relate(pump, dlm.CreateLinkSetProperties(lineId, "PipeLineGroup", Strings("Tag"), Strings("L-100")));
+            Assert.Equal("L-100", dlm.GetPnPDatabase().GetRow(pump)["Description"]);
+            Assert.Equal(AcquisitionStatus.Acquiring, prj.GetAcquisitionStatus(pump, "Description"));
         }
 
         [Fact]
         public void ImportExportMapIsLoadedBack()
         {
             Project prj = CreateProject();
-            Directory.CreateDirectory(prj.ImportExportSettingsDirectory);
             PnPMap map = new PnPMap();
             map.Name = "Pumps";
             map.XmlFileName = "Pumps.xml";
@@ -196,6 +208,7 @@ namespace ProcessPower.Tests
 
             prj = SaveAndReload(prj);
             Assert.Equal("Pumps.xml", prj.ImportExportMaps["Pumps"].XmlFileName);
+            Assert.True(File.Exists(Path.Combine(prj.ImportExportSettingsDirectory, "Pumps.xml")));
         }
 
         [Fact]
@@ -215,14 +228,27 @@ namespace ProcessPower.Tests
         [Fact]
         public void OlderProjectIsMigratedToCurrentVersion()
         {
-            Project prj = CreateProject();
-            prj.SetVersion("2");
-            prj = SaveAndReload(prj);
+            // a version 2 project: the template's files without the project tables in its data cache
+            string template = Path.GetDirectoryName(Path.Combine(new AcadApplication().Path, PnIdProjectTemplateHelper.PIP_Imperial));
+            foreach (string file in Directory.GetFiles(template))
+                if (file.EndsWith(".xml"))
+                    File.WriteAllText(Path.Combine(m_dir, Path.GetFileName(file)), File.ReadAllText(file).Replace("<ProjectVersion>3<", "<ProjectVersion>2<"));
+                else if (!file.EndsWith(".dcf"))
+                    File.Copy(file, Path.Combine(m_dir, Path.GetFileName(file)));
+            DataLinksManager dlm = DataLinksManager.Create(Path.Combine(m_dir, "ProcessPower.dcf"), Link("ProcessPower.dcf"));
+            dlm.Close();
+            dlm.Dispose();
+
+            m_plant = PlantProject.LoadProject(Path.Combine(m_dir, "Project.xml"));
+            PnIdProject prj = (PnIdProject)m_plant.ProjectParts["PnId"];
             Assert.True(PnPProjectMigrationHelper.IsVersionRequireMigration(prj.Version));
             string err;
-            Assert.True(((PnIdProject)prj).MigrateToCurrentVersion(out err));
-            Assert.True(PnPProjectMigrationHelper.IsCurrentVersion(prj.Version));
-            Assert.False(PnPProjectMigrationHelper.IsSupportedVersion("9"));
+            Assert.True(prj.MigrateToCurrentVersion(out err), err);
+            Project again = SaveAndReload(prj);
+            Assert.True(PnPProjectMigrationHelper.IsCurrentVersion(again.Version));
+            PnPDatabase db = again.DataLinksManager.GetPnPDatabase();
+            Assert.True(db.Tables.Contains("Equipment") && db.Tables.Contains("PnPProject"));
+            Assert.Equal("PIP Imperial", again.ProjectName);
         }
 
         private static StringCollection Strings(params string[] values)

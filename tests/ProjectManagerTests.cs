@@ -9,6 +9,7 @@ using Xunit;
 
 namespace ProcessPower.Tests
 {
+    [Collection("PlantProject")]
     public class ProjectManagerTests : TempFolderTest
     {
 

@@ -870,7 +870,7 @@ namespace Autodesk.ProcessPower.ProjectManager
                 PnPProjectUtils.SetXmlAttributeValue(
                     this, dwgfolder, "relativeDirectoryName", folder.RelativeFolderPath);
                 PnPProjectUtils.SetXmlAttributeValue(
-                    this, dwgfolder, "uncFileName", folder.UniversalFileName);
+                    this, dwgfolder, "uncDirectoryName", folder.UniversalFileName);
                 PnPProjectUtils.SetXmlAttributeValue(
                     this, dwgfolder, "PromptForTemplate", folder.PromptForTemplate);
 

@@ -298,7 +298,7 @@ namespace Autodesk.ProcessPower.ProjectManager
 			if (relConstraint != null && !relConstraint.Validate()) return false;
 
 			// Source and target cannot be the same.
-			if (property == sourceProperty) return false;
+			if (property.Equals(sourceProperty)) return false;
 
 			// Check for existing acquisition definition for property.
 			PnPTrigger trigger = RuleManager.FindTrigger(property.ClassName, property.PropertyName);
@@ -424,7 +424,7 @@ namespace Autodesk.ProcessPower.ProjectManager
 			}
 
 			// Return the result of the loop test.
-			return (property == curSourceProperty);
+			return property.Equals(curSourceProperty);
 		}
 
 		/// <summary>

@@ -51,7 +51,7 @@ namespace Autodesk.ProcessPower.ProjectManager
 
         internal void FireObjectPropertyEvent(PnPObjectPropertyEventArgs args)
         {
-             s_objectPropertyEvent(this, args);
+             if (s_objectPropertyEvent != null) s_objectPropertyEvent(this, args);
         }
 
         internal RuleManager RuleManager

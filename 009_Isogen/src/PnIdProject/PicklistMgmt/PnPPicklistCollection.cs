@@ -147,7 +147,7 @@ namespace Autodesk.ProcessPower.ProjectManager
         /// </summary>
         public override void Clear()
         {
-            foreach (PnPPicklist pl in this)
+            foreach (PnPPicklist pl in new System.Collections.Generic.List<PnPPicklist>(this))
             {
                 Remove(pl);
             }

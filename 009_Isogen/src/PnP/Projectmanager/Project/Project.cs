@@ -671,7 +671,7 @@ namespace Autodesk.ProcessPower.ProjectManager
                 return null;
             }
 
-            XmlNode propertiesNode = dwgNode.SelectSingleNode("DrawingAutogenProperties");
+            XmlNode propertiesNode = dwgNode.SelectSingleNode("DrawingAutogen");
             if (propertiesNode == null)
             {
                 return null;

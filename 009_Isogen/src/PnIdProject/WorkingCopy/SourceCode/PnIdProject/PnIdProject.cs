@@ -65,7 +65,7 @@ namespace Autodesk.ProcessPower.ProjectManager
                 /// read the new dictionary
                 AcadApplication acadApp = (AcadApplication)Autodesk.AutoCAD.ApplicationServices.Application.AcadApplication;
                 string dictionaryPath = acadApp.Path;
-                string newDictionaryXsdFile = dictionaryPath + "\\ProcessPower.xsd";
+                string newDictionaryXsdFile = Path.Combine(dictionaryPath, "ProcessPower.xsd");
                 string newDictionaryXmlFile = dictionaryPath + "\\ProcessPower.xml";
                 if (ProjectStandardType == ProjectStandardType.eISA_Imperial)
                 {
@@ -123,7 +123,7 @@ namespace Autodesk.ProcessPower.ProjectManager
 				        break;
 			    }
 
-                strPrjFilePath            = dictionaryPath + "\\" + strPrjFilePath;
+                strPrjFilePath            = Path.Combine(dictionaryPath, strPrjFilePath);
                 PlantProject tempPrj = PlantProject.LoadProject(strPrjFilePath);
                 Project tmpProj = tempPrj.ProjectParts["PnId"];
                 if (!tmpProj.Isloaded())
