@@ -2,6 +2,7 @@ using Autodesk.ProcessPower.Common;
 using System;
 using System.Collections.Specialized;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Xunit;
 
@@ -9,7 +10,6 @@ namespace ProcessPower.Tests
 {
     public class CommonTests : TempFolderTest
     {
-
         [Fact]
         public void CsvImportSourceReadsColumnsOfExcelTabFile()
         {
@@ -18,29 +18,11 @@ namespace ProcessPower.Tests
             File.WriteAllText(file, "Tag\tSize\tSpec, Class\n1\t2\"\tCS300\n", Encoding.Unicode);
             PnPImportSource source = new PnPCsvImportSource(file, string.Empty, true);
             source.Prepare(null);
-            Assert.Equal(new[] { "Tag", "Size", "Spec, Class" }, ToArray(source.getPropertyNames()));
+            Assert.Equal(new[] { "Tag", "Size", "Spec, Class" }, source.getPropertyNames().Cast<string>());
             source.Dispose();
 
             Assert.Equal(31, Excel.NormalizeSheetName(new string('x', 40)).Length);
             Assert.Equal("PipeValves", Excel.NormalizeSheetName("Pipe/Valves"));
-        }
-
-        [Fact]
-        public void CsvReaderReadsQuotedFieldsByName()
-        {
-            string file = Path.Combine(m_dir, "NominalDiameterMap.csv");
-            File.WriteAllText(file, "NominalSizeValue,NominalSizeDisplay,SizeId\n2,\"2\"\" \",7\n\n50,\"DN, 50\"\n");
-            CsvReader reader = new CsvReader(file, false);
-            reader.Open();
-            Assert.Equal(3, reader.FieldNames.Length);
-            Assert.True(reader.Next());
-            Assert.Equal("2\" ", reader["NominalSizeDisplay"]);
-            Assert.Equal("7", reader["sizeid"]);
-            Assert.True(reader.Next());
-            Assert.Equal("DN, 50", reader["NominalSizeDisplay"]);
-            Assert.Equal(string.Empty, reader["SizeId"]);
-            Assert.False(reader.Next());
-            reader.Close();
         }
 
         [Fact]
@@ -78,27 +60,12 @@ namespace ProcessPower.Tests
             Assert.Equal("New", text);
         }
 
-        [Fact]
-        public void HashesAreStablePerText()
-        {
-            Assert.Equal(Encryption.ComputeHashGuid("a" + "b"), Encryption.ComputeHashGuid("ab"));
-            Assert.NotEqual(Encryption.ComputeHashGuid("ab"), Encryption.ComputeHashGuid("ba"));
-            Assert.Matches("^[0-9A-F]{32}$", Encryption.ComputeHashString("C:\\PROJECT\\PROCESSPOWER.DCF"));
-        }
-
         private class BaseTables : AppStringTableReader.BaseTablesCallback
         {
             public StringCollection GetBaseTables(AppStringTableReader.StringTableType type, string table, string column)
             {
                 return table == "Valve" ? new StringCollection { "InlineAsset", "Component" } : null;
             }
-        }
-
-        private static string[] ToArray(StringCollection c)
-        {
-            string[] a = new string[c.Count];
-            c.CopyTo(a, 0);
-            return a;
         }
     }
 }

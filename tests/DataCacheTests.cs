@@ -12,8 +12,6 @@ namespace ProcessPower.Tests
     // The data cache (PnPDatabase) on the SQLite engine of 010_C, on files in a temp folder.
     public class DataCacheTests : TempFolderTest
     {
-
-
         // Pump(Tag, Flow) and Line(Tag, PumpTag) on PnPBase, related by PumpLine(Pump 1 - Line many).
         private PnPDatabase CreatePlant(string name)
         {
@@ -41,6 +39,31 @@ namespace ProcessPower.Tests
                 row[(string)namesAndValues[i]] = namesAndValues[i + 1];
             db.Tables[table].Rows.Add(row);
             return row;
+        }
+
+        private static void Relate(PnPDatabase db, int pump, int line)
+        {
+            PnPRelationshipType rtype = db.RelationshipTypes["PumpLine"];
+            rtype.Relationships.Add(rtype.CreateRelationship(new[] {
+                new KeyValuePair<string, int>("Pump", pump), new KeyValuePair<string, int>("Line", line) }));
+        }
+
+        // Pump P-1 (rowid 1) related to lines L-1 (rowid 2) and L-2 (rowid 3) of P-1, saved; returns the file name.
+        private string CreateRelatedPlant()
+        {
+            using (PnPDatabase db = CreatePlant("rel.dcf"))
+            {
+                int pump = AddRow(db, "Pump", "Tag", "P-1").RowId;
+                foreach (string tag in new[] { "L-1", "L-2" })
+                    Relate(db, pump, AddRow(db, "Line", "Tag", tag, "PumpTag", "P-1").RowId);
+                db.AcceptChanges();
+                return db.Name;
+            }
+        }
+
+        private static PnPRelationship LineRelationship(PnPDatabase db, int line)
+        {
+            return db.RelationshipTypes["PumpLine"].GetRelationships(new KeyValuePair<string, int>("Line", line))[0];
         }
 
         private static string[] Tags(IEnumerable<PnPRow> rows)
@@ -159,47 +182,29 @@ namespace ProcessPower.Tests
         [Fact]
         public void RelatedRowsAreFoundThroughTheRelationshipType()
         {
-            string fname;
-            int pump, line1, line2;
-            using (PnPDatabase db = CreatePlant("rel.dcf"))
-            {
-                fname = db.Name;
-                pump = AddRow(db, "Pump", "Tag", "P-1").RowId;
-                line1 = AddRow(db, "Line", "Tag", "L-1").RowId;
-                line2 = AddRow(db, "Line", "Tag", "L-2").RowId;
-                PnPRelationshipType rtype = db.RelationshipTypes["PumpLine"];
-                foreach (int line in new[] { line1, line2 })
-                    rtype.Relationships.Add(rtype.CreateRelationship(new[] {
-                        new KeyValuePair<string, int>("Pump", pump), new KeyValuePair<string, int>("Line", line) }));
-                db.AcceptChanges();
-            }
-            using (PnPDatabase db = PnPDatabase.Open(fname))
+            using (PnPDatabase db = PnPDatabase.Open(CreateRelatedPlant()))
             {
                 PnPRelationshipType rtype = db.RelationshipTypes["PumpLine"];
-                Assert.Equal(new[] { line1, line2 }, rtype.FindRelatedRows(new KeyValuePair<string, int>("Pump", pump), "Line").OrderBy(i => i));
-                Assert.Equal(new[] { pump }, rtype.FindRelatedRows(new KeyValuePair<string, int>("Line", line2), "Pump"));
-                Assert.Equal(pump, rtype.GetRelationships(new KeyValuePair<string, int>("Line", line1))[0]["Pump"]);
+                Assert.Equal(new[] { 2, 3 }, rtype.FindRelatedRows(new KeyValuePair<string, int>("Pump", 1), "Line").OrderBy(i => i));
+                Assert.Equal(new[] { 1 }, rtype.FindRelatedRows(new KeyValuePair<string, int>("Line", 3), "Pump"));
+                Assert.Equal(1, LineRelationship(db, 2)["Pump"]);
             }
         }
 
         [Fact]
-        public void QueryJoinsAndAggregatesOverRelationship()
+        public void QueryJoinsFiltersAndAggregatesOverRelationship()
         {
-            using (PnPDatabase db = CreatePlant("query.dcf"))
+            using (PnPDatabase db = PnPDatabase.Open(CreateRelatedPlant()))
             {
-                int p1 = AddRow(db, "Pump", "Tag", "P-1", "Flow", 1.0).RowId;
-                AddRow(db, "Pump", "Tag", "P-2", "Flow", 2.0);
-                PnPRelationshipType rtype = db.RelationshipTypes["PumpLine"];
-                foreach (string tag in new[] { "L-1", "L-2" })
-                    rtype.Relationships.Add(rtype.CreateRelationship(new[] { new KeyValuePair<string, int>("Pump", p1),
-                        new KeyValuePair<string, int>("Line", AddRow(db, "Line", "Tag", tag, "PumpTag", "P-1").RowId) }));
+                AddRow(db, "Pump", "Tag", "P-2");
+                AddRow(db, "Line", "Tag", "L-3", "PumpTag", "P-2");
                 db.AcceptChanges();
 
                 PnPQuerySpecification join = new PnPEqualJoinQuerySpecification(JoinType.Inner,
                     new StringCollection { "Tag" }, new StringCollection { "PumpTag" },
                     new PnPTableQuerySpecification("Pump"), new PnPTableQuerySpecification("Line"));
-                Assert.Equal(new[] { "L-1", "L-2" }, QueryColumn(db, new PnPQueryDefinition(
-                    new StringCollection { "Line.Tag" }, join, null, new List<PnPSortItem> { new PnPSortItem("Line.Tag", ListSortDirection.Ascending) }), "Line.Tag"));
+                Assert.Equal(new[] { "L-3", "L-2" }, QueryColumn(db, new PnPQueryDefinition(new StringCollection { "Line.Tag" }, join,
+                    "Line.Tag <> 'L-1'", new List<PnPSortItem> { new PnPSortItem("Line.Tag", ListSortDirection.Descending) }), "Line.Tag"));
 
                 PnPQuerySpecification rel = new PnPRelationshipQuerySpecification(new StringCollection { "PumpLine" }, "Pump", "Line",
                     new PnPTableQuerySpecification("Pump"), new PnPTableQuerySpecification("Line"));
@@ -276,18 +281,17 @@ namespace ProcessPower.Tests
             using (PnPDatabase db = PnPDatabase.Open(fname, true, true, true))
             {
                 dbid = db.DbId;
+                m_cached.Add(dbid);
                 Assert.Equal(new[] { "P-1" }, Tags(db.Tables["Pump"].Select()));
                 AddRow(db, "Pump", "Tag", "P-2");
+                AddRow(db, "Line", "Tag", "L-3", "PumpTag", "P-2");
                 db.AcceptChanges();
             }
-            string cachedir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Autodesk", "PnPPersistentCache");
-            string[] caches = Directory.GetFiles(cachedir, dbid + "_*.plc");
-            Assert.Single(caches);
+            Assert.Single(CacheFiles(dbid));
             using (PnPDatabase db = PnPDatabase.Open(fname, true, true, false))
                 Assert.Equal(new[] { "P-1", "P-2" }, Tags(db.Tables["Pump"].Select()).OrderBy(t => t));
             using (PnPDatabase db = PnPDatabase.Open(fname, false, false, false))
                 Assert.Equal(2, db.Tables["Pump"].Select().Length);
-            File.Delete(caches[0]);
         }
 
         [Fact]
@@ -327,6 +331,87 @@ namespace ProcessPower.Tests
             }
             Assert.Throws<PnPException>(() => PnPDatabase.Open(Link("missing.dcf"), false, false, false));
             Assert.False(File.Exists(Path.Combine(m_dir, "missing.dcf")));
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void DeletedRowsAndRelationshipsComeBackOnRejectAndUndo(bool bLocalCache)
+        {
+            using (PnPDatabase db = PnPDatabase.Open(CreateRelatedPlant(), true, bLocalCache, bLocalCache))
+            using (PnPDatabaseUndoRecorder recorder = new PnPDatabaseUndoRecorder(db))
+            {
+                m_cached.Add(db.DbId);
+                db.Tables["Line"].Rows.Find(2).Delete();
+                Assert.False(db.RowExists(2));
+                Assert.Single(db.SelectRowRelationships(1));
+                db.RejectChanges();
+                Assert.Equal("L-1", db.Tables["Line"].Rows.Find(2)["Tag"]);
+                Assert.Equal(2, db.SelectRowRelationships(1).Length);
+
+                recorder.WriteStartMark("delete");
+                LineRelationship(db, 3).Delete();
+                Assert.Single(db.SelectRowRelationships(1));
+                recorder.Undo();
+                Assert.Equal(1, LineRelationship(db, 3)["Pump"]);
+                Assert.Equal("Line", db.GetRowTableName(3));
+            }
+        }
+
+        [Fact]
+        public void WrittenXmlOpensWithRowsAndRelationships()
+        {
+            MemoryStream stream = new MemoryStream();
+            PnPRowIdArray rowids = new PnPRowIdArray();
+            rowids.AddLast(1);
+            rowids.AddLast(2);
+            using (PnPDatabase db = PnPDatabase.Open(CreateRelatedPlant()))
+                db.WriteXml(rowids, stream);
+            stream.Position = 0;
+            using (PnPDatabase db = PnPDatabase.Open("dcfx", stream))
+            {
+                Assert.Equal("L-1", db.Tables["Line"].Select()[0]["Tag"]);
+                Assert.Equal(new[] { 2 }, db.RelationshipTypes["PumpLine"].FindRelatedRows(new KeyValuePair<string, int>("Pump", 1), "Line"));
+                Assert.Equal(3, db.GetNextCounterValue(PnPDatabase.PnPBase, PnPDatabase.PnPID));
+            }
+        }
+
+        [Fact]
+        public void DeletedTrackedRowLeavesTombstone()
+        {
+            using (PnPDatabase db = PnPDatabase.Open(CreateRelatedPlant()))
+            {
+                db.CreatingTombstones = true;
+                db.AddTableTombstoneTracking("Line");
+                PnPRow line = db.Tables["Line"].Rows.Find(2);
+                Guid guid = line.RowGuid;
+                line.Delete();
+                db.AcceptChanges();
+                Assert.True(db.TombstoneExists(guid));
+                AddRow(db, "Line", "Tag", "L-3");
+                db.AcceptChanges();
+                Assert.True(db.TombstoneExists(guid));
+                Assert.False(db.TombstoneExists(Guid.NewGuid()));
+            }
+        }
+
+        [Fact]
+        public void DeletionsLeaveNoRowRelationRecords()
+        {
+            string fname = CreateRelatedPlant();
+            using (PnPDatabase db = PnPDatabase.Open(fname))
+            {
+                LineRelationship(db, 3).Delete();
+                db.Tables["Line"].Rows.Find(2).Delete();
+                db.AcceptChanges();
+            }
+            using (PnPDatabase db = PnPDatabase.Open(fname))
+            {
+                Assert.Empty(db.SelectRowRelationships(1));
+                using (System.Data.IDataReader reader = db.DBEngine.GetReader(PnPInformationSchema.ROWRELATIONS, null, null, null, null, false, null))
+                    Assert.False(reader.Read());
+                Assert.Single(db.Tables["Line"].Select());
+            }
         }
     }
 }

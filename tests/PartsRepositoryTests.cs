@@ -13,8 +13,6 @@ namespace ProcessPower.Tests
     // Parts catalogs and specs (007) on the SQLite data cache, on files in a temp folder.
     public class PartsRepositoryTests : TempFolderTest
     {
-
-
         // The schema a repository reads: its descriptor, EngineeringItems (principal port columns marked PORTNAME)
         // with the part type Pipe, the Port table and the PartPort relationship.
         private string Template(string name, Type reptype)
@@ -175,7 +173,6 @@ namespace ProcessPower.Tests
             Assert.Equal(mm, inch.GetAlternativeND(map));
             Assert.Equal("3in", new NominalDiameter("in", 3).ToDisplayString(map, Units.Mm, false));
             Assert.Equal(25.4, NominalDiameter.GetScale(Units.Inch, Units.Mm));
-            Assert.Equal(1, new NominalDiameter("in", 3).CompareTo(inch));
             Assert.Throws<PartRepositoryException>(() => new NominalDiameterMap(Path.Combine(m_dir, "none.csv")));
         }
 

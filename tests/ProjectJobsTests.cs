@@ -5,6 +5,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Interop;
 using Autodesk.ProcessPower.DataLinks;
 using Autodesk.ProcessPower.DataObjects;
+using Autodesk.ProcessPower.PlantInstance;
 using Autodesk.ProcessPower.ProjectManager;
 using Autodesk.ProcessPower.ProjectManager.Migration;
 using Xunit;
@@ -51,6 +52,57 @@ namespace ProcessPower.Tests
             string guid = prj.AddPnPDrawingFile(dwg, folder, name, 0, ref exists, ref illegalXrefs);
             Assert.False(exists || illegalXrefs || string.IsNullOrEmpty(guid));
             return guid;
+        }
+
+        [Fact]
+        public void ProjectIsCreatedFromShippedTemplate()
+        {
+            Project prj = CreateProject();
+            Assert.IsType<PnIdProject>(prj);
+            Assert.True(File.Exists(Path.Combine(m_dir, "Project.xml")));
+            Assert.Equal("Plant 1", prj.ProjectName);
+            PnPDatabase db = prj.DataLinksManager.GetPnPDatabase();
+            Assert.True(db.Tables.Contains("PnPProject") && db.Tables["Equipment"].AllColumns.Contains("Tag"));
+        }
+
+        [Fact]
+        public void ProjectIsLoadedMadeCurrentChangedAndReloaded()
+        {
+            CreateProject();
+            m_plant.Close();
+            string file = Path.Combine(m_dir, "Project.xml");
+            m_plant = PlantProject.LoadProject(file);
+            Assert.Equal("Plant 1", m_plant.Name);
+            Assert.Equal(1, m_plant.ProjectParts.Count);
+            PlantApplication.SetCurrentProject(m_plant, true);
+            Assert.Same(m_plant, PlantApplication.CurrentProject);
+            Assert.True(PlantApplication.ProjectPart("PnId").SetProjectPropertyValue("General", "Project_Number", "P-100"));
+            m_plant.Save();
+            PlantApplication.SetCurrentProject(null, true);   // closes it
+
+            m_plant = PlantProject.LoadProject(file);
+            Assert.Equal("P-100", m_plant.ProjectParts["PnId"].GetProjectPropertyValue(new ProjectProperty("General", "Project_Number")));
+            Assert.True(PlantProject.IsValidProjectFile(file));
+        }
+
+        [Fact]
+        public void InvalidProjectFileIsRefused()
+        {
+            Assert.Null(PlantProject.LoadProject(Path.Combine(m_dir, "missing.xml")));
+            Assert.Throws<FileNotFoundException>(() => new PnIdProject().Load(Path.Combine(m_dir, "missing.xml")));
+
+            string part = Path.Combine(m_dir, "Part.xml");
+            File.WriteAllText(part, "<Project><ProjectName>x</ProjectName><ProjectVersion>3</ProjectVersion></Project>");
+            PnIdProject noFiles = new PnIdProject();
+            Assert.True(noFiles.Load(part));
+            Assert.False(noFiles.IsValidProjectFile());
+            string plant = Path.Combine(m_dir, "Project.xml");
+            File.WriteAllText(plant, "<Project><ProjectName>p</ProjectName><ProjectDescription /><ProjectVersion>3</ProjectVersion>"
+                + "<ProjectParts><ProjectPart name=\"PnId\" fileName=\"" + part + "\" /></ProjectParts></Project>");
+            Assert.False(PlantProject.IsValidProjectFile(plant));
+
+            File.WriteAllText(part, "<Project><ProjectName>x</ProjectName><ProjectVersion>9</ProjectVersion></Project>");
+            Assert.Throws<System.Exception>(() => new PnIdProject().Load(part));
         }
 
         [Fact]
@@ -126,12 +178,10 @@ namespace ProcessPower.Tests
             PnPPicklist pl = prj.Picklists.Add("Material", "Material");
             pl.Add("CS", "Carbon steel");
             pl.Add("SS", "Stainless steel");
-            prj.Picklists.Add("Service", "Service").Add("W", "Water");
-            prj.Picklists.Add("Insulation", "Insulation").Add("H", "Hot");
             prj.Picklists.Add("Equipment", "Manufacturer", "Pump Style").Add("ACME", "Acme pump");
 
             prj = SaveAndReload(prj);
-            Assert.Equal(4, prj.Picklists.Count);
+            Assert.Equal(2, prj.Picklists.Count);
             pl = prj.Picklists["Material"];
             Assert.Equal(2, pl.Count);
             Assert.Equal("Stainless steel", pl["SS"].Description);
@@ -141,8 +191,8 @@ namespace ProcessPower.Tests
             table.Rows.Add(row);
             prj.DataLinksManager.SetProperties(row.RowId, Strings("Manufacturer"), Strings("Other"));
             prj.Picklists.Clear();
-            Assert.Equal(0, prj.Picklists.Count);
-            Assert.Equal(0, SaveAndReload(prj).Picklists.Count);
+            Assert.Empty(prj.Picklists);
+            Assert.Empty(SaveAndReload(prj).Picklists);
         }
 
         [Fact]

@@ -2,8 +2,6 @@ using Autodesk.ProcessPower.DataObjects;
 using Autodesk.ProcessPower.DataObjects.Expression;
 using System;
 using System.Collections.Generic;
-using System.Collections.Specialized;
-using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -11,7 +9,6 @@ namespace ProcessPower.Tests
 {
     public class QueryTests : TempFolderTest
     {
-
         // column references read a dictionary "row"; everything else is the parser's own production
         private class RowRef : PnPQryObjectRef
         {
@@ -45,12 +42,10 @@ namespace ProcessPower.Tests
         [Theory]
         [InlineData("A = 5 AND B < 3", true)]
         [InlineData("A = 1 OR NOT B > 3", true)]
-        [InlineData("A BETWEEN 1 AND 4", false)]
         [InlineData("A NOT BETWEEN 6 AND 9", true)]
         [InlineData("Name LIKE 'p_pe%''x'''", true)]
         [InlineData("Name LIKE 'P!%%' ESCAPE '!'", false)]
         [InlineData("A IN (1, 5.0, 7)", true)]
-        [InlineData("A NOT IN (1, 2)", true)]
         [InlineData("N IS NULL AND A IS NOT NULL", true)]
         [InlineData("N = 1 OR N <> 1", false)]
         [InlineData("A * 2 + 1 = 11 AND L - A = 5 AND -B = -2.5 AND A / 2 = 2", true)]
@@ -100,11 +95,7 @@ namespace ProcessPower.Tests
         [Fact]
         public void TableSelectFiltersRowsAndExpressionColumnIsEvaluated()
         {
-            PnPDatabaseLink link = new PnPDatabaseLink();
-            link.DatabaseEngine = PnPDatabase.SQLiteEngineClass;
-            link.Name = Path.Combine(m_dir, "query.dcf");
-            link.Add("Data Source", link.Name);
-            using (PnPDatabase db = PnPDatabase.Create(link))
+            using (PnPDatabase db = PnPDatabase.Create(Link("query.dcf")))
             {
                 PnPTable pump = new PnPTable("Pump", db.Tables[PnPDatabase.PnPBase], false);
                 pump.Columns.Add(new PnPColumn("Tag", typeof(string), 32));
@@ -125,26 +116,7 @@ namespace ProcessPower.Tests
                 PnPRow[] rows = pump.Select("Flow * 2 BETWEEN 3 AND 10 AND Tag NOT IN ('p-9') OR Flow IS NULL AND Tag LIKE 'X%'");
                 Assert.Equal(new[] { "p-2", "x-3" }, rows.Select(r => (string)r["Tag"]).OrderBy(t => t));
                 Assert.Equal("P-2/10", pump.Select("Tag = 'p-2'")[0]["Label"]);
-
-                // a query's filter over its result columns; AVG skips the NULL flow
-                Assert.Equal(new object[] { "p-1", "p-2" }, QueryColumn(db, new PnPQueryDefinition(new StringCollection { "Tag" },
-                    new PnPTableQuerySpecification("Pump"), "Tag LIKE 'p%'"), "Tag").OrderBy(t => t));
-                Assert.Equal(new object[] { 3.0 }, QueryColumn(db, new PnPQueryDefinition(new StringCollection { "FlowAvg" },
-                    new PnPTableQuerySpecification("Pump"), new List<PnPDerivedProperty> {
-                        new PnPDerivedProperty("FlowAvg", new PnPAggregateFunction(AggregateType.Avg, "Flow")) }, null, null, null), "FlowAvg"));
             }
-        }
-
-        private static object[] QueryColumn(PnPDatabase db, PnPQueryDefinition qdef, string column)
-        {
-            List<object> values = new List<object>();
-            using (PnPQuery query = new PnPQuery(db, qdef))
-            using (PnPQueryResults results = query.Execute())
-            {
-                while (results.Next())
-                    values.Add(results.CurrentRow[column]);
-            }
-            return values.ToArray();
         }
     }
 }

@@ -11,8 +11,6 @@ namespace ProcessPower.Tests
     // Synchronization of two SQLite data caches (PnPSyncAgentTable / PnPSyncAgentFilter and their providers), files in a temp folder.
     public class SyncTests : TempFolderTest
     {
-
-
         // The server holds Pump(Tag, Flow) rows P-1, P-2 and P-9 (and a relationship type Spare); the client is a copy of it (same schema, same rows).
         private PnPDatabase CreateServer()
         {

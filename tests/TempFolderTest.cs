@@ -1,5 +1,6 @@
 using Autodesk.ProcessPower.DataObjects;
 using System;
+using System.Collections.Generic;
 using System.IO;
 
 namespace ProcessPower.Tests
@@ -8,10 +9,24 @@ namespace ProcessPower.Tests
     public abstract class TempFolderTest : IDisposable
     {
         protected readonly string m_dir = Path.Combine(Path.GetTempPath(), "pnptest_" + Guid.NewGuid().ToString("N"));
+        // databases opened with a persistent cache; their cache files, kept in the user's folder, are deleted too
+        protected readonly List<Guid> m_cached = new List<Guid>();
 
         protected TempFolderTest() { Directory.CreateDirectory(m_dir); }
 
-        public virtual void Dispose() { try { Directory.Delete(m_dir, true); } catch { } }
+        public virtual void Dispose()
+        {
+            foreach (Guid dbid in m_cached)
+                foreach (string file in CacheFiles(dbid))
+                    File.Delete(file);
+            try { Directory.Delete(m_dir, true); } catch { }
+        }
+
+        protected static string[] CacheFiles(Guid dbid)
+        {
+            string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Autodesk", "PnPPersistentCache");
+            return Directory.Exists(dir) ? Directory.GetFiles(dir, dbid + "_*.plc") : new string[0];
+        }
 
         protected PnPDatabaseLink Link(string name)
         {

@@ -86,11 +86,6 @@ namespace Autodesk.ProcessPower.DataLinks
                 c = m_handle.CompareTo(other.m_handle);
             return c != 0 ? c : m_subindex.CompareTo(other.m_subindex);
         }
-
-        public override int GetHashCode()
-        {
-            return m_dwgId ^ m_handle.GetHashCode() ^ (m_subindex << 16);
-        }
     }
 
     internal partial class XlateProvider

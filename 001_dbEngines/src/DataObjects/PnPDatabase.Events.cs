@@ -7,6 +7,7 @@ using System.Collections.Specialized;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Autodesk.ProcessPower.DataObjects.DbEngine;
+using Autodesk.ProcessPower.DataObjects.Expression;
 
 namespace Autodesk.ProcessPower.DataObjects
 {
@@ -25,22 +26,10 @@ namespace Autodesk.ProcessPower.DataObjects
                 m_OnDatabasePersistAction(this, args);
         }
 
-        public event PnPSchemaChangedEventHandler SchemaChanged
-        {
-            add { m_OnSchemaChanged += value; }
-            remove { m_OnSchemaChanged -= value; }
-        }
-
         internal void OnSchemaChanged(PnPSchemaChangedEventArgs args)
         {
             if (m_OnSchemaChanged != null)
                 m_OnSchemaChanged(this, args);
-        }
-
-        public event PnPRowConstraintsCheckEventHandler RowConstraintsCheck
-        {
-            add { m_OnRowConstraintsCheck += value; }
-            remove { m_OnRowConstraintsCheck -= value; }
         }
 
         internal void OnRowConstraintsCheck(PnPRowConstraintsCheckEventArgs args)
@@ -167,17 +156,7 @@ namespace Autodesk.ProcessPower.DataObjects
         /// </summary>
         public static string ToSQLLiteral(object value)
         {
-            if (value == null || value == DBNull.Value)
-                return "NULL";
-            if (value is string || value is char)
-                return "'" + value.ToString().Replace("'", "''") + "'";
-            if (value is Guid)
-                return "GUID'" + value.ToString() + "'";
-            if (value is bool)
-                return ((bool)value) ? S_TRUE : S_FALSE;
-            if (value is IFormattable)
-                return ((IFormattable)value).ToString(null, System.Globalization.CultureInfo.InvariantCulture);
-            return value.ToString();
+            return PnPQryLiteral.ToSQLLiteral(value);
         }
 
         /// <summary>
@@ -282,17 +261,8 @@ namespace Autodesk.ProcessPower.DataObjects
         /// </summary>
         public string GetDisplayName(string key, string defaultName)
         {
-            if (m_rm != null)
-            {
-                try
-                {
-                    string name = m_rm.GetString(key);
-                    if (!string.IsNullOrEmpty(name))
-                        return name;
-                }
-                catch { }
-            }
-            return defaultName;
+            string name = (m_rm != null) ? m_rm.GetString(key) : null;
+            return string.IsNullOrEmpty(name) ? defaultName : name;
         }
 
         internal bool TableHasRows(PnPTable tab)

@@ -304,17 +304,12 @@ namespace Autodesk.ProcessPower.DataObjects
             return LoadBaseDataRow(PrincipalBaseTable, rowid) != null;
         }
 
-        internal PnPRow LoadBaseDataRow(PnPTable tab, int rowid)
-        {
-            return LoadTableRow(tab, rowid);
-        }
-
         internal PnPRow LoadDerivedDataRow(PnPTable tab, int rowid)
         {
-            return LoadTableRow(tab, rowid);
+            return LoadBaseDataRow(tab, rowid);
         }
 
-        private PnPRow LoadTableRow(PnPTable tab, int rowid)
+        internal PnPRow LoadBaseDataRow(PnPTable tab, int rowid)
         {
             PnPRowIdArray rowids = new PnPRowIdArray();
             rowids.AddLast(rowid);
@@ -589,14 +584,7 @@ namespace Autodesk.ProcessPower.DataObjects
         /// </summary>
         public void EndEdits()
         {
-            List<PnPTableRow> editrows = new List<PnPTableRow>();
-            foreach (PnPRow row in PrincipalBaseTable.Rows)
-            {
-                PnPTableRow trow = row as PnPTableRow;
-                if (trow != null && trow.InEditMode)
-                    editrows.Add(GetCachedRow(trow.RowId) ?? trow);
-            }
-            foreach (PnPTableRow trow in editrows)
+            foreach (PnPTableRow trow in RowsInEditMode())
                 trow.EndEdit();
         }
 
@@ -612,6 +600,13 @@ namespace Autodesk.ProcessPower.DataObjects
         /// </summary>
         public void CancelEdits()
         {
+            foreach (PnPTableRow trow in RowsInEditMode())
+                trow.CancelEdit();
+        }
+
+        // the rows in edit mode, each in its own table
+        private List<PnPTableRow> RowsInEditMode()
+        {
             List<PnPTableRow> editrows = new List<PnPTableRow>();
             foreach (PnPRow row in PrincipalBaseTable.Rows)
             {
@@ -619,8 +614,7 @@ namespace Autodesk.ProcessPower.DataObjects
                 if (trow != null && trow.InEditMode)
                     editrows.Add(GetCachedRow(trow.RowId) ?? trow);
             }
-            foreach (PnPTableRow trow in editrows)
-                trow.CancelEdit();
+            return editrows;
         }
         #endregion Row access
     }

@@ -58,7 +58,7 @@ internal unsafe struct AcPpDataLinksManager
         Marshal.FreeHGlobal(new IntPtr(i));
     }
 
-    internal static Database Db(AcDbDatabase* p) => p == null ? null : DisposableWrapper.Create(typeof(Database), new IntPtr(p), false) as Database;
+    internal static Database Db(AcDbDatabase* p) => DisposableWrapper.Create(typeof(Database), new IntPtr(p), false) as Database;
 
     private static S NotKept(string what)
     {
@@ -75,15 +75,15 @@ internal unsafe struct AcPpDataLinksManager
     internal static bool EnableCaching(AcPpDataLinksManagerImp* i) => i->State.EnableCaching;
     internal static void EnableCaching(AcPpDataLinksManagerImp* i, bool value) { i->State.EnableCaching = value; }
     internal static AcDbDatabase* GetDatabaseToForceSaveComplete() => s_forceSaveDb;
-    internal static void BeginMultiDrawingMerge(AcPpDataLinksManagerImp* i) { i->State.MergeDepth++; }
-    internal static void EndMultiDrawingMerge(AcPpDataLinksManagerImp* i) { if (i->State.MergeDepth > 0) i->State.MergeDepth--; }
+    internal static void BeginMultiDrawingMerge(AcPpDataLinksManagerImp* i) { } // no drawing blobs to merge
+    internal static void EndMultiDrawingMerge(AcPpDataLinksManagerImp* i) { }
 
     #region drawings
     internal static S AddDrawing(AcPpDataLinksManagerImp* i, AcDbDatabase* db, string fileName, bool bReadWrite)
     {
         DataLinksImp s = i->State;
         Database dwg = Db(db);
-        return dwg == null ? S.ePpDLInvalidInput : s.Guard(S.ePpDLFailed, () => { s.AddDrawing(dwg, fileName, bReadWrite); return S.ePpDLOk; });
+        return s.Guard(S.ePpDLFailed, () => { s.AddDrawing(dwg, fileName, bReadWrite); return S.ePpDLOk; });
     }
 
     internal static S UpdateDrawings(AcPpDataLinksManagerImp* i, StringCollection names, PnPRowIdArray dwgids, ref PnPSyncConflicts conflicts) => NotKept("drawing blobs");
@@ -163,8 +163,8 @@ internal unsafe struct AcPpDataLinksManager
     #endregion
 
     #region project items (no table of items in this data cache)
-    internal static int CreateFolder(AcPpDataLinksManagerImp* i, string parentId, string name) { NotKept("project items"); return -1; }
-    internal static int CreateItem(AcPpDataLinksManagerImp* i, string type, string name) { NotKept("project items"); return -1; }
+    internal static int CreateFolder(AcPpDataLinksManagerImp* i, string parentId, string name) => -1;
+    internal static int CreateItem(AcPpDataLinksManagerImp* i, string type, string name) => -1;
     internal static S RemoveItem(AcPpDataLinksManagerImp* i, string guid) => NotKept("project items");
     internal static S RemoveItem(AcPpDataLinksManagerImp* i, int itemId) => NotKept("project items");
     internal static int GetFolderId(AcPpDataLinksManagerImp* i, string guid) => -1;

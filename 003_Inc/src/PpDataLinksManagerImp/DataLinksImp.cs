@@ -22,14 +22,13 @@ internal sealed class DataLinksImp
     internal const string REGNAME = "TagRegistryName";
     internal const string REL = "ReferenceRelationship", ROLE1 = "Referencing", ROLE2 = "Referenced";
 
-    internal readonly string Name;
     internal readonly IntPtr NameString;
     internal readonly PnPDatabase Database;
     internal DataLinksManager Owner;
     internal unsafe AcPpDataLinksManagerImp* Imp;
     internal bool Automanage = true;
     internal bool EnableCaching = true;
-    internal int MergeDepth, SuspendedOps, SuspendedDeleting;
+    internal int SuspendedOps, SuspendedDeleting;
     internal DrawingBlobMergeConflictResolver Resolver;
     internal readonly Dictionary<int, Database> Open = new Dictionary<int, Database>();
     internal readonly HashSet<int> ReadWrite = new HashSet<int>();
@@ -39,7 +38,6 @@ internal sealed class DataLinksImp
 
     internal DataLinksImp(string name, PnPDatabase db)
     {
-        Name = name;
         NameString = Marshal.StringToHGlobalUni(name);
         Database = db;
     }

@@ -19,8 +19,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal IEnumerable<KeyValuePair<string, ObjectId>> Entries => m_entries;
 
-        public int Count => m_entries.Count;
-
         public bool Contains(string entryName) => m_entries.ContainsKey(entryName);
 
         public ObjectId GetAt(string entryName)
@@ -34,8 +32,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId SetAt(string searchKey, DBObject newValue)
         {
             AssertWriteEnabled();
-            if (Database == null)
-                throw new Runtime.Exception(ErrorStatus.NoDatabase);
             ObjectId id = newValue.ObjectId.IsNull ? Database.AddObject(newValue) : newValue.ObjectId;
             m_entries[searchKey] = id;
             return id;
@@ -67,22 +63,20 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public object Value { get; }
     }
 
-    public sealed class ResultBuffer : IDisposable
+    public sealed class ResultBuffer
     {
         private readonly List<TypedValue> m_values;
 
         public ResultBuffer(params TypedValue[] values) { m_values = new List<TypedValue>(values); }
 
         public TypedValue[] AsArray() => m_values.ToArray();
-
-        public void Dispose() { }
     }
 
     public class BlockTable : DBObject, IEnumerable
     {
         private readonly List<ObjectId> m_records = new List<ObjectId>();
 
-        public ObjectId Add(BlockTableRecord value)
+        internal ObjectId Add(BlockTableRecord value)
         {
             ObjectId id = Database.AddObject(value);
             m_records.Add(id);

@@ -13,8 +13,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 {
     public enum DwgVersion
     {
-        AC1024 = 29,
-        Current = AC1024
+        AC1024 = 29
     }
 
     public class Database : DisposableWrapper
@@ -52,7 +51,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             {
                 throw new Runtime.Exception(ErrorStatus.DwgNeedsRecovery);
             }
-            if (doc.DocumentElement == null || doc.DocumentElement.Name != "Drawing")
+            if (doc.DocumentElement.Name != "Drawing")
                 throw new Runtime.Exception(ErrorStatus.DwgNeedsRecovery);
             Clear();
             FingerprintGuid = doc.DocumentElement.GetAttribute("fingerprintGuid");
@@ -133,8 +132,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 throw new Runtime.Exception(ErrorStatus.WasErased);
             return obj;
         }
-
-        internal void RemoveObject(ObjectId id) { m_objects.Remove(id); }
 
         private void Clear()
         {

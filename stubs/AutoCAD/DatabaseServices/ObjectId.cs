@@ -11,7 +11,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId(IntPtr id) { m_id = id; }
 
         public static ObjectId Null => new ObjectId(IntPtr.Zero);
-        public IntPtr OldIdPtr => m_id;
         public bool IsNull => m_id == IntPtr.Zero;
         public bool IsValid => m_id != IntPtr.Zero;
         public Handle Handle => new Handle(m_id.ToInt64());

@@ -8,8 +8,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum OpenMode
     {
         ForRead = 0,
-        ForWrite = 1,
-        ForNotify = 2
+        ForWrite = 1
     }
 
     public class TransactionManager
@@ -36,18 +35,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return obj;
         }
 
-        public void AddNewlyCreatedDBObject(DBObject obj, bool add)
-        {
-            if (!add && !obj.ObjectId.IsNull)
-                m_db.RemoveObject(obj.ObjectId);
-        }
+        public void AddNewlyCreatedDBObject(DBObject obj, bool add) { }
 
         public void Commit() { }
 
         public void Dispose() { }
     }
 
-    public abstract class DBObject : IDisposable
+    public abstract class DBObject
     {
         public ObjectId ObjectId { get; private set; }
         public Database Database { get; private set; }
@@ -66,7 +61,5 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (!IsWriteEnabled)
                 throw new Runtime.Exception(ErrorStatus.NotOpenForWrite);
         }
-
-        public void Dispose() { }
     }
 }

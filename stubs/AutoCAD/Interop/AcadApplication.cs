@@ -20,7 +20,7 @@ namespace Autodesk.AutoCAD.Interop
 
         public void Save()
         {
-            m_doc.Database.SaveAs(m_doc.Name, DatabaseServices.DwgVersion.Current);
+            m_doc.Database.SaveAs(m_doc.Name, DatabaseServices.DwgVersion.AC1024);
             Saved = true;
         }
     }

@@ -7,12 +7,7 @@ namespace Autodesk.AutoCAD.Runtime
 {
     public enum DistanceUnitFormat
     {
-        Current = -1,
-        Scientific = 1,
-        Decimal = 2,
-        Engineering = 3,
-        Architectural = 4,
-        Fractional = 5
+        Architectural = 4
     }
 
     public static class Converter

@@ -12,17 +12,13 @@ namespace Autodesk.AutoCAD.Runtime
         private static readonly Dictionary<IntPtr, WeakReference> s_wrappers = new Dictionary<IntPtr, WeakReference>();
         private IntPtr m_imp;
 
-        protected DisposableWrapper() : this(new IntPtr(Interlocked.Increment(ref s_last)), true) { }
-
-        protected DisposableWrapper(IntPtr unmanagedPointer, bool autoDelete)
+        protected DisposableWrapper()
         {
-            m_imp = unmanagedPointer;
-            lock (s_wrappers) s_wrappers[unmanagedPointer] = new WeakReference(this);
+            m_imp = new IntPtr(Interlocked.Increment(ref s_last));
+            lock (s_wrappers) s_wrappers[m_imp] = new WeakReference(this);
         }
 
         public IntPtr UnmanagedObject => m_imp;
-
-        public bool IsDisposed => m_imp == IntPtr.Zero;
 
         public static DisposableWrapper Create(Type type, IntPtr unmanagedPointer, bool autoDelete)
         {
@@ -52,7 +48,6 @@ namespace Autodesk.AutoCAD.Runtime
                 lock (s_wrappers) s_wrappers.Remove(m_imp);
                 m_imp = IntPtr.Zero;
             }
-            GC.SuppressFinalize(this);
         }
 
         protected virtual void DeleteUnmanagedObject() { }

@@ -4,8 +4,6 @@ namespace Autodesk.AutoCAD.Runtime
 {
     public enum ErrorStatus
     {
-        OK = 0,
-        NotImplementedYet,
         InvalidInput,
         KeyNotFound,
         FileNotFound,

@@ -6,8 +6,6 @@ namespace Autodesk.AutoCAD.Runtime
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class WrapperAttribute : Attribute
     {
-        public WrapperAttribute(string className) { WrappedClassName = className; }
-
-        public string WrappedClassName { get; }
+        public WrapperAttribute(string className) { }
     }
 }

@@ -46,11 +46,6 @@ namespace Autodesk.ProcessPower.DataObjects
 
 		public int  Count				{ get { return m_roles.Count; } }
 
-		public PnPRelationshipType RelationshipType
-		{
-			get { return m_reltype; }
-		}
-
 		public void		Add(PnPRoleType item)
 		{
 			m_reltype.AddRole(item);

@@ -87,7 +87,7 @@ namespace Autodesk.ProcessPower.DataObjects
 
                 if (reader.TokenType == JsonTokenType.Null)
                 {
-                    // if the value of a particular column is null, setting the value as empty string
+                    // if the value of a particular column is null, setting the value as null (read back as DBNull)
                     rowUpdatedData.Add(columnName, null);
                 }
                 else
@@ -252,7 +252,7 @@ namespace Autodesk.ProcessPower.DataObjects
             //Setting the columnValue to the respective based on the type of the respective column.
             if (reader.TokenType == JsonTokenType.Null)
             {
-                // if the column value is null, setting it as Empty string.
+                // if the column value is null, setting it as null (read back as DBNull).
                 args.ColumnValue = null;
 
             }

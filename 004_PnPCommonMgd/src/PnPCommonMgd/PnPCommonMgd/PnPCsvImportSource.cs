@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Specialized;
-using System.IO;
 
 namespace Autodesk.ProcessPower.Common
 {
@@ -16,7 +15,7 @@ namespace Autodesk.ProcessPower.Common
 		private StringCollection m_propertyNames;
 
 		/// <param name="fileName">the file</param>
-		/// <param name="delimiter">the field delimiter; empty: tab if the first line has one, else comma</param>
+		/// <param name="delimiter">the field delimiter; empty: tab</param>
 		/// <param name="hasHeader">the first line holds the property names</param>
 		public PnPCsvImportSource(string fileName, string delimiter, bool hasHeader)
 		{
@@ -27,18 +26,7 @@ namespace Autodesk.ProcessPower.Common
 
 		public override void Prepare(StringCollection propertyNames)
 		{
-			char delimiter;
-			if (!string.IsNullOrEmpty(m_delimiter))
-				delimiter = m_delimiter[0];
-			else
-			{
-				string first;
-				using (StreamReader r = new StreamReader(m_fileName, true))
-					first = r.ReadLine() ?? string.Empty;
-				delimiter = first.IndexOf('\t') >= 0 ? '\t' : ',';
-			}
-
-			m_reader = new CsvReader(m_fileName, delimiter);
+			m_reader = new CsvReader(m_fileName, string.IsNullOrEmpty(m_delimiter) ? '\t' : m_delimiter[0]);
 			m_reader.Open();
 			m_propertyNames = new StringCollection();
 			if (m_hasHeader && propertyNames == null)

@@ -15,22 +15,13 @@ namespace Autodesk.ProcessPower.PartsRepository.Specification
 	{
 		static private XmlSerializer s_serializer;
 		private PartUsePriorityCollection m_priorities = new PartUsePriorityCollection();
-		private PipePartSpecification m_spec;
 
 		public PartUsePriorities()
 		{
-			m_spec = null;
 		}
 
 		public PartUsePriorities(PipePartSpecification spec)
 		{
-			m_spec = spec;
-		}
-
-		[XmlIgnore]
-		public PipePartSpecification Specification
-		{
-			get { return m_spec; }
 		}
 
 		public PartUsePriorityCollection PartUsePriorites

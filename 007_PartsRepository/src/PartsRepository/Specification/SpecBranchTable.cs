@@ -14,22 +14,13 @@ namespace Autodesk.ProcessPower.PartsRepository.Specification
 	{
 		static private XmlSerializer s_serializer;
 		private List<BranchTableItem> m_items = new List<BranchTableItem>();
-		private PipePartSpecification m_spec;
 
 		public SpecBranchTable()
 		{
-			m_spec = null;
 		}
 
 		public SpecBranchTable(PipePartSpecification spec)
 		{
-			m_spec = spec;
-		}
-
-		[XmlIgnore]
-		public PipePartSpecification Specification
-		{
-			get { return m_spec; }
 		}
 
 		public List<BranchTableItem> Items

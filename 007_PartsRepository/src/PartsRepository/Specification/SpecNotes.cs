@@ -13,21 +13,13 @@ namespace Autodesk.ProcessPower.PartsRepository.Specification
 	public class SpecNotes : PnPGenericNamedCollection<GroupNote>, SpecificationPackagePart
 	{
 		static private XmlSerializer s_serializer;
-		private PipePartSpecification m_spec;
 
 		public SpecNotes()
 		{
-			m_spec = null;
 		}
 
 		public SpecNotes(PipePartSpecification spec)
 		{
-			m_spec = spec;
-		}
-
-		public PipePartSpecification Specification
-		{
-			get { return m_spec; }
 		}
 
 		internal void CopyFrom(SpecNotes other)

@@ -54,16 +54,8 @@ namespace Autodesk.ProcessPower.PartsRepository.Specification
 		public override void DBRevertOperations(SerializationInfo info, PartsRepository pr)
 		{
 			PipePartSpecification spec = pr as PipePartSpecification;
-			string name, alias;
-			try
-			{
-				name = info.GetString("$$N");
-				alias = info.GetString("$$A");
-			}
-			catch (Exception)
-			{
-				return;
-			}
+			string name = info.GetString("$$N");
+			string alias = info.GetString("$$A");
 			SpecSheetAliasNames names = spec.SpecSettings.AliasNames;
 			bool eventFiring = spec.EnableEventFiring;
 			spec.EnableEventFiring = false;
@@ -73,7 +65,7 @@ namespace Autodesk.ProcessPower.PartsRepository.Specification
 					names.Remove(name);
 				else if (m_opcode == AliasNameOperationID.Removed)
 					names.AddNewAlias(new AliasName(name, alias));
-				else if (m_opcode == AliasNameOperationID.Modified && names.Contains(name))
+				else if (m_opcode == AliasNameOperationID.Modified)
 					names[name].Alias = alias;
 			}
 			finally

@@ -12,7 +12,7 @@ namespace Autodesk.ProcessPower.ProjectManager.SymbolPicklists
         /// </summary>
         internal static bool IsSymbolPicklist(PnPPicklist picklist)
         {
-            return picklist != null && String.Compare(picklist.Type, Project.PicklistSymbol, true) == 0;
+            return String.Compare(picklist.Type, Project.PicklistSymbol, true) == 0;
         }
 
         /// <summary>

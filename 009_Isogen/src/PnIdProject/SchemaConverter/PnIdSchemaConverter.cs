@@ -24,10 +24,9 @@ namespace Autodesk.ProcessPower.SchemaConverter
         /// <param name="bNewCache">whether the cache is a new one</param>
         public static bool CreateCacheSchema(string xsdFile, string xmlFile, PnPDatabase db, bool bNewCache)
         {
-            if (db == null || !File.Exists(xsdFile))
+            if (!File.Exists(xsdFile))
                 return false;
             XmlDocument doc = new XmlDocument();
-            doc.XmlResolver = null;
             doc.Load(xsdFile);
             XmlNamespaceManager ns = new XmlNamespaceManager(doc.NameTable);
             ns.AddNamespace("xs", XS);

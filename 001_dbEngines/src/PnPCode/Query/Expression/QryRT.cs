@@ -39,17 +39,8 @@ namespace Autodesk.ProcessPower.DataObjects.Expression
 
 		internal static int GuidCompare(object op1, object op2)
 		{
-			int c = ToGuid(op1).CompareTo(ToGuid(op2));
+			int c = PnPHelpers.GetGuid(op1).CompareTo(PnPHelpers.GetGuid(op2));
 			return c < 0 ? -1 : (c > 0 ? 1 : 0);
-		}
-
-		private static Guid ToGuid(object o)
-		{
-			if (o is Guid)
-				return (Guid)o;
-			if (o is byte[])
-				return new Guid((byte[])o);
-			return new Guid(Convert.ToString(o, CultureInfo.InvariantCulture));
 		}
 	}
 

@@ -39,7 +39,7 @@ namespace Autodesk.ProcessPower.DataLinks
         /// </summary>
         public static bool IsSystemTable(string tableName)
         {
-            return tableName != null && tableName.StartsWith("PnP", StringComparison.OrdinalIgnoreCase);
+            return tableName.StartsWith("PnP", StringComparison.OrdinalIgnoreCase);
         }
 
         public PnPDatabase GetPnPDatabase()

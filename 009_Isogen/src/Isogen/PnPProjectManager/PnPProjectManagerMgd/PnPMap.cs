@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Xml;
 using System.Xml.Serialization;
 using Autodesk.ProcessPower.DataObjects;
 
@@ -32,10 +31,7 @@ namespace Autodesk.ProcessPower.ProjectManager
 
         public static PnPMap FromXmlFile(string filename)
         {
-            XmlReaderSettings settings = new XmlReaderSettings();
-            settings.DtdProcessing = DtdProcessing.Ignore;
-            settings.XmlResolver = null;
-            using (XmlReader reader = XmlReader.Create(filename, settings))
+            using (StreamReader reader = new StreamReader(filename))
             {
                 return (PnPMap)s_serializer.Deserialize(reader);
             }

@@ -49,7 +49,7 @@ namespace Autodesk.ProcessPower.ProjectManager.Acquisition
             {
                 return false;
             }
-            else if (context == null || !context.Isloaded() || context.DataLinksManager == null)
+            else if (context == null || !context.Isloaded())
             {
                 return null;
             }

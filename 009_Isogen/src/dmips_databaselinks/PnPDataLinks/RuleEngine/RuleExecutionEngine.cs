@@ -34,20 +34,14 @@ namespace Autodesk.ProcessPower.ProjectManager
 
         public bool Initialize()
         {
-            DataLinksManager dlm = m_manager.DataLinksManager;
-            if (dlm == null)
-                return false;
             BuildAcquitistionPropertyHierarchy();
-            dlm.DataLinkOperationOccurred += new DataLinkEventHandler(DataLinksManager_DataLinkOperationOccurred);
+            m_manager.DataLinksManager.DataLinkOperationOccurred += new DataLinkEventHandler(DataLinksManager_DataLinkOperationOccurred);
             return true;
         }
 
         public bool Terminate()
         {
-            DataLinksManager dlm = m_manager.DataLinksManager;
-            if (dlm == null)
-                return false;
-            dlm.DataLinkOperationOccurred -= new DataLinkEventHandler(DataLinksManager_DataLinkOperationOccurred);
+            m_manager.DataLinksManager.DataLinkOperationOccurred -= new DataLinkEventHandler(DataLinksManager_DataLinkOperationOccurred);
             m_triggers.Clear();
             return true;
         }
@@ -82,7 +76,7 @@ namespace Autodesk.ProcessPower.ProjectManager
 
         public void ProcessTriggers(PnPRow row, PnPTargetObject target, int dwgId)
         {
-            if (row == null || row.Table == null)
+            if (row == null)
                 return;
             foreach (PnPTrigger trigger in m_triggers)
             {
@@ -98,8 +92,7 @@ namespace Autodesk.ProcessPower.ProjectManager
         {
             if (m_bProcessing || (e.Action != DataLinkAction.RowAdded && e.Action != DataLinkAction.RowModified))
                 return;
-            PnPDatabase db = m_manager.CacheDatabase;
-            PnPRow row = (db != null) ? db.GetRow(e.RowId) : null;
+            PnPRow row = m_manager.CacheDatabase.GetRow(e.RowId);
             if (row == null)
                 return;
             foreach (PnPTrigger trigger in m_triggers)

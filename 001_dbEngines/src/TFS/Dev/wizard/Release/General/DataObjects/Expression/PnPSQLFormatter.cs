@@ -19,9 +19,7 @@ namespace Autodesk.ProcessPower.DataObjects.Expression
 
 		public virtual string ToSQLString(PnPIdent ident)
 		{
-			if (ident.Delimited)
-				return "\"" + ident.Body.Replace("\"", "\"\"") + "\"";
-			return ident.Body;
+			return ident.Delimited ? PnPDatabase.ToSQLIdentifier(ident.Body) : ident.Body;
 		}
 	}
 }
