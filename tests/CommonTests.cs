@@ -15,11 +15,19 @@ namespace ProcessPower.Tests
         {
             // the Unicode tab-delimited text that ExcelExport.AddWorkSheet opens
             string file = Path.Combine(m_dir, "Pipe.txt");
-            File.WriteAllText(file, "Tag\tSize\tSpec, Class\n1\t2\"\tCS300\n", Encoding.Unicode);
+            File.WriteAllText(file, "Tag\tSize\tSpec, Class\nL-7\t2\"\tCS150\n", Encoding.Unicode);
             PnPImportSource source = new PnPCsvImportSource(file, string.Empty, true);
             source.Prepare(null);
             Assert.Equal(new[] { "Tag", "Size", "Spec, Class" }, source.getPropertyNames().Cast<string>());
             source.Dispose();
+
+            // an inch size: a quote inside an unquoted field is a character of the field
+            CsvReader reader = new CsvReader(file, true);
+            reader.Open();
+            Assert.True(reader.Next());
+            Assert.Equal("2\"", reader["Size"]);
+            Assert.Equal("CS150", reader["Spec, Class"]);
+            reader.Close();
 
             Assert.Equal(31, Excel.NormalizeSheetName(new string('x', 40)).Length);
             Assert.Equal("PipeValves", Excel.NormalizeSheetName("Pipe/Valves"));

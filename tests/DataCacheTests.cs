@@ -377,6 +377,18 @@ namespace ProcessPower.Tests
         }
 
         [Fact]
+        public void ReseededCounterNumbersTheNextRowFromTheSeed()
+        {
+            using (PnPDatabase db = CreatePlant("seed.dcf"))
+            {
+                Assert.Equal(1, AddRow(db, "Pump", "Tag", "P-1").RowId);
+                db.AcceptChanges();
+                db.SeedCounter(PnPDatabase.PnPBase, PnPDatabase.PnPID, 500);
+                Assert.Equal(501, AddRow(db, "Pump", "Tag", "P-2").RowId);
+            }
+        }
+
+        [Fact]
         public void DeletedTrackedRowLeavesTombstone()
         {
             using (PnPDatabase db = PnPDatabase.Open(CreateRelatedPlant()))

@@ -162,6 +162,7 @@ namespace Autodesk.ProcessPower.DataObjects.DbEngine
                     tmpEngine.HandleException(exc);
                 throw;
             }
+            GetNextSequence();
         } // Seed()
 
 

@@ -101,7 +101,7 @@ namespace Autodesk.ProcessPower.Common
 					else
 						field.Append(c);
 				}
-				else if (c == '"')
+				else if (c == '"' && field.Length == 0)
 					quoted = true;
 				else if (c == m_delimiter)
 				{
