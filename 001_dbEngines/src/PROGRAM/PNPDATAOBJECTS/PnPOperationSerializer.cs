@@ -280,6 +280,89 @@ namespace Autodesk.ProcessPower.DataObjects
 	        }
         }
 
+	    private void ToRowData (SerializationInfo info, StreamingContext context)
+        {
+		    PnPDatabase Database = (PnPDatabase) context.Context;
+
+            string tablename = info.GetString ("$$tname");
+
+		    if (!Database.Tables.Contains (tablename))
+		    {
+			    GC.KeepAlive (this);
+                return;
+		    }
+
+		    PnPTable     Table = Database.Tables[tablename];
+		    int          RowId = info.GetInt32 ("$$RowId");
+		    PnPTableRow  Row   = null;
+
+		    switch (m_opcode)
+		    {
+		    case PnPOperationCode.NewRow:
+			    Row = (PnPTableRow) Table.Rows.Find (RowId);
+			    if (Row != null)
+			    {
+				    Row.Delete();
+			    }
+			    break;
+
+		    case PnPOperationCode.RowUpdated:
+			    Row = (PnPTableRow) Table.Rows.Find (RowId);
+			    if (Row == null)
+			    {
+				    break;
+			    }
+
+			    Row.BeginEdit();
+			    int Count = info.GetInt32 ("$$Count");
+			    for (int index = 0; index < Count; ++index)
+			    {
+				    string Columnname = info.GetString (string.Format ("$$n{0}", index));
+				    Object Value = info.GetValue (string.Format ("$$v{0}", index), typeof (Object));
+				    Row.SetPropertyValue (Columnname, Value ?? DBNull.Value);
+			    }
+			    Row.EndEdit();
+			    break;
+
+		    case PnPOperationCode.RowDeleted:
+			    Row = (PnPTableRow) Table.UneraseRow (RowId);
+			    bool bUnerased = Row != null;
+			    if (!bUnerased)
+			    {
+				    Row = (PnPTableRow) Table.NewRow (RowId);
+			    }
+
+			    foreach (PnPColumn EachColumn in Table.AllColumns)
+			    {
+				    if (!EachColumn.IsExpression && !EachColumn.IsExtensionColumn)
+				    {
+					    try
+					    {
+						    Object Value = info.GetValue (EachColumn.Name, EachColumn.ColumnType);
+						    Row.SetPropertyValue (EachColumn.Name, Value ?? DBNull.Value);
+					    }
+					    catch (SerializationException)
+					    {
+					    }
+				    }
+			    }
+
+			    if (bUnerased)
+			    {
+				    Table.AddRow (Row, true);
+			    }
+			    else
+			    {
+				    Table.Rows.Add (Row);
+			    }
+			    break;
+		    }
+
+		    m_object = Row;
+
+            GC.KeepAlive (this);
+        }
+
 	    private void ToColumnData (SerializationInfo info, StreamingContext context)
         {
 		    PnPDatabase Database = (PnPDatabase) context.Context;

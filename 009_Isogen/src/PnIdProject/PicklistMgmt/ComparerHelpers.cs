@@ -4,14 +4,6 @@ using System.Collections;
 
 namespace Autodesk.ProcessPower.ProjectManager
 {
-    internal class PnPPicklistValueComparer : IComparer<string>
-    {
-        public int Compare(string left, string right)
-        {
-            return String.Compare(left, right);
-        }
-    }
-
     internal class PnPRuleComparer : IComparer<string>
     {
         public int Compare(string left, string right)
