@@ -220,7 +220,7 @@ namespace ProcessPower.Tests
         }
 
         [Fact]
-        public void DatabaseAndAliasNameOperationsAreReverted()
+        public void DatabaseAndSpecOperationsAreReverted()
         {
             PipePartCatalog cat = CreateCatalog();
             List<byte[]> ops = new List<byte[]>();
@@ -237,17 +237,27 @@ namespace ProcessPower.Tests
             string pkg = Path.Combine(m_dir, "CS150.pspx");
             PipePartSpecification spec = PipePartSpecification.CreateSpecificationPackage("CS150", pkg, Template("spec.dcf", typeof(PipePartSpecification)));
             spec.SpecSettings.AliasNames.Add(new AliasName("Pipe", "Tube"));
+            AddPipe(spec, "Pipe B", 3, "FL");
+            PartTypeUsePriority priority = new PartTypeUsePriority("Pipe", new NominalDiameter("in", 3));
+            spec.PartPriorities.PartUsePriorites.Add(priority);
             ops.Clear();
             spec.OperationOccurred += (s, a) => ops.Add(a.Buffer);
             spec.SpecSettings.AliasNames["Pipe"].Alias = "Tubing";
             spec.SpecSettings.AliasNames.Add(new AliasName("Elbow", "Bend"));
             spec.SpecSettings.AliasNames.Remove("Pipe");
-            Assert.Equal(3, ops.Count);
+            spec.Notes.Add(new GroupNote("Pipe", "Seamless only"));
+            spec.BranchTable.Items.Add(new BranchTableItem(new NominalDiameter("in", 3), new NominalDiameter("in", 2), "Tee"));
+            spec.UpdatePartUsePriority(Find(spec, "Pipe B"));
+            Assert.Equal("Pipe B", priority.PartFamilyUseOrder[0].PartFamilyName);
+            Assert.Equal(6, ops.Count);
             for (int i = ops.Count - 1; i >= 0; i--)
                 Assert.IsType<PipeSpecOperationOccurredEventArgs>(spec.RevertOperation(ops[i]));
             Assert.Equal("Tube", spec.SpecSettings.AliasNames.GetAlias("Pipe"));
             Assert.False(spec.SpecSettings.AliasNames.HasAlias("Elbow"));
-            Assert.Equal(3, ops.Count);
+            Assert.Empty(spec.Notes);
+            Assert.Empty(spec.BranchTable.Items);
+            Assert.Empty(priority.PartFamilyUseOrder);
+            Assert.Equal(6, ops.Count);
             spec.Close();
         }
     }

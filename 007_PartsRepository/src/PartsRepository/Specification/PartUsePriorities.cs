@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.IO;
 using System.Xml.Serialization;
 using Autodesk.ProcessPower.DataObjects;
@@ -22,6 +23,7 @@ namespace Autodesk.ProcessPower.PartsRepository.Specification
 
 		public PartUsePriorities(PipePartSpecification spec)
 		{
+			m_priorities = new PartUsePriorityCollection(spec);
 		}
 
 		public PartUsePriorityCollection PartUsePriorites
@@ -57,8 +59,34 @@ namespace Autodesk.ProcessPower.PartsRepository.Specification
 	}
 
 	[Serializable]
-	public class PartUsePriorityCollection : List<PartTypeUsePriority>
+	public class PartUsePriorityCollection : Collection<PartTypeUsePriority>
 	{
+		private PipePartSpecification m_spec;
+
+		public PartUsePriorityCollection()
+		{
+		}
+
+		internal PartUsePriorityCollection(PipePartSpecification spec)
+		{
+			m_spec = spec;
+		}
+
+		protected override void InsertItem(int index, PartTypeUsePriority item)
+		{
+			base.InsertItem(index, item);
+			if (m_spec != null)
+				m_spec.FirePartUsePrioritiesOperationOccurred(PartUsePrioritiesOperationID.Added, item);
+		}
+
+		protected override void RemoveItem(int index)
+		{
+			PartTypeUsePriority item = this[index];
+			base.RemoveItem(index);
+			if (m_spec != null)
+				m_spec.FirePartUsePrioritiesOperationOccurred(PartUsePrioritiesOperationID.Removed, item);
+		}
+
 		public bool Contains(string partType, NominalDiameter nd)
 		{
 			return Find(partType, nd) != null;

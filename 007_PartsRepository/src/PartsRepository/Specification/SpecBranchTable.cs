@@ -1,5 +1,5 @@
 using System;
-using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.IO;
 using System.Xml.Serialization;
 
@@ -13,7 +13,7 @@ namespace Autodesk.ProcessPower.PartsRepository.Specification
 	public class SpecBranchTable : SpecificationPackagePart
 	{
 		static private XmlSerializer s_serializer;
-		private List<BranchTableItem> m_items = new List<BranchTableItem>();
+		private BranchTableItemCollection m_items = new BranchTableItemCollection();
 
 		public SpecBranchTable()
 		{
@@ -21,9 +21,10 @@ namespace Autodesk.ProcessPower.PartsRepository.Specification
 
 		public SpecBranchTable(PipePartSpecification spec)
 		{
+			m_items = new BranchTableItemCollection(spec);
 		}
 
-		public List<BranchTableItem> Items
+		public BranchTableItemCollection Items
 		{
 			get { return m_items; }
 		}
@@ -50,6 +51,51 @@ namespace Autodesk.ProcessPower.PartsRepository.Specification
 		}
 	}
 
+	[Serializable]
+	public class BranchTableItemCollection : Collection<BranchTableItem>
+	{
+		private PipePartSpecification m_spec;
+
+		public BranchTableItemCollection()
+		{
+		}
+
+		internal BranchTableItemCollection(PipePartSpecification spec)
+		{
+			m_spec = spec;
+		}
+
+		public BranchTableItem this[NominalDiameter mainSize, NominalDiameter branchSize]
+		{
+			get
+			{
+				foreach (BranchTableItem item in this)
+				{
+					if (item.MainSize.CompareTo(mainSize) == 0 && item.BranchSize.CompareTo(branchSize) == 0)
+						return item;
+				}
+				return null;
+			}
+		}
+
+		protected override void InsertItem(int index, BranchTableItem item)
+		{
+			base.InsertItem(index, item);
+			item.Specification = m_spec;
+			if (m_spec != null)
+				m_spec.FireBranchTableOperationOccurred(BranchTableOperationID.Added, item);
+		}
+
+		protected override void RemoveItem(int index)
+		{
+			BranchTableItem item = this[index];
+			base.RemoveItem(index);
+			item.Specification = null;
+			if (m_spec != null)
+				m_spec.FireBranchTableOperationOccurred(BranchTableOperationID.Removed, item);
+		}
+	}
+
 	/// <summary>
 	/// One cell of the branch table.
 	/// </summary>
@@ -59,7 +105,20 @@ namespace Autodesk.ProcessPower.PartsRepository.Specification
 	{
 		public NominalDiameter MainSize { get; set; }
 		public NominalDiameter BranchSize { get; set; }
-		public string PartType { get; set; }
+		private string m_partType;
+
+		public string PartType
+		{
+			get { return m_partType; }
+			set
+			{
+				if (Specification != null)
+					Specification.FireBranchTableOperationOccurred(BranchTableOperationID.Modified, this);
+				m_partType = value;
+			}
+		}
+
+		internal PipePartSpecification Specification { get; set; }
 
 		public BranchTableItem()
 		{

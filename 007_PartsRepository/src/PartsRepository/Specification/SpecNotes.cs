@@ -13,6 +13,7 @@ namespace Autodesk.ProcessPower.PartsRepository.Specification
 	public class SpecNotes : PnPGenericNamedCollection<GroupNote>, SpecificationPackagePart
 	{
 		static private XmlSerializer s_serializer;
+		private PipePartSpecification m_spec;
 
 		public SpecNotes()
 		{
@@ -20,6 +21,32 @@ namespace Autodesk.ProcessPower.PartsRepository.Specification
 
 		public SpecNotes(PipePartSpecification spec)
 		{
+			m_spec = spec;
+		}
+
+		internal PipePartSpecification Specification
+		{
+			get { return m_spec; }
+		}
+
+		public override void Add(GroupNote note)
+		{
+			base.Add(note);
+			if (m_spec != null)
+				m_spec.FireNotesOperationOccurred(NotesOperationID.Added, note);
+		}
+
+		public override bool Remove(GroupNote note)
+		{
+			bool removed = base.Remove(note);
+			if (removed && m_spec != null)
+				m_spec.FireNotesOperationOccurred(NotesOperationID.Removed, note);
+			return removed;
+		}
+
+		public override bool Remove(string name)
+		{
+			return Contains(name) && Remove(this[name]);
 		}
 
 		internal void CopyFrom(SpecNotes other)
@@ -51,7 +78,19 @@ namespace Autodesk.ProcessPower.PartsRepository.Specification
 	[XmlType("GroupNote", IncludeInSchema = false)]
 	public class GroupNote : PnPCollectionItem
 	{
-		public string Note { get; set; }
+		private string m_note;
+
+		public string Note
+		{
+			get { return m_note; }
+			set
+			{
+				SpecNotes notes = Owner as SpecNotes;
+				if (notes != null && notes.Specification != null)
+					notes.Specification.FireNotesOperationOccurred(NotesOperationID.Modified, this);
+				m_note = value;
+			}
+		}
 
 		public GroupNote()
 		{

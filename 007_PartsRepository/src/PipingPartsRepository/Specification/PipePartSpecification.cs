@@ -804,6 +804,7 @@ namespace Autodesk.ProcessPower.PartsRepository.Specification
 
                 if (!found)
                 {
+                    this.FirePartUsePrioritiesOperationOccurred(PartUsePrioritiesOperationID.Modified, PartTypePrOld);
                     SpecPartReference PartFamilyRef = new SpecPartReference(PartClass, PartFamilyName, PartFamilyId);
                     PartTypePrOld.PartFamilyUseOrder.Add(PartFamilyRef);
                 }
