@@ -10,7 +10,8 @@ namespace Example
 {
     /// <summary>
     /// Does the host's part: creates a plant project from the shipped template in the folder named on the
-    /// command line, opens it, adds a row to its data cache, selects it with a filter and prints it.
+    /// command line, opens it, adds a row to its data cache, selects it with a filter and prints it;
+    /// then lists the project's parts and files a misc file in a folder of the Misc part.
     /// </summary>
     internal static class Program
     {
@@ -53,6 +54,16 @@ namespace Example
             {
                 Console.WriteLine("{0} {1}: {2} {3} {4}", found.Table.Name, found.RowId, found["Tag"], found["Description"], found["Manufacturer"]);
             }
+
+            foreach (Project projectPart in prj.ProjectParts)
+                Console.WriteLine("part {0}: {1}", prj.ProjectPartName(projectPart), projectPart.GetType().Name);
+            MiscProject misc = (MiscProject)PlantApplication.ProjectPart("Misc");
+            string sheet = Path.Combine(dir, "datasheet.pdf");
+            bool exists = false;
+            misc.AddPnPMiscFile(sheet, "Vendor/Pumps", "Pump data sheet", ref exists);
+            misc.Save();
+            PnpProjectMiscItem item = misc.FindMiscFile(misc.ProjectItems, sheet);
+            Console.WriteLine("misc file {0}: {1}", item.Title, item.RelativeFileName);
 
             PlantApplication.SetCurrentProject(null, true);
             return 0;

@@ -73,7 +73,7 @@ namespace ProcessPower.Tests
             string file = Path.Combine(m_dir, "Project.xml");
             m_plant = PlantProject.LoadProject(file);
             Assert.Equal("Plant 1", m_plant.Name);
-            Assert.Equal(1, m_plant.ProjectParts.Count);
+            Assert.Equal(2, m_plant.ProjectParts.Count);
             PlantApplication.SetCurrentProject(m_plant, true);
             Assert.Same(m_plant, PlantApplication.CurrentProject);
             Assert.True(PlantApplication.ProjectPart("PnId").SetProjectPropertyValue("General", "Project_Number", "P-100"));
@@ -109,7 +109,8 @@ namespace ProcessPower.Tests
         public void DrawingIsAddedFoundMovedAndRemoved()
         {
             Project prj = CreateProject();
-            string guid = AddDrawing(prj, "PID-001", "Area 1");
+            string pumps2 = prj.CreateFolder("Area 2/Pumps");
+            string guid = AddDrawing(prj, "PID-001", "Area 1/Pumps");
             string dwg = Path.Combine(m_dir, "PID-001.dwg");
             Assert.Equal(guid, prj.GetDwgFile(dwg).DrawingGuid);
             Assert.Equal("PID-001", prj.GetDwgFile(guid).Title);
@@ -120,9 +121,10 @@ namespace ProcessPower.Tests
                 Assert.Equal(guid, db.FingerprintGuid);
             }
 
-            string area1 = prj.CreateFolder("Area 1");
+            string area1 = prj.CreateFolder("Area 1/Pumps");
             string area2 = prj.CreateFolder("Area 2");
             Assert.Equal(guid, ((PnPProjectDrawing)prj.GetFolder(area1).Children[0]).DrawingGuid);
+            Assert.Empty(prj.GetFolder(pumps2).Children);
             Assert.True(prj.MoveProjectItem(guid, area2, 0));
             Assert.Empty(prj.GetFolder(area1).Children);
             Assert.Equal(guid, ((PnPProjectDrawing)prj.GetFolder(area2).Children[0]).DrawingGuid);
@@ -153,8 +155,10 @@ namespace ProcessPower.Tests
             Assert.True(prj.SetDrawingPropertyValue(guid, "Stamp", "Checker", "JD"));
             prj.SetDrawingCustomProperties(guid, new List<DrawingCustomProperty> { new DrawingCustomProperty { Name = "Sheet", Value = "2" } });
             prj.SetDrawingAutogenProperties(guid, new List<AutogenProperty> { new AutogenProperty { Key = "Line", LastUsed = 5, Increment = 2 } });
+            Assert.True(prj.SetProjectVariable("Units", "in"));
 
             prj = SaveAndReload(prj);
+            Assert.True(prj.SetProjectVariable("Units", "mm"));
             Assert.Contains("Site", prj.GetCategoryNames(CategoryType.eProject));
             Assert.True(prj.DrawingCategoryExists("Stamp"));
             string value;
@@ -164,6 +168,8 @@ namespace ProcessPower.Tests
             Assert.Equal("who checked", value);
             Assert.True(prj.GetDrawingPropertyValue(guid, "Stamp", "Checker", out value));
             Assert.Equal("JD", value);
+            Assert.True(prj.GetProjectVariable("Units", out value));
+            Assert.Equal("mm", value);
             Assert.Equal("2", prj.GetDrawingCustomProperties(guid)[0].Value);
             Assert.Equal(5, prj.GetDrawingAutogenProperties(guid)[0].LastUsed);
             int next;
@@ -193,6 +199,20 @@ namespace ProcessPower.Tests
             prj.Picklists.Clear();
             Assert.Empty(prj.Picklists);
             Assert.Empty(SaveAndReload(prj).Picklists);
+        }
+
+        [Fact]
+        public void TypicalIsAddedOnPicklistKeyAndRemoved()
+        {
+            Project prj = CreateProject();
+            prj.Picklists.Add("Instrument_Types", "Instrument types").Add("PT", "Pressure transmitter");
+            Assert.True(prj.AddTypcialItem("PT", "Pressure typical", Path.Combine(m_dir, "PT.dwg")));
+            Typical typical;
+            Assert.True(prj.GetTypical("PT", out typical));
+            Assert.Equal("Pressure typical", typical.Description);
+            Assert.Equal(Path.Combine(m_dir, "PT.dwg"), typical.Detail.AbsoluteFileName);
+            Assert.True(prj.RemoveTypcialItem("PT"));
+            Assert.False(prj.GetTypical("PT", out typical));
         }
 
         [Fact]
@@ -299,6 +319,28 @@ namespace ProcessPower.Tests
             PnPDatabase db = again.DataLinksManager.GetPnPDatabase();
             Assert.True(db.Tables.Contains("Equipment") && db.Tables.Contains("PnPProject"));
             Assert.Equal("PIP Imperial", again.ProjectName);
+        }
+
+        [Fact]
+        public void MiscFileIsAddedFoundMovedAndRemoved()
+        {
+            CreateProject();
+            MiscProject misc = (MiscProject)m_plant.ProjectParts["Misc"];
+            string file = Path.Combine(m_dir, "datasheet.pdf");
+            bool exists = false;
+            Assert.True(misc.AddPnPMiscFile(file, "Sheets", "Data sheet", ref exists));
+            Assert.Equal("Data sheet", misc.FindMiscFile(misc.ProjectItems, file).Title);
+            string vendor = misc.CreateFolder("Vendor");
+            Assert.True(misc.MoveProjectMiscItem(file, vendor, 0));
+            Assert.Empty(misc.GetFolder(misc.CreateFolder("Sheets")).Children);
+
+            Assert.True(misc.Save());
+            m_plant.Close();
+            m_plant = PlantProject.LoadProject(Path.Combine(m_dir, "Project.xml"));
+            misc = (MiscProject)m_plant.ProjectParts["Misc"];
+            Assert.Equal("Data sheet", ((PnpProjectMiscItem)misc.GetFolder(vendor).Children[0]).Title);
+            Assert.True(misc.RemovePnPMiscFile(file));
+            Assert.Null(misc.FindMiscFile(misc.ProjectItems, file));
         }
 
         private static StringCollection Strings(params string[] values)

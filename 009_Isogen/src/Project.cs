@@ -446,7 +446,7 @@ namespace Autodesk.ProcessPower.ProjectManager
 			bool bFound = false;
 			
 			PnPTable cTab = db.Tables[PROJECTVARIABLESTABLE];
-			foreach(PnPRow cRd in cTab.Rows)
+			foreach(PnPRow cRd in cTab.Select())
 			{
 				if (string.Compare(strName, cRd[PROJECTVARIABLESNAMECOLUMN].ToString(), true ) == 0)
 				{
@@ -474,7 +474,7 @@ namespace Autodesk.ProcessPower.ProjectManager
 			
 			PnPTable cTab = db.Tables[PROJECTVARIABLESTABLE];
 			PnPRowIdArray rowids = new PnPRowIdArray();
-			foreach(PnPRow cRd in cTab.Rows)
+			foreach(PnPRow cRd in cTab.Select())
 			{
 				if (string.Compare(strName, cRd[PROJECTVARIABLESNAMECOLUMN].ToString(), true ) == 0)
 				{

@@ -813,12 +813,12 @@ namespace Autodesk.ProcessPower.ProjectManager
                 // has category several folder names
                 string[] folderlist = sCat.Split(new char[] { '/', '\\' });
 
-                string xpath = "PnPDrawingFiles/Folder";
+                string xpath = "Folder";
                 string strId = String.Empty;
                 for (int i = 0; i < folderlist.Length; i++)
                 {
                      XmlNode nodeCategory =
-                        DocumentElement.SelectSingleNode(
+                        nodeFile.SelectSingleNode(
                                 xpath + "[s:equals(@name, \"" + folderlist[i] + "\")]", m_ctx);
                      if (nodeCategory == null)
                      {
@@ -836,7 +836,6 @@ namespace Autodesk.ProcessPower.ProjectManager
                      }
 
                      nodeFile = nodeCategory;
-                     xpath = xpath + @"/Folder";
                 }
 
                 return nodeFile.Attributes.GetNamedItem("id").Value;

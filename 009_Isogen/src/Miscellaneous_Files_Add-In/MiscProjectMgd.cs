@@ -47,7 +47,7 @@ namespace Autodesk.ProcessPower.ProjectManager
             {
                 // copy the xml file over 
                 String fileNameWithExt = Path.GetFileName(sourceFile);
-                String projectFile = String.Format("{0}\\{1}", sProjDir, fileNameWithExt);
+                String projectFile = Path.Combine(sProjDir, fileNameWithExt);
                 File.Copy(sourceFile, projectFile, true);
 
                 MiscProject proj = new MiscProject();

@@ -293,7 +293,7 @@ namespace Autodesk.ProcessPower.ProjectManager
             {
                 PnPTable pTable = tables[PROJECTVARIABLESTABLE];
                 PnPTable compTable = prjDb.Tables[PROJECTVARIABLESTABLE];
-                foreach (PnPRow pRow in pTable.Rows)
+                foreach (PnPRow pRow in pTable.Select())
                 {
                     PnPRow newRow = compTable.NewRow();
                     newRow[PROJECTVARIABLESNAMECOLUMN] = pRow[PROJECTVARIABLESNAMECOLUMN];
@@ -308,7 +308,7 @@ namespace Autodesk.ProcessPower.ProjectManager
             {
                 PnPTable pTable = tables[ANNOTATIONFORMATSTABLE];
                 PnPTable compTable = prjDb.Tables[ANNOTATIONFORMATSTABLE];
-                foreach (PnPRow pRow in pTable.Rows)
+                foreach (PnPRow pRow in pTable.Select())
                 {
                     PnPRow newRow = compTable.NewRow();
                     newRow[TAGFORMATSNAMECOLUMN] = pRow[TAGFORMATSNAMECOLUMN];
@@ -324,7 +324,7 @@ namespace Autodesk.ProcessPower.ProjectManager
             {
                 PnPTable pTable = tables[TAGFORMATSTABLE];
                 PnPTable compTable = prjDb.Tables[TAGFORMATSTABLE];
-                foreach (PnPRow pRow in pTable.Rows)
+                foreach (PnPRow pRow in pTable.Select())
                 {
                     PnPRow newRow = compTable.NewRow();
                     newRow[TAGFORMATSNAMECOLUMN] = pRow[TAGFORMATSNAMECOLUMN];

@@ -851,7 +851,7 @@ namespace Autodesk.ProcessPower.ProjectManager
             PnPDatabase dataLink = CacheDatabase;
             if ((dataLink != null) && dataLink.Tables.Contains(tablename))
             {
-                foreach (PnPRow row in dataLink.Tables[tablename].Rows)
+                foreach (PnPRow row in dataLink.Tables[tablename].Select())
                 {
                     rowids.AddLast(row.RowId);
                 }
@@ -963,7 +963,7 @@ namespace Autodesk.ProcessPower.ProjectManager
                 node = this.CreateElement("ProjectName");
                 this.DocumentElement.AppendChild(node);
             }
-            node.InnerText = m_projName;
+            node.InnerText = m_projName ?? node.InnerText; // a part with no data cache (Misc) has its name only here
             node = this.DocumentElement.SelectSingleNode("ProjectDescription");
             if (node == null)
             {

@@ -201,13 +201,7 @@ namespace Autodesk.ProcessPower.ProjectManager
         public bool IsTypicalKey(string sKey)
         {
             assertLatestXmlState();
-            XmlNode InsTypesNode = GetPropertyNode(CategoryType.ePickList, "Instrument_Types", sKey);
-
-            if (null == InsTypesNode)
-            {
-                return false;
-            }
-            return true;
+            return IsPropertyExists(CategoryType.ePickList, "Instrument_Types", sKey);
         }
 
         public bool GetDetailDrawingFileForTypicalKey(string sKey, out PnPProjectDrawing oDetailFile)

@@ -377,7 +377,7 @@ namespace Autodesk.ProcessPower.ProjectManager
                     return false;
                 }
                 string sValue = node.Value;
-                if (sValue.ToLower().CompareTo("true") != 0)
+                if (sValue.ToLower().CompareTo("true") == 0)
                 {
                     bGap = true;
                 }
