@@ -123,6 +123,8 @@ namespace ProcessPower.Tests
             m_dlm.Unrelate(row1, row2);
             Assert.Empty(m_dlm.GetRelatedRowIds(row2));
             Assert.Equal(DLStatus.SelfRelationship, Assert.Throws<DLException>(() => m_dlm.Relate(row1, row1)).ErrorCode);
+            PpObjectId never = new PpObjectId(oid1.DwgId, 999);
+            Assert.Equal(DLStatus.NotLinked, Assert.Throws<DLException>(() => m_dlm.Relate(never, never)).ErrorCode);
         }
 
         [Fact]
@@ -146,7 +148,30 @@ namespace ProcessPower.Tests
             Assert.Equal(row, m_dlm.FindRowByTag("PnPTagRegistry", "P-1"));
             DLException ex = Assert.Throws<DLException>(() => m_dlm.CreateLinkSetProperties(ids[1], "Pump", Strings("Tag"), Strings("P-1")));
             Assert.Equal(DLStatus.TagRegistryFailed, ex.ErrorCode);
+            Assert.Equal(new[] { row }, m_dlm.GetPnPDatabase().Tables["Pump"].Select().Select(r => r.RowId));
             Assert.Equal(new[] { new System.Collections.Generic.KeyValuePair<string, string>("Pump", "Tag") }, m_dlm.GetTagEnlistedColumns("PnPTagRegistry"));
+        }
+
+        [Fact]
+        public void ProjectItemsAndFoldersAreKept()
+        {
+            Func<int, string> guid = id => m_dlm.GetPnPDatabase().GetRow(id).RowGuid.ToString("B");
+            int area = m_dlm.CreateFolder("", "Area");
+            int unit = m_dlm.CreateFolder(guid(area), "Unit");
+            int dwg = m_dlm.CreateItem("Dwg", "P-001.dwg");
+            Assert.Equal(-1, m_dlm.CreateFolder(guid(dwg), "not under a folder"));
+            Assert.Equal(unit, m_dlm.GetFolderId(guid(unit)));
+            Assert.Equal(-1, m_dlm.GetFolderId(guid(dwg)));
+            Assert.Equal(dwg, m_dlm.GetItemId(guid(dwg)));
+            Assert.Equal(new[] { area, dwg }, m_dlm.GetChildrenItemIds("").OrderBy(r => r));
+            Assert.Equal(new[] { dwg }, m_dlm.GetItemIdsByType("Dwg"));
+
+            m_dlm.SetItemParent(dwg, guid(unit));
+            Assert.Equal(new[] { dwg }, m_dlm.GetChildrenItemIds(guid(unit)));
+            Assert.Equal(new[] { area }, m_dlm.GetChildrenItemIds(""));
+            m_dlm.AcceptChanges();
+            m_dlm.RemoveItem(guid(area));
+            Assert.Empty(m_dlm.GetItemIdsByType("Folder").Concat(m_dlm.GetItemIdsByType("Dwg")));
         }
 
         [Fact]

@@ -8,7 +8,6 @@ using Autodesk.AutoCAD.Runtime;
 using Autodesk.ProcessPower.DataLinks;
 using Autodesk.ProcessPower.DataObjects;
 using Autodesk.ProcessPower.DataObjects.Synchronization;
-using S = Autodesk.ProcessPower.DataLinks._EPpDataLinksStatus;
 
 // The pointer targets DataLinksManager holds. A drawing pointer is the stand-in Database's UnmanagedObject;
 // the manager block is unmanaged memory holding a GCHandle to the managed state (DataLinksImp).
@@ -26,12 +25,26 @@ public unsafe struct AcPpDataLinksManagerImp
 {
     internal IntPtr m_state;
 
-    internal DataLinksImp State => (DataLinksImp)GCHandle.FromIntPtr(m_state).Target;
+    internal DataLinksImp State
+    {
+        get
+        {
+            return (DataLinksImp)GCHandle.FromIntPtr(m_state).Target;
+        }
+    }
 
     // Links are read from the database each time: no link map to refresh on cache events.
-    internal void HandleRowCacheStatusChangedEvent(PnPRowCacheStatusChangedEventArgs e) { }
-    internal void HandDataLinkRowCacheStatusChangedEvent(PnPRowCacheStatusChangedEventArgs e) { }
-    internal void HandleOperationOccurredEvent(PnPOperationOccurredEventArgs e) { }
+    internal void HandleRowCacheStatusChangedEvent(PnPRowCacheStatusChangedEventArgs e)
+    {
+    }
+
+    internal void HandDataLinkRowCacheStatusChangedEvent(PnPRowCacheStatusChangedEventArgs e)
+    {
+    }
+
+    internal void HandleOperationOccurredEvent(PnPOperationOccurredEventArgs e)
+    {
+    }
 }
 
 internal unsafe struct AcPpDataLinksManager
@@ -58,51 +71,116 @@ internal unsafe struct AcPpDataLinksManager
         Marshal.FreeHGlobal(new IntPtr(i));
     }
 
-    internal static Database Db(AcDbDatabase* p) => DisposableWrapper.Create(typeof(Database), new IntPtr(p), false) as Database;
-
-    private static S NotKept(string what)
+    internal static Database Db(AcDbDatabase* p)
     {
-        DLException.InternalException = new NotSupportedException(what + " are not kept by this DataLinks manager");
-        return S.ePpDLFailed;
+        return DisposableWrapper.Create(typeof(Database), new IntPtr(p), false) as Database;
     }
 
-    internal static AcPpDataLinksManagerImp* Get(AcPpDataLinksManager* p) => &p->m_imp;
-    internal static bool HasBlob(AcDbDatabase* db) => false; // no data blob is written into the drawings
-    internal static S Upgrade(AcPpDataLinksManagerImp* i) { DataLinksImp s = i->State; return s.Guard(S.ePpDLFailed, () => { DataLinksImp.EnsureSchema(s.Database); return S.ePpDLOk; }); }
-    internal static char* Name(AcPpDataLinksManagerImp* i) => (char*)i->State.NameString;
-    internal static bool Automanage(AcPpDataLinksManagerImp* i) => i->State.Automanage;
-    internal static void Automanage(AcPpDataLinksManagerImp* i, bool value) { i->State.Automanage = value; }
-    internal static bool EnableCaching(AcPpDataLinksManagerImp* i) => i->State.EnableCaching;
-    internal static void EnableCaching(AcPpDataLinksManagerImp* i, bool value) { i->State.EnableCaching = value; }
-    internal static AcDbDatabase* GetDatabaseToForceSaveComplete() => s_forceSaveDb;
-    internal static void BeginMultiDrawingMerge(AcPpDataLinksManagerImp* i) { } // no drawing blobs to merge
-    internal static void EndMultiDrawingMerge(AcPpDataLinksManagerImp* i) { }
+    private static _EPpDataLinksStatus NotKept(string what)
+    {
+        DLException.InternalException = new NotSupportedException(what + " are not kept by this DataLinks manager");
+        return _EPpDataLinksStatus.ePpDLFailed;
+    }
+
+    internal static AcPpDataLinksManagerImp* Get(AcPpDataLinksManager* p)
+    {
+        return &p->m_imp;
+    }
+
+    internal static bool HasBlob(AcDbDatabase* db)
+    {
+        return false; // no data blob is written into the drawings
+    }
+
+    internal static _EPpDataLinksStatus Upgrade(AcPpDataLinksManagerImp* i)
+    {
+        DataLinksImp s = i->State;
+        return s.Guard(_EPpDataLinksStatus.ePpDLFailed, () => { DataLinksImp.EnsureSchema(s.Database); return _EPpDataLinksStatus.ePpDLOk; });
+    }
+
+    internal static char* Name(AcPpDataLinksManagerImp* i)
+    {
+        return (char*)i->State.NameString;
+    }
+
+    internal static bool Automanage(AcPpDataLinksManagerImp* i)
+    {
+        return i->State.Automanage;
+    }
+
+    internal static void Automanage(AcPpDataLinksManagerImp* i, bool value)
+    {
+        i->State.Automanage = value;
+    }
+
+    internal static bool EnableCaching(AcPpDataLinksManagerImp* i)
+    {
+        return i->State.EnableCaching;
+    }
+
+    internal static void EnableCaching(AcPpDataLinksManagerImp* i, bool value)
+    {
+        i->State.EnableCaching = value;
+    }
+
+    internal static AcDbDatabase* GetDatabaseToForceSaveComplete()
+    {
+        return s_forceSaveDb;
+    }
+
+    internal static void BeginMultiDrawingMerge(AcPpDataLinksManagerImp* i)
+    {
+        // no drawing blobs to merge
+    }
+
+    internal static void EndMultiDrawingMerge(AcPpDataLinksManagerImp* i)
+    {
+    }
 
     #region drawings
-    internal static S AddDrawing(AcPpDataLinksManagerImp* i, AcDbDatabase* db, string fileName, bool bReadWrite)
+    internal static _EPpDataLinksStatus AddDrawing(AcPpDataLinksManagerImp* i, AcDbDatabase* db, string fileName, bool bReadWrite)
     {
         DataLinksImp s = i->State;
         Database dwg = Db(db);
-        return s.Guard(S.ePpDLFailed, () => { s.AddDrawing(dwg, fileName, bReadWrite); return S.ePpDLOk; });
+        return s.Guard(_EPpDataLinksStatus.ePpDLFailed, () => { s.AddDrawing(dwg, fileName, bReadWrite); return _EPpDataLinksStatus.ePpDLOk; });
     }
 
-    internal static S UpdateDrawings(AcPpDataLinksManagerImp* i, StringCollection names, PnPRowIdArray dwgids, ref PnPSyncConflicts conflicts) => NotKept("drawing blobs");
-    internal static S UpdateDrawings(AcPpDataLinksManagerImp* i, PnPRowIdArray dwgids, AcPpDataLinksManagerImp* src, PnPRowIdArray srcdwgids, PnPRowIdArray retVal, ref PnPSyncConflicts conflicts) => NotKept("drawing blobs");
+    internal static _EPpDataLinksStatus UpdateDrawings(AcPpDataLinksManagerImp* i, StringCollection names, PnPRowIdArray dwgids, ref PnPSyncConflicts conflicts)
+    {
+        return NotKept("drawing blobs");
+    }
 
-    internal static S CollectRowIds(AcPpDataLinksManagerImp* i, PnPRowIdArray dwgids, ref PnPRowIdArray rowids, ref PnPRowIdArray externalRowIds, ref PnPRowIdArray tableIds)
+    internal static _EPpDataLinksStatus UpdateDrawings(AcPpDataLinksManagerImp* i, PnPRowIdArray dwgids, AcPpDataLinksManagerImp* src, PnPRowIdArray srcdwgids, PnPRowIdArray retVal, ref PnPSyncConflicts conflicts)
+    {
+        return NotKept("drawing blobs");
+    }
+
+    internal static _EPpDataLinksStatus CollectRowIds(AcPpDataLinksManagerImp* i, PnPRowIdArray dwgids, ref PnPRowIdArray rowids, ref PnPRowIdArray externalRowIds, ref PnPRowIdArray tableIds)
     {
         DataLinksImp s = i->State;
         PnPRowIdArray res = rowids ?? new PnPRowIdArray();
-        S st = s.Guard(S.ePpDLFailed, () => { foreach (int d in dwgids) foreach (int r in s.LinkedRows(d, null)) if (!res.Contains(r)) res.AddLast(r); return S.ePpDLOk; });
+        _EPpDataLinksStatus st = s.Guard(_EPpDataLinksStatus.ePpDLFailed, () => { foreach (int d in dwgids) foreach (int r in s.LinkedRows(d, null)) if (!res.Contains(r)) res.AddLast(r); return _EPpDataLinksStatus.ePpDLOk; });
         rowids = res;
         externalRowIds = externalRowIds ?? new PnPRowIdArray();
         tableIds = tableIds ?? new PnPRowIdArray();
         return st;
     }
 
-    internal static S UnenlistDrawing(AcPpDataLinksManagerImp* i, AcDbDatabase* db) => i->State.Open.Remove(i->State.DrawingId(Db(db))) ? S.ePpDLOk : S.ePpDLInvalidInput;
-    internal static S RemoveDrawing(AcPpDataLinksManagerImp* i, AcDbDatabase* db) => RemoveDrawing(i, i->State.DrawingId(Db(db)));
-    internal static S RemoveDrawing(AcPpDataLinksManagerImp* i, int dwgid) { DataLinksImp s = i->State; return s.Guard(S.ePpDLFailed, () => s.RemoveDrawing(dwgid)); }
+    internal static _EPpDataLinksStatus UnenlistDrawing(AcPpDataLinksManagerImp* i, AcDbDatabase* db)
+    {
+        return i->State.Open.Remove(i->State.DrawingId(Db(db))) ? _EPpDataLinksStatus.ePpDLOk : _EPpDataLinksStatus.ePpDLInvalidInput;
+    }
+
+    internal static _EPpDataLinksStatus RemoveDrawing(AcPpDataLinksManagerImp* i, AcDbDatabase* db)
+    {
+        return RemoveDrawing(i, i->State.DrawingId(Db(db)));
+    }
+
+    internal static _EPpDataLinksStatus RemoveDrawing(AcPpDataLinksManagerImp* i, int dwgid)
+    {
+        DataLinksImp s = i->State;
+        return s.Guard(_EPpDataLinksStatus.ePpDLFailed, () => s.RemoveDrawing(dwgid));
+    }
 
     // While the drawing's changes are accepted, DatabaseToForceSaveComplete names it to the listeners.
     internal static void EndSaveDwg(AcPpDataLinksManagerImp* i, AcDbDatabase* db, bool bCommit)
@@ -126,10 +204,27 @@ internal unsafe struct AcPpDataLinksManager
         return s.Open.ContainsKey(dwgid) && s.ReadWrite.Contains(dwgid);
     }
 
-    internal static int GetDrawingId(AcPpDataLinksManagerImp* i, AcDbDatabase* db) => i->State.DrawingId(Db(db));
-    internal static int GetDrawingId(AcPpDataLinksManagerImp* i, string guid) { PnPRow row = i->State.DrawingRow(guid); return row == null ? -1 : row.RowId; }
-    internal static string GetDrawingGuid(AcPpDataLinksManagerImp* i, int dwgid) { PnPRow row = i->State.Database.GetRow(dwgid); return row == null ? null : row.RowGuid.ToString("B"); }
-    internal static bool GetDrawingOutOfSyncStatus(AcPpDataLinksManagerImp* i, int dwgid) => i->State.OutOfSync.Contains(dwgid);
+    internal static int GetDrawingId(AcPpDataLinksManagerImp* i, AcDbDatabase* db)
+    {
+        return i->State.DrawingId(Db(db));
+    }
+
+    internal static int GetDrawingId(AcPpDataLinksManagerImp* i, string guid)
+    {
+        PnPRow row = i->State.GuidRow(DataLinksImp.DRAWINGS, guid);
+        return row == null ? -1 : row.RowId;
+    }
+
+    internal static string GetDrawingGuid(AcPpDataLinksManagerImp* i, int dwgid)
+    {
+        PnPRow row = i->State.Database.GetRow(dwgid);
+        return row == null ? null : row.RowGuid.ToString("B");
+    }
+
+    internal static bool GetDrawingOutOfSyncStatus(AcPpDataLinksManagerImp* i, int dwgid)
+    {
+        return i->State.OutOfSync.Contains(dwgid);
+    }
 
     internal static void SetDrawingOutOfSyncStatus(AcPpDataLinksManagerImp* i, int dwgid, bool status)
     {
@@ -139,13 +234,39 @@ internal unsafe struct AcPpDataLinksManager
             i->State.OutOfSync.Remove(dwgid);
     }
 
-    internal static PnPRowIdArray GetDrawingIdsOutOfSync(AcPpDataLinksManagerImp* i) => new PnPRowIdArray(i->State.OutOfSync);
-    internal static S GetDrawingProperties(AcPpDataLinksManagerImp* i, int dwgid, ref StringCollection names, ref StringCollection values) => GetAllProperties(i, dwgid, ref names, ref values, true);
-    internal static ValueType GetDwgSaveTimestampGuid(AcDbDatabase* db) => null; // no save timestamp is kept in the stand-in drawings
-    internal static ValueType GetDwgSaveTimestampGuidFromCache(AcPpDataLinksManagerImp* i, int dwgid) => null;
-    internal static string GetTitleFromDrawing(AcDbDatabase* db) => Path.GetFileNameWithoutExtension(Db(db).Filename);
-    internal static PnPDatabase GetDrawingBlobDatabase(AcPpDataLinksManagerImp* i, AcDbDatabase* db) => null;
-    internal static void DumpDrawingBlobsToFile(AcPpDataLinksManagerImp* i, PnPRowIdArray dwgIds, string dstname) { }
+    internal static PnPRowIdArray GetDrawingIdsOutOfSync(AcPpDataLinksManagerImp* i)
+    {
+        return new PnPRowIdArray(i->State.OutOfSync);
+    }
+
+    internal static _EPpDataLinksStatus GetDrawingProperties(AcPpDataLinksManagerImp* i, int dwgid, ref StringCollection names, ref StringCollection values)
+    {
+        return GetAllProperties(i, dwgid, ref names, ref values, true);
+    }
+
+    internal static ValueType GetDwgSaveTimestampGuid(AcDbDatabase* db)
+    {
+        return null; // no save timestamp is kept in the stand-in drawings
+    }
+
+    internal static ValueType GetDwgSaveTimestampGuidFromCache(AcPpDataLinksManagerImp* i, int dwgid)
+    {
+        return null;
+    }
+
+    internal static string GetTitleFromDrawing(AcDbDatabase* db)
+    {
+        return Path.GetFileNameWithoutExtension(Db(db).Filename);
+    }
+
+    internal static PnPDatabase GetDrawingBlobDatabase(AcPpDataLinksManagerImp* i, AcDbDatabase* db)
+    {
+        return null;
+    }
+
+    internal static void DumpDrawingBlobsToFile(AcPpDataLinksManagerImp* i, PnPRowIdArray dwgIds, string dstname)
+    {
+    }
 
     internal static void DrawingsSaveSet(AcPpDataLinksManagerImp* i, PnPRowIdArray dwgIds, ref PnPRowIdArray result)
     {
@@ -158,62 +279,146 @@ internal unsafe struct AcPpDataLinksManager
                         result.AddLast(DataLinksImp.Int(link[DataLinksImp.LINKDWG]));
     }
 
-    internal static DrawingBlobMergeConflictResolver ConflictResolver(AcPpDataLinksManagerImp* i) => i->State.Resolver;
-    internal static void ConflictResolver(AcPpDataLinksManagerImp* i, DrawingBlobMergeConflictResolver value) { i->State.Resolver = value; }
+    internal static DrawingBlobMergeConflictResolver ConflictResolver(AcPpDataLinksManagerImp* i)
+    {
+        return i->State.Resolver;
+    }
+
+    internal static void ConflictResolver(AcPpDataLinksManagerImp* i, DrawingBlobMergeConflictResolver value)
+    {
+        i->State.Resolver = value;
+    }
     #endregion
 
-    #region project items (no table of items in this data cache)
-    internal static int CreateFolder(AcPpDataLinksManagerImp* i, string parentId, string name) => -1;
-    internal static int CreateItem(AcPpDataLinksManagerImp* i, string type, string name) => -1;
-    internal static S RemoveItem(AcPpDataLinksManagerImp* i, string guid) => NotKept("project items");
-    internal static S RemoveItem(AcPpDataLinksManagerImp* i, int itemId) => NotKept("project items");
-    internal static int GetFolderId(AcPpDataLinksManagerImp* i, string guid) => -1;
-    internal static int GetItemId(AcPpDataLinksManagerImp* i, string guid) => -1;
-    internal static PnPRowIdArray GetChildrenItemIds(AcPpDataLinksManagerImp* i, string parentGuid) => new PnPRowIdArray();
-    internal static PnPRowIdArray GetItemIdsByType(AcPpDataLinksManagerImp* i, string type) => new PnPRowIdArray();
-    internal static S SetItemParent(AcPpDataLinksManagerImp* i, int itemid, string parentid) => NotKept("project items");
+    #region project items
+    internal static int CreateFolder(AcPpDataLinksManagerImp* i, string parentId, string name)
+    {
+        return i->State.CreateItem(parentId, DataLinksImp.FOLDER, name);
+    }
+
+    internal static int CreateItem(AcPpDataLinksManagerImp* i, string type, string name)
+    {
+        return i->State.CreateItem(string.Empty, type, name);
+    }
+
+    internal static _EPpDataLinksStatus RemoveItem(AcPpDataLinksManagerImp* i, string guid)
+    {
+        DataLinksImp s = i->State;
+        return s.Guard(_EPpDataLinksStatus.ePpDLFailed, () => s.RemoveItem(s.GuidRow(DataLinksImp.ITEMS, guid)));
+    }
+
+    internal static _EPpDataLinksStatus RemoveItem(AcPpDataLinksManagerImp* i, int itemId)
+    {
+        DataLinksImp s = i->State;
+        return s.Guard(_EPpDataLinksStatus.ePpDLFailed, () => s.RemoveItem(s.Database.Tables[DataLinksImp.ITEMS].Rows.Find(itemId)));
+    }
+
+    internal static int GetFolderId(AcPpDataLinksManagerImp* i, string guid)
+    {
+        PnPRow row = i->State.FolderRow(guid);
+        return row == null ? -1 : row.RowId;
+    }
+
+    internal static int GetItemId(AcPpDataLinksManagerImp* i, string guid)
+    {
+        PnPRow row = i->State.GuidRow(DataLinksImp.ITEMS, guid);
+        return row == null ? -1 : row.RowId;
+    }
+
+    internal static PnPRowIdArray GetChildrenItemIds(AcPpDataLinksManagerImp* i, string parentGuid)
+    {
+        return i->State.ItemIds(DataLinksImp.ITEMPARENT, i->State.Parent(parentGuid));
+    }
+
+    internal static PnPRowIdArray GetItemIdsByType(AcPpDataLinksManagerImp* i, string type)
+    {
+        return i->State.ItemIds(DataLinksImp.ITEMTYPE, type);
+    }
+
+    internal static _EPpDataLinksStatus SetItemParent(AcPpDataLinksManagerImp* i, int itemid, string parentid)
+    {
+        DataLinksImp s = i->State;
+        return s.Guard(_EPpDataLinksStatus.ePpDLFailed, () => s.SetItemParent(itemid, parentid));
+    }
     #endregion
 
     #region changes
-    internal static S AcceptChanges(AcPpDataLinksManagerImp* i) { DataLinksImp s = i->State; return s.Guard(S.ePpDLFailed, () => { s.Database.AcceptChanges(); s.Touched.Clear(); return S.ePpDLOk; }); }
-    internal static S AcceptChanges(AcPpDataLinksManagerImp* i, int dwgid) { DataLinksImp s = i->State; return s.Guard(S.ePpDLFailed, () => s.EndChanges(dwgid, true)); }
-    internal static S RejectChanges(AcPpDataLinksManagerImp* i, int dwgid) { DataLinksImp s = i->State; return s.Guard(S.ePpDLFailed, () => s.EndChanges(dwgid, false)); }
-    internal static S AcceptMetadataChanges(AcPpDataLinksManagerImp* i) { DataLinksImp s = i->State; return s.Guard(S.ePpDLFailed, () => { s.Database.AcceptSchemaChanges(); return S.ePpDLOk; }); }
-    internal static S RejectMetadataChanges(AcPpDataLinksManagerImp* i) { DataLinksImp s = i->State; return s.Guard(S.ePpDLFailed, () => { s.Database.RejectMetadataChanges(); return S.ePpDLOk; }); }
-
-    internal static S RejectChanges(AcPpDataLinksManagerImp* i)
+    internal static _EPpDataLinksStatus AcceptChanges(AcPpDataLinksManagerImp* i)
     {
         DataLinksImp s = i->State;
-        return s.Guard(S.ePpDLFailed, () =>
+        return s.Guard(_EPpDataLinksStatus.ePpDLFailed, () => { s.Database.AcceptChanges(); s.Touched.Clear(); return _EPpDataLinksStatus.ePpDLOk; });
+    }
+
+    internal static _EPpDataLinksStatus AcceptChanges(AcPpDataLinksManagerImp* i, int dwgid)
+    {
+        DataLinksImp s = i->State;
+        return s.Guard(_EPpDataLinksStatus.ePpDLFailed, () => s.EndChanges(dwgid, true));
+    }
+
+    internal static _EPpDataLinksStatus RejectChanges(AcPpDataLinksManagerImp* i, int dwgid)
+    {
+        DataLinksImp s = i->State;
+        return s.Guard(_EPpDataLinksStatus.ePpDLFailed, () => s.EndChanges(dwgid, false));
+    }
+
+    internal static _EPpDataLinksStatus AcceptMetadataChanges(AcPpDataLinksManagerImp* i)
+    {
+        DataLinksImp s = i->State;
+        return s.Guard(_EPpDataLinksStatus.ePpDLFailed, () => { s.Database.AcceptSchemaChanges(); return _EPpDataLinksStatus.ePpDLOk; });
+    }
+
+    internal static _EPpDataLinksStatus RejectMetadataChanges(AcPpDataLinksManagerImp* i)
+    {
+        DataLinksImp s = i->State;
+        return s.Guard(_EPpDataLinksStatus.ePpDLFailed, () => { s.Database.RejectMetadataChanges(); return _EPpDataLinksStatus.ePpDLOk; });
+    }
+
+    internal static _EPpDataLinksStatus RejectChanges(AcPpDataLinksManagerImp* i)
+    {
+        DataLinksImp s = i->State;
+        return s.Guard(_EPpDataLinksStatus.ePpDLFailed, () =>
         {
             s.Database.RejectChanges();
             s.Touched.Clear();
             foreach (AcPpTagRegistry reg in s.Registries.Values)
                 reg.ReleaseCache();
-            return S.ePpDLOk;
+            return _EPpDataLinksStatus.ePpDLOk;
         });
     }
     #endregion
 
     #region links and properties
-    internal static S CreateLink(AcPpDataLinksManagerImp* i, PpObjectId oid, string classname, ref int rowid) => CreateLinkSetProperties(i, oid, classname, null, null, ref rowid);
+    internal static _EPpDataLinksStatus CreateLink(AcPpDataLinksManagerImp* i, PpObjectId oid, string classname, ref int rowid)
+    {
+        return CreateLinkSetProperties(i, oid, classname, null, null, ref rowid);
+    }
 
-    internal static S CreateLinkSetProperties(AcPpDataLinksManagerImp* i, PpObjectId oid, string classname, StringCollection names, StringCollection values, ref int rowid)
+    internal static _EPpDataLinksStatus CreateLinkSetProperties(AcPpDataLinksManagerImp* i, PpObjectId oid, string classname, StringCollection names, StringCollection values, ref int rowid)
     {
         DataLinksImp s = i->State;
         if (oid.Equals(PpObjectId.Null))
-            return S.ePpDLNullObjectId;
+            return _EPpDataLinksStatus.ePpDLNullObjectId;
         if (string.IsNullOrEmpty(classname) || !s.Database.Tables.Contains(classname))
-            return S.ePpDLInvalidInput;
+            return _EPpDataLinksStatus.ePpDLInvalidInput;
         int r = -1;
-        S st = s.Guard(S.ePpDLFailed, () =>
+        _EPpDataLinksStatus st = s.Guard(_EPpDataLinksStatus.ePpDLFailed, () =>
         {
             PnPTable table = s.Database.Tables[classname];
             PnPRow row = table.NewRow();
             table.Rows.Add(row);
             r = row.RowId;
-            S res = s.SetProperties(r, names, values, false);
-            if (res == S.ePpDLOk)
+            _EPpDataLinksStatus res = _EPpDataLinksStatus.ePpDLFailed;
+            try
+            {
+                res = s.SetProperties(r, names, values, false);
+            }
+            finally
+            {
+                // a refused call leaves the cache as it was
+                if (res != _EPpDataLinksStatus.ePpDLOk)
+                    row.Delete();
+            }
+            if (res == _EPpDataLinksStatus.ePpDLOk)
             {
                 s.Link(oid, r);
                 s.Fire(new DataLinkEventArgs(DataLinkAction.RowAdded, oid, r));
@@ -224,56 +429,56 @@ internal unsafe struct AcPpDataLinksManager
         return st;
     }
 
-    internal static S Link(AcPpDataLinksManagerImp* i, PpObjectId oid, int rowid)
+    internal static _EPpDataLinksStatus Link(AcPpDataLinksManagerImp* i, PpObjectId oid, int rowid)
     {
         DataLinksImp s = i->State;
         if (oid.Equals(PpObjectId.Null))
-            return S.ePpDLNullObjectId;
-        return s.Guard(S.ePpDLFailed, () => { s.Link(oid, rowid); return S.ePpDLOk; });
+            return _EPpDataLinksStatus.ePpDLNullObjectId;
+        return s.Guard(_EPpDataLinksStatus.ePpDLFailed, () => { s.Link(oid, rowid); return _EPpDataLinksStatus.ePpDLOk; });
     }
 
-    internal static S SetProperties(AcPpDataLinksManagerImp* i, PpObjectId oid, StringCollection names, StringCollection values)
+    internal static _EPpDataLinksStatus SetProperties(AcPpDataLinksManagerImp* i, PpObjectId oid, StringCollection names, StringCollection values)
     {
         int rowid = -1;
-        S st = FindRowId(i, oid, ref rowid);
-        return st != S.ePpDLOk ? st : SetProperties(i, rowid, names, values);
+        _EPpDataLinksStatus st = FindRowId(i, oid, ref rowid);
+        return st != _EPpDataLinksStatus.ePpDLOk ? st : SetProperties(i, rowid, names, values);
     }
 
-    internal static S SetProperties(AcPpDataLinksManagerImp* i, int rowid, StringCollection names, StringCollection values)
+    internal static _EPpDataLinksStatus SetProperties(AcPpDataLinksManagerImp* i, int rowid, StringCollection names, StringCollection values)
     {
         DataLinksImp s = i->State;
-        return s.Guard(S.ePpDLFailed, () => s.SetProperties(rowid, names, values, true));
+        return s.Guard(_EPpDataLinksStatus.ePpDLFailed, () => s.SetProperties(rowid, names, values, true));
     }
 
-    internal static S GetProperties(AcPpDataLinksManagerImp* i, PpObjectId oid, StringCollection names, ref StringCollection values, bool bCurrentVersion)
+    internal static _EPpDataLinksStatus GetProperties(AcPpDataLinksManagerImp* i, PpObjectId oid, StringCollection names, ref StringCollection values, bool bCurrentVersion)
     {
         int rowid = -1;
-        S st = FindRowId(i, oid, ref rowid);
-        return st != S.ePpDLOk ? st : GetProperties(i, rowid, names, ref values, bCurrentVersion);
+        _EPpDataLinksStatus st = FindRowId(i, oid, ref rowid);
+        return st != _EPpDataLinksStatus.ePpDLOk ? st : GetProperties(i, rowid, names, ref values, bCurrentVersion);
     }
 
-    internal static S GetProperties(AcPpDataLinksManagerImp* i, int rowid, StringCollection names, ref StringCollection values, bool bCurrentVersion)
+    internal static _EPpDataLinksStatus GetProperties(AcPpDataLinksManagerImp* i, int rowid, StringCollection names, ref StringCollection values, bool bCurrentVersion)
     {
         DataLinksImp s = i->State;
         StringCollection vals = null;
-        S st = s.Guard(S.ePpDLFailed, () => { vals = s.GetProperties(rowid, names, bCurrentVersion); return vals == null ? S.ePpDLInvalidInput : S.ePpDLOk; });
+        _EPpDataLinksStatus st = s.Guard(_EPpDataLinksStatus.ePpDLFailed, () => { vals = s.GetProperties(rowid, names, bCurrentVersion); return vals == null ? _EPpDataLinksStatus.ePpDLInvalidInput : _EPpDataLinksStatus.ePpDLOk; });
         values = vals;
         return st;
     }
 
-    internal static S GetAllProperties(AcPpDataLinksManagerImp* i, PpObjectId oid, ref StringCollection names, ref StringCollection values, bool bCurrentVersion)
+    internal static _EPpDataLinksStatus GetAllProperties(AcPpDataLinksManagerImp* i, PpObjectId oid, ref StringCollection names, ref StringCollection values, bool bCurrentVersion)
     {
         int rowid = -1;
-        S st = FindRowId(i, oid, ref rowid);
-        return st != S.ePpDLOk ? st : GetAllProperties(i, rowid, ref names, ref values, bCurrentVersion);
+        _EPpDataLinksStatus st = FindRowId(i, oid, ref rowid);
+        return st != _EPpDataLinksStatus.ePpDLOk ? st : GetAllProperties(i, rowid, ref names, ref values, bCurrentVersion);
     }
 
-    internal static S GetAllProperties(AcPpDataLinksManagerImp* i, int rowid, ref StringCollection names, ref StringCollection values, bool bCurrentVersion)
+    internal static _EPpDataLinksStatus GetAllProperties(AcPpDataLinksManagerImp* i, int rowid, ref StringCollection names, ref StringCollection values, bool bCurrentVersion)
     {
         DataLinksImp s = i->State;
         PnPRow row = s.Database.GetRow(rowid);
         if (row == null)
-            return S.ePpDLInvalidInput;
+            return _EPpDataLinksStatus.ePpDLInvalidInput;
         StringCollection all = new StringCollection();
         foreach (PnPColumn col in row.Table.AllColumns)
             all.Add(col.Name);
@@ -287,63 +492,66 @@ internal unsafe struct AcPpDataLinksManager
         return row != null && row.Table.AllColumns.Contains(name);
     }
 
-    internal static bool HasProperty(AcPpDataLinksManagerImp* i, PpObjectId oid, string name) => HasProperty(i, i->State.LinkedRow(oid), name);
+    internal static bool HasProperty(AcPpDataLinksManagerImp* i, PpObjectId oid, string name)
+    {
+        return HasProperty(i, i->State.LinkedRow(oid), name);
+    }
 
-    internal static S GetObjectClassname(AcPpDataLinksManagerImp* i, int rowid, ref string classname)
+    internal static _EPpDataLinksStatus GetObjectClassname(AcPpDataLinksManagerImp* i, int rowid, ref string classname)
     {
         PnPRow row = i->State.Database.GetRow(rowid);
         if (row == null)
-            return S.ePpDLInvalidInput;
+            return _EPpDataLinksStatus.ePpDLInvalidInput;
         classname = row.ClassName;
-        return S.ePpDLOk;
+        return _EPpDataLinksStatus.ePpDLOk;
     }
 
-    internal static S GetObjectClassname(AcPpDataLinksManagerImp* i, PpObjectId oid, ref string classname)
+    internal static _EPpDataLinksStatus GetObjectClassname(AcPpDataLinksManagerImp* i, PpObjectId oid, ref string classname)
     {
         int rowid = -1;
-        S st = FindRowId(i, oid, ref rowid);
-        return st != S.ePpDLOk ? st : GetObjectClassname(i, rowid, ref classname);
+        _EPpDataLinksStatus st = FindRowId(i, oid, ref rowid);
+        return st != _EPpDataLinksStatus.ePpDLOk ? st : GetObjectClassname(i, rowid, ref classname);
     }
 
-    internal static S Unlink(AcPpDataLinksManagerImp* i, PpObjectId oid, bool bDelete)
+    internal static _EPpDataLinksStatus Unlink(AcPpDataLinksManagerImp* i, PpObjectId oid, bool bDelete)
     {
         DataLinksImp s = i->State;
-        return s.Guard(S.ePpDLFailed, () => s.Unlink(oid, bDelete));
+        return s.Guard(_EPpDataLinksStatus.ePpDLFailed, () => s.Unlink(oid, bDelete));
     }
 
-    internal static S FindPpObjectIds(AcPpDataLinksManagerImp* i, int rowid, ref PpObjectIdArray oids, bool bInMemoryOnly)
+    internal static _EPpDataLinksStatus FindPpObjectIds(AcPpDataLinksManagerImp* i, int rowid, ref PpObjectIdArray oids, bool bInMemoryOnly)
     {
         DataLinksImp s = i->State;
         PpObjectIdArray res = oids ?? new PpObjectIdArray();
-        S st = s.Guard(S.ePpDLFailed, () =>
+        _EPpDataLinksStatus st = s.Guard(_EPpDataLinksStatus.ePpDLFailed, () =>
         {
             foreach (PnPRow link in s.Links(DataLinksImp.LINKROW + "=" + rowid))
                 if (!bInMemoryOnly || s.Open.ContainsKey(DataLinksImp.Int(link[DataLinksImp.LINKDWG])))
                     res.AddLast(DataLinksImp.ToOid(link));
-            return S.ePpDLOk;
+            return _EPpDataLinksStatus.ePpDLOk;
         });
         oids = res;
         return st;
     }
 
-    internal static S FindRowId(AcPpDataLinksManagerImp* i, PpObjectId oid, ref int rowid)
+    internal static _EPpDataLinksStatus FindRowId(AcPpDataLinksManagerImp* i, PpObjectId oid, ref int rowid)
     {
         DataLinksImp s = i->State;
         int r = -1;
-        S st = s.Guard(S.ePpDLFailed, () => (r = s.LinkedRow(oid)) == -1 ? S.ePpDLNotLinked : S.ePpDLOk);
+        _EPpDataLinksStatus st = s.Guard(_EPpDataLinksStatus.ePpDLFailed, () => (r = s.LinkedRow(oid)) == -1 ? _EPpDataLinksStatus.ePpDLNotLinked : _EPpDataLinksStatus.ePpDLOk);
         rowid = r;
         return st;
     }
 
-    internal static S SelectObjectSubIds(AcPpDataLinksManagerImp* i, PpObjectId oid, ref PpObjectIdArray oids)
+    internal static _EPpDataLinksStatus SelectObjectSubIds(AcPpDataLinksManagerImp* i, PpObjectId oid, ref PpObjectIdArray oids)
     {
         DataLinksImp s = i->State;
         PpObjectIdArray res = new PpObjectIdArray();
-        S st = s.Guard(S.ePpDLFailed, () =>
+        _EPpDataLinksStatus st = s.Guard(_EPpDataLinksStatus.ePpDLFailed, () =>
         {
             foreach (PnPRow link in s.Links(DataLinksImp.ObjectFilter(oid, false)))
                 res.AddLast(DataLinksImp.ToOid(link));
-            return res.Count == 0 ? S.ePpDLNotLinked : S.ePpDLOk;
+            return res.Count == 0 ? _EPpDataLinksStatus.ePpDLNotLinked : _EPpDataLinksStatus.ePpDLOk;
         });
         oids = res;
         return st;
@@ -370,19 +578,37 @@ internal unsafe struct AcPpDataLinksManager
     internal static bool HasLinks(AcPpDataLinksManagerImp* i, int rowid, bool bInMemoryOnly)
     {
         PpObjectIdArray oids = null;
-        return FindPpObjectIds(i, rowid, ref oids, bInMemoryOnly) == S.ePpDLOk && oids.Count > 0;
+        return FindPpObjectIds(i, rowid, ref oids, bInMemoryOnly) == _EPpDataLinksStatus.ePpDLOk && oids.Count > 0;
     }
 
-    internal static bool HasLinks(AcPpDataLinksManagerImp* i, int rowid) => HasLinks(i, rowid, true);
-    internal static bool HasLinks(AcPpDataLinksManagerImp* i, PpObjectId oid) => i->State.LinkedRow(oid) != -1;
-    internal static bool HasLinksInDwg(AcPpDataLinksManagerImp* i, int rowid, int dwgid) => i->State.Links(DataLinksImp.LINKROW + "=" + rowid + " AND " + DataLinksImp.LINKDWG + "=" + dwgid).Length > 0;
-    internal static void RefreshLinkMap(AcPpDataLinksManagerImp* i, int dwgid) { } // links are read from the database each time
-    internal static void ReloadLinkMap(AcPpDataLinksManagerImp* i) { }
+    internal static bool HasLinks(AcPpDataLinksManagerImp* i, int rowid)
+    {
+        return HasLinks(i, rowid, true);
+    }
 
-    internal static S EnsureRowsLoaded(AcPpDataLinksManagerImp* i, PnPRowIdArray rowids)
+    internal static bool HasLinks(AcPpDataLinksManagerImp* i, PpObjectId oid)
+    {
+        return i->State.LinkedRow(oid) != -1;
+    }
+
+    internal static bool HasLinksInDwg(AcPpDataLinksManagerImp* i, int rowid, int dwgid)
+    {
+        return i->State.Links(DataLinksImp.LINKROW + "=" + rowid + " AND " + DataLinksImp.LINKDWG + "=" + dwgid).Length > 0;
+    }
+
+    internal static void RefreshLinkMap(AcPpDataLinksManagerImp* i, int dwgid)
+    {
+        // links are read from the database each time
+    }
+
+    internal static void ReloadLinkMap(AcPpDataLinksManagerImp* i)
+    {
+    }
+
+    internal static _EPpDataLinksStatus EnsureRowsLoaded(AcPpDataLinksManagerImp* i, PnPRowIdArray rowids)
     {
         DataLinksImp s = i->State;
-        return s.Guard(S.ePpDLFailed, () => { foreach (int r in rowids) s.Database.GetRow(r); return S.ePpDLOk; });
+        return s.Guard(_EPpDataLinksStatus.ePpDLFailed, () => { foreach (int r in rowids) s.Database.GetRow(r); return _EPpDataLinksStatus.ePpDLOk; });
     }
 
     internal static PnPQuerySpecification JoinWithDrawingInfo(PnPQuerySpecification qspec)
@@ -395,76 +621,100 @@ internal unsafe struct AcPpDataLinksManager
     #endregion
 
     #region relationships
-    internal static S Relate(AcPpDataLinksManagerImp* i, int rid1, int rid2)
+    internal static _EPpDataLinksStatus Relate(AcPpDataLinksManagerImp* i, int rid1, int rid2)
     {
         if (rid1 == rid2)
-            return S.ePpDLSelfRelationship;
-        S st = Relate(i, DataLinksImp.REL, DataLinksImp.ROLE1, rid1, DataLinksImp.ROLE2, rid2);
-        return st != S.ePpDLOk ? st : Relate(i, DataLinksImp.REL, DataLinksImp.ROLE1, rid2, DataLinksImp.ROLE2, rid1);
+            return _EPpDataLinksStatus.ePpDLSelfRelationship;
+        _EPpDataLinksStatus st = Relate(i, DataLinksImp.REL, DataLinksImp.ROLE1, rid1, DataLinksImp.ROLE2, rid2);
+        return st != _EPpDataLinksStatus.ePpDLOk ? st : Relate(i, DataLinksImp.REL, DataLinksImp.ROLE1, rid2, DataLinksImp.ROLE2, rid1);
     }
 
-    internal static S Unrelate(AcPpDataLinksManagerImp* i, int rid1, int rid2)
+    internal static _EPpDataLinksStatus Unrelate(AcPpDataLinksManagerImp* i, int rid1, int rid2)
     {
-        S st = Unrelate(i, DataLinksImp.REL, DataLinksImp.ROLE1, rid1, DataLinksImp.ROLE2, rid2);
-        return st != S.ePpDLOk ? st : Unrelate(i, DataLinksImp.REL, DataLinksImp.ROLE1, rid2, DataLinksImp.ROLE2, rid1);
+        _EPpDataLinksStatus st = Unrelate(i, DataLinksImp.REL, DataLinksImp.ROLE1, rid1, DataLinksImp.ROLE2, rid2);
+        return st != _EPpDataLinksStatus.ePpDLOk ? st : Unrelate(i, DataLinksImp.REL, DataLinksImp.ROLE1, rid2, DataLinksImp.ROLE2, rid1);
     }
 
-    internal static S Relate(AcPpDataLinksManagerImp* i, PpObjectId oid1, PpObjectId oid2) => Relate(i, i->State.LinkedRow(oid1), i->State.LinkedRow(oid2));
-    internal static S Unrelate(AcPpDataLinksManagerImp* i, PpObjectId oid1, PpObjectId oid2) => Unrelate(i, i->State.LinkedRow(oid1), i->State.LinkedRow(oid2));
-    internal static S Relate(AcPpDataLinksManagerImp* i, string type, string role1, PpObjectId oid1, string role2, PpObjectId oid2) => Relate(i, type, role1, i->State.LinkedRow(oid1), role2, i->State.LinkedRow(oid2));
-    internal static S Unrelate(AcPpDataLinksManagerImp* i, string type, string role1, PpObjectId oid1, string role2, PpObjectId oid2) => Unrelate(i, type, role1, i->State.LinkedRow(oid1), role2, i->State.LinkedRow(oid2));
+    internal static _EPpDataLinksStatus Relate(AcPpDataLinksManagerImp* i, PpObjectId oid1, PpObjectId oid2)
+    {
+        int rid1 = i->State.LinkedRow(oid1), rid2 = i->State.LinkedRow(oid2);
+        if (rid1 == -1 || rid2 == -1)
+            return _EPpDataLinksStatus.ePpDLNotLinked;
+        return Relate(i, rid1, rid2);
+    }
 
-    internal static S Relate(AcPpDataLinksManagerImp* i, string type, string role1, int rowid1, string role2, int rowid2)
+    internal static _EPpDataLinksStatus Unrelate(AcPpDataLinksManagerImp* i, PpObjectId oid1, PpObjectId oid2)
+    {
+        return Unrelate(i, i->State.LinkedRow(oid1), i->State.LinkedRow(oid2));
+    }
+
+    internal static _EPpDataLinksStatus Relate(AcPpDataLinksManagerImp* i, string type, string role1, PpObjectId oid1, string role2, PpObjectId oid2)
+    {
+        return Relate(i, type, role1, i->State.LinkedRow(oid1), role2, i->State.LinkedRow(oid2));
+    }
+
+    internal static _EPpDataLinksStatus Unrelate(AcPpDataLinksManagerImp* i, string type, string role1, PpObjectId oid1, string role2, PpObjectId oid2)
+    {
+        return Unrelate(i, type, role1, i->State.LinkedRow(oid1), role2, i->State.LinkedRow(oid2));
+    }
+
+    internal static _EPpDataLinksStatus Relate(AcPpDataLinksManagerImp* i, string type, string role1, int rowid1, string role2, int rowid2)
     {
         DataLinksImp s = i->State;
-        return s.Guard(S.ePpDLRelateFailed, () =>
+        return s.Guard(_EPpDataLinksStatus.ePpDLRelateFailed, () =>
         {
             PnPRelationshipType rtype = s.Database.RelationshipTypes[type];
             PnPRelationship rel = rtype.CreateRelationship(new KeyValuePair<string, int>[] {
                 new KeyValuePair<string, int>(role1, rowid1), new KeyValuePair<string, int>(role2, rowid2) });
             rtype.Relationships.Add(rel);
             s.Fire(new DataLinkEventArgs(DataLinkAction.RelationshipCreated, new PpCommonRelationship(rel.RelationshipId, type, role1, rowid1, role2, rowid2)));
-            return S.ePpDLOk;
+            return _EPpDataLinksStatus.ePpDLOk;
         });
     }
 
-    internal static S Unrelate(AcPpDataLinksManagerImp* i, string type, string role1, int rowid1, string role2, int rowid2)
+    internal static _EPpDataLinksStatus Unrelate(AcPpDataLinksManagerImp* i, string type, string role1, int rowid1, string role2, int rowid2)
     {
         DataLinksImp s = i->State;
-        return s.Guard(S.ePpDLUnrelateFailed, () =>
+        return s.Guard(_EPpDataLinksStatus.ePpDLUnrelateFailed, () =>
         {
             foreach (PnPRelationship rel in s.Database.RelationshipTypes[type].GetRelationships(new KeyValuePair<string, int>(role1, rowid1)))
                 if (rel[role2] == rowid2)
                     rel.Delete();
-            return S.ePpDLOk;
+            return _EPpDataLinksStatus.ePpDLOk;
         });
     }
 
-    internal static S GetRelatedRowIds(AcPpDataLinksManagerImp* i, int rowid, ref PnPRowIdArray rowids) => GetRelatedRowIds(i, DataLinksImp.REL, DataLinksImp.ROLE1, rowid, DataLinksImp.ROLE2, ref rowids);
+    internal static _EPpDataLinksStatus GetRelatedRowIds(AcPpDataLinksManagerImp* i, int rowid, ref PnPRowIdArray rowids)
+    {
+        return GetRelatedRowIds(i, DataLinksImp.REL, DataLinksImp.ROLE1, rowid, DataLinksImp.ROLE2, ref rowids);
+    }
 
-    internal static S GetRelatedRowIds(AcPpDataLinksManagerImp* i, string type, string role1, int rowid, string role2, ref PnPRowIdArray rowids)
+    internal static _EPpDataLinksStatus GetRelatedRowIds(AcPpDataLinksManagerImp* i, string type, string role1, int rowid, string role2, ref PnPRowIdArray rowids)
     {
         DataLinksImp s = i->State;
         PnPRowIdArray res = new PnPRowIdArray();
-        S st = s.Guard(S.ePpDLFailed, () =>
+        _EPpDataLinksStatus st = s.Guard(_EPpDataLinksStatus.ePpDLFailed, () =>
         {
             foreach (int r in s.Database.RelationshipTypes[type].FindRelatedRows(new KeyValuePair<string, int>(role1, rowid), role2))
                 res.AddLast(r);
-            return S.ePpDLOk;
+            return _EPpDataLinksStatus.ePpDLOk;
         });
         rowids = res;
         return st;
     }
 
-    internal static S GetRelatedPpObjectIds(AcPpDataLinksManagerImp* i, PpObjectId oid, ref PpObjectIdArray oids) => GetRelatedPpObjectIds(i, DataLinksImp.REL, DataLinksImp.ROLE1, oid, DataLinksImp.ROLE2, ref oids);
+    internal static _EPpDataLinksStatus GetRelatedPpObjectIds(AcPpDataLinksManagerImp* i, PpObjectId oid, ref PpObjectIdArray oids)
+    {
+        return GetRelatedPpObjectIds(i, DataLinksImp.REL, DataLinksImp.ROLE1, oid, DataLinksImp.ROLE2, ref oids);
+    }
 
-    internal static S GetRelatedPpObjectIds(AcPpDataLinksManagerImp* i, string type, string role1, PpObjectId oid, string role2, ref PpObjectIdArray oids)
+    internal static _EPpDataLinksStatus GetRelatedPpObjectIds(AcPpDataLinksManagerImp* i, string type, string role1, PpObjectId oid, string role2, ref PpObjectIdArray oids)
     {
         PnPRowIdArray rows = null;
-        S st = GetRelatedRowIds(i, type, role1, i->State.LinkedRow(oid), role2, ref rows);
+        _EPpDataLinksStatus st = GetRelatedRowIds(i, type, role1, i->State.LinkedRow(oid), role2, ref rows);
         PpObjectIdArray res = new PpObjectIdArray();
         foreach (int r in rows)
-            if (st == S.ePpDLOk)
+            if (st == _EPpDataLinksStatus.ePpDLOk)
                 st = FindPpObjectIds(i, r, ref res, false);
         oids = res;
         return st;
@@ -472,7 +722,10 @@ internal unsafe struct AcPpDataLinksManager
     #endregion
 
     #region tag registries
-    internal static StringCollection GetTagRegistryNames(AcPpDataLinksManagerImp* i) => i->State.RegistryNames();
+    internal static StringCollection GetTagRegistryNames(AcPpDataLinksManagerImp* i)
+    {
+        return i->State.RegistryNames();
+    }
 
     internal static bool IsServerTagUnique(AcPpDataLinksManagerImp* i, string tag)
     {
@@ -512,8 +765,23 @@ internal unsafe struct AcPpDataLinksManager
     }
     #endregion
 
-    internal static void SuspendOperationOccuredEventHandling(AcPpDataLinksManagerImp* i) { i->State.SuspendedOps++; }
-    internal static void ResumeOperationOccuredEventHandling(AcPpDataLinksManagerImp* i) { if (i->State.SuspendedOps > 0) i->State.SuspendedOps--; }
-    internal static void SuspendRowDeletingEvents(AcPpDataLinksManagerImp* i) { i->State.SuspendedDeleting++; }
-    internal static void ResumeRowDeletingEvents(AcPpDataLinksManagerImp* i) { if (i->State.SuspendedDeleting > 0) i->State.SuspendedDeleting--; }
+    internal static void SuspendOperationOccuredEventHandling(AcPpDataLinksManagerImp* i)
+    {
+        i->State.SuspendedOps++;
+    }
+
+    internal static void ResumeOperationOccuredEventHandling(AcPpDataLinksManagerImp* i)
+    {
+        if (i->State.SuspendedOps > 0) i->State.SuspendedOps--;
+    }
+
+    internal static void SuspendRowDeletingEvents(AcPpDataLinksManagerImp* i)
+    {
+        i->State.SuspendedDeleting++;
+    }
+
+    internal static void ResumeRowDeletingEvents(AcPpDataLinksManagerImp* i)
+    {
+        if (i->State.SuspendedDeleting > 0) i->State.SuspendedDeleting--;
+    }
 }

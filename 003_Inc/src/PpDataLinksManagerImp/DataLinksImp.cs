@@ -11,13 +11,14 @@ using S = Autodesk.ProcessPower.DataLinks._EPpDataLinksStatus;
 
 /// <summary>
 /// The state and work of one DataLinks manager: the project data cache (PnPDatabase), its drawings
-/// (PnPDrawings), the links of drawing objects to rows (PnPDataLinks) and the tag registries
-/// (PnPTagRegistries, PnPTagEnlistedColumns, one table of tags per registry).
+/// (PnPDrawings), the project items and folders (PnPProjectItems), the links of drawing objects to rows
+/// (PnPDataLinks) and the tag registries (PnPTagRegistries, PnPTagEnlistedColumns, one table of tags per registry).
 /// </summary>
 internal sealed class DataLinksImp
 {
     internal const string DRAWINGS = "PnPDrawings", LINKS = "PnPDataLinks", TAGREGISTRIES = "PnPTagRegistries", ENLISTED = "PnPTagEnlistedColumns";
     internal const string DWGNAME = "Dwg Name", TITLE = "Title", PATH = "Path";
+    internal const string ITEMS = "PnPProjectItems", ITEMTYPE = "ItemType", ITEMNAME = "ItemName", ITEMPARENT = "ParentGuid", FOLDER = "Folder";
     internal const string LINKDWG = "DwgId", LINKHANDLE = "DwgHandle", LINKSUB = "DwgSubIndex", LINKROW = "LinkedRowId";
     internal const string REGNAME = "TagRegistryName";
     internal const string REL = "ReferenceRelationship", ROLE1 = "Referencing", ROLE2 = "Referenced";
@@ -55,6 +56,7 @@ internal sealed class DataLinksImp
     internal static void EnsureSchema(PnPDatabase db)
     {
         bool changed = AddTable(db, DRAWINGS, Str(DWGNAME), Str(TITLE), Str(PATH));
+        changed |= AddTable(db, ITEMS, Str(ITEMTYPE), Str(ITEMNAME), Str(ITEMPARENT));
         changed |= AddTable(db, LINKS, Int(LINKDWG), new PnPColumn(LINKHANDLE, typeof(long), -1), Int(LINKSUB), Int(LINKROW));
         changed |= AddTable(db, TAGREGISTRIES, Str(REGNAME));
         changed |= AddTable(db, ENLISTED, Str(REGNAME), Str(AcPpTagRegistry.TAGTAB), Str(AcPpTagRegistry.TAGCOL));
@@ -69,7 +71,7 @@ internal sealed class DataLinksImp
         if (changed)
             db.AcceptChanges();
         // the engine creates a table when its first row comes; these are read before that
-        db.MaterializeTables(true, Names(PnPDatabase.PnPBase, DRAWINGS, LINKS, TAGREGISTRIES, ENLISTED));
+        db.MaterializeTables(true, Names(PnPDatabase.PnPBase, DRAWINGS, ITEMS, LINKS, TAGREGISTRIES, ENLISTED));
     }
 
     internal static bool AddTable(PnPDatabase db, string name, params PnPColumn[] cols)
@@ -134,7 +136,7 @@ internal sealed class DataLinksImp
     {
         if (string.IsNullOrEmpty(dwg.FingerprintGuid))
             dwg.FingerprintGuid = Guid.NewGuid().ToString("B");
-        PnPRow row = DrawingRow(dwg.FingerprintGuid);
+        PnPRow row = GuidRow(DRAWINGS, dwg.FingerprintGuid);
         if (row == null)
         {
             PnPTable table = Database.Tables[DRAWINGS];
@@ -164,12 +166,12 @@ internal sealed class DataLinksImp
         return -1;
     }
 
-    internal PnPRow DrawingRow(string guid)
+    internal PnPRow GuidRow(string table, string guid)
     {
         Guid g;
         if (!Guid.TryParse(guid, out g))
             return null;
-        foreach (PnPRow row in Database.Tables[DRAWINGS].Select())
+        foreach (PnPRow row in Database.Tables[table].Select())
             if (row.RowGuid == g)
                 return row;
         return null;
@@ -218,6 +220,66 @@ internal sealed class DataLinksImp
             Database.RejectChanges(unique);
         }
         Touched.Remove(dwgid);
+        return S.ePpDLOk;
+    }
+    #endregion
+
+    #region project items
+    // A folder is an item of type Folder; an item's parent is its folder's guid, "" for the root.
+    internal int CreateItem(string parentGuid, string type, string name)
+    {
+        string parent = Parent(parentGuid);
+        if (parent == null)
+            return -1;
+        PnPTable table = Database.Tables[ITEMS];
+        PnPRow row = table.NewRow();
+        row[ITEMTYPE] = type;
+        row[ITEMNAME] = name;
+        row[ITEMPARENT] = parent;
+        table.Rows.Add(row);
+        return row.RowId;
+    }
+
+    internal PnPRow FolderRow(string guid)
+    {
+        PnPRow row = GuidRow(ITEMS, guid);
+        return row != null && row[ITEMTYPE].ToString() == FOLDER ? row : null;
+    }
+
+    // "" for the root, else the guid of an existing folder; null when there is no such folder.
+    internal string Parent(string parentGuid)
+    {
+        PnPRow folder = FolderRow(parentGuid);
+        return string.IsNullOrEmpty(parentGuid) ? string.Empty : folder == null ? null : folder.RowGuid.ToString("B");
+    }
+
+    internal PnPRowIdArray ItemIds(string column, string value)
+    {
+        PnPRowIdArray ids = new PnPRowIdArray();
+        foreach (PnPRow row in Database.Tables[ITEMS].Select())
+            if (row[column].ToString() == value)
+                ids.AddLast(row.RowId);
+        return ids;
+    }
+
+    // A folder goes with what it holds.
+    internal S RemoveItem(PnPRow item)
+    {
+        if (item == null)
+            return S.ePpDLInvalidInput;
+        foreach (int child in ItemIds(ITEMPARENT, item.RowGuid.ToString("B")))
+            RemoveItem(Database.Tables[ITEMS].Rows.Find(child));
+        item.Delete();
+        return S.ePpDLOk;
+    }
+
+    internal S SetItemParent(int itemid, string parentGuid)
+    {
+        PnPRow item = Database.Tables[ITEMS].Rows.Find(itemid);
+        string parent = Parent(parentGuid);
+        if (item == null || parent == null)
+            return S.ePpDLInvalidInput;
+        item[ITEMPARENT] = parent;
         return S.ePpDLOk;
     }
     #endregion
