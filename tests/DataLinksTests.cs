@@ -1,6 +1,7 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.ProcessPower.DataLinks;
 using Autodesk.ProcessPower.DataObjects;
+using Autodesk.ProcessPower.DataObjects.Synchronization;
 using System;
 using System.Collections.Specialized;
 using System.IO;
@@ -172,6 +173,103 @@ namespace ProcessPower.Tests
             m_dlm.AcceptChanges();
             m_dlm.RemoveItem(guid(area));
             Assert.Empty(m_dlm.GetItemIdsByType("Folder").Concat(m_dlm.GetItemIdsByType("Dwg")));
+        }
+
+        // A drawing with one pump P-1 (flow 1), added to the manager and saved through it into its file.
+        private Database SavedDrawing(string file, out int row)
+        {
+            Database dwg = new Database(true, true);
+            ObjectId id = AddObjects(dwg, "A")[0];
+            m_dlm.AddDrawing(dwg, file, true);
+            row = m_dlm.CreateLinkSetProperties(id, "Pump", Strings("Tag", "Flow"), Strings("P-1", "1"));
+            m_dlm.EndSaveDwg(dwg, true);
+            dwg.SaveAs(file, DwgVersion.AC1024);
+            return dwg;
+        }
+
+        [Fact]
+        public void DrawingSavedThroughManagerCarriesItsBlobAndTimestamp()
+        {
+            int row;
+            Database dwg = SavedDrawing(Path.Combine(m_dir, "p1.dwg"), out row);
+            int dwgId = m_dlm.GetDrawingId(dwg);
+            Assert.True(DataLinksManager.DrawingHasBlob(dwg));
+            Assert.Equal(DataLinksManager.GetDwgSaveTimestampGuidFromDrawing(dwg), m_dlm.GetDwgSaveTimestampGuidFromCache(dwgId));
+            using (PnPDatabase blob = m_dlm.GetDrawingBlobDatabase(dwg))
+                Assert.Equal("P-1", blob.Tables["Pump"].Rows.Find(row)["Tag"]);
+            string dump = Path.Combine(m_dir, "dump.xml");
+            m_dlm.DumpDrawingBlobsToFile(new PnPRowIdArray(new[] { dwgId }), dump);
+            using (PnPDatabase blobs = PnPDatabase.Open("dump", File.OpenRead(dump)))
+                Assert.Equal(dwgId, blobs.Tables["PnPDrawings"].Select().Single().RowId);
+        }
+
+        // Away from the data cache: the drawing file edited with a manager on a copy of the data cache (the flow of the pump set) and saved.
+        private static void EditOffline(string file, string offlineFile, int row, string flow)
+        {
+            using (DataLinksManager offline = DataLinksManager.GetManager(offlineFile))
+            using (Database dwg = new Database(false, true))
+            {
+                dwg.ReadDwgFile(file, FileShare.Read, true, null);
+                offline.AddDrawing(dwg, file, true);
+                offline.SetProperties(row, Strings("Flow"), Strings(flow));
+                offline.EndSaveDwg(dwg, true);
+                dwg.SaveAs(file, DwgVersion.AC1024);
+                offline.Close();
+            }
+        }
+
+        private string Flow(int row)
+        {
+            return m_dlm.GetProperties(row, Strings("Flow"), true)[0];
+        }
+
+        [Fact]
+        public void OfflineEditIsMergedBackByUpdateDrawings()
+        {
+            string file = Path.Combine(m_dir, "p1.dwg"), offlineFile = Path.Combine(m_dir, "offline.dcf");
+            int row;
+            int dwgId = m_dlm.GetDrawingId(SavedDrawing(file, out row));
+            File.Copy(m_file, offlineFile);
+            EditOffline(file, offlineFile, row, "10");
+            PnPSyncConflicts conflicts = null;
+            Assert.Equal(new[] { dwgId }, m_dlm.UpdateDrawings(Strings(file), ref conflicts));
+            Assert.Equal("10", Flow(row));
+            m_dlm.AcceptChanges();
+
+            // both edit the flow; the data cache's edit is the more recent and wins
+            EditOffline(file, offlineFile, row, "20");
+            m_dlm.SetProperties(row, Strings("Flow"), Strings("30"));
+            m_dlm.AcceptChanges();
+            MergeConflictsEventArgs reported = null;
+            m_dlm.ConflictResolver.StartConflictMerging += (sender, e) => reported = e;
+            conflicts = null;
+            m_dlm.UpdateDrawings(Strings(file), ref conflicts);
+            PnPSyncConflict conflict = Enumerable.Range(0, conflicts.Count).Select(k => conflicts[k]).Single(c => c.ClientSyncId.TableName == "Pump");
+            Assert.Equal(PnPSyncConflictType.ClientUpdateServerUpdate, conflict.ConflictType);
+            Assert.True(conflict.Resolved);
+            Assert.NotNull(reported.Conflicts.FindByClientId(conflict.ClientSyncId));
+            Assert.Equal("30", Flow(row));
+        }
+
+        [Fact]
+        public void DrawingSavedElsewhereIsMergedAtSaveOnceMultiDrawingMergeEnds()
+        {
+            string file = Path.Combine(m_dir, "p1.dwg"), offlineFile = Path.Combine(m_dir, "offline.dcf");
+            int row;
+            SavedDrawing(file, out row);
+            File.Copy(m_file, offlineFile);
+            EditOffline(file, offlineFile, row, "10");
+            Database dwg = new Database(false, true);
+            dwg.ReadDwgFile(file, FileShare.Read, true, null);
+            m_dlm.AddDrawing(dwg, file, true);
+            Assert.NotEqual(DataLinksManager.GetDwgSaveTimestampGuidFromDrawing(dwg), m_dlm.GetDwgSaveTimestampGuidFromCache(m_dlm.GetDrawingId(dwg)));
+
+            m_dlm.BeginMultiDrawingMerge();
+            m_dlm.EndSaveDwg(dwg, true);
+            Assert.Equal("1", Flow(row));
+            m_dlm.EndMultiDrawingMerge();
+            Assert.Equal("10", Flow(row));
+            Assert.Equal(DataLinksManager.GetDwgSaveTimestampGuidFromDrawing(dwg), m_dlm.GetDwgSaveTimestampGuidFromCache(m_dlm.GetDrawingId(dwg)));
         }
 
         [Fact]

@@ -76,12 +76,6 @@ internal unsafe struct AcPpDataLinksManager
         return DisposableWrapper.Create(typeof(Database), new IntPtr(p), false) as Database;
     }
 
-    private static _EPpDataLinksStatus NotKept(string what)
-    {
-        DLException.InternalException = new NotSupportedException(what + " are not kept by this DataLinks manager");
-        return _EPpDataLinksStatus.ePpDLFailed;
-    }
-
     internal static AcPpDataLinksManagerImp* Get(AcPpDataLinksManager* p)
     {
         return &p->m_imp;
@@ -89,7 +83,7 @@ internal unsafe struct AcPpDataLinksManager
 
     internal static bool HasBlob(AcDbDatabase* db)
     {
-        return false; // no data blob is written into the drawings
+        return DataLinksImp.BlobRecord(Db(db)) != null;
     }
 
     internal static _EPpDataLinksStatus Upgrade(AcPpDataLinksManagerImp* i)
@@ -130,11 +124,23 @@ internal unsafe struct AcPpDataLinksManager
 
     internal static void BeginMultiDrawingMerge(AcPpDataLinksManagerImp* i)
     {
-        // no drawing blobs to merge
+        i->State.Deferring = true;
     }
 
+    // The blobs of the drawings saved since BeginMultiDrawingMerge are merged and their changes accepted.
     internal static void EndMultiDrawingMerge(AcPpDataLinksManagerImp* i)
     {
+        DataLinksImp s = i->State;
+        s.Deferring = false;
+        foreach (KeyValuePair<int, PnPDatabase> blob in s.Deferred)
+        {
+            s.Guard(_EPpDataLinksStatus.ePpDLFailed, () =>
+            {
+                s.Merge(blob.Value, null, blob.Key, new PnPSyncConflicts());
+                return s.EndChanges(blob.Key, true);
+            });
+        }
+        s.Deferred.Clear();
     }
 
     #region drawings
@@ -145,14 +151,51 @@ internal unsafe struct AcPpDataLinksManager
         return s.Guard(_EPpDataLinksStatus.ePpDLFailed, () => { s.AddDrawing(dwg, fileName, bReadWrite); return _EPpDataLinksStatus.ePpDLOk; });
     }
 
+    // The blobs of the registered drawing files are merged into the data cache.
     internal static _EPpDataLinksStatus UpdateDrawings(AcPpDataLinksManagerImp* i, StringCollection names, PnPRowIdArray dwgids, ref PnPSyncConflicts conflicts)
     {
-        return NotKept("drawing blobs");
+        DataLinksImp s = i->State;
+        PnPSyncConflicts all = conflicts ?? new PnPSyncConflicts();
+        _EPpDataLinksStatus st = s.Guard(_EPpDataLinksStatus.ePpDLFailed, () =>
+        {
+            foreach (string name in names)
+            {
+                using (Database dwg = new Database(false, true))
+                {
+                    dwg.ReadDwgFile(name, FileShare.Read, true, null);
+                    PnPRow row = s.GuidRow(DataLinksImp.DRAWINGS, dwg.FingerprintGuid);
+                    PnPDatabase blob = DataLinksImp.BlobDatabase(dwg);
+                    if (row == null || blob == null)
+                        return _EPpDataLinksStatus.ePpDLInvalidInput;
+                    s.Merge(blob, null, row.RowId, all);
+                    dwgids.AddLast(row.RowId);
+                }
+            }
+            return _EPpDataLinksStatus.ePpDLOk;
+        });
+        conflicts = all;
+        return st;
     }
 
+    // The rows of the other manager's drawings are merged into those of the drawings here, pair by pair.
     internal static _EPpDataLinksStatus UpdateDrawings(AcPpDataLinksManagerImp* i, PnPRowIdArray dwgids, AcPpDataLinksManagerImp* src, PnPRowIdArray srcdwgids, PnPRowIdArray retVal, ref PnPSyncConflicts conflicts)
     {
-        return NotKept("drawing blobs");
+        DataLinksImp s = i->State, source = src->State;
+        PnPSyncConflicts all = conflicts ?? new PnPSyncConflicts();
+        _EPpDataLinksStatus st = s.Guard(_EPpDataLinksStatus.ePpDLFailed, () =>
+        {
+            IEnumerator<int> dwgid = dwgids.GetEnumerator();
+            foreach (int srcdwgid in srcdwgids)
+            {
+                if (!dwgid.MoveNext())
+                    return _EPpDataLinksStatus.ePpDLInvalidInput;
+                s.Merge(source.Database, source.DrawingRows(srcdwgid), dwgid.Current, all);
+                retVal.AddLast(dwgid.Current);
+            }
+            return _EPpDataLinksStatus.ePpDLOk;
+        });
+        conflicts = all;
+        return st;
     }
 
     internal static _EPpDataLinksStatus CollectRowIds(AcPpDataLinksManagerImp* i, PnPRowIdArray dwgids, ref PnPRowIdArray rowids, ref PnPRowIdArray externalRowIds, ref PnPRowIdArray tableIds)
@@ -189,7 +232,11 @@ internal unsafe struct AcPpDataLinksManager
         try
         {
             if (bCommit)
-                AcceptChanges(i, i->State.DrawingId(Db(db)));
+            {
+                DataLinksImp s = i->State;
+                Database dwg = Db(db);
+                s.Guard(_EPpDataLinksStatus.ePpDLFailed, () => s.SaveDrawing(dwg));
+            }
         }
         finally
         {
@@ -246,12 +293,15 @@ internal unsafe struct AcPpDataLinksManager
 
     internal static ValueType GetDwgSaveTimestampGuid(AcDbDatabase* db)
     {
-        return null; // no save timestamp is kept in the stand-in drawings
+        TypedValue[] blob = DataLinksImp.BlobRecord(Db(db));
+        return blob == null ? (ValueType)null : Guid.Parse((string)blob[0].Value);
     }
 
     internal static ValueType GetDwgSaveTimestampGuidFromCache(AcPpDataLinksManagerImp* i, int dwgid)
     {
-        return null;
+        PnPRow row = i->State.Database.GetRow(dwgid);
+        Guid stamp;
+        return row != null && Guid.TryParse(row[DataLinksImp.SAVESTAMP].ToString(), out stamp) ? stamp : (ValueType)null;
     }
 
     internal static string GetTitleFromDrawing(AcDbDatabase* db)
@@ -261,11 +311,13 @@ internal unsafe struct AcPpDataLinksManager
 
     internal static PnPDatabase GetDrawingBlobDatabase(AcPpDataLinksManagerImp* i, AcDbDatabase* db)
     {
-        return null;
+        return DataLinksImp.BlobDatabase(Db(db));
     }
 
     internal static void DumpDrawingBlobsToFile(AcPpDataLinksManagerImp* i, PnPRowIdArray dwgIds, string dstname)
     {
+        using (FileStream file = File.Create(dstname))
+            i->State.WriteBlob(dwgIds, file);
     }
 
     internal static void DrawingsSaveSet(AcPpDataLinksManagerImp* i, PnPRowIdArray dwgIds, ref PnPRowIdArray result)

@@ -7,17 +7,20 @@ using System.Runtime.InteropServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.ProcessPower.DataLinks;
 using Autodesk.ProcessPower.DataObjects;
+using Autodesk.ProcessPower.DataObjects.Synchronization;
 using S = Autodesk.ProcessPower.DataLinks._EPpDataLinksStatus;
 
 /// <summary>
 /// The state and work of one DataLinks manager: the project data cache (PnPDatabase), its drawings
 /// (PnPDrawings), the project items and folders (PnPProjectItems), the links of drawing objects to rows
 /// (PnPDataLinks) and the tag registries (PnPTagRegistries, PnPTagEnlistedColumns, one table of tags per registry).
+/// A drawing saved through the manager carries its blob: an xrecord PnPDataLinksBlob in its named objects holding
+/// its save timestamp guid (also kept in its PnPDrawings row) and its rows of the data cache as PnPDatabase xml.
 /// </summary>
 internal sealed class DataLinksImp
 {
     internal const string DRAWINGS = "PnPDrawings", LINKS = "PnPDataLinks", TAGREGISTRIES = "PnPTagRegistries", ENLISTED = "PnPTagEnlistedColumns";
-    internal const string DWGNAME = "Dwg Name", TITLE = "Title", PATH = "Path";
+    internal const string DWGNAME = "Dwg Name", TITLE = "Title", PATH = "Path", SAVESTAMP = "DwgSaveTimestampGuid", BLOB = "PnPDataLinksBlob";
     internal const string ITEMS = "PnPProjectItems", ITEMTYPE = "ItemType", ITEMNAME = "ItemName", ITEMPARENT = "ParentGuid", FOLDER = "Folder";
     internal const string LINKDWG = "DwgId", LINKHANDLE = "DwgHandle", LINKSUB = "DwgSubIndex", LINKROW = "LinkedRowId";
     internal const string REGNAME = "TagRegistryName";
@@ -30,7 +33,9 @@ internal sealed class DataLinksImp
     internal bool Automanage = true;
     internal bool EnableCaching = true;
     internal int SuspendedOps, SuspendedDeleting;
-    internal DrawingBlobMergeConflictResolver Resolver;
+    internal DrawingBlobMergeConflictResolver Resolver = new DrawingBlobMergeConflictResolver();
+    internal bool Deferring;
+    internal readonly Dictionary<int, PnPDatabase> Deferred = new Dictionary<int, PnPDatabase>();   // blobs to merge at EndMultiDrawingMerge
     internal readonly Dictionary<int, Database> Open = new Dictionary<int, Database>();
     internal readonly HashSet<int> ReadWrite = new HashSet<int>();
     internal readonly HashSet<int> OutOfSync = new HashSet<int>();
@@ -56,6 +61,11 @@ internal sealed class DataLinksImp
     internal static void EnsureSchema(PnPDatabase db)
     {
         bool changed = AddTable(db, DRAWINGS, Str(DWGNAME), Str(TITLE), Str(PATH));
+        if (!db.Tables[DRAWINGS].Columns.Contains(SAVESTAMP))
+        {
+            db.Tables[DRAWINGS].Columns.Add(Str(SAVESTAMP));
+            changed = true;
+        }
         changed |= AddTable(db, ITEMS, Str(ITEMTYPE), Str(ITEMNAME), Str(ITEMPARENT));
         changed |= AddTable(db, LINKS, Int(LINKDWG), new PnPColumn(LINKHANDLE, typeof(long), -1), Int(LINKSUB), Int(LINKROW));
         changed |= AddTable(db, TAGREGISTRIES, Str(REGNAME));
@@ -194,17 +204,24 @@ internal sealed class DataLinksImp
         return S.ePpDLOk;
     }
 
-    // Accept or reject what this manager changed for the drawing: its row, its links and the linked rows.
-    internal S EndChanges(int dwgid, bool accept)
+    // The drawing's rows: its row, its links and the linked rows.
+    internal PnPRowIdArray DrawingRows(int dwgid)
     {
         PnPRowIdArray ids = LinkedRows(dwgid, null);
         foreach (PnPRow link in Links(LINKDWG + "=" + dwgid))
             ids.AddLast(link.RowId);
+        ids.AddLast(dwgid);
+        return ids;
+    }
+
+    // Accept or reject what this manager changed for the drawing: its rows and the rows it touched.
+    internal S EndChanges(int dwgid, bool accept)
+    {
+        PnPRowIdArray ids = DrawingRows(dwgid);
         HashSet<int> touched;
         if (Touched.TryGetValue(dwgid, out touched))
             foreach (int r in touched)
                 ids.AddLast(r);
-        ids.AddLast(dwgid);
         PnPRowIdArray unique = new PnPRowIdArray(new HashSet<int>(ids));
         if (accept)
         {
@@ -221,6 +238,87 @@ internal sealed class DataLinksImp
         }
         Touched.Remove(dwgid);
         return S.ePpDLOk;
+    }
+    #endregion
+
+    #region drawing blobs
+    // The drawing's blob xrecord: its save timestamp guid and its rows as xml; null when it has none.
+    internal static TypedValue[] BlobRecord(Database dwg)
+    {
+        using (Transaction tr = dwg.TransactionManager.StartTransaction())
+        {
+            DBDictionary nod = (DBDictionary)tr.GetObject(dwg.NamedObjectsDictionaryId, OpenMode.ForRead);
+            return nod.Contains(BLOB) ? ((Xrecord)tr.GetObject(nod.GetAt(BLOB), OpenMode.ForRead)).Data.AsArray() : null;
+        }
+    }
+
+    internal static PnPDatabase BlobDatabase(Database dwg)
+    {
+        TypedValue[] blob = BlobRecord(dwg);
+        return blob == null ? null : PnPDatabase.Open(BLOB, new MemoryStream(System.Text.Encoding.UTF8.GetBytes((string)blob[1].Value)));
+    }
+
+    // The rows of the drawings as the blobs hold them.
+    internal void WriteBlob(PnPRowIdArray dwgids, Stream stream)
+    {
+        PnPRowIdArray ids = new PnPRowIdArray();
+        foreach (int d in dwgids)
+            foreach (int r in DrawingRows(d))
+                ids.AddLast(r);
+        Database.WriteXml(ids, stream);
+    }
+
+    // A drawing saved elsewhere first brings its blob in (at EndMultiDrawingMerge while merges are deferred);
+    // then its changes are accepted and it takes a new save timestamp guid and blob.
+    internal S SaveDrawing(Database dwg)
+    {
+        int dwgid = DrawingId(dwg);
+        TypedValue[] blob = BlobRecord(dwg);
+        PnPRow row = Database.GetRow(dwgid);
+        if (blob != null && row[SAVESTAMP].ToString() != (string)blob[0].Value)
+        {
+            if (Deferring)
+                Deferred[dwgid] = BlobDatabase(dwg);
+            else
+                Merge(BlobDatabase(dwg), null, dwgid, new PnPSyncConflicts());
+        }
+        string stamp = Guid.NewGuid().ToString("B");
+        row[SAVESTAMP] = stamp;
+        S st = EndChanges(dwgid, true);
+        MemoryStream xml = new MemoryStream();
+        WriteBlob(new PnPRowIdArray(new[] { dwgid }), xml);
+        xml.Position = 0;
+        using (Transaction tr = dwg.TransactionManager.StartTransaction())
+        {
+            DBDictionary nod = (DBDictionary)tr.GetObject(dwg.NamedObjectsDictionaryId, OpenMode.ForWrite);
+            Xrecord rec = new Xrecord();
+            rec.Data = new ResultBuffer(new TypedValue((int)DxfCode.Text, stamp), new TypedValue((int)DxfCode.Text, new StreamReader(xml).ReadToEnd()));
+            nod.SetAt(BLOB, rec);
+            tr.AddNewlyCreatedDBObject(rec, true);
+            tr.Commit();
+        }
+        return st;
+    }
+
+    // Merges a drawing's data (its blob, or its rows in another data cache) into the drawing's rows here through the
+    // sync classes and the manager's resolver; BlobMerging may cancel it.
+    internal void Merge(PnPDatabase source, PnPRowIdArray sourceRows, int dwgid, PnPSyncConflicts conflicts)
+    {
+        DrawingBlobMergeEventArgs e = new DrawingBlobMergeEventArgs(source, dwgid);
+        if (Owner != null)
+            Owner.OnBlobMerging(e);
+        if (e.Cancel)
+            return;
+        PnPSyncAgentFilter agent = new PnPSyncAgentFilter(PnPSyncDirection.ToServerOnly, PnPSyncConflictResolution.ClientWins);
+        agent.ClientProvider = new PnPSyncProviderFilter(source, sourceRows, new XlateProvider(), false);
+        agent.ServerProvider = new PnPSyncProviderFilter(Database, DrawingRows(dwgid), new XlateProvider(), false);
+        agent.ConflictResolver = Resolver;
+        Resolver.SourceDatabase = source;
+        Resolver.TargetDatabase = Database;
+        Resolver.Start();
+        agent.Synchronize();
+        Resolver.End();
+        conflicts.AddRange(agent.Conflicts);
     }
     #endregion
 

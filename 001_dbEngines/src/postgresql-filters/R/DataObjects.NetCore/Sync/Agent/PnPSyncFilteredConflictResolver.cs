@@ -33,7 +33,7 @@ namespace Autodesk.ProcessPower.DataObjects.Synchronization
 
             if (c.ConflictType == PnPSyncConflictType.NoChange)
             {
-                if (m_resolution == PnPSyncConflictResolution.ClientWins)
+                if (m_resolution != PnPSyncConflictResolution.ServerWins)
                 {
 
                     try
@@ -54,7 +54,7 @@ namespace Autodesk.ProcessPower.DataObjects.Synchronization
             }
             else if (c.ConflictType == PnPSyncConflictType.ClientUpdateServerUpdate)
             {
-                if (m_resolution == PnPSyncConflictResolution.ClientWins)
+                if (m_resolution != PnPSyncConflictResolution.ServerWins)
                 {
                     // update the server
                     try
@@ -62,7 +62,9 @@ namespace Autodesk.ProcessPower.DataObjects.Synchronization
                         IPnPSyncItem citm = c.ClientItemProvider.GetItem(c.ClientSyncId, false);
                         IPnPSyncItem sitm = c.ServerItemProvider.GetItem(c.ServerSyncId, false);
 
-                        c.ServerItemProvider.UpdateItem(citm, sitm);
+                        // RecentWins: a server item changed after the client item keeps its values
+                        if (m_resolution == PnPSyncConflictResolution.ClientWins || citm.Timestamp > sitm.Timestamp)
+                            c.ServerItemProvider.UpdateItem(citm, sitm);
 
                         c.Resolved = true;
                     }
@@ -78,7 +80,7 @@ namespace Autodesk.ProcessPower.DataObjects.Synchronization
             }
             else if (c.ConflictType == PnPSyncConflictType.ClientItemNoServerItem)
             {
-                if (m_resolution == PnPSyncConflictResolution.ClientWins)
+                if (m_resolution != PnPSyncConflictResolution.ServerWins)
                 {
                     // insert to server
                     try
@@ -100,7 +102,7 @@ namespace Autodesk.ProcessPower.DataObjects.Synchronization
             }
             else if (c.ConflictType == PnPSyncConflictType.ServerItemNoClientItem)
             {
-                if (m_resolution == PnPSyncConflictResolution.ClientWins)
+                if (m_resolution != PnPSyncConflictResolution.ServerWins)
                 {
                     try
                     {
