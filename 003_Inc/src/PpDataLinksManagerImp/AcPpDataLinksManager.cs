@@ -127,18 +127,14 @@ internal unsafe struct AcPpDataLinksManager
         i->State.Deferring = true;
     }
 
-    // The blobs of the drawings saved since BeginMultiDrawingMerge are merged and their changes accepted.
+    // The drawings saved elsewhere and saved here since BeginMultiDrawingMerge are merged and saved now.
     internal static void EndMultiDrawingMerge(AcPpDataLinksManagerImp* i)
     {
         DataLinksImp s = i->State;
         s.Deferring = false;
-        foreach (KeyValuePair<int, PnPDatabase> blob in s.Deferred)
+        foreach (Database dwg in s.Deferred)
         {
-            s.Guard(_EPpDataLinksStatus.ePpDLFailed, () =>
-            {
-                s.Merge(blob.Value, null, blob.Key, new PnPSyncConflicts());
-                return s.EndChanges(blob.Key, true);
-            });
+            s.Guard(_EPpDataLinksStatus.ePpDLFailed, () => s.SaveDrawing(dwg));
         }
         s.Deferred.Clear();
     }

@@ -35,7 +35,7 @@ internal sealed class DataLinksImp
     internal int SuspendedOps, SuspendedDeleting;
     internal DrawingBlobMergeConflictResolver Resolver = new DrawingBlobMergeConflictResolver();
     internal bool Deferring;
-    internal readonly Dictionary<int, PnPDatabase> Deferred = new Dictionary<int, PnPDatabase>();   // blobs to merge at EndMultiDrawingMerge
+    internal readonly List<Database> Deferred = new List<Database>();   // drawings whose save waits for EndMultiDrawingMerge
     internal readonly Dictionary<int, Database> Open = new Dictionary<int, Database>();
     internal readonly HashSet<int> ReadWrite = new HashSet<int>();
     internal readonly HashSet<int> OutOfSync = new HashSet<int>();
@@ -268,8 +268,8 @@ internal sealed class DataLinksImp
         Database.WriteXml(ids, stream);
     }
 
-    // A drawing saved elsewhere first brings its blob in (at EndMultiDrawingMerge while merges are deferred);
-    // then its changes are accepted and it takes a new save timestamp guid and blob.
+    // A drawing saved elsewhere first brings its blob in (its save waits for EndMultiDrawingMerge while merges are
+    // deferred); then its changes are accepted and it takes a new save timestamp guid and blob.
     internal S SaveDrawing(Database dwg)
     {
         int dwgid = DrawingId(dwg);
@@ -278,9 +278,11 @@ internal sealed class DataLinksImp
         if (blob != null && row[SAVESTAMP].ToString() != (string)blob[0].Value)
         {
             if (Deferring)
-                Deferred[dwgid] = BlobDatabase(dwg);
-            else
-                Merge(BlobDatabase(dwg), null, dwgid, new PnPSyncConflicts());
+            {
+                Deferred.Add(dwg);
+                return S.ePpDLOk;
+            }
+            Merge(BlobDatabase(dwg), null, dwgid, new PnPSyncConflicts());
         }
         string stamp = Guid.NewGuid().ToString("B");
         row[SAVESTAMP] = stamp;
@@ -347,8 +349,10 @@ internal sealed class DataLinksImp
     // "" for the root, else the guid of an existing folder; null when there is no such folder.
     internal string Parent(string parentGuid)
     {
+        if (string.IsNullOrEmpty(parentGuid))
+            return string.Empty;
         PnPRow folder = FolderRow(parentGuid);
-        return string.IsNullOrEmpty(parentGuid) ? string.Empty : folder == null ? null : folder.RowGuid.ToString("B");
+        return folder == null ? null : folder.RowGuid.ToString("B");
     }
 
     internal PnPRowIdArray ItemIds(string column, string value)
