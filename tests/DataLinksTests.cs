@@ -273,6 +273,33 @@ namespace ProcessPower.Tests
         }
 
         [Fact]
+        public void LinksStandOnADrawingReadBackFromItsFile()
+        {
+            string file = Path.Combine(m_dir, "p2.dwg");
+            int[] rows;
+            using (Database dwg = new Database(true, true))
+            {
+                ObjectId[] ids = AddObjects(dwg, "A", "B");
+                m_dlm.AddDrawing(dwg, file, true);
+                rows = new[] { "P-1", "P-2" }.Select((tag, k) => m_dlm.CreateLinkSetProperties(ids[k], "Pump", Strings("Tag"), Strings(tag))).ToArray();
+                m_dlm.EndSaveDwg(dwg, true);
+                dwg.SaveAs(file, DwgVersion.AC1024);
+            }
+            Reopen();
+            using (Database dwg = new Database(false, true))
+            {
+                dwg.ReadDwgFile(file, FileShare.Read, true, null);
+                m_dlm.AddDrawing(dwg, file, true);
+                m_dlm.AuditDrawing(dwg);
+                using (Transaction tr = dwg.TransactionManager.StartTransaction())
+                {
+                    DBDictionary nod = (DBDictionary)tr.GetObject(dwg.NamedObjectsDictionaryId, OpenMode.ForRead);
+                    Assert.Equal(rows, new[] { "A", "B" }.Select(k => m_dlm.FindAcPpRowId(nod.GetAt(k))).ToArray());
+                }
+            }
+        }
+
+        [Fact]
         public void AcceptChangesPersistsAndRejectChangesDrops()
         {
             Database dwg = new Database(true, true);

@@ -78,7 +78,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal ObjectId Add(BlockTableRecord value)
         {
-            ObjectId id = Database.AddObject(value);
+            ObjectId id = value.ObjectId.IsNull ? Database.AddObject(value) : value.ObjectId;
             m_records.Add(id);
             return id;
         }

@@ -1,6 +1,6 @@
 // Stand-in for the AutoCAD host (Autodesk.AutoCAD.DatabaseServices.Database): a drawing database kept in
 // memory (named objects dictionary with dictionaries and xrecords, block table, fingerprint GUID), read
-// from and saved to an xml file of this stand-in's own (not the DWG/DXF format).
+// from and saved to an xml file of this stand-in's own (not the DWG/DXF format) that keeps each object's handle.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -20,6 +20,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private static long s_lastId;
         private readonly Dictionary<ObjectId, DBObject> m_objects = new Dictionary<ObjectId, DBObject>();
+        private readonly Dictionary<long, ObjectId> m_handles = new Dictionary<long, ObjectId>();
+        private long m_handseed;
         private ObjectId m_nodId;
         private ObjectId m_blockTableId;
 
@@ -65,6 +67,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 foreach (XmlElement b in blocks.SelectNodes("Block"))
                 {
                     BlockTableRecord btr = new BlockTableRecord();
+                    AddObject(btr, b);
                     btr.Name = b.GetAttribute("name");
                     btr.PathName = b.GetAttribute("pathName");
                     btr.IsFromExternalReference = b.GetAttribute("xref") == "true";
@@ -72,6 +75,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     bt.Add(btr);
                 }
             }
+            m_handseed = Math.Max(m_handseed, long.Parse(doc.DocumentElement.GetAttribute("handseed")));
             Filename = fileName;
         }
 
@@ -85,6 +89,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             XmlElement root = doc.CreateElement("Drawing");
             doc.AppendChild(root);
             root.SetAttribute("fingerprintGuid", FingerprintGuid ?? string.Empty);
+            root.SetAttribute("handseed", m_handseed.ToString());
             root.AppendChild(WriteDictionary(doc, (DBDictionary)GetObject(m_nodId)));
             XmlElement blocks = doc.CreateElement("BlockTable");
             root.AppendChild(blocks);
@@ -92,6 +97,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             {
                 BlockTableRecord btr = (BlockTableRecord)GetObject(id);
                 XmlElement b = doc.CreateElement("Block");
+                b.SetAttribute("handle", btr.Handle.Value.ToString());
                 b.SetAttribute("name", btr.Name ?? string.Empty);
                 b.SetAttribute("pathName", btr.PathName ?? string.Empty);
                 b.SetAttribute("xref", btr.IsFromExternalReference ? "true" : "false");
@@ -104,24 +110,34 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public void DxfOut(string fileName, int precision, DwgVersion dwgVer) { SaveAs(fileName, dwgVer); }
 
-        protected override void DeleteUnmanagedObject() { m_objects.Clear(); }
+        protected override void DeleteUnmanagedObject()
+        {
+            m_objects.Clear();
+            m_handles.Clear();
+        }
 
         internal bool Holds(ObjectId id) => m_objects.ContainsKey(id);
 
         public bool TryGetObjectId(Handle handle, out ObjectId id)
         {
-            id = new ObjectId(new IntPtr(handle.Value));
-            if (Holds(id))
+            if (m_handles.TryGetValue(handle.Value, out id))
                 return true;
             id = ObjectId.Null;
             return false;
         }
 
-        internal ObjectId AddObject(DBObject obj)
+        // A new object takes the next handle that its drawing has not used; ObjectIds are numbered across all drawings.
+        internal ObjectId AddObject(DBObject obj) => AddObject(obj, ++m_handseed);
+
+        private ObjectId AddObject(DBObject obj, XmlElement saved) => AddObject(obj, long.Parse(saved.GetAttribute("handle")));
+
+        private ObjectId AddObject(DBObject obj, long handle)
         {
             ObjectId id = new ObjectId(new IntPtr(Interlocked.Increment(ref s_lastId)));
-            obj.Attach(this, id);
+            obj.Attach(this, id, new Handle(handle));
             m_objects[id] = obj;
+            m_handles[handle] = id;
+            m_handseed = Math.Max(m_handseed, handle);
             return id;
         }
 
@@ -136,6 +152,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private void Clear()
         {
             m_objects.Clear();
+            m_handles.Clear();
+            m_handseed = 0;
             FingerprintGuid = Guid.NewGuid().ToString("B");
             m_nodId = AddObject(new DBDictionary());
             m_blockTableId = AddObject(new BlockTable());
@@ -148,6 +166,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 if (entry.Name == "Dictionary")
                 {
                     DBDictionary sub = new DBDictionary();
+                    AddObject(sub, entry);
                     dict.SetAt(entry.GetAttribute("key"), sub);
                     ReadDictionary(entry, sub);
                 }
@@ -157,6 +176,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     foreach (XmlElement v in entry.SelectNodes("Value"))
                         values.Add(new TypedValue(int.Parse(v.GetAttribute("code")), v.InnerText));
                     Xrecord rec = new Xrecord();
+                    AddObject(rec, entry);
                     rec.Data = new ResultBuffer(values.ToArray());
                     dict.SetAt(entry.GetAttribute("key"), rec);
                 }
@@ -187,6 +207,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     }
                 }
                 child.SetAttribute("key", entry.Key);
+                child.SetAttribute("handle", obj.Handle.Value.ToString());
                 elem.AppendChild(child);
             }
             return elem;

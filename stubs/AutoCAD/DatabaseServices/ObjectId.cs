@@ -1,5 +1,6 @@
 // Stand-in for the AutoCAD host (Autodesk.AutoCAD.DatabaseServices.ObjectId): not a CAD system,
-// only the plain id value that the Plant libraries call; its handle is that value, its database the one holding it.
+// only the plain id value that the Plant libraries call, unique among the drawings open at once; its database is
+// the one holding it, its handle the number its object keeps in that drawing (and in the drawing's file).
 using System;
 
 namespace Autodesk.AutoCAD.DatabaseServices
@@ -13,7 +14,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public static ObjectId Null => new ObjectId(IntPtr.Zero);
         public bool IsNull => m_id == IntPtr.Zero;
         public bool IsValid => m_id != IntPtr.Zero;
-        public Handle Handle => new Handle(m_id.ToInt64());
+        public Handle Handle => Database?.GetObject(this).Handle ?? new Handle(0);
         public Database Database
         {
             get

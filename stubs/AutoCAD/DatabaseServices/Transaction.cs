@@ -46,12 +46,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public ObjectId ObjectId { get; private set; }
         public Database Database { get; private set; }
+        internal Handle Handle { get; private set; }
         public bool IsWriteEnabled { get; internal set; } = true;
 
-        internal void Attach(Database db, ObjectId id)
+        internal void Attach(Database db, ObjectId id, Handle handle)
         {
             Database = db;
             ObjectId = id;
+            Handle = handle;
         }
 
         public void UpgradeOpen() { IsWriteEnabled = true; }
