@@ -132,13 +132,21 @@ namespace Autodesk.ProcessPower.DataObjects
 		{
 			PnPPreparedSetQuery setquery = (PnPPreparedSetQuery)m_prepquery;
 
-			if (m_left == null && m_leftEnum.MoveNext()) {
+			while (m_left == null && m_leftEnum.MoveNext()) {
 				m_left = (PnPRow)m_leftEnum.Current;
+				if (!setquery.All && m_currentRow != null && this.cmp(m_currentRow, m_left, setquery.LeftColumns) == 0)
+				{
+					m_left = null;
+				}
 			}
 
-			if (m_right == null && m_rightEnum.MoveNext())
+			while (m_right == null && m_rightEnum.MoveNext())
 			{
 				m_right = (PnPRow)m_rightEnum.Current;
+				if (!setquery.All && m_currentRow != null && this.cmp(m_currentRow, m_right) == 0)
+				{
+					m_right = null;
+				}
 			}
 
 			if (m_left == null && m_right == null)
@@ -184,8 +192,9 @@ namespace Autodesk.ProcessPower.DataObjects
 					while (m_leftEnum.MoveNext())
 					{
 						m_left = (PnPRow)m_leftEnum.Current;
-						if (this.cmp(m_currentRow, m_left) == 0)
+						if (this.cmp(m_currentRow, m_left, setquery.LeftColumns) == 0)
 						{
+							m_left = null;
 							continue;
 						}
 						break;
@@ -194,6 +203,10 @@ namespace Autodesk.ProcessPower.DataObjects
 					while (this.cmp(m_currentRow, m_right) == 0 && m_rightEnum.MoveNext())
 					{
 						m_right = (PnPRow)m_rightEnum.Current;
+					}
+					if (this.cmp(m_currentRow, m_right) == 0)
+					{
+						m_right = null;
 					}
 				}
 				return true;
@@ -206,13 +219,14 @@ namespace Autodesk.ProcessPower.DataObjects
 		{
 			return new PnPSetQueryResultsRow(m_prepquery, row, bLeft);
 		}
-		public int cmp(PnPRow leftrow, PnPRow rightrow)
+		// rightcols: the names to read rightrow by, LeftColumns for a row of the left query (default RightColumns)
+		public int cmp(PnPRow leftrow, PnPRow rightrow, StringCollection rightcols = null)
 		{
 			PnPPreparedSetQuery setquery = (PnPPreparedSetQuery)m_prepquery;
 			if (leftrow != null && rightrow != null)
 			{
 				StringEnumerator leftenum = setquery.LeftColumns.GetEnumerator();
-				StringEnumerator rightenum = setquery.RightColumns.GetEnumerator();
+				StringEnumerator rightenum = (rightcols ?? setquery.RightColumns).GetEnumerator();
 				while (leftenum.MoveNext() && rightenum.MoveNext())
 				{
 					string lcol = leftenum.Current;
