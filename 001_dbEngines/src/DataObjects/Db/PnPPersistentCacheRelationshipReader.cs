@@ -61,6 +61,18 @@ namespace Autodesk.ProcessPower.DataObjects
             m_curitem = null;
             m_propvalues = new PnPRelationshipPropertyValues(this);
             MakeOrdinals();
+            int oc = 0;
+            foreach (string collname in m_sellist)
+            {
+                if (PnPDatabase.CompareIdentifiers
+                    (PnPDatabase.PnPID,
+                     collname) == 0)
+                {
+                    m_idOrd = oc;
+                    break;
+                }
+                oc++;
+            }
         }
 
         /// <summary>
