@@ -523,6 +523,7 @@ namespace Autodesk.ProcessPower.DataObjects
 
             long start = System.Environment.TickCount;
             List<PnPPreparedSortItem> order = new List<PnPPreparedSortItem>();
+            m_sortSpec = sortSpec;
             try
             {
                 foreach (ListSortDescription sort in sortSpec)
@@ -537,13 +538,13 @@ namespace Autodesk.ProcessPower.DataObjects
             }
             catch
             {
-                m_sortSpec = sortSpec;
                 m_rows.Sort(this);
             }
             long stop = System.Environment.TickCount;
 		    PnPDatabase.WriteToListener(String.Format("ApplySort done in {0} ms", (stop - start)));
 		
 		    RefreshRowIdIndex();
+            OnListChanged(new ListChangedEventArgs(ListChangedType.Reset, -1));
         }
 
         public virtual ListSortDescriptionCollection SortDescriptions
@@ -819,10 +820,11 @@ namespace Autodesk.ProcessPower.DataObjects
                         if (m_rowidarray != null) m_rowidarray.AddLast(newrowview.RowId);
                         if (m_rowidscope != null) m_rowidscope.AddLast(newrowview.RowId);
                         m_rid2idx.Add(newrowview.RowId, m_rows.Count-1);
-                        if (m_rid2idx.ContainsKey(-1))
+                        if (m_rid2idx.TryGetValue(-1, out index))
                         {
                             m_rows.RemoveAt(index);
                             m_rid2idx.Remove((int)-1);
+                            RefreshRowIdIndex();
                         }
                         OnListChanged(new ListChangedEventArgs(ListChangedType.ItemAdded, m_rows.Count-1));
                     }
