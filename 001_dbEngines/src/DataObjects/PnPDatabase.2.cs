@@ -784,6 +784,7 @@ namespace Autodesk.ProcessPower.DataObjects {
 
                 // re-establish cascading rules
                 EnableCascading = bCascading;
+                exception = delayed_exception;
                 return rows;
             }
 
