@@ -233,6 +233,11 @@ namespace Autodesk.ProcessPower.DataObjects
                     m_rowmap[row.RowId] = row;
                     results.Add(row);
                 }
+
+                if (except != null)
+                {
+                    throw except;
+                }
             }
 
             PnPRow[] returnrows = (PnPRow[])results.ToArray(typeof(PnPRow));
