@@ -303,6 +303,7 @@ namespace Autodesk.ProcessPower.DataObjects
 			string value = String.Empty;
 			if (m_tableattributes.TryGetValue(attrname, out value))
 				return value;
+			value = String.Empty;
 		
 			DataRow row = GetTableAttributeRow(attrname);
 			if (row == null || row.IsNull(PnPInformationSchema.TABLEATTRIBUTES_TABLE.ATTRIBUTEVALUE))
@@ -389,6 +390,8 @@ namespace Autodesk.ProcessPower.DataObjects
 						if (attrnames != null && attrnames.Contains(attrname))
 						{
 							row.Delete();
+							IncrementRevision();
+							InvalidateAttributes();
 							return;
 						}
 					}
@@ -570,6 +573,8 @@ namespace Autodesk.ProcessPower.DataObjects
 						if (attrnames != null && attrnames.Contains(attrname.ToUpper()))
 						{
 							row.Delete();
+							IncrementRevision();
+							InvalidateAttributes();
 							return;
 						}
 					}
