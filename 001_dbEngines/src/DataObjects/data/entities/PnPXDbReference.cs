@@ -272,7 +272,7 @@ namespace Autodesk.ProcessPower.DataObjects
 						}
 						else
 						{
-							col = new PnPColumn(me.LocalColumn, typeof(string), 255);
+							col = new PnPColumn(me.ExternalColumn, typeof(string), 255);
 						}
 						DataColumn dc = col.AsDataColumn();
 						m_dtab.Columns.Add(dc);
@@ -623,7 +623,10 @@ namespace Autodesk.ProcessPower.DataObjects
 				{
 					dr.RejectChanges();
 				}
-				pkeys.Add(pkey);
+				else
+				{
+					pkeys.Add(pkey);
+				}
 			}
 		
 			PnPXDbDatasource xds = Manager.Datasources[Referenced.DatasourceName];
@@ -679,7 +682,11 @@ namespace Autodesk.ProcessPower.DataObjects
 				}
 				if (fkidx.ContainsKey(pkey))
 				{
-					dr.RejectChanges();
+					DataRow cached = m_dtab.Rows.Find(pkey.ToArray());
+					if (cached != null)
+					{
+						cached.RejectChanges();
+					}
 				}
 			}
 			changed.Dispose();
@@ -849,7 +856,7 @@ namespace Autodesk.ProcessPower.DataObjects
 				int end = 0;
 				if (start + chunksize >= distinct_keys.Count)
 				{
-					end = start + distinct_keys.Count % chunksize;
+					end = distinct_keys.Count;
 				}
 				else
 				{
