@@ -139,14 +139,14 @@ namespace Autodesk.ProcessPower.DataObjects
 		{
 			get
 			{
-				return this.m_undostack.Count > 0;
+				return this.m_undostack.Count == 0;
 			}
 		}
 
 		public bool IsRedoStackEmpty
 		{
 			get
-			{ return this.m_redostack.Count > 0; }
+			{ return this.m_redostack.Count == 0; }
 		}
 
 		public bool EnableRecording(bool bEnable)
@@ -389,6 +389,7 @@ namespace Autodesk.ProcessPower.DataObjects
 		public override void StartRecording()
 		{
 			base.StartRecording();
+			m_db.OperationOccurred -= new PnPOperationOccurredEventHandler(this.OperationOccurred);
 			m_db.OperationOccurred += new PnPOperationOccurredEventHandler(this.OperationOccurred);
 		}
 		public override void StopRecording()
