@@ -288,6 +288,7 @@ namespace Autodesk.ProcessPower.DataObjects
                     // remember the select command
                     m_execmd = (object)cmd;
                 }
+                m_bParamAdded = false;
                 m_bPrepared = true;
             }
 		}
