@@ -359,7 +359,7 @@ namespace Autodesk.ProcessPower.DataObjects
 			{
 				// Remove the column from the table
 				//
-				if (m_table.Columns.Contains(col.ColumnName))
+				if (col.Table == m_table)
 					m_table.Columns.Remove(col.ColumnName);
 
 				throw PnPException.Create(PnPCompletionStatus.FailedToAddRoleType, ex);
@@ -397,7 +397,7 @@ namespace Autodesk.ProcessPower.DataObjects
 			{
 				// Remove the column from the table
 				//
-				if (m_table.Columns.Contains(col.ColumnName))
+				if (col.Table == m_table)
 					m_table.Columns.Remove(col.ColumnName);
 
 				throw PnPException.Create(PnPCompletionStatus.FailedToAddRelationshipProperty, ex, Name, prop.Name);
