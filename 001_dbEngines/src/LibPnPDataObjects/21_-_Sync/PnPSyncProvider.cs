@@ -381,14 +381,14 @@ namespace Autodesk.ProcessPower.DataObjects.Synchronization
 
             // remember the mapping between the new and old id, even if the insert is still pending commit
             int newRowId = -1;
-            if (row != null)
+            if (row != null && exc == null)
                 newRowId = row.RowId;
 
             int rowid = Convert.ToInt32(item[PNPBASE_TABLE.PNPID]);
             this.m_rowIdMap[rowid] = newRowId;
 
             // return the most accurate information available
-            if (row != null)
+            if (row != null && exc == null)
             {
                 PnPSyncDbId result = new PnPSyncDbId(item.SyncId.TableName, PnPSyncObjectType.Table, item.SyncId.RawGuid, row.RowId);
                 // we must update internal ids in table with new internal ids in database - this has should be done by the 
