@@ -165,7 +165,7 @@ namespace Autodesk.ProcessPower.DataObjects.Synchronization
                 //===========================================================
                 if (conflict != null)
                 {
-                    if (cc != null)
+                    if (cc != null && bC)
                     {
                         if (cc.SyncId is PnPSyncDbId id)
                             conflict.ClientRowId = id.RowId;
