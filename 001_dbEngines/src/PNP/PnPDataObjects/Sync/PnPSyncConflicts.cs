@@ -165,6 +165,7 @@ namespace Autodesk.ProcessPower.DataObjects.Synchronization
             m_attrname = string.Empty;
             m_source = source;
             m_target = target;
+            m_ignoreColumns = new StringCollection();
         }
 
         public PnPSyncMetadataConflict(PnPSyncMetadataConflictType type, string tabname, string colname, string attrname, IPnPSyncProvider source, IPnPSyncProvider target)
@@ -175,6 +176,7 @@ namespace Autodesk.ProcessPower.DataObjects.Synchronization
             m_attrname = attrname;
             m_source = source;
             m_target = target;
+            m_ignoreColumns = new StringCollection();
         }
 
         public string TableName { get { return m_tabname; } }
@@ -230,6 +232,7 @@ namespace Autodesk.ProcessPower.DataObjects.Synchronization
             if (c.ClientSyncId != null)
                 m_byClient.Remove(c.ClientSyncId);
             m_items.Remove(c);
+            RebuildIndex();
         }
 
         public int Count { get { return m_items.Count; } }
@@ -274,6 +277,21 @@ namespace Autodesk.ProcessPower.DataObjects.Synchronization
         public void SortItemsByRowId()
         {
             m_items.Sort(new PnPConfictComparer());
+            RebuildIndex();
+        }
+
+        private void RebuildIndex()
+        {
+            m_byClient.Clear();
+            m_byServer.Clear();
+            for (int i = 0; i < m_items.Count; i++)
+            {
+                PnPSyncConflict conflict = (PnPSyncConflict)m_items[i];
+                if (conflict.ServerSyncId != null)
+                    m_byServer[conflict.ServerSyncId] = i;
+                if (conflict.ClientSyncId != null)
+                    m_byClient[conflict.ClientSyncId] = i;
+            }
         }
 
 
