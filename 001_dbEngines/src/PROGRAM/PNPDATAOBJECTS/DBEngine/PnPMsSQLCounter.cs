@@ -32,7 +32,6 @@ namespace Autodesk.ProcessPower.DataObjects.DbEngine
 		    get
 		    {
 			    long index = m_currcnt;
-    			m_currcnt +=  1;
 
 			    return index;
 		    }
