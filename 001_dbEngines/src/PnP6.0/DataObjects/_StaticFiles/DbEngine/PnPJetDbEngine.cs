@@ -125,7 +125,7 @@ namespace Autodesk.ProcessPower.DataObjects.DbEngine {
 					}
 
 					cod = (Math.Abs(native) & 0xFFFF) * mul;
-					meta = (Math.Abs(native / 2 ^ 15) & 0xFFFF) * mul;
+					meta = ((Math.Abs(native) >> 16) & 0xFFFF) * mul;
 
 					if (cod == -1024) {
 						if (meta == -33265) {
@@ -302,8 +302,10 @@ namespace Autodesk.ProcessPower.DataObjects.DbEngine {
 
 			}
 			catch (OleDbException) {
+				throw;
 			}
 			catch (Exception) {
+				throw;
 			}
 			finally {
 				if (cmd != null) {
