@@ -1048,7 +1048,7 @@ namespace Autodesk.ProcessPower.DataObjects
                                         nparam++;
                                     }
                                 }
-                                catch { }
+                                catch { throw; }
                             }
                         }
                         stmt.Parameters[nparam].Value = pnpid;
