@@ -34,7 +34,9 @@ namespace Autodesk.ProcessPower.DataObjects
 		public PnPFilterParameter(PnPIdent ident)
 		{
 			this.Name = ident.Body;
+			m_iname = ident;
 			m_value = DBNull.Value;
+			m_len = -1;
 		}
 
 		#endregion
