@@ -359,6 +359,8 @@ namespace Autodesk.ProcessPower.DataObjects
 		}
 		public override void RemoveRowFromTable()
 		{
+			if (m_view == null)
+				return;
 			if (m_newrow != null)
 				m_view.Remove(this);
 			else if(m_rowid == -1)
