@@ -143,6 +143,12 @@ namespace Autodesk.ProcessPower.DataObjects
                             break;
                         }
                     }
+                    else if (m_primrow.IsNull(pcol) != m_secrow.IsNull(scol))
+                    {
+                        goreturn = !m_primrow.IsNull(pcol);
+                        matched = false;
+                        break;
+                    }
                 }
             }
 
