@@ -155,9 +155,10 @@ namespace Autodesk.ProcessPower.DataObjects
             if (matched)
             {
                 row = new PnPFullJoinQueryResultsRow(m_prepquery, m_primrow, m_secrow);
+                matched = m_primrow != null && m_secrow != null;
                 m_secrow = null;
                 m_primrow = null;
-                return true;
+                return matched;
             }
             else if (!matched & goreturn)
             {

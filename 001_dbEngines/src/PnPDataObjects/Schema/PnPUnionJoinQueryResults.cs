@@ -12,7 +12,8 @@ namespace Autodesk.ProcessPower.DataObjects
         {
             PnPRow row = null;
 
-            while (getNewRow(ref row)) ;
+            while (getNewRow(ref row))
+                row = null;
 
             if (row != null)
             {
