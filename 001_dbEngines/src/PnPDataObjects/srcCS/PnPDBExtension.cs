@@ -596,8 +596,13 @@ namespace Autodesk.ProcessPower.DataObjects {
                 case TypeCode.UInt16:
                     return OleDbType.SmallInt;
                 case TypeCode.Double:
-                case TypeCode.Decimal:
                     return OleDbType.Double;
+                case TypeCode.Decimal:
+                    return OleDbType.Decimal;
+                case TypeCode.Int64:
+                    return OleDbType.BigInt;
+                case TypeCode.DateTime:
+                    return OleDbType.Date;
                 case TypeCode.Single:
                     return OleDbType.Single;
                 case TypeCode.String:
