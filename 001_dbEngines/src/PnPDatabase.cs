@@ -623,7 +623,7 @@ namespace Autodesk.ProcessPower.DataObjects
             }
             catch
             {
-                if (dataTable != null)
+                if (dataTable != null && dRow != null)
                 {
                     dataTable.Rows.Remove(dRow);
                 }
