@@ -234,7 +234,10 @@ public class PnPMemoryRelationship : PnPRelationship
     {
         get
         {
-            return Convert.ToInt32(GetDataRowCheck()[role.Name]);
+            object o = GetDataRowCheck()[role.Name];
+            if (Convert.IsDBNull(o))
+                return -1;
+            return Convert.ToInt32(o);
         }
     }
 
