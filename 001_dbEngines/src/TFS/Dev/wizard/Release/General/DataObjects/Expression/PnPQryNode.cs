@@ -449,7 +449,7 @@ namespace Autodesk.ProcessPower.DataObjects.Expression
 			return QryRTArithm.Execute(EQryNodeType.eQryUMinus, v, v);
 		}
 
-		protected override string MakeSQLString(PnPSQLFormatter fmt) { return "(-" + m_pChild.ToSQLString(fmt) + ")"; }
+		protected override string MakeSQLString(PnPSQLFormatter fmt) { return "(- " + m_pChild.ToSQLString(fmt) + ")"; }
 	}
 
 	/// <summary>
