@@ -416,6 +416,8 @@ namespace Autodesk.ProcessPower.DataObjects.Expression
 					node.Position = position; 
 					((PnPQryUMinus)node).Child = right; 
 				}
+				else
+					node = right; 
 			}
 			else
 				node = right; 
