@@ -691,7 +691,8 @@ class AggregateAvgColumn : AggregateSumColumn
     public override void Next(PnPRow row)
     {
         base.Next(row);
-        ++m_cnt;
+        if (!row.IsNull(Column))
+            ++m_cnt;
     }
 } // AggregateAvgColumn
 
