@@ -3408,6 +3408,7 @@ namespace Autodesk.ProcessPower.DataObjects
 			catch (Exception)
 			{
 				m_cacheEngine.RollbackTransaction ();
+				throw;
 			}
 		}
 
