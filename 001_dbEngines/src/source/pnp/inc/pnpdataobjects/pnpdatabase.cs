@@ -700,7 +700,7 @@ namespace Autodesk.ProcessPower.DataObjects
                     {
                         reader = selectcmd.ExecuteReader();
                     }
-                    catch { }
+                    catch { throw; }
 
                     if (dest.SupportsBulkCopy)
                         dest.BulkCopy(dtab, reader);
