@@ -256,7 +256,7 @@ namespace Autodesk.ProcessPower.DataLinks
         public StringCollection GetPropertyNames()
         {
             StringCollection names = new StringCollection();
-            if (m_properties != null)
+            if (m_properties != null || m_rel != null)
             {
                 if (m_rel != null)
                 {
@@ -278,7 +278,10 @@ namespace Autodesk.ProcessPower.DataLinks
         public Object this [String name] { 
             get {
                 Object value = null;
-                InitPropertyValues();
+                if (m_properties == null)
+                {
+                    InitPropertyValues();
+                }
                 if (m_properties != null)
                 {
                     m_properties.TryGetValue(name, out value);
