@@ -796,7 +796,7 @@ internal unsafe struct AcPpDataLinksManager
 
     internal static bool UpdateServerTag(AcPpDataLinksManagerImp* i, string tag, string oldTag)
     {
-        if (!IsServerTagUnique(i, tag))
+        if (i->State.AllRegistries().Count == 0 || !AcPpTagRegistry.IsValidTag(tag) || !IsServerTagUnique(i, tag))
             return false;
         DeleteServerTag(i, oldTag);
         return ReserveServerTag(i, tag);
