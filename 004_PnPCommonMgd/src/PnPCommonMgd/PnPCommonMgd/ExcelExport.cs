@@ -69,11 +69,12 @@ namespace Autodesk.ProcessPower.Common
 
                 object fformat;
                 fformat = Missing.Value;
-                if (verx == "12.0" && string.Compare(finfo.Extension, ".xls", true) == 0)
+                bool newVersion = double.Parse(verx, System.Globalization.CultureInfo.InvariantCulture) >= 12.0;
+                if (newVersion && string.Compare(finfo.Extension, ".xls", true) == 0)
                 {
                     fformat = 56; // Workbook Normal 97-2003
                 }
-                if (verx == "12.0" && string.Compare(finfo.Extension, ".xlsx", true) == 0)
+                if (newVersion && string.Compare(finfo.Extension, ".xlsx", true) == 0)
                 {
                     fformat = 51; // Workbook Default
                 }
@@ -115,7 +116,7 @@ namespace Autodesk.ProcessPower.Common
 				object[] overrideArray = new object[colCount];
 				for (int i = 0; i < overrideArray.Length; i++)
 				{
-					overrideArray[i] = new object[] { i, 2 }; // col index, col format text
+					overrideArray[i] = new object[] { i + 1, 2 }; // col index, col format text
 				}
 
 				// Open Temporary csv file.
@@ -199,14 +200,14 @@ namespace Autodesk.ProcessPower.Common
 												true,       // AllowFormattingCells (optional) 
 												true,       // AllowFormattingColumns (optional) 
 												System.Reflection.Missing.Value,       // AllowFormattingRows (optional)
+												System.Reflection.Missing.Value,       // AllowInsertingColumns (optional)
 												true,       // AllowInsertingRows (optional)
 												System.Reflection.Missing.Value,       // AllowInsertingHyperlinks (optional) 
 												System.Reflection.Missing.Value,       // AllowDeletingColumns (optional) 
 												true,       // AllowDeletingRows (optional) 
 												System.Reflection.Missing.Value,       // AllowSorting (optional) 
 												System.Reflection.Missing.Value,       // AllowFiltering (optional) 
-												System.Reflection.Missing.Value,       // AllowUsingPivotTables (optional) 
-												System.Reflection.Missing.Value);      // Unnamed arguments
+												System.Reflection.Missing.Value);      // AllowUsingPivotTables (optional) 
 
 
 				args = new object[] { false, System.Reflection.Missing.Value, System.Reflection.Missing.Value };   // close temporary workbook

@@ -45,14 +45,14 @@ namespace Autodesk.ProcessPower.Common
 													bProtected,       // AllowFormattingCells (optional) 
 													bProtected,       // AllowFormattingColumns (optional) 
 													System.Reflection.Missing.Value,       // AllowFormattingRows (optional) 
+													System.Reflection.Missing.Value,       // AllowInsertingColumns (optional)
 													bProtected,// AllowInsertingRows (optional) 
 													System.Reflection.Missing.Value,       // AllowInsertingHyperlinks (optional) 
 													System.Reflection.Missing.Value,       // AllowDeletingColumns (optional) 
 													bProtected,// AllowDeletingRows (optional) 
 													System.Reflection.Missing.Value,       // AllowSorting (optional) 
 													System.Reflection.Missing.Value,       // AllowFiltering (optional) 
-													System.Reflection.Missing.Value,       // AllowUsingPivotTables (optional) 
-													System.Reflection.Missing.Value);      // Unnamed arguments
+													System.Reflection.Missing.Value);      // AllowUsingPivotTables (optional) 
 		}
 
 		// remove one row from the sheet
