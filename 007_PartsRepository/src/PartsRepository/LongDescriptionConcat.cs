@@ -22,14 +22,14 @@ internal class LongDescriptionConcat : PnPQryConcat
         var left = m_pLeft.executeSExpr(o);
 
 
-        if (left.GetType() == null)
+        if (left == null)
             left = string.Empty;
 
 
         var right = m_pRight.executeSExpr(o);
 
 
-        if (right.GetType() == null)
+        if (right == null)
             right = string.Empty;
 
 
