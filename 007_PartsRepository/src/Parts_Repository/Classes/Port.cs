@@ -417,6 +417,10 @@ namespace Autodesk.ProcessPower.PartsRepository
 				if (nomDia != null)
 				{
 					value.ToPnPRow(nomDia);
+					if (this.Part != null && this.Part.Repository != null)
+					{
+						this.Part.Repository.ClearSizeString(this.Part.PartId);
+					}
 				}
 			}
 		}
