@@ -735,7 +735,7 @@ namespace Autodesk.ProcessPower.PartsRepository.Specification
                     Part part;
                     while ((part = res.NextPart()) != null)
                     {
-                        Guid id = (Guid)part[PartsRepository.PartFamilyGuid];
+                        Guid id = (Guid)part[PartsRepository.PartGuid];
                         if (new_actuators_filter_map.ContainsKey(id))
                             new_actuators_filter_map.Remove(id);
                     }
