@@ -934,7 +934,7 @@ namespace Autodesk.ProcessPower.PartsRepository
 		/// <param name="ToWeightUnit"></param>
 		protected void TransformWeightPropertiesToUnits(string FromWeightUnit, string ToWeightUnit)
 		{
-			if (FromWeightUnit.Equals(ToWeightUnit) 
+			if (FromWeightUnit.Equals(ToWeightUnit, StringComparison.OrdinalIgnoreCase) 
 					|| string.IsNullOrEmpty(FromWeightUnit) 
 					|| string.IsNullOrEmpty(ToWeightUnit)
 				)
