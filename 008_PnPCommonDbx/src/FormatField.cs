@@ -38,7 +38,20 @@ namespace Autodesk.ProcessPower.PnPCommonDbx
 
           public FormatField(FormatField inField)
           {
+            meSource = inField.meSource;
+            msClassOrCategory = inField.msClassOrCategory;
+            msPropertyName = inField.msPropertyName;
+            msFormatCharacters = inField.msFormatCharacters;
+            msAutogenKey = inField.msAutogenKey;
+            msDelimiter = inField.msDelimiter;
+            mbAutogenSourceIsProject = inField.mbAutogenSourceIsProject;
             mbContrUnique = inField.mbContrUnique;
+            mbAutogen = inField.mbAutogen;
+            mbOptional = inField.mbOptional;
+            mbAssignBack = inField.mbAssignBack;
+            mbFormat = inField.mbFormat;
+            mbUseMate = inField.mbUseMate;
+            msValue = inField.msValue;
           }
 
     public FormatField()
