@@ -12,7 +12,7 @@ namespace Autodesk.ProcessPower.ProjectManager
   [Serializable]
   public class PnPRulesCollection : PnPGenericNamedCollection<PnPRule>
   {
-    static private List<Type> s_extraRuleType = null;
+    static private List<Type> s_extraRuleType = new List<Type>();
 
     static PnPRulesCollection()
     {
@@ -380,6 +380,7 @@ public class PnPSwitch : PnPOperator
     set
     {
       m_cases = new List<PnPCase>();
+      m_casemap = new Dictionary<object, PnPOperator>();
       foreach (PnPCase cval in value)
       {
         AddCase(cval);
