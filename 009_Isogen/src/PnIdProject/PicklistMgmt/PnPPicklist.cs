@@ -232,6 +232,8 @@ namespace Autodesk.ProcessPower.ProjectManager
             }
             catch(System.SystemException )
             {
+                if (bSuppressStorage == false)
+                    throw;
             }
             return item;
         }
