@@ -546,7 +546,7 @@ namespace Autodesk.ProcessPower.ProjectManager
             {
                 Save(m_strFileName);
             }
-            catch{}
+            catch { throw; }
         }
 
         /// <summary>
