@@ -503,6 +503,7 @@ namespace Autodesk.ProcessPower.ProjectManager
         /// <returns></returns>
         public static bool UncToLocal(string sUncPath, ref string sDrivePath)
         {
+            bool bFound = false;
             string compName = String.Format(@"\\{0}\", System.Environment.MachineName);
             if (sUncPath.StartsWith(compName, StringComparison.CurrentCultureIgnoreCase))
             {
@@ -521,13 +522,14 @@ namespace Autodesk.ProcessPower.ProjectManager
                             // Return value
                             sDrivePath = ReplaceEx(sUncPath, (compName + share["Name"]), share["Path"].ToString());
                             sDrivePath = sDrivePath.Replace(@"\\", @"\");
+                            bFound = true;
                             break;
                         }
                     }
                 }
             }
 
-            return true;
+            return bFound;
         }
 
         /// <summary>
