@@ -124,16 +124,16 @@ namespace Autodesk.ProcessPower.ProjectManager
 
             if (CategoryType.eProject == type)
             {
-                PropertyNode = CategoryNode.SelectSingleNode("//CategoryField[s:equals(@name, \"" + sPropName + "\")]", m_ctx);
+                PropertyNode = CategoryNode.SelectSingleNode("CategoryField[s:equals(@name, \"" + sPropName + "\")]", m_ctx);
             }
             else if (CategoryType.eDrawing == type)
             {
-                PropertyNode = CategoryNode.SelectSingleNode("//DrawingCategoryField[s:equals(@name, \"" + sPropName + "\")]", m_ctx);
+                PropertyNode = CategoryNode.SelectSingleNode("DrawingCategoryField[s:equals(@name, \"" + sPropName + "\")]", m_ctx);
             }
 
             if (CategoryType.ePickList == type)
             {
-                PropertyNode = CategoryNode.SelectSingleNode("//Item[s:equals(@value, \"" + sPropName + "\")]", m_ctx);
+                PropertyNode = CategoryNode.SelectSingleNode("Item[s:equals(@value, \"" + sPropName + "\")]", m_ctx);
             }
 
             return PropertyNode;
