@@ -449,7 +449,7 @@ namespace Autodesk.ProcessPower.ProjectManager
                 XmlElement element = (XmlElement)(DocumentElement.SelectSingleNode("GeneralSettings"));
                 if (null == element)
                 {
-                    element = CreateElement("workHistory");
+                    element = CreateElement("GeneralSettings");
                     DocumentElement.AppendChild(element);
                 }
 
@@ -505,10 +505,7 @@ namespace Autodesk.ProcessPower.ProjectManager
                     }
                     if (elGeneralSettings != null)
                     {
-                        if (elGeneralSettings.HasAttribute("annotationOffsetDistance"))
-                        {
-                            elGeneralSettings.SetAttribute("annotationOffsetDistance", value.ToString());
-                        }
+                        elGeneralSettings.SetAttribute("annotationOffsetDistance", value.ToString());
                     }
                 }
             }
@@ -916,7 +913,7 @@ namespace Autodesk.ProcessPower.ProjectManager
                         if (string.IsNullOrEmpty(sFile) || !File.Exists(sFile))
                         {
                             bLegal = true;
-                            break;
+                            continue;
                         }
                         bool bDxf = (null == sFile) ? false : sFile.ToLower().EndsWith(".dxf");
                         using (AcadDb.Database xdb = new AcadDb.Database(false, true))
