@@ -923,7 +923,7 @@ namespace Autodesk.ProcessPower.ProjectManager
                             {
                                 if (m_projName != null && (string)prjRow[PROJECTNAMECOLUMN] != m_projName)
                                     prjRow[PROJECTNAMECOLUMN] = m_projName;
-                                if (m_projDescription != null && (string)prjRow[PROJECTDESCRIPTIONCOLUMN] != m_projDescription)
+                                if (m_projDescription != null && (prjRow.IsNull(PROJECTDESCRIPTIONCOLUMN) ? string.Empty : (string)prjRow[PROJECTDESCRIPTIONCOLUMN]) != m_projDescription)
                                     prjRow[PROJECTDESCRIPTIONCOLUMN] = m_projDescription;
                             }
                         }
