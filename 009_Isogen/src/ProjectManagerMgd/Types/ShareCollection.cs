@@ -25,7 +25,9 @@ namespace Autodesk.ProcessPower.ProjectManager
                         string sSharePath = share["Path"] as string;
                         if (Convert.ToInt64(share["Type"]) != (long)ShareType.Disk || string.IsNullOrEmpty(sSharePath))
                             continue;
-                        if (sPath.StartsWith(sSharePath, StringComparison.CurrentCultureIgnoreCase))
+                        if (sPath.StartsWith(sSharePath, StringComparison.CurrentCultureIgnoreCase)
+                            && (sPath.Length == sSharePath.Length || sSharePath.EndsWith("\\")
+                                || sPath[sSharePath.Length] == '\\' || sPath[sSharePath.Length] == '/'))
                             return String.Format(@"\\{0}\{1}{2}", Environment.MachineName, share["Name"], sPath.Substring(sSharePath.Length));
                     }
                 }
