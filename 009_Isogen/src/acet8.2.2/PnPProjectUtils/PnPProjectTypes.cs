@@ -201,7 +201,7 @@ namespace Autodesk.ProcessPower.ProjectManager
             {
                 string xmlFile = System.IO.Path.GetDirectoryName(OwnerProject.ProjectXmlFile);
 
-                string resolved = FileHelper.ResolveDirectoryName(xmlFile, m_node);
+                string resolved = FileHelper.ResolveFileName(xmlFile, m_node);
                 if (string.IsNullOrEmpty(resolved))
                 {
                     resolved = OwnerProject.DwtTemplateFile;
