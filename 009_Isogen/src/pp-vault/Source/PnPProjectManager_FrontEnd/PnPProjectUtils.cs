@@ -138,7 +138,10 @@ namespace Autodesk.ProcessPower.ProjectManager
                         if (ppart is MiscProject)
                         {
                             projectStatus = DoesMiscProjectContainDrawing(ppart.ProjectXmlFile, oDoc.Name);
-                            return projectStatus;
+                            if (projectStatus == DwgProject.eOk_Misc)
+                            {
+                                return projectStatus;
+                            }
                         }
                         else
                         {
@@ -872,6 +875,7 @@ namespace Autodesk.ProcessPower.ProjectManager
                     }
                     catch (Autodesk.AutoCAD.Runtime.Exception e)
                     {
+                        retVal = false;
                         if (Docs.Count > 0)
                         {
                             Editor acEd = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument.Editor;
@@ -912,7 +916,7 @@ namespace Autodesk.ProcessPower.ProjectManager
                     }
                 }
             }
-            return true;
+            return retVal;
         }        
         #endregion
 
