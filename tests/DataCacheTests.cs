@@ -188,6 +188,10 @@ namespace ProcessPower.Tests
                 Assert.Equal(new[] { 2, 3 }, rtype.FindRelatedRows(new KeyValuePair<string, int>("Pump", 1), "Line").OrderBy(i => i));
                 Assert.Equal(new[] { 1 }, rtype.FindRelatedRows(new KeyValuePair<string, int>("Line", 3), "Pump"));
                 Assert.Equal(1, LineRelationship(db, 2)["Pump"]);
+
+                // a second role of the same name is refused and leaves the first one's column
+                Assert.Throws<PnPException>(() => rtype.RoleTypes.Add(new PnPRoleType("Pump", "Pump", RoleCardinality.One)));
+                Assert.Equal(new[] { 1 }, rtype.FindRelatedRows(new KeyValuePair<string, int>("Line", 3), "Pump"));
             }
         }
 
