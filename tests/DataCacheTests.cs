@@ -221,6 +221,25 @@ namespace ProcessPower.Tests
             }
         }
 
+        [Fact]
+        public void UnionWithoutAllGivesEachValueOnce()
+        {
+            using (PnPDatabase db = CreatePlant("union.dcf"))
+            {
+                foreach (string tag in new[] { "P-1", "P-2", "P-2" })
+                    AddRow(db, "Pump", "Tag", tag);
+                foreach (string tag in new[] { "P-2", "P-3", "P-3" })
+                    AddRow(db, "Line", "Tag", tag, "PumpTag", tag);
+                db.AcceptChanges();
+                foreach (string linecol in new[] { "Tag", "PumpTag" })
+                {
+                    PnPQuerySpecification union = new PnPSetQuerySpecification(new PnPTableQuerySpecification("Pump"),
+                        new PnPTableQuerySpecification("Line"), SetOpType.Union, false, new StringCollection { "Tag" }, new StringCollection { linecol });
+                    Assert.Equal(new object[] { "P-1", "P-2", "P-3" }, QueryColumn(db, new PnPQueryDefinition(new StringCollection { "Tag" }, union), "Tag"));
+                }
+            }
+        }
+
         private static object[] QueryColumn(PnPDatabase db, PnPQueryDefinition qdef, string column)
         {
             List<object> values = new List<object>();
