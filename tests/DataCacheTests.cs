@@ -123,6 +123,21 @@ namespace ProcessPower.Tests
         }
 
         [Fact]
+        public void ClearedAttributeOfDerivedTableGivesTheBaseValue()
+        {
+            using (PnPDatabase db = CreatePlant("attr.dcf"))
+            {
+                PnPTable pump = db.Tables["Pump"];
+                db.Tables[PnPDatabase.PnPBase].SetTableAttribute("Group", "base", "String");
+                pump.SetTableAttribute("Group", "pump", "String");
+                Assert.Equal("pump", pump.GetTableAttributeValue("Group"));
+                pump.SetTableAttribute("Group", "", "String");
+                Assert.Equal("base", pump.GetTableAttributeValue("Group"));
+                Assert.Equal(string.Empty, pump.GetTableAttributeValue("NoSuchAttribute"));
+            }
+        }
+
+        [Fact]
         public void RowChangesPersistOnAcceptAndDropOnReject()
         {
             string fname;
