@@ -366,6 +366,11 @@ namespace ProcessPower.Tests
                 ex = Assert.Throws<PnPException>(() => db.RelationshipTypes["PumpLine"].CreateRelationship(new[] {
                     new KeyValuePair<string, int>("Pump", line), new KeyValuePair<string, int>("Line", line) }));
                 Assert.Equal(PnPCompletionStatus.WrongRowForRole, ex.ErrorCode);
+                PnPRelationshipType rtype = new PnPRelationshipType("PumpValve");
+                rtype.RoleTypes.Add(new PnPRoleType("Pump", "Pump", RoleCardinality.One));
+                rtype.RoleTypes.Add(new PnPRoleType("Valve", "Valve", RoleCardinality.Many));
+                ex = Assert.Throws<PnPException>(() => db.RelationshipTypes.Add(rtype));
+                Assert.Equal(PnPCompletionStatus.WrongTableInRole, ex.ErrorCode);
             }
             Assert.Throws<PnPException>(() => PnPDatabase.Open(Link("missing.dcf"), false, false, false));
             Assert.False(File.Exists(Path.Combine(m_dir, "missing.dcf")));
