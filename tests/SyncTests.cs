@@ -95,6 +95,9 @@ namespace ProcessPower.Tests
                     Assert.Equal(10.0, (double)Pump(db, "P-1")["Flow"]);
                     Assert.Equal(20.0, (double)Pump(db, "P-2")["Flow"]);
                 }
+                PnPSyncConflict last = agent.Conflicts[agent.Conflicts.Count - 1];
+                agent.Conflicts.Remove(agent.Conflicts[0]);
+                Assert.Same(last, last.ServerSyncId != null ? agent.Conflicts.FindByServerId(last.ServerSyncId) : agent.Conflicts.FindByClientId(last.ClientSyncId));
 
                 agent = Agent(client, server, PnPSyncDirection.Bidirectional);
                 agent.Synchronize();
