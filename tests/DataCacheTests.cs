@@ -255,6 +255,35 @@ namespace ProcessPower.Tests
             }
         }
 
+        public void FullAndUnionJoinsPairOnlyEqualKeys()
+        {
+            using (PnPDatabase db = CreatePlant("fulljoin.dcf"))
+            {
+                AddRow(db, "Pump", "Flow", 1.0);
+                AddRow(db, "Pump", "Tag", "P-1");
+                AddRow(db, "Pump", "Tag", "P-3");
+                AddRow(db, "Line", "Tag", "L-1", "PumpTag", "P-1");
+                AddRow(db, "Line", "Tag", "L-2", "PumpTag", "P-2");
+                AddRow(db, "Line", "Tag", "L-3", "PumpTag", "P-3");
+                db.AcceptChanges();
+
+                Assert.Equal(new[] { "/", "P-1/L-1", "/L-2", "P-3/L-3" }, JoinedTags(db, JoinType.FullJoin, null));
+                Assert.Equal(new[] { "/", "/L-2" }, JoinedTags(db, JoinType.UnionJoin, null));
+                Assert.Equal(new[] { "/L-2", "/L-3" }, JoinedTags(db, JoinType.UnionJoin, "Tag = 'P-1'"));
+            }
+        }
+
+        private static string[] JoinedTags(PnPDatabase db, JoinType jointype, string pumpFilter)
+        {
+            PnPQuerySpecification join = new PnPEqualJoinQuerySpecification(jointype,
+                new StringCollection { "Tag" }, new StringCollection { "PumpTag" },
+                new PnPTableQuerySpecification("Pump", pumpFilter), new PnPTableQuerySpecification("Line"));
+            PnPQueryDefinition qdef = new PnPQueryDefinition(new StringCollection { "Pump.Tag", "Line.Tag" }, join);
+            object[] pumps = QueryColumn(db, qdef, "Pump.Tag");
+            object[] lines = QueryColumn(db, qdef, "Line.Tag");
+            return pumps.Select((p, i) => p + "/" + lines[i]).ToArray();
+        }
+
         private static object[] QueryColumn(PnPDatabase db, PnPQueryDefinition qdef, string column)
         {
             List<object> values = new List<object>();
