@@ -309,6 +309,12 @@ namespace ProcessPower.Tests
                 {
                     view.ApplySort(((ITypedList)view).GetItemProperties(null)["Flow"], ListSortDirection.Descending);
                     Assert.Equal(new object[] { "P-3", "P-2" }, view.Cast<PnPRowView>().Select(r => r["Tag"]));
+
+                    // a new row taken out of the view before it is committed is disposed without error
+                    PnPRowView added = (PnPRowView)view.AddNew();
+                    view.Remove(added);
+                    added.Dispose();
+                    Assert.Equal(2, view.Count);
                 }
             }
         }
