@@ -51,6 +51,7 @@ namespace ProcessPower.Tests
         [InlineData("A * 2 + 1 = 11 AND L - A = 5 AND -B = -2.5 AND A / 2 = 2", true)]
         [InlineData("Name || '!' = 'Pipe ''x''!' AND A = '5'", true)]
         [InlineData("G = GUID'11111111-2222-3333-4444-555555555555'", true)]
+        [InlineData("A = 1 OR +B > 2", true)]
         public void ConditionEvaluatesOverRowAndItsSqlTextReadsBack(string condition, bool expected)
         {
             PnPQryNode node = Parse(condition);
