@@ -117,6 +117,7 @@ namespace ProcessPower.Tests
                 PnPRow[] rows = pump.Select("Flow * 2 BETWEEN 3 AND 10 AND Tag NOT IN ('p-9') OR Flow IS NULL AND Tag LIKE 'X%'");
                 Assert.Equal(new[] { "p-2", "x-3" }, rows.Select(r => (string)r["Tag"]).OrderBy(t => t));
                 Assert.Equal("P-2/10", pump.Select("Tag = 'p-2'")[0]["Label"]);
+                Assert.Equal("p-2", pump.Select("Flow > -(-1.5)").Single()["Tag"]);
             }
         }
     }
