@@ -25,8 +25,9 @@ namespace ProcessPower.Tests
             PnPTable items = new PnPTable(PartsRepository.EngineeringItemsTableName, db.Tables[PnPDatabase.PnPBase], false);
             items.Columns.Add(new PnPColumn(PartsRepository.PartFamilyGuid, typeof(Guid), -1));
             items.Columns.Add(new PnPColumn(PartsRepository.PartGuid, typeof(Guid), -1));
-            foreach (string c in new[] { PartsRepository.PartFamilyName, PartsRepository.LongDescription, "ContentDomain", "ContentGeometryTemplate", "ContentGeometryParamDefinition" })
+            foreach (string c in new[] { PartsRepository.PartFamilyName, PartsRepository.LongDescription, "ContentDomain", "ContentGeometryTemplate", "ContentGeometryParamDefinition", Part.LengthUnitPropertyName, "WeightUnit" })
                 items.Columns.Add(new PnPColumn(c, typeof(string), 255));
+            items.Columns.Add(new PnPColumn("Weight", typeof(double), -1));
             if (reptype == typeof(PipePartSpecification))
                 items.Columns.Add(new PnPColumn(PipePartSpecification.PropCatalogId, typeof(string), 255));
             PnPTable port = new PnPTable("Port", db.Tables[PnPDatabase.PnPBase], false);
@@ -112,6 +113,19 @@ namespace ProcessPower.Tests
             Assert.Equal(new[] { "Pipe B", "Pipe C" }, Families(rep.SelectParts("Pipe", new NominalDiameter("in", 3), "FL")));
             Assert.Empty(Families(rep.SelectParts("Pipe", new NominalDiameter("in", 3), "PL")));
             rep.Close();
+        }
+
+        [Fact]
+        public void WeightInLowerCaseKilogramsIsKeptForMetricUnits()
+        {
+            PipePartCatalog cat = CreateCatalog();
+            Part a = Find(cat, "Pipe A");
+            a[Part.LengthUnitPropertyName] = NominalDiameter.Metric;
+            a["WeightUnit"] = "kg";
+            a["Weight"] = 10.0;
+            a.TransformPropertiesToUnits(Units.Mm, Units.Mm);
+            Assert.Equal(10.0, a["Weight"]);
+            cat.Close();
         }
 
         [Fact]
