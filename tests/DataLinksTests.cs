@@ -139,6 +139,8 @@ namespace ProcessPower.Tests
             Assert.True(m_dlm.ReserveServerTag("P-100"));
             Assert.False(m_dlm.IsServerTagUnique("P-100"));
             Assert.False(m_dlm.ReserveServerTag("P-100"));
+            Assert.False(m_dlm.UpdateServerTag("P-???", "P-100"));
+            Assert.False(m_dlm.IsServerTagUnique("P-100"));
             m_dlm.DeleteServerTag("P-100");
             Assert.True(m_dlm.IsServerTagUnique("P-100"));
 
