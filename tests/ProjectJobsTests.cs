@@ -133,8 +133,10 @@ namespace ProcessPower.Tests
             Assert.Equal("Area 3", folder.Name);
             folder.AbsoluteFolderPath = Path.Combine(m_dir, "Area3");
             folder.UniversalFileName = @"\\server\plant\Area3";
+            folder.TemplateFile = Path.Combine(m_dir, "Area3.dwt");
             prj.UpdateFolder(area2, folder);
             Assert.Equal(@"\\server\plant\Area3", prj.GetFolder(area2).UniversalFileName);
+            Assert.Equal(Path.Combine(m_dir, "Area3.dwt"), prj.GetFolder(area2).TemplatePath);
 
             Assert.True(prj.RemovePnPDrawingFile(guid));
             Assert.Empty(prj.GetPnPDrawingFiles());
