@@ -186,6 +186,7 @@ namespace ProcessPower.Tests
             PnPPicklist pl = prj.Picklists.Add("Material", "Material");
             pl.Add("CS", "Carbon steel");
             pl.Add("SS", "Stainless steel");
+            Assert.Throws<System.ArgumentException>(() => pl.Add("", "no value"));
             prj.Picklists.Add("Equipment", "Manufacturer", "Pump Style").Add("ACME", "Acme pump");
 
             prj = SaveAndReload(prj);
