@@ -146,6 +146,30 @@ namespace ProcessPower.Tests
         }
 
         [Fact]
+        public void DrawingWithIllegalXrefAfterMissingOneIsRefused()
+        {
+            Project prj = CreateProject();
+            using (Database piping = new Database(true, true))
+            {
+                using (Transaction tr = piping.TransactionManager.StartTransaction())
+                {
+                    new PnPDrawingHintInfo(tr, piping).FileType = "Piping";
+                    tr.Commit();
+                }
+                piping.SaveAs(Path.Combine(m_dir, "Piping-001.dwg"), DwgVersion.AC1024);
+            }
+            // the stand-in's drawing file: a missing xref, then a Piping drawing's, which a P&ID drawing may not hold
+            string dwg = Path.Combine(m_dir, "PID-002.dwg");
+            File.WriteAllText(dwg, "<Drawing fingerprintGuid=\"\" handseed=\"100\"><BlockTable>"
+                + "<Block handle=\"50\" name=\"Gone\" pathName=\"Gone.dwg\" xref=\"true\" overlay=\"false\" />"
+                + "<Block handle=\"51\" name=\"Piping\" pathName=\"Piping-001.dwg\" xref=\"true\" overlay=\"false\" />"
+                + "</BlockTable></Drawing>");
+            bool exists = false, illegalXrefs = false;
+            Assert.Equal("", prj.AddPnPDrawingFile(dwg, "", "PID-002", 0, ref exists, ref illegalXrefs));
+            Assert.True(illegalXrefs);
+        }
+
+        [Fact]
         public void ProjectAndDrawingPropertiesAndCategories()
         {
             Project prj = CreateProject();
