@@ -173,7 +173,7 @@ namespace Autodesk.ProcessPower.DataObjects
             {
                 if (m_rows != null)
                     foreach (PnPRowView row in m_rows)
-                        ((PnPRowView)row).Dispose();
+                        row.Dispose();
             }
             catch { }
             m_rows = null;
@@ -594,7 +594,7 @@ namespace Autodesk.ProcessPower.DataObjects
             if (m_rows != null)
             {
                 foreach (PnPRowView row in m_rows)
-                    ((PnPRowView)row).Dispose();
+                    row.Dispose();
                 m_rows.Clear();
             }
             m_rows = newrows;
@@ -823,7 +823,7 @@ namespace Autodesk.ProcessPower.DataObjects
                         if (m_rid2idx.TryGetValue(-1, out index))
                         {
                             m_rows.RemoveAt(index);
-                            m_rid2idx.Remove((int)-1);
+                            m_rid2idx.Remove(-1);
                             RefreshRowIdIndex();
                         }
                         OnListChanged(new ListChangedEventArgs(ListChangedType.ItemAdded, m_rows.Count-1));

@@ -684,7 +684,7 @@ namespace Autodesk.ProcessPower.DataObjects {
 					
 						String rtypename =  (String)dtrow[PnPInformationSchema.RELATIONSHIPTYPES_TABLE.RELATIONSHIPTYPENAME];
 						
-						PnPRelationshipType rtype = RelationshipTypes[(String)rtypename];
+						PnPRelationshipType rtype = RelationshipTypes[rtypename];
 						
 						DataTable dtab = rtype.AsDataTable();
 						m_dbCache.CreateTable(dtab, null);

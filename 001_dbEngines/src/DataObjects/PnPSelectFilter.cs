@@ -246,7 +246,7 @@ namespace Autodesk.ProcessPower.DataObjects
 					while (sel_it.MoveNext())
 					{
 						// record the name columns
-						m_refedColumns[(String)sel_it.Current] = false; // to gather all db columns						
+						m_refedColumns[sel_it.Current] = false; // to gather all db columns						
 					}	
 					
 					for (int k = 0; k < columns.Count; k++)

@@ -1291,7 +1291,7 @@ namespace Autodesk.ProcessPower.DataObjects
 				foreach (DataRow row in deletedRows)
 				{
 					int pnpid = Convert.ToInt32(row[PnPDatabase.PnPID, DataRowVersion.Original]);
-					ids.AddLast((int)pnpid);
+					ids.AddLast(pnpid);
 				}
 			}
 			return ids;

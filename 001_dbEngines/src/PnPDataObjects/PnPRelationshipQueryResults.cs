@@ -45,7 +45,7 @@ internal class PnPRelationshipQueryResults: PnPJoinQueryResults
             if (m_primaryRow == null) // we've run out of rows in the primary table
                 return false;
 
-            int primaryId = (int)m_primaryRow.RowId;
+            int primaryId = m_primaryRow.RowId;
 
             // loop through each relationship type and collect the related right-hand rows
             bool foundSomething = false;
@@ -146,7 +146,7 @@ internal class PnPRelationshipQueryResults: PnPJoinQueryResults
             row = m_primaryResults.CurrentRow;
             m_prefetchedrows[i++] = row;
             m_prefetchSize++;
-            int primaryId = (int)row.RowId;
+            int primaryId = row.RowId;
             foreach (PnPRelationshipType reltype in reltypes)
                 {
                 int [] rtset = reltype.FindRelatedRows(new KeyValuePair<string, int>(prq.LeftRole, primaryId), prq.RightRole);
@@ -160,7 +160,7 @@ internal class PnPRelationshipQueryResults: PnPJoinQueryResults
             prq.RightQuery.SetRowIdFilter(rightRows);
             PnPQueryResults secondaryResults = prq.RightQuery.Execute();
             while (secondaryResults.Next())
-                m_prefecthedRightRows[(int)secondaryResults.CurrentRow.RowId] = secondaryResults.CurrentRow;
+                m_prefecthedRightRows[secondaryResults.CurrentRow.RowId] = secondaryResults.CurrentRow;
             secondaryResults.Close();
             }
         }

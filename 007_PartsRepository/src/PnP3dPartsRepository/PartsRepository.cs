@@ -1150,7 +1150,7 @@ namespace Autodesk.ProcessPower.PartsRepository
 
 			foreach (PnPRelationship relship in Repository.GetPortPortRelationshipType().GetRelationships(new KeyValuePair<string, int>("Part", PartId)))
 			{
-				PnPRow prt = Repository.Database.GetRow((int)relship["Port"]);
+				PnPRow prt = Repository.Database.GetRow(relship["Port"]);
 				if (prt != null)
 					procresults.Add(prt.RowId, PortNotMatched);
 			}

@@ -289,7 +289,7 @@ namespace Autodesk.ProcessPower.ProjectManager
             string sFile, string sTitle, string sProjectPartType, ref bool bSameFileAlreadyExists)
         {
             Editor ed = null;
-            if ((Document)Application.DocumentManager.MdiActiveDocument != (Document)null)
+            if (Application.DocumentManager.MdiActiveDocument != null)
             {
                 ed = Application.DocumentManager.MdiActiveDocument.Editor;
             }

@@ -1057,7 +1057,7 @@ namespace Autodesk.ProcessPower.ProjectManager
             {
                 return string.Empty;
             }
-            XmlAttribute attr = node.Attributes[attname] as XmlAttribute;
+            XmlAttribute attr = node.Attributes[attname];
             if (attr == null)
             {
                 return string.Empty;

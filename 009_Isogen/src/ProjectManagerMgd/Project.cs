@@ -32,7 +32,7 @@ namespace Autodesk.ProcessPower.ProjectManager
         {
             if (m_dataLinkManager == null)
                 return;
-            PnPDatabase db = (PnPDatabase)m_dataLinkManager.GetPnPDatabase();
+            PnPDatabase db = m_dataLinkManager.GetPnPDatabase();
             if (db.Tables.Contains(PROJECTCATEGORIESTABLE))
             {
                 db.Tables[PROJECTCATEGORIESTABLE].RefreshCachedRows();
@@ -116,7 +116,7 @@ namespace Autodesk.ProcessPower.ProjectManager
                 DataLinksManager dataLinksManager = DataLinksManager;
                 if (dataLinksManager == null)
                     return null;
-                return (PnPDatabase)dataLinksManager.GetPnPDatabase();
+                return dataLinksManager.GetPnPDatabase();
             }
         }
 
@@ -138,7 +138,7 @@ namespace Autodesk.ProcessPower.ProjectManager
                     if (dataLinksManager == null)
                         return -1;
 
-                    PnPDatabase cacheDatabase = (PnPDatabase)dataLinksManager.GetPnPDatabase();
+                    PnPDatabase cacheDatabase = dataLinksManager.GetPnPDatabase();
 
                     // set prjId to an invalid row id.  Update it in the following code if we
                     // successfully find a valid project id.
@@ -185,7 +185,7 @@ namespace Autodesk.ProcessPower.ProjectManager
 
         public CompressAuditError Compress()
         {
-            PnPDatabase cacheDatabase = (PnPDatabase)DataLinksManager.GetPnPDatabase();
+            PnPDatabase cacheDatabase = DataLinksManager.GetPnPDatabase();
             CompressAuditError error = CompressAuditError.eOk;
 
             PnPDatabaseMode originalMode = Mode;
@@ -211,7 +211,7 @@ namespace Autodesk.ProcessPower.ProjectManager
 
         public virtual CompressAuditError Audit()
         {
-            PnPDatabase cacheDatabase = (PnPDatabase)DataLinksManager.GetPnPDatabase();
+            PnPDatabase cacheDatabase = DataLinksManager.GetPnPDatabase();
             CompressAuditError error = CompressAuditError.eOk;
 
             PnPDatabaseMode originalMode = Mode;
@@ -429,7 +429,7 @@ namespace Autodesk.ProcessPower.ProjectManager
             };
 
             CompressAuditError error = CompressAuditError.eOk;
-            PnPDatabase db = (PnPDatabase)DataLinksManager.GetPnPDatabase();
+            PnPDatabase db = DataLinksManager.GetPnPDatabase();
             foreach (string tableName in baseTables)
             {
                 if (db.Tables.Contains(tableName))

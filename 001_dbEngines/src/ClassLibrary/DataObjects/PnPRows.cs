@@ -273,7 +273,7 @@ public sealed class PnPRows : ICollection<PnPRow> {
         
         try {
             m_rowsmap.TryGetValue(rowid, out row);
-            return row as PnPRow;
+            return row;
         } catch { return(null); }
     }
 

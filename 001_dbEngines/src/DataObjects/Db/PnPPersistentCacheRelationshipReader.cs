@@ -279,7 +279,7 @@ namespace Autodesk.ProcessPower.DataObjects
         {
             get
             {
-                return (this[(string)rtype.Name]);
+                return (this[rtype.Name]);
             }
         }
 

@@ -614,7 +614,7 @@ namespace Autodesk.ProcessPower.DataObjects.Expression
 
 			if (isN)
 			{
-				right = (PnPQryNode)node;
+				right = node;
 				node = m_pProductions.makeNot(); 
 				((PnPQryNot)node).Child = right; 
 			}
@@ -636,8 +636,8 @@ namespace Autodesk.ProcessPower.DataObjects.Expression
 
 			PnPQryIn		pIn = m_pProductions.makeIn(); 
 			pIn.Position = position; 
-			((PnPQryIn)pIn).Left = lnode; 
-			((PnPQryIn)pIn).Right = node;
+			pIn.Left = lnode; 
+			pIn.Right = node;
 
 			return pIn;
 		}
@@ -662,9 +662,9 @@ namespace Autodesk.ProcessPower.DataObjects.Expression
 			PnPQryLike	pLike = m_pProductions.makeLike();
 
 			pLike.Position = position; 
-			((PnPQryLike)pLike).Left = node; 
-			((PnPQryLike)pLike).Right = leftc; 
-			((PnPQryLike)pLike).Escape = rightc; 
+			pLike.Left = node; 
+			pLike.Right = leftc; 
+			pLike.Escape = rightc; 
 
 			return (PnPQryNode)pLike;
 		}

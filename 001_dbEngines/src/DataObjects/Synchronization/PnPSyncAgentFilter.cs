@@ -410,7 +410,7 @@ namespace Autodesk.ProcessPower.DataObjects.Synchronization
                     extsdlst = sitmprovider.GetSyncRelationshipData((PnPSyncId[])lstCIds.ToArray(typeof(PnPSyncId)));
                 }
 
-                ProcessSyncData((PnPSyncData[])((PnPSyncData[])lstCDataItems.ToArray(typeof(PnPSyncData))), extsdlst, objType, conflicts, true);
+                ProcessSyncData((PnPSyncData[])lstCDataItems.ToArray(typeof(PnPSyncData)), extsdlst, objType, conflicts, true);
             }
             if (lstSDataItems.Count > 0)
             {
@@ -424,7 +424,7 @@ namespace Autodesk.ProcessPower.DataObjects.Synchronization
                     extcdlst = citmprovider.GetSyncRelationshipData((PnPSyncId[])lstSIds.ToArray(typeof(PnPSyncId)));
                 }
 
-                ProcessSyncData(extcdlst, (PnPSyncData[])((PnPSyncData[])lstSDataItems.ToArray(typeof(PnPSyncData))), objType, conflicts, true);
+                ProcessSyncData(extcdlst, (PnPSyncData[])lstSDataItems.ToArray(typeof(PnPSyncData)), objType, conflicts, true);
             }
         }
 
@@ -523,7 +523,7 @@ namespace Autodesk.ProcessPower.DataObjects.Synchronization
                 }
             }
 
-            return (PnPSyncData[])((PnPSyncData[])lstFilteredClientData.ToArray(typeof(PnPSyncData)));
+            return (PnPSyncData[])lstFilteredClientData.ToArray(typeof(PnPSyncData));
         }
 
         protected virtual void ResolveConflicts(PnPSyncConflicts conflicts)

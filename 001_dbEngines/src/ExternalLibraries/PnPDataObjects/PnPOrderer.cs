@@ -20,8 +20,8 @@ namespace Autodesk.ProcessPower.DataObjects
             KeyValuePair<object[], object> entryX = (KeyValuePair<object[], object>)x;
             KeyValuePair<object[], object> entryY = (KeyValuePair<object[], object>)y;
 
-            object[] rowX = (entryX.Key as object[]);
-            object[] rowY = (entryY.Key as object[]);
+            object[] rowX = entryX.Key;
+            object[] rowY = entryY.Key;
 
             int ret = 0;
             int indx = 0;

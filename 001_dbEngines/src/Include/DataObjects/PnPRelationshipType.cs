@@ -516,7 +516,7 @@ namespace Autodesk.ProcessPower.DataObjects
 			// Update relations
 			//
 			Database.InsertRowRelations(memrow);
-			Database.RemoveDeletedRelationship((int)relid);
+			Database.RemoveDeletedRelationship(relid);
 
             if (NoticationsEnabled)
 	            // Notification
@@ -669,7 +669,7 @@ namespace Autodesk.ProcessPower.DataObjects
 
 			// Update database
 			//
-			Database.AddDeletedRelationship((int)relid, memrow);
+			Database.AddDeletedRelationship(relid, memrow);
 
 			// Notification
 			if (NoticationsEnabled)
@@ -681,7 +681,7 @@ namespace Autodesk.ProcessPower.DataObjects
 			DataRow	row = memrow.GetDataRow();
 			row.Delete();
 			if (row.RowState == DataRowState.Detached)
-				Database.RemoveDeletedRelationship((int)relid);
+				Database.RemoveDeletedRelationship(relid);
 
 			// Send event to caller
 			//

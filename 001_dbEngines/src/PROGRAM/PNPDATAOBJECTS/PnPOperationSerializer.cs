@@ -100,10 +100,10 @@ namespace Autodesk.ProcessPower.DataObjects
 		    string Tablename = Args.Row.Table.Name;           
 		    info.AddValue ("$$tname", Tablename);
 
-		    int RowId = (int)Args.Row.RowId;
+		    int RowId = Args.Row.RowId;
 		    info.AddValue ("$$RowId", RowId);
 
-		    DataRowState State = (DataRowState) Args.Row.RowState;
+		    DataRowState State = Args.Row.RowState;
 		    info.AddValue ("$$State", (int)State);
 
 		    string Column = Args.Column.Name;
@@ -117,7 +117,7 @@ namespace Autodesk.ProcessPower.DataObjects
 		    }
 		    else
 		    {
-			    Object Value = (Object) Args.OldValue;
+			    Object Value = Args.OldValue;
 			    info.AddValue ("$$Value", Value);
 		    }
 
@@ -131,10 +131,10 @@ namespace Autodesk.ProcessPower.DataObjects
 		    string Tablename = Row.Table.Name;
 		    info.AddValue ("$$tname", Tablename);
 
-            int RowId = (int) Row.RowId;
+            int RowId = Row.RowId;
 		    info.AddValue ("$$RowId", RowId);
 
-		    DataRowState State = (DataRowState) Row.RowState;
+		    DataRowState State = Row.RowState;
 		    info.AddValue ("$$State", (int)State);
 
 		    switch (m_opcode)
@@ -188,10 +188,10 @@ namespace Autodesk.ProcessPower.DataObjects
                     string Tablename = RowData.TableName;
                     info.AddValue("$$tname", Tablename);
 
-                    int RowId = (int)RowData.RowId;
+                    int RowId = RowData.RowId;
                     info.AddValue("$$RowId", RowId);
 
-                    DataRowState State = (DataRowState)RowData.RowState;
+                    DataRowState State = RowData.RowState;
                     info.AddValue("$$State", (int)State);
 
                     int Count = RowData.Columnnames.Count;
@@ -235,10 +235,10 @@ namespace Autodesk.ProcessPower.DataObjects
 			    string Name = relation.RelationshipType.Name;
 			    info.AddValue ("$$rname", Name);
 
-			    int RelId = (int) relation.RelationshipId;
+			    int RelId = relation.RelationshipId;
 			    info.AddValue ("$$RelId", RelId);
 
-                DataRowState State = (DataRowState)relation.RelationshipState;
+                DataRowState State = relation.RelationshipState;
 			    info.AddValue ("$$State", (int)State);
 
                 switch (m_opcode)
@@ -252,14 +252,14 @@ namespace Autodesk.ProcessPower.DataObjects
 					    ValueType NativeGuid = relation.RelationshipGuid;
 					    info.AddValue (PnPInformationSchema.RELATIONSHIP_TABLE.PNPGUID, NativeGuid);
 
-					    Int64 Timestamp = (Int64)relation.Timestamp;
+					    Int64 Timestamp = relation.Timestamp;
 					    info.AddValue (PnPInformationSchema.RELATIONSHIP_TABLE.TIMESTAMP, Timestamp);
 
 					    PnPRelationshipType reltype = relation.RelationshipType;
 
 					    foreach (PnPRoleType role in reltype.RoleTypes)
 					    {
-						    int value = (int) relation[role];
+						    int value = relation[role];
                             string rolename = role.Name;
 
 						    info.AddValue (rolename, value);

@@ -310,7 +310,7 @@ namespace Autodesk.ProcessPower.PartsRepository.Specification
             if ((arr.Rank != 1) || (startAt >= arr.Length) || ((Count + startAt) > arr.Length))
                 throw (new ArgumentException());
             for (int i = 0; i < Count; i++)
-                arr[startAt + i] = (SpecSheetClassOrderItem)this[i];
+                arr[startAt + i] = this[i];
         }
 
         public virtual bool Remove(SpecSheetClassOrderItem Item) 
@@ -900,7 +900,7 @@ namespace Autodesk.ProcessPower.PartsRepository.Specification
             {
                 return false;
             }
-            AliasName item = (AliasName)this[name];
+            AliasName item = this[name];
             bool bRet = base.Remove(name);
             if (m_spec!=null && bRet)
             {

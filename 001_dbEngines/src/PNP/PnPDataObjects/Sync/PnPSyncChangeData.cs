@@ -137,7 +137,7 @@ namespace Autodesk.ProcessPower.DataObjects.Synchronization
                 //===========================================================
                 else if (ss == null || (cc != null && ss.SyncId.CompareTo(cc.SyncId) > 0))
                 {
-                    if (!((PnPSyncTableItemProvider)sp).IsItemDeleted(cc.SyncId))
+                    if (!sp.IsItemDeleted(cc.SyncId))
                         conflict = new PnPSyncConflict(PnPSyncConflictType.ClientItemNoServerItem, cc.SyncId, null, m_table, cp, sp);
                     else
                         conflict = new PnPSyncConflict(PnPSyncConflictType.ClientUpdateServerDelete, cc.SyncId, null, m_table, cp, sp);
@@ -151,7 +151,7 @@ namespace Autodesk.ProcessPower.DataObjects.Synchronization
                 //===========================================================
                 else if (cc == null || (ss != null && ss.SyncId.CompareTo(cc.SyncId) < 0))
                 {
-                    if (!((PnPSyncTableItemProvider)cp).IsItemDeleted(ss.SyncId))
+                    if (!cp.IsItemDeleted(ss.SyncId))
                         conflict = new PnPSyncConflict(PnPSyncConflictType.ServerItemNoClientItem, null, ss.SyncId, m_table, cp, sp);
                     else
                         conflict = new PnPSyncConflict(PnPSyncConflictType.ClientDeleteServerUpdate, null, ss.SyncId, m_table, cp, sp);

@@ -6,7 +6,7 @@ class QryRTIntAdd : QryRTArithm
 {
 	internal override object exeArithm(object op1, object op2)
 		{
-		return ((int)Convert.ToInt32(op1) + (int)Convert.ToInt32(op2));
+		return (Convert.ToInt32(op1) + Convert.ToInt32(op2));
 		}
 }
 
@@ -14,7 +14,7 @@ class QryRTInt64Add : QryRTArithm
 {
 	internal override object exeArithm(object op1, object op2)
 		{
-		return ((System.Int64)Convert.ToInt64(op1) + (System.Int64)Convert.ToInt64(op2));
+		return (Convert.ToInt64(op1) + Convert.ToInt64(op2));
 		}
 }
 
@@ -30,7 +30,7 @@ class QryRTIntSub : QryRTArithm
 {
 	internal override object exeArithm(object op1, object op2)
 		{
-		return ((int)Convert.ToInt32(op1) - (int)Convert.ToInt32(op2));
+		return (Convert.ToInt32(op1) - Convert.ToInt32(op2));
 		}
 }
 
@@ -38,7 +38,7 @@ class QryRTInt64Sub : QryRTArithm
 {
 	internal override object exeArithm(object op1, object op2)
 		{
-		return ((System.Int64)Convert.ToInt64(op1) - (System.Int64)Convert.ToInt64(op2));
+		return (Convert.ToInt64(op1) - Convert.ToInt64(op2));
 		}
 }
 
@@ -54,7 +54,7 @@ class QryRTIntMul : QryRTArithm
 {
 	internal override object exeArithm(object op1, object op2)
 		{
-		return ((int)Convert.ToInt32(op1) * (int)Convert.ToInt32(op2));
+		return (Convert.ToInt32(op1) * Convert.ToInt32(op2));
 		}
 }
 
@@ -62,7 +62,7 @@ class QryRTInt64Mul : QryRTArithm
 {
 	internal override object exeArithm(object op1, object op2)
 		{
-		return (((System.Int64)Convert.ToInt64(op1) * (System.Int64)Convert.ToInt64(op2)));
+		return ((Convert.ToInt64(op1) * Convert.ToInt64(op2)));
 		}
 }
 
@@ -80,7 +80,7 @@ class QryRTIntDiv : QryRTArithm
 		{
 		try
 			{
-			return ((int)Convert.ToInt32(op1) / (int)Convert.ToInt32(op2));
+			return (Convert.ToInt32(op1) / Convert.ToInt32(op2));
 			}
 		catch (System.DivideByZeroException)
 			{
@@ -95,7 +95,7 @@ class QryRTInt64Div : QryRTArithm
 		{
 		try
 			{
-			return ((System.Int64)Convert.ToInt64(op1) / (System.Int64)Convert.ToInt64(op2));
+			return (Convert.ToInt64(op1) / Convert.ToInt64(op2));
 			}
 		catch (System.DivideByZeroException)
 			{
@@ -123,7 +123,7 @@ class QryRTIntUMinus : QryRTArithm
 {
 	internal override object exeArithm(object op1, object op2)
 		{
-		return (-(int)Convert.ToInt32(op1));
+		return (-Convert.ToInt32(op1));
 		}
 }
 
@@ -131,7 +131,7 @@ class QryRTInt64UMinus : QryRTArithm
 {
 	internal override object exeArithm(object op1, object op2)
 		{
-		return (-(System.Int64)Convert.ToInt64(op1));
+		return (-Convert.ToInt64(op1));
 		}
 }
 
@@ -147,7 +147,7 @@ class QryRTIntGeq : QryRTCompare
 {
 	internal override bool exeCompare(object op1, object op2)
 		{
-		return ((int)Convert.ToInt32(op1) >= (int)Convert.ToInt32(op2));
+		return (Convert.ToInt32(op1) >= Convert.ToInt32(op2));
 		}
 }
 
@@ -155,7 +155,7 @@ class QryRTInt64Geq : QryRTCompare
 {
 	internal override bool exeCompare(object op1, object op2)
 		{
-		return ((System.Int64)Convert.ToInt64(op1) >= (System.Int64)Convert.ToInt64(op2));
+		return (Convert.ToInt64(op1) >= Convert.ToInt64(op2));
 		}
 }
 
@@ -189,7 +189,7 @@ class QryRTIntGtr : QryRTCompare
 {
 	internal override bool exeCompare(object op1, object op2)
 		{
-		return ((int)Convert.ToInt32(op1) > (int)Convert.ToInt32(op2));
+		return (Convert.ToInt32(op1) > Convert.ToInt32(op2));
 		}
 }
 
@@ -197,7 +197,7 @@ class QryRTInt64Gtr : QryRTCompare
 {
 	internal override bool exeCompare(object op1, object op2)
 		{
-		return ((System.Int64)Convert.ToInt64(op1) > (System.Int64)Convert.ToInt64(op2));
+		return (Convert.ToInt64(op1) > Convert.ToInt64(op2));
 		}
 }
 
@@ -231,7 +231,7 @@ class QryRTIntEq : QryRTCompare
 {
 	internal override bool exeCompare(object op1, object op2)
 		{
-		return ((int)Convert.ToInt32(op1) == (int)Convert.ToInt32(op2));
+		return (Convert.ToInt32(op1) == Convert.ToInt32(op2));
 		}
 }
 
@@ -239,7 +239,7 @@ class QryRTInt64Eq : QryRTCompare
 {
 	internal override bool exeCompare(object op1, object op2)
 		{
-		return ((System.Int64)Convert.ToInt64(op1) == (System.Int64)Convert.ToInt64(op2));
+		return (Convert.ToInt64(op1) == Convert.ToInt64(op2));
 		}
 }
 
@@ -273,7 +273,7 @@ class QryRTIntLss : QryRTCompare
 {
 	internal override bool exeCompare(object op1, object op2)
 		{
-		return ((int)Convert.ToInt32(op1) < (int)Convert.ToInt32(op2));
+		return (Convert.ToInt32(op1) < Convert.ToInt32(op2));
 		}
 }
 
@@ -281,7 +281,7 @@ class QryRTInt64Lss : QryRTCompare
 {
 	internal override bool exeCompare(object op1, object op2)
 		{
-		return ((System.Int64)Convert.ToInt64(op1) < (System.Int64)Convert.ToInt64(op2));
+		return (Convert.ToInt64(op1) < Convert.ToInt64(op2));
 		}
 }
 
@@ -315,7 +315,7 @@ class QryRTIntLeq : QryRTCompare
 {
 	internal override bool exeCompare(object op1, object op2)
 		{
-		return ((int)Convert.ToInt32(op1) <= (int)Convert.ToInt32(op2));
+		return (Convert.ToInt32(op1) <= Convert.ToInt32(op2));
 		}
 }
 
@@ -323,7 +323,7 @@ class QryRTInt64Leq : QryRTCompare
 {
 	internal override bool exeCompare(object op1, object op2)
 		{
-		return ((System.Int64)Convert.ToInt64(op1) <= (System.Int64)Convert.ToInt64(op2));
+		return (Convert.ToInt64(op1) <= Convert.ToInt64(op2));
 		}
 }
 
@@ -357,7 +357,7 @@ class QryRTIntNeq : QryRTCompare
 {
 	internal override bool exeCompare(object op1, object op2)
 		{
-		return (!((int)Convert.ToInt32(op1) == (int)Convert.ToInt32(op2)));
+		return (!(Convert.ToInt32(op1) == Convert.ToInt32(op2)));
 		}
 }
 
@@ -365,7 +365,7 @@ class QryRTInt64Neq : QryRTCompare
 {
 	internal override bool exeCompare(object op1, object op2)
 		{
-		return (!((System.Int64)Convert.ToInt64(op1) == (System.Int64)Convert.ToInt64(op2)));
+		return (!(Convert.ToInt64(op1) == Convert.ToInt64(op2)));
 		}
 }
 

@@ -527,7 +527,7 @@ namespace Autodesk.ProcessPower.ProjectManager
                 try
                 {
                     AppStringTableReader reader = m_OwnerPlantProject.GetStringTableReader();
-                    bool generic = !((Project)this is PnIdProject);
+                    bool generic = !(this is PnIdProject);
                     AppStringTableReader.StringTableType searchType = generic ?
                         AppStringTableReader.StringTableType.GenericTable : AppStringTableReader.StringTableType.PnIDTable;
                     if (pnptab.AllColumns.Contains(colname))
@@ -559,7 +559,7 @@ namespace Autodesk.ProcessPower.ProjectManager
                 return;
             }
             AppStringTableReader reader = m_OwnerPlantProject.GetStringTableReader();
-            bool generic = !((Project)this is PnIdProject);
+            bool generic = !(this is PnIdProject);
             AppStringTableReader.StringTableType searchType = generic ?
                 AppStringTableReader.StringTableType.GenericTable : AppStringTableReader.StringTableType.PnIDTable;
             foreach (string derived in tab.DerivedTables)
@@ -598,7 +598,7 @@ namespace Autodesk.ProcessPower.ProjectManager
             {
                 string displayName;
                 AppStringTableReader reader = m_OwnerPlantProject.GetStringTableReader();
-                bool generic = !((Project)this is PnIdProject);
+                bool generic = !(this is PnIdProject);
                 AppStringTableReader.StringTableType searchType = generic ?
                     AppStringTableReader.StringTableType.GenericTable : AppStringTableReader.StringTableType.PnIDTable;
                 foreach (PnPTable tab in db.Tables)
@@ -645,7 +645,7 @@ namespace Autodesk.ProcessPower.ProjectManager
             try
             {
                 AppStringTableReader reader = m_OwnerPlantProject.GetStringTableReader();
-                bool generic = !((Project)this is PnIdProject);
+                bool generic = !(this is PnIdProject);
                 AppStringTableReader.StringTableType searchType = generic ?
                     AppStringTableReader.StringTableType.GenericTable : AppStringTableReader.StringTableType.PnIDTable;
 
