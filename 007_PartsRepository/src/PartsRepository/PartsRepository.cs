@@ -2353,7 +2353,7 @@ namespace Autodesk.ProcessPower.PartsRepository
             return;
 
          // serialize the arguments
-         var serializeMyInput = new RepositoryOperationSerializer((short)1, e.Buffer);
+         var serializeMyInput = new RepositoryOperationSerializer(RepositoryOperationOccurredEventArgs.DatabaseOp, e.Buffer);
 
          var settings = new JsonSerializerSettings();
          settings.ReferenceLoopHandling = ReferenceLoopHandling.Ignore;
@@ -2361,7 +2361,7 @@ namespace Autodesk.ProcessPower.PartsRepository
          string     serializedMyInput = JsonConvert.SerializeObject(serializeMyInput, settings);
          byte[]     buffer = System.Text.UTF8Encoding.UTF8.GetBytes(serializedMyInput);
 
-         FireOperationOccurred(new RepositoryOperationOccurredEventArgs(1, buffer, e));
+         FireOperationOccurred(new RepositoryOperationOccurredEventArgs(RepositoryOperationOccurredEventArgs.DatabaseOp, buffer, e));
       }
 
       public virtual RepositoryOperationOccurredEventArgs RevertOperation(byte[] buffer)

@@ -1282,7 +1282,7 @@ namespace Autodesk.ProcessPower.PartsRepository.Specification
         public override RepositoryOperationOccurredEventArgs RevertOperation(byte[] buffer)
         {
             RepositoryOperationSerializer rbuff = JsonConvert.DeserializeObject<RepositoryOperationSerializer>(Encoding.UTF8.GetString(buffer));
-            if (rbuff.OperationCode == 1)
+            if (rbuff.OperationCode == RepositoryOperationOccurredEventArgs.DatabaseOp)
             {
                 rbuff.DBRevertOperations(rbuff.Info, this);
                 return new RepositoryOperationOccurredEventArgs(rbuff.OperationCode, buffer, null);
