@@ -211,7 +211,8 @@ namespace ProcessPower.Tests
             pl.Add("CS", "Carbon steel");
             pl.Add("SS", "Stainless steel");
             Assert.Throws<System.ArgumentException>(() => pl.Add("", "no value"));
-            prj.Picklists.Add("Equipment", "Manufacturer", "Pump Style").Add("ACME", "Acme pump");
+            string symbolName = prj.Picklists.Add("Equipment", "Manufacturer", "Pump Style").Name;
+            prj.Picklists[symbolName].Add("ACME", "Acme pump");
 
             prj = SaveAndReload(prj);
             Assert.Equal(2, prj.Picklists.Count);
@@ -223,6 +224,10 @@ namespace ProcessPower.Tests
             PnPRow row = table.NewRow();
             table.Rows.Add(row);
             prj.DataLinksManager.SetProperties(row.RowId, Strings("Manufacturer"), Strings("Other"));
+            // a symbol picklist with no rule of its name takes an item without an error
+            prj.Rules.Remove(symbolName);
+            prj.Picklists[symbolName].Add("Other", "Other pump");
+            Assert.Equal(2, prj.Picklists[symbolName].Count);
             prj.Picklists.Clear();
             Assert.Empty(prj.Picklists);
             Assert.Empty(SaveAndReload(prj).Picklists);

@@ -138,8 +138,8 @@ namespace Autodesk.ProcessPower.ProjectManager
                     PnPSwitch theSwitch = rule.Operator as PnPSwitch;
                     theSwitch.AddCase(new PnPCase(symitem.Value, new PnPAssignment(
                         new PnPObjectProperty(PnPObjectProperty.Styles, PnPObjectProperty.GraphicalStyle), new PnPLiteral(symitem.SymbolName))));
-                    return;
                 }
+                return;
             }
             catch 
             {
