@@ -262,8 +262,10 @@ namespace Autodesk.ProcessPower.DataObjects.DbEngine {
 			}
 			catch (OleDbException eOleDB) {
 				int iError = eOleDB.ErrorCode;
+				throw;
 			}
 			catch (Exception) {
+				throw;
 			}
 			return dr;
 		}
