@@ -254,6 +254,26 @@ namespace ProcessPower.Tests
         }
 
         [Fact]
+        public void DrawingNewToTheDataCacheBringsItsRowsWhenAdded()
+        {
+            string file = Path.Combine(m_dir, "p1.dwg"), otherFile = Path.Combine(m_dir, "other.dcf");
+            File.Copy(m_file, otherFile);
+            int row;
+            SavedDrawing(file, out row);
+            using (DataLinksManager other = DataLinksManager.GetManager(otherFile))
+            using (Database dwg = new Database(false, true))
+            {
+                dwg.ReadDwgFile(file, FileShare.Read, true, null);
+                PnPSyncConflicts conflicts = null;
+                other.AddDrawing(dwg, file, true, true, ref conflicts);
+                Assert.NotNull(conflicts);
+                int pump = other.SelectAcPpRowIds(other.GetDrawingId(dwg), "Pump").Cast<int>().Single();
+                Assert.Equal("P-1", other.GetProperties(pump, Strings("Tag"), true)[0]);
+                other.Close();
+            }
+        }
+
+        [Fact]
         public void DrawingSavedElsewhereIsMergedAtSaveOnceMultiDrawingMergeEnds()
         {
             string file = Path.Combine(m_dir, "p1.dwg"), offlineFile = Path.Combine(m_dir, "offline.dcf");

@@ -84,7 +84,7 @@ namespace Autodesk.ProcessPower.DataLinks
             {
                 DLException.ThrowError(DLStatus.NullPointer);
             }
-            DLException.ThrowError(AcPpDataLinksManager.AddDrawing(CheckDisposed(), (AcDbDatabase*)db.UnmanagedObject.ToPointer(), fileName, bReadWrite));
+            DLException.ThrowError(AcPpDataLinksManager.AddDrawing(CheckDisposed(), (AcDbDatabase*)db.UnmanagedObject.ToPointer(), fileName, bReadWrite, bMergeAsNew, ref conflicts));
             GC.KeepAlive(this);
         }
 

@@ -142,9 +142,19 @@ internal unsafe struct AcPpDataLinksManager
     #region drawings
     internal static _EPpDataLinksStatus AddDrawing(AcPpDataLinksManagerImp* i, AcDbDatabase* db, string fileName, bool bReadWrite)
     {
+        PnPSyncConflicts conflicts = null;
+        return AddDrawing(i, db, fileName, bReadWrite, true, ref conflicts);
+    }
+
+    // A drawing new to the data cache whose blob is merged as new brings its rows in at once; others merge at save.
+    internal static _EPpDataLinksStatus AddDrawing(AcPpDataLinksManagerImp* i, AcDbDatabase* db, string fileName, bool bReadWrite, bool bMergeAsNew, ref PnPSyncConflicts conflicts)
+    {
         DataLinksImp s = i->State;
         Database dwg = Db(db);
-        return s.Guard(_EPpDataLinksStatus.ePpDLFailed, () => { s.AddDrawing(dwg, fileName, bReadWrite); return _EPpDataLinksStatus.ePpDLOk; });
+        PnPSyncConflicts all = conflicts ?? new PnPSyncConflicts();
+        _EPpDataLinksStatus st = s.Guard(_EPpDataLinksStatus.ePpDLFailed, () => { s.AddDrawing(dwg, fileName, bReadWrite, bMergeAsNew, all); return _EPpDataLinksStatus.ePpDLOk; });
+        conflicts = all;
+        return st;
     }
 
     // The blobs of the registered drawing files are merged into the data cache.

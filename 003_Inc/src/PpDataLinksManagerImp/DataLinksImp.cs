@@ -142,7 +142,7 @@ internal sealed class DataLinksImp
     #endregion
 
     #region drawings
-    internal void AddDrawing(Database dwg, string fileName, bool bReadWrite)
+    internal void AddDrawing(Database dwg, string fileName, bool bReadWrite, bool bMergeAsNew, PnPSyncConflicts conflicts)
     {
         if (string.IsNullOrEmpty(dwg.FingerprintGuid))
             dwg.FingerprintGuid = Guid.NewGuid().ToString("B");
@@ -160,6 +160,12 @@ internal sealed class DataLinksImp
                 row[TITLE] = System.IO.Path.GetFileNameWithoutExtension(path);
             }
             table.Rows.Add(row);
+            TypedValue[] blob = BlobRecord(dwg);
+            if (bMergeAsNew && blob != null)
+            {
+                Merge(BlobDatabase(dwg), null, row.RowId, conflicts);
+                row[SAVESTAMP] = (string)blob[0].Value;
+            }
         }
         Open[row.RowId] = dwg;
         if (bReadWrite)
